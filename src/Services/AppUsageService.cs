@@ -5,8 +5,6 @@ using Windows.Networking.Connectivity;
 
 namespace NetworkSpeedMonitor.Services;
 
-public enum AppUsageRange { Today, Days7, Days30 }
-
 public sealed record AppUsageRow(string Name, long BytesIn, long BytesOut)
 {
     public long Total => BytesIn + BytesOut;

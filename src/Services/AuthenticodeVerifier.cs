@@ -140,11 +140,11 @@ public static class AuthenticodeVerifier
     {
         try
         {
-            // The first Organization met in this order is returned. A multi-valued RDN makes
-            // GetSingleElementType throw, and the whole result becomes null.
-            foreach (var rdn in name.EnumerateRelativeDistinguishedNames(reversed: true))
-                if (rdn.GetSingleElementType().Value == "2.5.4.10")
-                    return rdn.GetSingleElementValue();
+            // The first Organization met in this order is returned. A multi-valued RDN (joined
+            // with " + ") makes the whole result null.
+            foreach (var rdn in name.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\n'))
+                if (rdn.Trim().StartsWith("O=", StringComparison.Ordinal))
+                    return rdn.Contains(" + ") ? null : rdn.Trim().Substring(2).Trim('"');
         }
         catch { }
         return null;

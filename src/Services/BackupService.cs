@@ -277,7 +277,7 @@ public static class BackupService
                 using var mf = zip.CreateEntry(ManifestName, CompressionLevel.Optimal).Open();
                 JsonSerializer.Serialize(mf, m, Json);
             }
-            File.Move(tmpZip, zipPath, overwrite: true);
+            if (File.Exists(zipPath)) File.Replace(tmpZip, zipPath, null); else File.Move(tmpZip, zipPath);
         }
         finally
         {
@@ -476,7 +476,7 @@ public static class BackupService
     /// <summary>Tables this application ever creates or owns internally. A file whose
     /// sqlite_master contains anything outside this set is not a backup of this
     /// application, so it is refused rather than imported.</summary>
-    public static readonly IReadOnlySet<string> KnownTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly ISet<string> KnownTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         "SpeedTestResults", "Outages", "UsageDaily", "AlertLog", "sqlite_sequence",
     };
@@ -519,7 +519,7 @@ public static class BackupService
                 // replaced in one step.
                 var tmp = dest + ".restore.tmp";
                 File.Copy(src, tmp, overwrite: true);
-                File.Move(tmp, dest, overwrite: true);
+                if (File.Exists(dest)) File.Replace(tmp, dest, null); else File.Move(tmp, dest);
                 // Only fully replaced files are recorded, so rollback touches nothing that was
                 // never swapped.
                 done.Add((dest, backup));

@@ -125,7 +125,7 @@ public sealed class CliLocator
     {
         // Position is reset before hashing so the whole file is hashed, and reset after so the
         // held handle starts at the beginning again.
-        try { fs.Position = 0; var h = Convert.ToHexString(SHA256.HashData(fs)); fs.Position = 0; return h; }
+        try { using var sha = SHA256.Create(); fs.Position = 0; var h = Convert.ToHexString(sha.ComputeHash(fs)); fs.Position = 0; return h; }
         catch { return null; }
     }
 
@@ -190,7 +190,7 @@ public sealed class CliLocator
                 try
                 {
                     File.Copy(source, tmp, overwrite: true);
-                    File.Move(tmp, dest, overwrite: true);   // geçici dosya hedefin yerine taşınır
+                    if (File.Exists(dest)) File.Replace(tmp, dest, null); else File.Move(tmp, dest);   // geçici dosya hedefin yerine taşınır
                 }
                 finally { try { if (File.Exists(tmp)) File.Delete(tmp); } catch { } }
             }
@@ -208,7 +208,7 @@ public sealed class CliLocator
     /// </summary>
     public static string? ComputeSha256(string path)
     {
-        try { using var s = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(s)); }
+        try { using var s = File.OpenRead(path); using var sha = SHA256.Create(); return Convert.ToHexString(sha.ComputeHash(s)); }
         catch { return null; }
     }
 

@@ -69,7 +69,7 @@ public sealed class DataUsageService : BackgroundService
         _source.SampleAvailable += OnSample;
         try
         {
-            using var timer = new PeriodicTimer(FlushEvery, _time);
+            using var timer = new PeriodicTimer(FlushEvery);
             while (await timer.WaitForNextTickAsync(stoppingToken))
                 await FlushAsync();
         }

@@ -104,7 +104,7 @@ public sealed class DatabaseService
         foreach (string ext in new[] { "", "-wal", "-shm" })
         {
             string p = dbPath + ext;
-            if (File.Exists(p)) File.Move(p, dbPath + stamp + ext, overwrite: true);
+            if (File.Exists(p)) { File.Delete(dbPath + stamp + ext); File.Move(p, dbPath + stamp + ext); }
         }
         return dbPath + stamp;
     }
@@ -744,7 +744,7 @@ public sealed class DatabaseService
             po.Value = t.BytesOut;
             await cmd.ExecuteNonQueryAsync();
         }
-        await tx.CommitAsync();
+        tx.Commit();
     }
 
     /// <summary>
@@ -752,7 +752,7 @@ public sealed class DatabaseService
     /// returns all networks. Otherwise the name is normalized as in AddUsageAsync and matched
     /// case-insensitively. Errors are logged and give an empty list.
     /// </summary>
-    public async Task<List<UsageDailyRow>> GetUsageAsync(DateOnly from, DateOnly to, string? network)
+    public async Task<List<UsageDailyRow>> GetUsageAsync(DateOnly from, DateOnly to, string? network = null)
     {
         var list = new List<UsageDailyRow>();
         try
@@ -847,7 +847,7 @@ public sealed class DatabaseService
     private static async Task<List<SpeedTestResult>> ReadResultsAsync(SqliteCommand cmd, ILogger logger)
     {
         var list = new List<SpeedTestResult>();
-        await using var reader = await cmd.ExecuteReaderAsync();
+        using var reader = await cmd.ExecuteReaderAsync();
         while (await reader.ReadAsync())
         {
             try

@@ -40,7 +40,7 @@ public static class DiagnosisEngine
         // The checks run in order and the first match wins. The floor is the larger of 5 Mbps and
         // 20% of the threshold, e.g. threshold 100 gives 20 Mbps.
         if (backgroundDownMbpsBeforeTest >= bgFloor)
-            return (DiagnosisCode.BackgroundTraffic, $"background={backgroundDownMbpsBeforeTest.ToString("F1", inv)}Mbps");
+            return (DiagnosisCode.ConcurrentTraffic, $"background={backgroundDownMbpsBeforeTest.ToString("F1", inv)}Mbps");
 
         // 2. Wi-Fi linki düşük + indirme onun çok altında → yerel radyo/sinyal.
         if (wifiAtTest is { } w)
@@ -54,7 +54,7 @@ public static class DiagnosisEngine
             if (linkLow || signalLow)
             {
                 var linkText = w.RxLinkMbps is double r ? $"{r.ToString("F0", inv)}Mbps" : "?";
-                return (DiagnosisCode.LocalRadio, $"link={linkText} signal={w.SignalQualityPercent}%");
+                return (DiagnosisCode.WifiLink, $"link={linkText} signal={w.SignalQualityPercent}%");
             }
         }
 
@@ -68,10 +68,10 @@ public static class DiagnosisEngine
                            && gw >= GatewayShareOfInternet * i;
             var internetText = idleInternetLatencyMs is { } il ? $"{il:F0}ms" : "?";
             if (gw > GatewayHighMs || gwShared)
-                return (DiagnosisCode.GatewayCongestion, $"gateway={gw.ToString("F0", inv)}ms internet={internetText}");
+                return (DiagnosisCode.LocalNetwork, $"gateway={gw.ToString("F0", inv)}ms internet={internetText}");
 
             // A quick gateway points past the router, toward the provider's path.
-            return (DiagnosisCode.IspPath, $"gateway={gw.ToString("F0", inv)}ms internet={internetText}");
+            return (DiagnosisCode.Isp, $"gateway={gw.ToString("F0", inv)}ms internet={internetText}");
         }
 
         // Without a gateway reading there is nothing left to tell causes apart.

@@ -23,7 +23,7 @@ public static class HotkeyParser
         if (string.IsNullOrWhiteSpace(text) || text.Length > 64)
             return false;
         uint? key = null;
-        foreach (var raw in text.Split('+', StringSplitOptions.TrimEntries))
+        foreach (var raw in text.Split('+').Select(p => p.Trim()))
         {
             // An empty part comes from "Ctrl++" or a trailing "+". So "+" itself can never be the
             // key.

@@ -46,7 +46,7 @@ public static class IspReportService
             await Task.Run(() => doc.GeneratePdf(tmp));
             // After a successful move the temporary file no longer exists, so the finally block
             // only removes leftovers from a failed generation or move.
-            File.Move(tmp, outputPath, overwrite: true);
+            if (File.Exists(outputPath)) File.Replace(tmp, outputPath, null); else File.Move(tmp, outputPath);
         }
         finally { try { if (File.Exists(tmp)) File.Delete(tmp); } catch { } }
 

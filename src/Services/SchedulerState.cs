@@ -11,4 +11,5 @@ public enum SchedulerState
     DoneForToday = 4,
     Paused = 5,
     AwaitingConsent = 6,
+    TestDueOrWindowed = 7,
 }

@@ -9,4 +9,6 @@ public enum SpeedTestPhase
     Download = 2,
     Upload = 3,
     Done = 4,
+    Failed = 5,
+    Cancelled = 6,
 }

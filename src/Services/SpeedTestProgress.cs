@@ -2,8 +2,6 @@ using System.Text.Json;
 
 namespace NetworkSpeedMonitor.Services;
 
-public enum SpeedTestPhase { Connecting, Ping, Download, Upload, Done, Failed, Cancelled }
-
 public sealed record SpeedTestProgress(
     SpeedTestPhase Phase,
     double? Mbps,
@@ -12,8 +10,6 @@ public sealed record SpeedTestProgress(
     string? ServerName,
     string? Isp,
     double? LoadedLatencyMs = null);
-
-public enum SpeedTestLineKind { Progress, Result, Other }
 
 public static class SpeedTestProgressParser
 {

@@ -141,7 +141,7 @@ public sealed class ThroughputMonitor : BackgroundService, IThroughputSource
 
             // PeriodicTimer measures each period from the previous tick's deadline rather than
             // re-sleeping the full second after the sampling work.
-            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1), _time);
+            using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
             while (await timer.WaitForNextTickAsync(stoppingToken))
             {
                 try

@@ -228,7 +228,7 @@ namespace NetworkSpeedMonitor.Services
             {
                 if (e is AuthenticationException) return true;
                 // TLS handshake failures surfaced by HttpClient also count as certificate errors.
-                if (e is HttpRequestException { HttpRequestError: HttpRequestError.SecureConnectionError })
+                if (e is System.Net.WebException { Status: System.Net.WebExceptionStatus.SecureChannelFailure or System.Net.WebExceptionStatus.TrustFailure })
                     return true;
             }
             return false;

@@ -17,7 +17,9 @@ public static class WeeklySummaryBuilder
         var dt = d.ToDateTime(TimeOnly.MinValue);
         // The :00 format pads single-digit weeks ("W05"), which keeps every key the same shape for
         // the ordinal comparison in IsDue.
-        return $"{ISOWeek.GetYear(dt)}-W{ISOWeek.GetWeekOfYear(dt):00}";
+        // ISO 8601: a week belongs to the year of its Thursday, and its number counts from that year's first Thursday.
+        var thursday = dt.AddDays(3 - ((int)dt.DayOfWeek + 6) % 7);
+        return $"{thursday.Year}-W{(thursday.DayOfYear - 1) / 7 + 1:00}";
     }
 
     /// <summary>Bulunduğu haftanın Pazartesi'sini verir — hesap hep hafta bazında ve Pzt–Paz aralığında.</summary>

@@ -35,7 +35,7 @@ public sealed class WeeklySummaryService : BackgroundService
             // Uygulama açılışından kısa bir süre sonra ilk kontrol
             await Task.Delay(TimeSpan.FromMinutes(2), _time, stoppingToken);
 
-            var timer = new PeriodicTimer(TimeSpan.FromHours(1), _time);
+            var timer = new PeriodicTimer(TimeSpan.FromHours(1));
             try
             {
                 // The first check runs right after the startup delay instead of waiting a full

@@ -1005,7 +1005,7 @@ public sealed class HistoryForm : Form
         Tur = r.IsManual ? S.DashManual : S.DashAuto,
         Durum = r.IsSuccess ? S.DashRowOk : S.DashRowError,
         Bloat = r.IsSuccess && !string.IsNullOrWhiteSpace(r.BufferbloatGrade) ? r.BufferbloatGrade : "–",
-        Teshis = r.IsSuccess && r.Diagnosis != ConnectionDiagnosis.None ? S.V21UDiagShort(r.Diagnosis) : "–",
+        Teshis = r.IsSuccess && r.Diagnosis != DiagnosisCode.None ? S.V21UDiagShort(r.Diagnosis) : "–",
         Altyapi = string.IsNullOrWhiteSpace(r.Backend) ? "–" : r.Backend!,
     };
 
@@ -1172,7 +1172,7 @@ public sealed class HistoryForm : Form
             e.CellStyle.Font = Theme.BodyBold;
             _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ToolTipText = S.V21UBloatTip(r.BufferbloatGrade!, r.DownloadLatencyMs, r.UploadLatencyMs);
         }
-        else if (name == "Teshis" && r.IsSuccess && r.Diagnosis != ConnectionDiagnosis.None)
+        else if (name == "Teshis" && r.IsSuccess && r.Diagnosis != DiagnosisCode.None)
         {
             var tip = S.V21UDiagSentence(r.Diagnosis, r.DiagnosisDetail);
             if (!string.IsNullOrWhiteSpace(r.DiagnosisDetail)) tip += "\n(" + r.DiagnosisDetail + ")";

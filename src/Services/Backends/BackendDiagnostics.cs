@@ -2,8 +2,6 @@ namespace NetworkSpeedMonitor.Services.Backends;
 
 /// <summary>Bir altyapının kullanılabilirlik sınıfı. <see cref="NotInstalled"/>/<see cref="ConsentMissing"/> ⇒
 /// bir sonraki altyapıya/yedeğe sessizce geç; <see cref="Untrusted"/> ⇒ yanlış ölçüm riski, sessizce atla.</summary>
-public enum BackendAvailabilityKind { Available, NotInstalled, ConsentMissing, Untrusted, Unreachable }
-
 public sealed record BackendAvailability(BackendAvailabilityKind Kind, string? Message = null)
 {
     public bool IsAvailable => Kind == BackendAvailabilityKind.Available;

@@ -72,13 +72,12 @@ public static class BackendRunner
         {
             // Offline only when no HTTP status was received and the failure was DNS, connection or
             // socket level.
-            if (httpEx.StatusCode is null
-                && (httpEx.HttpRequestError == HttpRequestError.NameResolutionError
-                    || httpEx.HttpRequestError == HttpRequestError.ConnectionError
+            if (httpEx.Data["StatusCode"] is null
+                && (httpEx.InnerException is WebException { Status: WebExceptionStatus.NameResolutionFailure or WebExceptionStatus.ConnectFailure }
                     || httpEx.InnerException is System.Net.Sockets.SocketException))
                 return (SpeedTestErrorKind.Offline, S.V22Offline);
             // Erişim reddi → 403; sunucu arızası → 5xx.
-            if (ex is HttpRequestException { StatusCode: { } sc }
+            if (httpEx.Data["StatusCode"] is HttpStatusCode sc
                 && (sc == HttpStatusCode.Forbidden || (int)sc >= 500))
                 return (SpeedTestErrorKind.Unknown, S.V251FixServerUnavailable((int)sc));
         }

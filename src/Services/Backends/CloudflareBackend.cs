@@ -137,7 +137,7 @@ public sealed class CloudflareBackend : ISpeedTestBackend
         result.UploadMbps = up.Mbps; result.UploadLatencyMs = up.LoadedLatencyMs;
 
         Report(SpeedTestPhase.Done, result.DownloadMbps, result.PingMs, 1);
-    }, overallTimeout: TimeSpan.FromSeconds(_opt.OverallTimeoutSeconds));
+    }, timeout: TimeSpan.FromSeconds(_opt.OverallTimeoutSeconds));
 
     private async Task<string?> FetchColoAsync(CancellationToken ct)
     {

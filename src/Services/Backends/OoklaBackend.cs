@@ -278,7 +278,7 @@ public sealed partial class OoklaBackend : ISpeedTestBackend
         }
 
         int read;
-        while ((read = await reader.ReadAsync(buf.AsMemory(), ct)) > 0)
+        while ((read = await reader.ReadAsync(buf, 0, buf.Length).WaitAsync(ct)) > 0)
         {
             for (int index = 0; index < read; index++)
             {
@@ -376,6 +376,12 @@ public sealed partial class OoklaBackend : ISpeedTestBackend
 
     private sealed partial class CliFailedException : Exception
     {
+        public CliFailedException(int exitCode, string stdErr) : base($"Speedtest CLI exit code {exitCode}")
+        {
+            ExitCode = exitCode;
+            StdErr = stdErr;
+        }
+
         /// <summary>
         /// Always nonzero, because the exception is thrown only when ExitCode != 0.
         /// </summary>

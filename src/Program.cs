@@ -1,0 +1,118 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
+using NetworkSpeedMonitor.Models;
+using NetworkSpeedMonitor.Services;
+using NetworkSpeedMonitor.UI;
+using Serilog;
+
+namespace NetworkSpeedMonitor;
+
+internal static class Program
+{
+    /// <summary>
+    /// Başlangıç: tek kopya, veri klasörü, günlük, ayarlar, barındırıcı (host) ve hizmetleri, veritabanı,
+    /// onay geçişi, başlangıç bildirimleri; ardından UI iş parçacığında tepsi uygulaması.
+    /// </summary>
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        // Veri klasörü yazılabilir olmalı: DB, ayarlar ve günlük orada.
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(UserSettingsStore.FolderPath, "logs"));
+            var probe = Path.Combine(UserSettingsStore.FolderPath, ".write-test");
+            File.WriteAllText(probe, "");
+            File.Delete(probe);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(S.V251FixFolderNotWritable(UserSettingsStore.FolderPath), S.V251FixTitle,
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+
+        // Tek kopya: veri klasöründeki kilit dosyasının ilk baytı süreç yaşadıkça kilitli kalır.
+        var instanceLock = new FileStream(Path.Combine(UserSettingsStore.FolderPath, "app.lock"), FileMode.OpenOrCreate,
+            FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { instanceLock.Lock(0, 1); }
+        catch (IOException)
+        {
+            MessageBox.Show(S.AppAlreadyRunning, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(UserSettingsStore.FolderPath, "logs", "app-.log"),
+                rollingInterval: RollingInterval.Day, retainedFileCountLimit: 14)
+            .CreateLogger();
+        using (instanceLock)
+        {
+            try { Run(); }
+            catch (Exception ex) { Log.Fatal(ex, "Uygulama beklenmedik biçimde sonlandı"); throw; }
+            finally { Log.CloseAndFlush(); }
+        }
+    }
+
+    private static void Run()
+    {
+        bool settingsReset = UserSettingsStore.SetAsideIfInvalid();
+        if (settingsReset) Log.Warning("Ayar dosyası okunamadı; kenara alındı, varsayılanlar kullanılıyor");
+
+        using var host = BuildHost();
+        var store = host.Services.GetRequiredService<UserSettingsStore>();
+        var settings = host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>();
+        S.SetLanguage(settings.CurrentValue.Language);
+
+        var db = host.Services.GetRequiredService<DatabaseService>();
+        db.InitializeAsync().GetAwaiter().GetResult();
+
+        // Genel lisansı kabul etmiş ve CLI'yi sabitlemiş eski kullanıcının Ookla onayı taşınır.
+        if (OoklaConsentMigration.ShouldMigrate(settings.CurrentValue))
+        {
+            store.Update(m => { m.OoklaLicenseAccepted = true; m.OoklaLicenseAcceptedAtUtc = m.LicenseAcceptedAtUtc ?? DateTime.UtcNow; });
+            Log.Information("Ookla onayı önceki kabulden taşındı");
+        }
+
+        host.Start();
+        Log.Information("Uygulama başladı | Veri klasörü: {Folder} | Şema: {Schema}", UserSettingsStore.FolderPath, DatabaseService.SchemaVersion);
+
+        if (settingsReset)
+            MessageBox.Show(S.V251FixSettingsReset, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        if (db.RecoveredFromCorruption)
+            MessageBox.Show(S.V251FixDbReset, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+        // Barındırıcı durdurulunca (SIGTERM/Ctrl+C) ileti döngüsü de biter.
+        var ui = new Control();
+        _ = ui.Handle;
+        host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() =>
+        {
+            try { ui.BeginInvoke(new Action(Application.ExitThread)); } catch (InvalidOperationException) { }
+        });
+        Application.Run();
+
+        host.StopAsync().GetAwaiter().GetResult();
+        Log.Information("Uygulama kapandı");
+    }
+
+    /// <summary>Barındırıcı ve kayıtları: ayarlar usersettings.json'un "MonitorSettings" bölümünden okunur.</summary>
+    internal static IHost BuildHost()
+    {
+        Directory.CreateDirectory(UserSettingsStore.FolderPath);
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = UserSettingsStore.FolderPath });
+        builder.Configuration.AddJsonFile(UserSettingsStore.FilePath, optional: true, reloadOnChange: true);
+        builder.Services.Configure<MonitorSettings>(builder.Configuration.GetSection("MonitorSettings"));
+        builder.Services.AddSerilog();
+        var s = builder.Services;
+        s.AddSingleton(TimeProvider.System);
+        s.AddSingleton<UserSettingsStore>();
+        s.AddSingleton<DatabaseService>();
+        s.AddSingleton<CliLocator>();
+        return builder.Build();
+    }
+}
