@@ -113,6 +113,10 @@ internal static class Program
         s.AddSingleton<UserSettingsStore>();
         s.AddSingleton<DatabaseService>();
         s.AddSingleton<CliLocator>();
+        s.AddSingleton<IWifiInfoProvider, WifiInfoProvider>();
+        s.AddSingleton<ThroughputMonitor>();
+        s.AddSingleton<IThroughputSource>(sp => sp.GetRequiredService<ThroughputMonitor>());
+        s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         return builder.Build();
     }
 }
