@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using NetworkSpeedMonitor.Models;
 using NetworkSpeedMonitor.Services;
+using NetworkSpeedMonitor.Services.Backends;
 using NetworkSpeedMonitor.UI;
 using Serilog;
 
@@ -113,6 +114,8 @@ internal static class Program
         s.AddSingleton<UserSettingsStore>();
         s.AddSingleton<DatabaseService>();
         s.AddSingleton<CliLocator>();
+        s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
+        s.AddSingleton<SpeedTestRunner>();
         return builder.Build();
     }
 }
