@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using NetworkSpeedMonitor.Models;
 using NetworkSpeedMonitor.Services;
+using NetworkSpeedMonitor.Services.Backends;
 using NetworkSpeedMonitor.UI;
 using Serilog;
 
@@ -117,6 +118,8 @@ internal static class Program
         s.AddSingleton<ThroughputMonitor>();
         s.AddSingleton<IThroughputSource>(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
+        s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
+        s.AddSingleton<SpeedTestRunner>();
         return builder.Build();
     }
 }
