@@ -64,7 +64,7 @@ internal sealed class EmbeddedTaskbarBand : NativeWindow, ITaskbarSurface, IDisp
 
     public bool IsLayered => _layered;
 
-    public Rectangle ScreenBounds => Handle == 0 ? _screenRect : TbNative.RectOf(Handle);
+    public Rectangle ScreenBounds => Handle == IntPtr.Zero ? _screenRect : TbNative.RectOf(Handle);
 
     /// <summary>Natural size for interim engine visuals.</summary>
     public static Size DesiredSize(int dpi, int taskbarHeight, string[] units, bool withPing = false)
@@ -147,7 +147,7 @@ internal sealed class EmbeddedTaskbarBand : NativeWindow, ITaskbarSurface, IDisp
 
     public void MoveTo(Rectangle screenRect, int dpi, bool lightTaskbar)
     {
-        if (Handle == 0) return;
+        if (Handle == IntPtr.Zero) return;
         // A plain move keeps the layout; DPI, size or theme changes re-measure it.
         bool relayout = dpi != Dpi || screenRect.Size != _screenRect.Size || lightTaskbar != _lightTaskbar;
         Dpi = dpi;
@@ -247,7 +247,7 @@ internal sealed class EmbeddedTaskbarBand : NativeWindow, ITaskbarSurface, IDisp
 
     private bool Render()
     {
-        if (Handle == 0 || _disposed) return false;
+        if (Handle == IntPtr.Zero || _disposed) return false;
         int w = _screenRect.Width, h = _screenRect.Height;
         if (w <= 0 || h <= 0) return false;
         try
@@ -342,7 +342,7 @@ internal sealed class EmbeddedTaskbarBand : NativeWindow, ITaskbarSurface, IDisp
     private void DestroySafe()
     {
         // Hidden first so nothing is left on screen if destruction throws.
-        try { if (Handle != 0) { TbNative.ShowWindow(Handle, 0); DestroyHandle(); } }
+        try { if (Handle != IntPtr.Zero) { TbNative.ShowWindow(Handle, 0); DestroyHandle(); } }
         catch (Exception ex) { _logger.LogDebug(ex, "Gömülü pencere yok edilemedi"); }
     }
 
