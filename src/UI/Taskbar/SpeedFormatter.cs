@@ -96,11 +96,12 @@ namespace NetworkSpeedMonitor.UI.Taskbar
                 string fixedNumber;
                 if (megaFixed)
                 {
-                    // The bands test the rounded value so that 9.996 lands in the one-decimal band
-                    // as "10.0" instead of printing "10.00".
-                    if (Math.Round(scaledFixed, 2) < 10d)
+                    // The bands end where ToString would round up into the next band (halves round
+                    // away from zero), so that 9.995 lands in the one-decimal band as "10.0" instead
+                    // of printing "10.00"; the auto modes use the same 99.95 edge.
+                    if (scaledFixed < 9.995d)
                         fixedNumber = scaledFixed.ToString("0.00", culture);  // "0.00".."9.99"
-                    else if (Math.Round(scaledFixed, 1) < 100d)
+                    else if (scaledFixed < 99.95d)
                         fixedNumber = scaledFixed.ToString("0.0", culture);   // "10.0".."99.9"
                     else
                         fixedNumber = Math.Round(scaledFixed).ToString("N0", culture); // "100" and up

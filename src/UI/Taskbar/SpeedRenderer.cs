@@ -77,7 +77,7 @@ public static class SpeedRenderer
         float sz = BaseFontPx(dpi, o.SizePt);
         // Modes other than Gdi render at a whole pixel size, so the starting size is rounded and
         // the loop below steps by 1px; Gdi steps by 0.5px.
-        if (o.Mode != TextRenderMode.Gdi)
+        if (o.Mode != TextAntialias.GdiPlus)
             sz = MathF.Round(sz);
         float min = 7f * Math.Max(96, dpi) / 72f;               // never below 7pt
         lock (MeasureBmp)
@@ -96,7 +96,7 @@ public static class SpeedRenderer
                 // 7pt floor even if it still overflows, so the result can be taller than
                 // maxHeight.
                 if (lh * 2f + 2f * scale <= maxHeight || sz <= min) break;
-                sz -= o.Mode == TextRenderMode.Gdi ? 0.5f : 1f;
+                sz -= o.Mode == TextAntialias.GdiPlus ? 0.5f : 1f;
             }
             float vcol = 0f;
             // Each digit is substituted into the widest template because digits can differ in
@@ -264,7 +264,7 @@ public static class SpeedRenderer
         using (var br = new SolidBrush(pal.DotColor(p.Level)))
             g.FillEllipse(br, dx, dy, d, d);
         // An unknown ping is drawn muted so it reads as missing, not as a value.
-        t.Text(p.Text, dx + d + 4 * s, cy - l.LineH / 2f, p.Level == PingLevel.Unknown ? pal.Muted : pal.Text);
+        t.Text(p.Text, dx + d + 4 * s, cy - l.LineH / 2f, p.Level == HealthLevel.None ? pal.Muted : pal.Text);
     }
 
     private sealed class TextSink
@@ -279,12 +279,12 @@ public static class SpeedRenderer
         public TextSink(TextRenderOptions o, float px, Graphics g)
         {
             this.o = o; this.g = g;
-            // _gdi is true for every mode except TextRenderMode.Gdi; those modes measure and draw
+            // _gdi is true for every mode except TextAntialias.GdiPlus; those modes measure and draw
             // through GdiText at the integer size _ipx and queue their text for Flush, while
-            // TextRenderMode.Gdi uses a cached GDI+ Font drawn straight onto g.
-            _gdi = o.Mode != TextRenderMode.Gdi;
+            // TextAntialias.GdiPlus uses a cached GDI+ Font drawn straight onto g.
+            _gdi = o.Mode != TextAntialias.GdiPlus;
             _ipx = Math.Max(1, (int)MathF.Round(px));
-            _f = o.Mode == TextRenderMode.Gdi ? FontPx(o.Family, px) : null;
+            _f = o.Mode == TextAntialias.GdiPlus ? FontPx(o.Family, px) : null;
         }
 
         public float LineHeight => _gdi ? GdiText.Measure("", o, _ipx).Height : _f!.GetHeight(g);
