@@ -120,6 +120,7 @@ internal static class Program
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
         s.AddSingleton<SpeedTestRunner>();
+        s.AddSingleton<UpdateChecker>();
         return builder.Build();
     }
 }
