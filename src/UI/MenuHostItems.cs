@@ -40,7 +40,7 @@ public sealed class MenuHeaderItem : ToolStripItem
     /// Scale factor relative to 96 DPI, never below 1. When the owner isn't a Control it falls back
     /// to 96. For example, 144 DPI gives 1.5, so Px(24) is 36.
     /// </summary>
-    private float S => Math.Max(96, (Owner as Control)?.DeviceDpi ?? 96) / 96f;
+    private float S => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
     private int Px(float v) => (int)Math.Round(v * S);
 
     private Font? _fLive;
@@ -160,7 +160,7 @@ public sealed class MenuCaptionItem : ToolStripItem
 
     public override bool CanSelect => false;
 
-    private float S => Math.Max(96, (Owner as Control)?.DeviceDpi ?? 96) / 96f;
+    private float S => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
 
     public override Size GetPreferredSize(Size constrainingSize)
     {
