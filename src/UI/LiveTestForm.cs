@@ -110,7 +110,7 @@ public sealed class LiveTestForm : Form
     }
 
     // Escala lógica efetiva a partir do DeviceDpi do form.
-    private float K => DeviceDpi / 96f;
+    private float K => Theme.DpiOf(this) / 96f; // Mono'da DeviceDpi yok: DPI formun Graphics'inden
 
     // ═══ API pública (chamada na thread da UI) ════════════════════════════════
     public void OnProgress(SpeedTestProgress p)
@@ -190,12 +190,6 @@ public sealed class LiveTestForm : Form
         // the handle existed.
         _lastT = _clock.Elapsed.TotalSeconds;
         _timer.Start();
-    }
-
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        ApplyScaledBounds(reposition: false);
     }
 
     protected override void OnResize(EventArgs e) { base.OnResize(e); UpdateRegion(); }
@@ -329,7 +323,7 @@ public sealed class LiveTestForm : Form
         if (CloseRect.Contains(ToLogical(e.Location))) { Close(); return; }
         // Releasing the mouse capture first lets the fake WM_NCLBUTTONDOWN/HTCAPTION start
         // Windows' own window-move loop, which drags this borderless form.
-        ReleaseCapture();
+        try { ReleaseCapture(); } catch (EntryPointNotFoundException) { return; } // Mono: user32'de yok, sürükleme olmaz
         SendMessage(Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0);
     }
 
