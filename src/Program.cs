@@ -94,6 +94,8 @@ internal static class Program
         {
             try { ui.BeginInvoke(new Action(Application.ExitThread)); } catch (InvalidOperationException) { }
         });
+        // Bildirimler bu (UI) iş parçacığına taşınır.
+        host.Services.GetRequiredService<ToastNotifier>().BindToUiThread();
         Application.Run();
 
         host.StopAsync().GetAwaiter().GetResult();
@@ -117,6 +119,11 @@ internal static class Program
         s.AddSingleton<ThroughputMonitor>();
         s.AddSingleton<IThroughputSource>(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
+        s.AddSingleton<ToastNotifier>();
+        s.AddSingleton<DataUsageService>();
+        s.AddHostedService(sp => sp.GetRequiredService<DataUsageService>());
+        s.AddSingleton<WeeklySummaryService>();
+        s.AddHostedService(sp => sp.GetRequiredService<WeeklySummaryService>());
         return builder.Build();
     }
 }

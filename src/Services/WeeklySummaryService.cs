@@ -33,7 +33,7 @@ public sealed class WeeklySummaryService : BackgroundService
         try
         {
             // Uygulama açılışından kısa bir süre sonra ilk kontrol
-            await Task.Delay(TimeSpan.FromMinutes(2), _time, stoppingToken);
+            await Task.Delay(TimeSpan.FromMinutes(2), stoppingToken); // net48: TimeProvider alan Task.Delay yok
 
             var timer = new PeriodicTimer(TimeSpan.FromHours(1));
             try
