@@ -95,6 +95,8 @@ internal static class Program
         {
             try { ui.BeginInvoke(new Action(Application.ExitThread)); } catch (InvalidOperationException) { }
         });
+        // Bildirimler bu (UI) iş parçacığına taşınır.
+        host.Services.GetRequiredService<ToastNotifier>().BindToUiThread();
         Application.Run();
 
         host.StopAsync().GetAwaiter().GetResult();
@@ -121,6 +123,11 @@ internal static class Program
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
         s.AddSingleton<SpeedTestRunner>();
         s.AddSingleton<UpdateChecker>();
+        s.AddSingleton<ToastNotifier>();
+        s.AddSingleton<DataUsageService>();
+        s.AddHostedService(sp => sp.GetRequiredService<DataUsageService>());
+        s.AddSingleton<WeeklySummaryService>();
+        s.AddHostedService(sp => sp.GetRequiredService<WeeklySummaryService>());
         return builder.Build();
     }
 }
