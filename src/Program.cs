@@ -119,6 +119,7 @@ internal static class Program
         s.AddSingleton<IThroughputSource>(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
+        s.AddSingleton<ISpeedTestBackend, CloudflareBackend>();
         s.AddSingleton<SpeedTestRunner>();
         return builder.Build();
     }

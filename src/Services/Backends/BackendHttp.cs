@@ -44,29 +44,40 @@ public static class BackendHttp
         catch { return "0"; }
     }
 
-    /// <summary>Test/özel isteyenler için ayrı, tek kullanımlık istemci (sahibi Dispose eder).</summary>
-    public static HttpClient CreateClient(Action<SocketsHttpHandler>? tweak)
+    /// <summary>Test/özel isteyenler için ayrı, tek kullanımlık istemci (sahibi Dispose eder). <paramref name="connectCheck"/>
+    /// verilirse bağlanmadan hemen önce her uzak adresle çağrılır; fırlatırsa o adrese bağlanılmaz.</summary>
+    public static HttpClient CreateClient(BindIPEndPoint? connectCheck)
     {
+        // net48 has no SocketsHttpHandler. Mono's HttpClientHandler runs Mono's own SocketsHttpHandler, which
+        // has no connect hook; WebRequestHandler runs HttpWebRequest, which calls the ServicePoint's
+        // BindIPEndPointDelegate with each resolved address just before connecting (see ServicePointSettings).
+        // ConnectTimeout has no counterpart in either: every caller's token bounds the connect.
+        HttpClientHandler handler = connectCheck is null ? new HttpClientHandler { MaxConnectionsPerServer = 16 } : new WebRequestHandler();
         // Redirects are not followed, so a 3xx reaches EnsureOk as a failure. With decompression
         // off, bodies are read exactly as sent.
-        var handler = new SocketsHttpHandler
-        {
-            AllowAutoRedirect = false,
-            UseCookies = false,
-            AutomaticDecompression = DecompressionMethods.None,
-            ConnectTimeout = System.TimeSpan.FromSeconds(10),
-            PooledConnectionLifetime = System.TimeSpan.FromMinutes(5),
-            MaxConnectionsPerServer = 16,
-        };
-        // Runs after the defaults, so it can override any of them.
-        tweak?.Invoke(handler);
+        handler.AllowAutoRedirect = false;
+        handler.UseCookies = false;
+        handler.AutomaticDecompression = DecompressionMethods.None;
         // The timeout is infinite; every request must be bounded by its caller's token, as
         // ProbeAsync and RunGuardedAsync do.
-        return new HttpClient(handler, disposeHandler: true)
+        return new HttpClient(connectCheck is null ? handler : new ServicePointSettings(handler, connectCheck), disposeHandler: true)
         {
             Timeout = Timeout.InfiniteTimeSpan,
             DefaultRequestHeaders = { UserAgent = { new ProductInfoHeaderValue("NetworkSpeedMonitor", AppVersion()) }, CacheControl = new CacheControlHeaderValue { NoCache = true } },
         };
+    }
+
+    /// <summary>HttpWebRequest'in ayarları host'un ServicePoint'inde durur: her istekten önce oraya yazılır.</summary>
+    private sealed class ServicePointSettings(HttpMessageHandler inner, BindIPEndPoint connectCheck) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var sp = ServicePointManager.FindServicePoint(request.RequestUri);
+            sp.ConnectionLimit = 16;                    // MaxConnectionsPerServer
+            sp.ConnectionLeaseTimeout = 5 * 60 * 1000;  // PooledConnectionLifetime
+            sp.BindIPEndPointDelegate = connectCheck;   // ConnectCallback
+            return base.SendAsync(request, ct);
+        }
     }
 
     /// <summary>
@@ -76,13 +87,13 @@ public static class BackendHttp
     public static void EnsureOk(HttpResponseMessage resp)
     {
         if (!resp.IsSuccessStatusCode)
-            throw new HttpRequestException($"HTTP {(int)resp.StatusCode}", inner: null, statusCode: resp.StatusCode);
+            throw new HttpRequestException($"HTTP {(int)resp.StatusCode}") { Data = { ["StatusCode"] = resp.StatusCode } };
     }
 
     /// <summary>Yanıt gövdesini belleğe <paramref name="maxBytes"/> sınırıyla oku (kötüye kullanım/DoS önlemi).</summary>
     public static async Task<byte[]> ReadBoundedAsync(HttpContent content, int maxBytes, CancellationToken ct)
     {
-        await using var s = await content.ReadAsStreamAsync(ct);
+        using var s = await content.ReadAsStreamAsync();
         using var ms = new MemoryStream();
         var buf = new byte[8192];
         int read;
@@ -137,9 +148,9 @@ public static class ServerTiming
         foreach (var headerItem in headerValues)
         foreach (var item in headerItem.Split(','))
         {
-            var parts = item.Split(';', System.StringSplitOptions.TrimEntries);
+            var parts = item.Split(';').Select(p => p.Trim()).ToArray();
             // Entries without parameters or with other names, such as "app;dur=3", add nothing.
-            if (parts.Length < 2 || !System.MemoryExtensions.Contains(Names, parts[0].ToLowerInvariant())) continue;
+            if (parts.Length < 2 || !Names.Contains(parts[0].ToLowerInvariant())) continue;
             foreach (var dur in parts.Skip(1))
                 if (dur.StartsWith("dur=", System.StringComparison.OrdinalIgnoreCase)
                     && double.TryParse(System.MemoryExtensions.AsSpan(dur, 4),

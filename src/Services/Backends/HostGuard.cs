@@ -73,26 +73,17 @@ public static class HostGuard
     }
 
     public static HttpClient CreateGuardedClient()
-    => BackendHttp.CreateClient(h => h.ConnectCallback = ConnectGuardedAsync);
+    => BackendHttp.CreateClient(ConnectGuarded);
 
-    private static async ValueTask<Stream> ConnectGuardedAsync(
-        SocketsHttpConnectionContext ctx, CancellationToken ct)
+    // net48/Mono have no ConnectCallback. HttpWebRequest resolves the host itself and calls this with
+    // each resolved address just before connecting to it; a throw skips that address, so the socket
+    // only ever connects to a public address of an allowed host (checked at connect time, after DNS).
+    private static IPEndPoint? ConnectGuarded(ServicePoint sp, IPEndPoint remote, int retryCount)
     {
-
-        var host = ctx.DnsEndPoint.Host;
-        if (!IsAllowedHost(host)) 
-            throw new HttpRequestException("Sunucu adı reddedildi: " + host);
-
-        // Resolution happens here and only public addresses are kept. The socket then connects to
-        // exactly this filtered set, so the check and the connection see the same addresses.
-        var addrs = (await Dns.GetHostAddressesAsync(host, ct))
-                    .Where(IsPublicAddress)
-                    .ToArray();
-        if (addrs.Length == 0)
+        if (!IsAllowedHost(sp.Address.Host))
+            throw new HttpRequestException("Sunucu adı reddedildi: " + sp.Address.Host);
+        if (!IsPublicAddress(remote.Address))
             throw new HttpRequestException("Sunucu özel/yerel bir adrese çözümleniyor; reddedildi.");
-
-        var sock = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-        try { await sock.ConnectAsync(addrs, ctx.DnsEndPoint.Port, ct); return new NetworkStream(sock, ownsSocket: true); }
-        catch { sock.Dispose(); throw; } 
+        return null; // yerel adres seçilmez: işletim sistemi seçer
     }
 }

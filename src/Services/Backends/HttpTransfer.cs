@@ -26,7 +26,7 @@ public sealed class HttpTransfer
     public static byte[] MakeNoise(int bytes)
     {
         var b = new byte[bytes];
-        System.Security.Cryptography.RandomNumberGenerator.Fill(b);
+        using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(b);
         return b;
     }
     public async Task<IReadOnlyList<double>> MeasureLatencyAsync(
@@ -69,7 +69,7 @@ public sealed class HttpTransfer
             using var req = new HttpRequestMessage(HttpMethod.Get, urlFactory());
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stop);
             BackendHttp.EnsureOk(resp);
-            await using var s = await resp.Content.ReadAsStreamAsync(stop);
+            using var s = await resp.Content.ReadAsStreamAsync();
             // Each response is read only up to twice the expected size, so 25 MB expected stops at
             // 50 MB. The worker loop then starts a new request.
             var buf = new byte[64 * 1024]; long got = 0; long limit = expectedBytes * 2;
@@ -97,7 +97,7 @@ public sealed class HttpTransfer
             using var req = new HttpRequestMessage(HttpMethod.Post, urlFactory()) { Content = content };
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stop);
             BackendHttp.EnsureOk(resp);
-            await using var s = await resp.Content.ReadAsStreamAsync(stop);
+            using var s = await resp.Content.ReadAsStreamAsync();
             // Only the first 4 KB of the reply is read before it is disposed.
             var buf = new byte[1024]; int total = 0; int n;
             while (total < 4096 && (n = await s.ReadAsync(buf, stop)) > 0) total += n; // yanıtın girişini oku
@@ -109,8 +109,6 @@ public sealed class HttpTransfer
         { _noise = noise; _len = length; _ctr = ctr; }
         protected override async Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context)
         { await WriteAsync(stream, CancellationToken.None); }
-        protected override async Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context, CancellationToken ct)
-        { await WriteAsync(stream, ct); }
         private async Task WriteAsync(Stream stream, CancellationToken ct)
         {
             int sent = 0;
