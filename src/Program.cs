@@ -120,6 +120,7 @@ internal static class Program
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
         s.AddSingleton<ISpeedTestBackend, CloudflareBackend>();
+        s.AddSingleton<ISpeedTestBackend, LibreSpeedBackend>();
         s.AddSingleton<SpeedTestRunner>();
         return builder.Build();
     }

@@ -28,7 +28,7 @@ const string Colo = "LCL", Org = "SpeedServer stand-in network", City = "Loopbac
 var certDir = Path.GetFullPath(Opt("--certs", "/tmp/speedserver/certs"));
 var www = Path.GetFullPath(Opt("--www", "/tmp/speedserver/www"));
 var testHost = Opt("--test-host", "librespeed-test.example.net").ToLowerInvariant();
-var listHost = Opt("--list-host", "librespeed-list.example.net").ToLowerInvariant();
+var listHost = Opt("--list-host", "librespeed.org").ToLowerInvariant();
 var names = new[] { Cf, "fenneria.com", "blog.fenneria.com", Msft, testHost, listHost }.Distinct().ToArray();
 List<IPEndPoint> http = Eps("--http"), https = Eps("--https");
 

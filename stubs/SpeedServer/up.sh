@@ -6,7 +6,7 @@
 set -euo pipefail
 HERE=$(cd "$(dirname "$0")" && pwd)
 STATE=${SPEEDSERVER_STATE:-/tmp/speedserver}
-LIST_HOST=librespeed-list.example.net TEST_HOST=librespeed-test.example.net WWW=$STATE/www
+LIST_HOST=librespeed.org TEST_HOST=librespeed-test.example.net WWW=$STATE/www
 while [ $# -gt 0 ]; do
   case $1 in
     --list-host) LIST_HOST=$2 ;; --test-host) TEST_HOST=$2 ;; --www) WWW=$2 ;;
