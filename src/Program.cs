@@ -121,6 +121,8 @@ internal static class Program
         s.AddSingleton<IThroughputSource>(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
+        s.AddSingleton<ISpeedTestBackend, CloudflareBackend>();
+        s.AddSingleton<ISpeedTestBackend, LibreSpeedBackend>();
         s.AddSingleton<SpeedTestRunner>();
         s.AddSingleton<UpdateChecker>();
         s.AddSingleton<ToastNotifier>();
