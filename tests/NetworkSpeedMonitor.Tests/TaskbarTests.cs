@@ -1,5 +1,11 @@
 using System.Drawing;
 using System.Globalization;
+using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using NetworkSpeedMonitor.Models;
+using NetworkSpeedMonitor.Services;
 using NetworkSpeedMonitor.UI.Taskbar;
 
 namespace NetworkSpeedMonitor.Tests;
@@ -223,4 +229,80 @@ public class TaskbarProbeTests
         Assert.Equal(new[] { true, true, true, false },
             Enumerable.Range(0, 4).Select(i => retry.RegisterFailure(now.AddSeconds(1.5 * i))));
     }
+}
+
+/// <summary>The display host with the start's settings and Wi-Fi provider, as the tray creates it.</summary>
+[Collection("data folder")]
+public class TaskbarDisplayHostTests
+{
+    private sealed class Source : IThroughputSource
+    {
+        public event EventHandler<ThroughputSample>? SampleAvailable;
+        public ThroughputSample? Latest { get; private set; }
+        public IReadOnlyList<ThroughputSample> Recent(TimeSpan window) => Latest is { } s ? [s] : [];
+        public void Push(double down, double up)
+        {
+            Latest = new ThroughputSample(DateTime.UtcNow, down, up, "eth0", "lan");
+            SampleAvailable?.Invoke(this, Latest.Value);
+        }
+    }
+
+    private sealed class Latency : ILatencySource
+    {
+        public double? LatestInternetLatencyMs => 23;
+        public double? LatestGatewayLatencyMs => 2;
+        public event EventHandler? LatencyUpdated { add { } remove { } }
+    }
+
+    private static bool PumpUntil(Func<bool> done, int ms)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        return done();
+    }
+
+    private static void WithHost(Action<MonitorSettings> settings, Action<TaskbarDisplayHost, UserSettingsStore, Source> test)
+    {
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using var host = Program.BuildHost();
+        var store = host.Services.GetRequiredService<UserSettingsStore>();
+        store.Update(settings);
+        var src = new Source();
+        using var tb = new TaskbarDisplayHost(src, host.Services.GetRequiredService<IWifiInfoProvider>(),
+            host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>(), NullLogger.Instance, new Latency());
+        test(tb, store, src);
+    }
+
+    [Fact]
+    public void Embedded_FallsBackOnceToABarDockedAtTheBottomRight_AndOffRemovesIt() =>
+        WithHost(s => s.TaskbarDisplayMode = "Embedded", (tb, store, _) =>
+        {
+            var reasons = new List<string>();
+            tb.FellBack += (_, r) => reasons.Add(r);
+            tb.Start();
+            // No shell taskbar here: three retries 1.5 s apart, then the floating bar.
+            Assert.True(PumpUntil(() => tb.ActiveMode == TaskbarDisplayKind.Floating, 10_000));
+            Assert.Equal(["Shell_TrayWnd not found"], reasons);
+            var wa = Screen.PrimaryScreen.WorkingArea;
+            Assert.Equal((wa.Right, wa.Bottom), (tb.SurfaceBounds!.Value.Right, tb.SurfaceBounds.Value.Bottom));
+
+            store.Update(s => s.TaskbarDisplayMode = "Off");
+            Assert.True(PumpUntil(() => tb.ActiveMode == TaskbarDisplayKind.Off, 3000));
+            Assert.Null(tb.SurfaceBounds);
+            Assert.Empty(Application.OpenForms.OfType<FloatingTaskbarBar>());
+        });
+
+    [Fact]
+    public void TheBarShowsTheSpeedsInTheChosenUnit_AndPingOnlyWhenOn() =>
+        WithHost(s => { s.TaskbarDisplayMode = "Floating"; s.SpeedUnit = "Mbps"; s.ShowPingInTaskbar = false; }, (tb, store, src) =>
+        {
+            tb.Start();
+            var bar = Application.OpenForms.OfType<FloatingTaskbarBar>().Single();
+            src.Push(2_000_000, 125_000);
+            Assert.True(PumpUntil(() => bar.AccessibleName == "↓ 16.0 Mbps ↑ 1.00 Mbps", 3000), bar.AccessibleName);
+
+            store.Update(s => { s.SpeedUnit = "AutoBytes"; s.ShowPingInTaskbar = true; });
+            Assert.True(PumpUntil(() => bar.AccessibleName == "↓ 2.0 MB/s ↑ 125 KB/s · 23 ms", 3000), bar.AccessibleName);
+        });
 }
