@@ -20,7 +20,7 @@ public sealed class HistoryForm : Form
     private readonly DatabaseService _db;
     private readonly MonitorSettings _settings;
     // El ölçeği (DPI yüzdesi): Size/Padding gibi tasarım-zamanı ölçekli değerler için.
-    private int Dp(int v) => (int)Math.Round(v * DeviceDpi / 96f);
+    private int Dp(int v) => (int)Math.Round(v * Theme.DpiOf(this) / 96f);
 
     // Tarih aralığı seçenekleri (etiketler ApplyTexts'te doldurulur; gün sayıları sabit).
     // null = tümü (üst sınırsız).
@@ -49,7 +49,7 @@ public sealed class HistoryForm : Form
     // --- DataGridView (Tarih/Ağ/Download/Upload/Ping/Jitter/Kayıp/Durum) ---
     private sealed class HistoryRow
     {
-        public required SpeedTestResult Src { get; init; }
+        public SpeedTestResult Src { get; init; } = null!;
         public DateTime Tarih { get; init; }
         public string Ag { get; init; } = "";
         public double? Indirme { get; init; }
@@ -73,7 +73,7 @@ public sealed class HistoryForm : Form
     /// </summary>
     private sealed class OutageRow
     {
-        public required OutageEvent Src { get; init; }
+        public OutageEvent Src { get; init; } = null!;
         public DateTime Baslangic { get; init; }
         public string Bitis { get; init; } = "";
         public string Sure { get; init; } = "";
@@ -99,7 +99,7 @@ public sealed class HistoryForm : Form
         /// Src keeps the full entry so the tooltip can show the body with its line breaks, which
         /// Ayrinti flattens.
         /// </summary>
-        public required AlertLogEntry Src { get; init; }
+        public AlertLogEntry Src { get; init; } = null!;
         public DateTime Zaman { get; init; }
         public string Tur { get; init; } = "";
         public string Baslik { get; init; } = "";
@@ -127,6 +127,7 @@ public sealed class HistoryForm : Form
     private FormsPlot _plot = null!;
     private ScottPlot.Panels.LegendPanel? _legendPanel;
     private TextBox _search = null!;
+    private Label _searchHint = null!; // Mono'da TextBox.PlaceholderText yok: ipucu kutunun içinde soluk etiket
     private ThemedComboBox _status = null!;
     private DataGridView _grid = null!;
     private ThemedButton _btnDelSel = null!;
@@ -316,7 +317,7 @@ public sealed class HistoryForm : Form
         _modeSeg.Size = _modeSeg.GetPreferredSize(System.Drawing.Size.Empty);
         _modeSeg.Invalidate();
         _plot.AccessibleName = S.DashChartAcc;
-        _search.PlaceholderText = S.DashSearchPlaceholder;
+        _searchHint.Text = S.DashSearchPlaceholder;
         _search.AccessibleName = S.DashSearchAcc;
         _status.AccessibleName = S.DashStatusAcc;
         // Clearing the items drops the selection, so the index is saved and restored and the
@@ -554,7 +555,7 @@ public sealed class HistoryForm : Form
             var value = new Label { Text = "–", Font = Theme.Metric, AutoSize = true, Tag = "keep-color", Margin = new Padding(0) };
             var unit = Theme.MutedLabel(units[i]);
             // Birim, değerin ascent konumuna hizalanır.
-            unit.Margin = new Padding(Dp(4), Math.Max(0, (int)Math.Round(Theme.Ascent(Theme.Metric, DeviceDpi) - Theme.Ascent(Theme.Caption, DeviceDpi))), 0, 0);
+            unit.Margin = new Padding(Dp(4), Math.Max(0, (int)Math.Round(Theme.Ascent(Theme.Metric, Theme.DpiOf(this)) - Theme.Ascent(Theme.Caption, Theme.DpiOf(this)))), 0, 0);
             valuePanel.Controls.AddRange([value, unit]);
             var minmax = Theme.MutedLabel(" ");
             minmax.AutoSize = false;
@@ -601,18 +602,20 @@ public sealed class HistoryForm : Form
 
         inner.Controls.Add(_chartTitle, 0, 0);
         inner.Controls.Add(_modeSeg, 1, 0);
-        inner.Controls.Add(_plot, 0, 1);
-        inner.SetColumnSpan(_plot, 2);
+        // Mono's TableLayoutPanel gives hidden controls a cell too, so the plot, the heatmap and
+        // the first-test card share one panel in that cell instead.
+        var cell = new Panel { Dock = DockStyle.Fill };
+        inner.Controls.Add(cell, 0, 1);
+        inner.SetColumnSpan(cell, 2);
+        cell.Controls.Add(_plot);
 
         // Isı haritası ve ilk-test kartı grafikle aynı hücreyi paylaşır.
         _heat = new SpeedHeatmapControl { Dock = DockStyle.Fill, Visible = false, AccessibleName = S.V25BHeatAcc, EmptyText = S.DashNoRangeData };
         // The plot, the heatmap and the first-test card share one cell. Replot decides which one
         // is visible.
-        inner.Controls.Add(_heat, 0, 1);
-        inner.SetColumnSpan(_heat, 2);
+        cell.Controls.Add(_heat);
         _firstHost = BuildFirstTestCard();
-        inner.Controls.Add(_firstHost, 0, 1);
-        inner.SetColumnSpan(_firstHost, 2);
+        cell.Controls.Add(_firstHost);
 
         card.Controls.Add(inner);
         return card;
@@ -643,10 +646,13 @@ public sealed class HistoryForm : Form
         _gridBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         _gridBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
-        _search = new TextBox { Dock = DockStyle.Fill, PlaceholderText = S.DashSearchPlaceholder, AccessibleName = S.DashSearchAcc, Margin = new Padding(0, Dp(6), Dp(8), Dp(6)) };
+        _search = new TextBox { Dock = DockStyle.Fill, AccessibleName = S.DashSearchAcc, Margin = new Padding(0, Dp(6), Dp(8), Dp(6)) };
+        _searchHint = Theme.MutedLabel(S.DashSearchPlaceholder); _searchHint.Font = Theme.Body; _searchHint.Cursor = Cursors.IBeam; _search.Controls.Add(_searchHint);
+        _searchHint.Click += (_, _) => _search.Focus();
+        _search.TextChanged += (_, _) => _searchHint.Visible = _search.Text.Length == 0;
         _search.TextChanged += (_, _) => ApplyFilter();
         var searchField = Theme.Field(_search);
-        _status = new ThemedComboBox { Width = Dp(130), AccessibleName = S.DashStatusAcc, Margin = new Padding(0, Dp(6), Dp(8), Dp(6)), Anchor = AnchorStyles.Left | AnchorStyles.Right };
+        _status = new ThemedComboBox { Width = Dp(130), DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = S.DashStatusAcc, Margin = new Padding(0, Dp(6), Dp(8), Dp(6)), Anchor = AnchorStyles.Left | AnchorStyles.Right };
         _status.Items.AddRange([S.DashStatusAll, S.DashStatusOk, S.DashStatusFail]);
         _status.SelectedIndex = 0;
         _status.SelectedIndexChanged += (_, _) => ApplyFilter();
