@@ -97,6 +97,9 @@ internal static class Program
         });
         // Bildirimler bu (UI) iş parçacığına taşınır.
         host.Services.GetRequiredService<ToastNotifier>().BindToUiThread();
+        // Onay verilmemişse (tepsinin AwaitingConsent durumu) ilk kurulum sihirbazı açılır.
+        if (!settings.CurrentValue.LicenseAccepted)
+            using (var wizard = new FirstRunWizardForm(store, host.Services.GetRequiredService<CliLocator>())) wizard.ShowDialog();
         Application.Run();
 
         host.StopAsync().GetAwaiter().GetResult();
