@@ -97,7 +97,8 @@ internal static class Program
         });
         // Bildirimler bu (UI) iş parçacığına taşınır.
         host.Services.GetRequiredService<ToastNotifier>().BindToUiThread();
-        Application.Run();
+        using (new LiveGaugeController(host.Services.GetRequiredService<SpeedTestSchedulerService>(), settings))
+            Application.Run();
 
         host.StopAsync().GetAwaiter().GetResult();
         Log.Information("Uygulama kapandı");
@@ -122,6 +123,9 @@ internal static class Program
         s.AddHostedService(sp => sp.GetRequiredService<ThroughputMonitor>());
         s.AddSingleton<ISpeedTestBackend, OoklaBackend>();
         s.AddSingleton<SpeedTestRunner>();
+        // ILatencySource isteğe bağlı: ConnectivityMonitorService ILatencySource olarak kaydedilene dek null verilir.
+        s.AddSingleton<SpeedTestSchedulerService>();
+        s.AddHostedService(sp => sp.GetRequiredService<SpeedTestSchedulerService>());
         s.AddSingleton<UpdateChecker>();
         s.AddSingleton<ToastNotifier>();
         s.AddSingleton<DataUsageService>();

@@ -186,7 +186,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
         var networkAvailable = NetworkInterface.GetIsNetworkAvailable();
         // Battery is checked first, and isMetered is only evaluated when not on battery, so a
         // laptop on battery reports Battery, never Metered, and the cost API is skipped.
-        var onBattery = cfg.SkipOnBattery && SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline;
+        var onBattery = cfg.SkipOnBattery && OnBattery();
         bool isMetered = cfg.SkipOnMeteredConnection && !onBattery && IsMeteredConnection();
         // First pass with quiet = null, because idle has not been measured yet; the idle check
         // runs only if this decision asks for it.
@@ -496,6 +496,19 @@ public sealed class SpeedTestSchedulerService : BackgroundService
         if (!_powerSubscribed) return;
         _powerSubscribed = false;
         SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+    }
+
+    /// <summary>Mono has no PowerStatus (NotImplementedException): there the mains adapter's state is read from
+    /// /sys/class/power_supply.</summary>
+    private static bool OnBattery()
+    {
+        try { return SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline; }
+        catch (NotImplementedException)
+        {
+            var ps = new DirectoryInfo("/sys/class/power_supply");
+            return ps.Exists && ps.GetDirectories().Any(d => File.ReadAllText(Path.Combine(d.FullName, "type")).Trim() == "Mains"
+                && File.Exists(Path.Combine(d.FullName, "online")) && File.ReadAllText(Path.Combine(d.FullName, "online")).Trim() == "0");
+        }
     }
 
     /// <summary>Windows connection-cost API; no profile or an error counts as not metered.</summary>
