@@ -30,7 +30,7 @@ public class DatabaseTests
             Timestamp = DateTime.UtcNow, DownloadMbps = 93.5, UploadMbps = 11.25, PingMs = 14, JitterMs = 2.5,
             IsSuccess = true, Backend = "Ookla", ServerName = "loopback", Diagnosis = DiagnosisCode.Isp,
         });
-        var r = Assert.Single(await db.GetAllAsync());
+        var r = (await db.GetAllAsync(1)).Single();   // the newest row: other tests share this database
         Assert.Equal((93.5, 11.25, 14d, 2.5, "Ookla", DiagnosisCode.Isp),
             (r.DownloadMbps, r.UploadMbps, r.PingMs, r.JitterMs!.Value, r.Backend, r.Diagnosis));
     }

@@ -25,7 +25,7 @@ public class OoklaRunTests(ITestOutputHelper output)
     }
 
     /// <summary>Consent as the wizard gives it, Ookla chosen, the stand-in pinned by its SHA-256.</summary>
-    private static IHost Host(Action<MonitorSettings>? change = null)
+    internal static IHost Host(Action<MonitorSettings>? change = null)
     {
         var host = Program.BuildHost();
         host.Services.GetRequiredService<UserSettingsStore>().Update(m =>
