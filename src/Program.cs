@@ -100,7 +100,8 @@ internal static class Program
         // Onay verilmemişse (tepsinin AwaitingConsent durumu) ilk kurulum sihirbazı açılır.
         if (!settings.CurrentValue.LicenseAccepted)
             using (var wizard = new FirstRunWizardForm(store, host.Services.GetRequiredService<CliLocator>())) wizard.ShowDialog();
-        Application.Run();
+        using (new LiveGaugeController(host.Services.GetRequiredService<SpeedTestSchedulerService>(), settings))
+            Application.Run();
 
         host.StopAsync().GetAwaiter().GetResult();
         Log.Information("Uygulama kapandı");
@@ -127,6 +128,9 @@ internal static class Program
         s.AddSingleton<ISpeedTestBackend, CloudflareBackend>();
         s.AddSingleton<ISpeedTestBackend, LibreSpeedBackend>();
         s.AddSingleton<SpeedTestRunner>();
+        // ILatencySource isteğe bağlı: ConnectivityMonitorService ILatencySource olarak kaydedilene dek null verilir.
+        s.AddSingleton<SpeedTestSchedulerService>();
+        s.AddHostedService(sp => sp.GetRequiredService<SpeedTestSchedulerService>());
         s.AddSingleton<UpdateChecker>();
         s.AddSingleton<ToastNotifier>();
         s.AddSingleton<DataUsageService>();
