@@ -34,7 +34,7 @@ public sealed class AboutForm : Form
         ShowIcon = true;
         KeyPreview = true;
         AutoScaleMode = AutoScaleMode.Dpi;
-        ClientSize = new Size(LogicalToDeviceUnits(460), LogicalToDeviceUnits(520));
+        ClientSize = new Size(Dp(460), Dp(520));
 
         Build();
 
@@ -45,11 +45,13 @@ public sealed class AboutForm : Form
         };
         Theme.Changed += OnRefresh;
         S.Changed += OnRefresh;
-        DpiChanged += (_, __) =>
-        {
-            // DPI değişiminde yerleşimi yeniden kur (BeginInvoke ile, mesaj pompalamasından sonra).
-            if (IsHandleCreated) BeginInvoke(new Action(Rebuild));
-        };
+    }
+
+    // DPI değişiminde yerleşimi yeniden kur (BeginInvoke ile, mesaj pompalamasından sonra). Mono'da DpiChanged yok: WM_DPICHANGED.
+    protected override void WndProc(ref Message m)
+    {
+        base.WndProc(ref m);
+        if (m.Msg == 0x02E0 && IsHandleCreated) BeginInvoke(new Action(Rebuild));
     }
 
     protected override void Dispose(bool disposing)
@@ -89,7 +91,7 @@ public sealed class AboutForm : Form
         Invalidate(invalidateChildren: true);
     }
 
-    private int Dp(int v) => LogicalToDeviceUnits(v);
+    private int Dp(int v) => (int)Math.Round(v * Theme.DpiOf(this) / 96f); // Mono'da LogicalToDeviceUnits yok
 
     private void Build()
     {
@@ -228,7 +230,7 @@ public sealed class AboutForm : Form
         {
             Text = S.V25COpen,
             AutoSize = true,
-            Dock = DockStyle.Fill,
+            Anchor = AnchorStyles.Right, // Mono: Dock=Fill, AutoSize bir LinkLabel'ın metnini üstten kırpar
             TextAlign = ContentAlignment.MiddleRight,
             LinkColor = Theme.Accent,
             ActiveLinkColor = Theme.Accent,
@@ -471,13 +473,13 @@ public sealed class AboutForm : Form
             Directory.CreateDirectory(UserSettingsStore.FolderPath);
             string explorer = Path.Combine(
                 Environment.GetEnvironmentVariable("WINDIR") ?? @"C:\Windows", "explorer.exe");
-            // With UseShellExecute false and ArgumentList, the path is passed as one argument and
-            // quoted as needed, so spaces do not split it. Failures are only logged.
+            // With UseShellExecute false and the path in quotes, the path is passed as one argument,
+            // so spaces do not split it. Failures are only logged.
             Process.Start(new ProcessStartInfo
             {
                 FileName = explorer,
                 UseShellExecute = false,
-                ArgumentList = { UserSettingsStore.FolderPath },
+                Arguments = "\"" + UserSettingsStore.FolderPath + "\"", // net48'de ArgumentList yok
             });
         }
         catch (Exception ex) { Log.Warning(ex, "Veri klasörü açılamadı"); }
@@ -511,7 +513,7 @@ public sealed class AboutForm : Form
         w.MinimizeBox = false;
         // Boyutlandırılabilir diyalog — uzun lisans metni için.
         w.FormBorderStyle = FormBorderStyle.Sizable;
-        w.ClientSize = new Size(LogicalToDeviceUnits(560), LogicalToDeviceUnits(380));
+        w.ClientSize = new Size(Dp(560), Dp(380));
         w.Padding = new Padding(16);
         var box = new TextBox
         {
