@@ -1,6 +1,9 @@
 using System.Net.Security;
+using System.Text.Json;
+using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using NetworkSpeedMonitor.Services;
+using NetworkSpeedMonitor.UI;
 
 namespace NetworkSpeedMonitor.Tests;
 
@@ -122,6 +125,74 @@ public class UpdateCheckerTests
         Assert.Null(restarted.Pending);
         Assert.NotNull(await Publish("skip", Manifest("2.6.0", min: "2.6.0")).CheckIfDueAsync(true, TimeSpan.Zero));
     }
+
+    // ---- UpdateDialog and About (forms: run under xvfb-run) ----
+
+    [Fact]
+    public void About_CheckForUpdates_OpensTheDialog_WhoseNotNowSnoozes_AndShowsFailures()
+    {
+        var checker = Publish("about", Manifest("2.6.0"));
+        using var about = new AboutForm(checker);
+        OnUi(about.RunCheckForTestAsync, dialog => Press(dialog, S.V25AUpdLater));
+        using var failing = new AboutForm(At("missing"));
+        OnUi(failing.RunCheckForTestAsync, _ => { });
+        var seen = All(about).Concat(All(failing)).Select(c => c.Text).ToList();
+
+        Assert.Null(checker.Pending);
+        var state = SavedState();
+        Assert.Equal(("2.6.0", null), (state.SnoozedVersion, state.LastIgnoredVersion));
+        Assert.InRange(state.SnoozeUntilUtc!.Value - DateTime.UtcNow, TimeSpan.FromHours(23.9), TimeSpan.FromHours(24));
+        Assert.Contains(S.V25CNewVersionShort("2.6.0"), seen);
+        Assert.Contains(S.V25ACheckFailed, seen);
+    }
+
+    [Fact]
+    public async Task Dialog_SkipRecordsTheVersion_AndAMandatoryOneOffersOnlyDownload()
+    {
+        var checker = Publish("dialog", Manifest("2.6.0"));
+        var (_, info) = await checker.CheckNowAsync();
+        OnUi(() => { UpdateDialog.ShowAndApply(null, checker, info!); return Task.CompletedTask; }, d => Press(d, S.V25AUpdSkip));
+        Assert.Null(checker.Pending);
+        Assert.Equal(("2.6.0", null), (SavedState().LastIgnoredVersion, SavedState().SnoozedVersion));
+
+        var (_, mandatory) = await Publish("dialog", Manifest("2.7.0", min: "2.6.0")).CheckNowAsync();
+        var shown = new List<string>();
+        OnUi(() => { UpdateDialog.ShowAndApply(null, checker, mandatory!); return Task.CompletedTask; },
+            d => { shown.AddRange(All(d).Where(c => c.Visible).Select(c => c.Text)); d.Close(); });
+        Assert.Contains(S.V25AUpdMandatory, shown);
+        Assert.Contains(S.V25AUpdDownload, shown);
+        Assert.DoesNotContain(S.V25AUpdLater, shown);
+        Assert.DoesNotContain(S.V25AUpdSkip, shown);
+    }
+
+    private static UpdateState SavedState() => JsonSerializer.Deserialize<UpdateState>(File.ReadAllText(StatePath))!;
+
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    private static void Press(UpdateDialog d, string text) => All(d).OfType<Button>().Single(b => b.Text == text).PerformClick();
+
+    /// <summary>
+    /// Runs <paramref name="body"/> on this thread, pumping its messages; an UpdateDialog it opens goes to <paramref name="onDialog"/>.
+    /// Awaits post through a control of this thread: Mono's WindowsFormsSynchronizationContext posts to the first thread that made one.
+    /// </summary>
+    private static void OnUi(Func<Task> body, Action<UpdateDialog> onDialog)
+    {
+        var outer = SynchronizationContext.Current;
+        using var ui = new Control();
+        _ = ui.Handle;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) => { if (Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault(f => f.Visible) is { } d) onDialog(d); };
+        timer.Start();
+        try
+        {
+            SynchronizationContext.SetSynchronizationContext(new ControlContext(ui));
+            var task = body();
+            for (var end = DateTime.UtcNow.AddSeconds(30); !task.IsCompleted && DateTime.UtcNow < end; Thread.Sleep(10)) Application.DoEvents();
+            Assert.True(task.IsCompleted, "UI work did not finish");
+            task.GetAwaiter().GetResult();
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(outer); }
+    }
 }
 
 public class UpdateLogicTests
@@ -182,4 +253,9 @@ public class UpdateLogicTests
         Assert.True(UpdateLogic.IsNameMismatchOnly(SslPolicyErrors.RemoteCertificateNameMismatch));
         Assert.False(UpdateLogic.IsNameMismatchOnly(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
     }
+}
+
+internal sealed class ControlContext(Control ui) : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => ui.BeginInvoke(d, state);
 }
