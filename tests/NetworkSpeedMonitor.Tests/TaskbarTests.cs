@@ -264,7 +264,10 @@ public class TaskbarDisplayHostTests
     private static void WithHost(Action<MonitorSettings> settings, Action<TaskbarDisplayHost, UserSettingsStore, Source> test)
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Posts through a control of this thread (Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the run).
+        using var ui = new Control();
+        _ = ui.Handle;
+        SynchronizationContext.SetSynchronizationContext(new ControlContext(ui));
         using var host = Program.BuildHost();
         var store = host.Services.GetRequiredService<UserSettingsStore>();
         store.Update(settings);

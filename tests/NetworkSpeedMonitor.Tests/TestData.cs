@@ -1,15 +1,17 @@
-using System.Runtime.CompilerServices;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+[assembly: TestFramework("NetworkSpeedMonitor.Tests.TestData", "NetworkSpeedMonitor.Tests")]
 
 namespace NetworkSpeedMonitor.Tests;
 
 /// <summary>
 /// Under Mono LocalApplicationData is $XDG_DATA_HOME: every test run gets a fresh data folder before
-/// the program's code first reads it.
+/// any test (and so before the program's code first reads it). xunit creates this framework first.
 /// </summary>
-internal static class TestData
+public sealed class TestData : XunitTestFramework
 {
-    [ModuleInitializer]
-    internal static void UseFreshDataFolder()
+    public TestData(IMessageSink sink) : base(sink)
     {
         var dir = Path.Combine(Path.GetTempPath(), "nsm-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
