@@ -124,6 +124,9 @@ internal static class Program
         s.AddSingleton<SpeedTestRunner>();
         s.AddSingleton<UpdateChecker>();
         s.AddSingleton<ToastNotifier>();
+        s.AddSingleton<ConnectivityMonitorService>();
+        s.AddSingleton<ILatencySource>(sp => sp.GetRequiredService<ConnectivityMonitorService>());
+        s.AddHostedService(sp => sp.GetRequiredService<ConnectivityMonitorService>());
         s.AddSingleton<DataUsageService>();
         s.AddHostedService(sp => sp.GetRequiredService<DataUsageService>());
         s.AddSingleton<WeeklySummaryService>();

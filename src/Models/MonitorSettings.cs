@@ -99,6 +99,12 @@ public sealed class MonitorSettings
     /// </summary>
     public int ConnectivityCheckSeconds { get; set; } = 30;
 
+    /// <summary>
+    /// Addresses the connectivity check pings, comma-separated, in order: 1.1.1.1, then 8.8.8.8 by default.
+    /// One text, not a list: the configuration binder appends a file's items to a list's default items.
+    /// </summary>
+    public string InternetProbeAddresses { get; set; } = "1.1.1.1,8.8.8.8";
+
     public bool WeeklySummaryEnabled { get; set; } = true;
 
     public bool UpdateCheckEnabled { get; set; } = true;

@@ -100,7 +100,7 @@ public sealed class ConnectivityMonitorService(
         if (DateTime.UtcNow.Ticks < Interlocked.Read(ref _resumeUntilTicks)) return;
 
         var now = DateTime.UtcNow;
-        var result = await _probe.ProbeAsync(ct);
+        var result = await _probe.ProbeAsync(cfg.InternetProbeAddresses, ct);
         // İnternet gecikmesi yalnızca internet erişilebilir olduğunda yayımlanır.
         Interlocked.Exchange(ref _inetBits, ToBits(result.InternetOk ? result.LatencyMs : null));
         Interlocked.Exchange(ref _gwBits, ToBits(result.GatewayLatencyMs));

@@ -9,9 +9,9 @@ using Windows.Networking.Connectivity;
 namespace NetworkSpeedMonitor.Services;
 
 // Measures whether the machine has internet connectivity:
-// adapter gateway reachability, a direct internet reachability stack (1.1.1.1,
-// 8.8.8.8, a captive-portal-style HTTP check against the Microsoft endpoint) and
-// DNS resolution. No speed test.
+// adapter gateway reachability, a direct internet reachability stack (the setting's addresses,
+// 1.1.1.1 and 8.8.8.8 by default, a captive-portal-style HTTP check against the Microsoft endpoint)
+// and DNS resolution. No speed test.
 public sealed class ConnectivityProbe
 {
     private const string TestHost = "www.msftconnecttest.com"; //-- A highly available Microsoft connectivity check endpoint.
@@ -28,7 +28,8 @@ public sealed class ConnectivityProbe
         Timeout = TimeSpan.FromSeconds(3)
     };
 
-    public async Task<ProbeResult> ProbeAsync(CancellationToken ct)
+    /// <param name="addresses">MonitorSettings.InternetProbeAddresses: IP addresses, comma-separated.</param>
+    public async Task<ProbeResult> ProbeAsync(string addresses, CancellationToken ct)
     {
         try
         {
@@ -49,7 +50,7 @@ public sealed class ConnectivityProbe
             //-- 1.1.1.1 -> 8.8.8.8 -> msftconnecttest: any one of these answering is enough
             //-- to call the internet reachable.
             //-- DNS resolution is a signal distinct from socket reachability.
-            var internet = CheckInternetAsync(ct);
+            var internet = CheckInternetAsync(addresses, ct);
             // Started before the internet chain is awaited, so the DNS lookup runs alongside the
             // pings instead of after them.
             var dnsTask = CheckDnsAsync(ct);
@@ -90,24 +91,28 @@ public sealed class ConnectivityProbe
         }
     }
 
-    private static async Task<(bool Reachable, double? LatencyMs)> CheckInternetAsync(CancellationToken ct)
+    private static async Task<(bool Reachable, double? LatencyMs)> CheckInternetAsync(string addresses, CancellationToken ct)
     {
-        // 1.1.1.1: an ICMP echo that gets through is proof of general internet reachability on this
-        // link -- a captive portal blocking outbound traffic at the route level would never answer
-        // it. It only implies "socket works", not "DNS works" -- DNS is checked separately in
-        // ProbeAsync (CheckDnsAsync).
-        var icmp = await PingAsync(IPAddress.Parse("1.1.1.1"), ct);
+        var hosts = addresses.Split(',');
+        // The first address (1.1.1.1 by default): an ICMP echo that gets through is proof of general
+        // internet reachability on this link -- a captive portal blocking outbound traffic at the route
+        // level would never answer it. It only implies "socket works", not "DNS works" -- DNS is checked
+        // separately in ProbeAsync (CheckDnsAsync).
+        var icmp = await PingAsync(IPAddress.Parse(hosts[0].Trim()), ct);
         if (icmp.Reachable)
         {
             return icmp;
         }
 
-        // 8.8.8.8: same idea, independent of Cloudflare -- some networks allow one and not the
-        // other, so checking both before giving up avoids a false "offline".
-        var (pingedGoogle, _) = await PingAsync(IPAddress.Parse("8.8.8.8"), ct);
-        if (pingedGoogle)
+        // The others (8.8.8.8 by default): same idea, independent of Cloudflare -- some networks allow
+        // one and not the other, so checking both before giving up avoids a false "offline".
+        foreach (var host in hosts.Skip(1))
         {
-            return (true, null);
+            var (pingedGoogle, _) = await PingAsync(IPAddress.Parse(host.Trim()), ct);
+            if (pingedGoogle)
+            {
+                return (true, null);
+            }
         }
 
         // Direct HTTP GET against a known captive-portal canary URL -- the fallback for networks
@@ -131,13 +136,13 @@ public sealed class ConnectivityProbe
                 return (false, null);
             }
 
-            await using var stream = await resp.Content.ReadAsStreamAsync(ct);
+            using var stream = await resp.Content.ReadAsStreamAsync(); // net48: no token overload, no IAsyncDisposable
             using var reader = new StreamReader(stream);
             var buf = new char[1024];
             int read = 0, n;
             // Stops after 1024 chars or at end of stream. TestBody must appear within the first
             // 1024 characters to count.
-            while (read < buf.Length && (n = await reader.ReadAsync(buf.AsMemory(read, buf.Length - read), ct)) > 0)
+            while (read < buf.Length && (n = await reader.ReadAsync(buf, read, buf.Length - read).WaitAsync(ct)) > 0)
             {
                 read += n;
             }
@@ -166,7 +171,7 @@ public sealed class ConnectivityProbe
         {
             // Past 3 s, WaitAsync throws TimeoutException, which is caught below as false. Only ct
             // cancellation propagates.
-            var addrs = await Dns.GetHostAddressesAsync(TestHost, ct).WaitAsync(TimeSpan.FromSeconds(3.0), ct);
+            var addrs = await Dns.GetHostAddressesAsync(TestHost).WaitAsync(TimeSpan.FromSeconds(3.0), ct);
             return addrs.Length > 0;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using NetworkSpeedMonitor.Models;
@@ -20,7 +21,7 @@ public static class SettingsGuard
     };
 
     /// <summary>Every value must be one the app can run with: texts present, numbers finite and not
-    /// negative, the ranges the settings window states, and HH:mm window times.</summary>
+    /// negative, the ranges the settings window states, HH:mm window times and IP probe addresses.</summary>
     public static bool IsValid(MonitorSettings? s) =>
         s is not null
         && new[] { s.GlobalHotkey, s.TaskbarDisplayMode, s.SpeedUnit, s.MonitoredAdapterId, s.BandClickAction,
@@ -32,6 +33,7 @@ public static class SettingsGuard
         && s.IdleThresholdMinutes >= 0 && s.DataRetentionDays >= 0
         && s.DataQuotaAlertPercent is >= 50 and <= 100
         && s.ConnectivityCheckSeconds is >= 15 and <= 300
+        && s.InternetProbeAddresses?.Split(',').All(a => IPAddress.TryParse(a.Trim(), out _)) == true
         && IsTime(s.TestWindowStart) && IsTime(s.TestWindowEnd);
 
     private static bool IsTime(string? t) =>

@@ -49,7 +49,7 @@ public sealed class WeeklySummaryService : BackgroundService
         catch (OperationCanceledException) { }
     }
 
-    private async Task CheckAsync()
+    internal async Task CheckAsync()
     {
         try
         {
