@@ -32,6 +32,7 @@ public class StartupTests
 
     [Theory]
     [InlineData("{ \"MonitorSettings\": { \"DataQuotaAlertPercent\": 5 } }")]
+    [InlineData("{ \"MonitorSettings\": { \"InternetProbeAddresses\": \"127.0.0.2,gateway\" } }")]
     [InlineData("{ not json")]
     public void SetAsideIfInvalid_KeepsABadFileAside(string content)
     {
