@@ -54,6 +54,7 @@ public class ServiceJobTests
         Assert.All(samples, s => Assert.Equal("speedsrv0", s.AdapterName));
         Assert.InRange(samples.Sum(s => s.DownBytesPerSec), 20.0 * MiB, 24.0 * MiB);
         Assert.Equal("speedsrv0", monitor.Latest?.AdapterName);
+        Assert.Contains(AdapterCatalog.List(), a => a is { Id: "speedsrv0", IsUp: true });
 
         await usage.StopAsync(default);   // the last flush: UsageDaily rows, then the quota
         await usage.StopAsync(default);   // a second check in the same month alerts no more
