@@ -100,8 +100,10 @@ internal static class Program
         // Onay verilmemişse (tepsinin AwaitingConsent durumu) ilk kurulum sihirbazı açılır.
         if (!settings.CurrentValue.LicenseAccepted)
             using (var wizard = new FirstRunWizardForm(store, host.Services.GetRequiredService<CliLocator>())) wizard.ShowDialog();
+        // Tepsi uygulaması ve canlı gösterge UI iş parçacığında; Çıkış ileti döngüsünü bitirir, ardından barındırıcı durur.
         using (new LiveGaugeController(host.Services.GetRequiredService<SpeedTestSchedulerService>(), settings))
-            Application.Run();
+        using (var tray = ActivatorUtilities.CreateInstance<TrayApplicationContext>(host.Services))
+            Application.Run(tray);
 
         host.StopAsync().GetAwaiter().GetResult();
         Log.Information("Uygulama kapandı");

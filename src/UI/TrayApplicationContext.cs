@@ -390,7 +390,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         foreach (var leftover in _adapterBitmaps) leftover.Dispose();
         _adapterBitmaps.Clear();
         var iconSize = Math.Max(16, _menuIconSize);
-        var dpi = Math.Max(96, _menu?.DeviceDpi ?? 96);
+        var dpi = Math.Max(96, Theme.DpiOf(_menu));
         var pad = new Padding((int)Math.Round(4 * dpi / 96d), (int)Math.Round(7 * dpi / 96d),
             (int)Math.Round(4 * dpi / 96d), (int)Math.Round(7 * dpi / 96d));
         void StyleIcon(ToolStripMenuItem it, string glyph)
@@ -730,7 +730,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     /// <summary>Menü ikon boyutu: menünün DPI'sine göre ölçeklenir (%100 → 16 px, %150 → 24 px).</summary>
     private int CalcIconSize()
     {
-        var dpi = Math.Max(96, _menu?.DeviceDpi ?? 96);
+        var dpi = Math.Max(96, Theme.DpiOf(_menu));
         double baseDpi;
         using (var g = Graphics.FromHwnd(IntPtr.Zero))
             baseDpi = Math.Max(96f, g.DpiX); // SmallIconSize zaten sistem DPI'sine göre ölçekli; iki kez büyütmemek için
@@ -741,7 +741,7 @@ public sealed class TrayApplicationContext : ApplicationContext
     private void RefreshMenuIcons()
     {
         if (_menu is null) return;
-        var scale = Math.Max(96, _menu.DeviceDpi) / 96.0;
+        var scale = Math.Max(96, Theme.DpiOf(_menu)) / 96.0;
         var size = CalcIconSize();
         _menuIconSize = size;
         _menu.ImageScalingSize = new Size(size, size);
@@ -1102,7 +1102,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             {
                 FileName = explorer,
                 UseShellExecute = false,
-                ArgumentList = { logFolder }
+                Arguments = "\"" + logFolder + "\""
             });
         }
         catch (Exception ex)
