@@ -50,7 +50,8 @@ internal sealed class ToastForm : Form
 
         var col = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
         col.Controls.Add(head);
-        col.Controls.Add(new Label { Text = title, Font = Theme.BodyBold, AutoSize = true, MaximumSize = new Size(inner, 0), Margin = new Padding(0, 0, 0, Px(4)) });
+        // GDI+ drawing: Mono's other text path draws nothing for a bold line holding an emoji (the weekly summary's 📊).
+        col.Controls.Add(new Label { Text = title, Font = Theme.BodyBold, AutoSize = true, UseCompatibleTextRendering = true, MaximumSize = new Size(inner, 0), Margin = new Padding(0, 0, 0, Px(4)) });
         col.Controls.Add(new Label { Text = body, AutoSize = true, MaximumSize = new Size(inner, 0), Margin = Padding.Empty });
         if (action is { } a)
         {
