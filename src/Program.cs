@@ -88,7 +88,7 @@ internal static class Program
         if (db.RecoveredFromCorruption)
             MessageBox.Show(S.V251FixDbReset, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
-        // Barındırıcı durdurulunca (SIGTERM/Ctrl+C) ileti döngüsü de biter.
+        // Barındırıcı durursa (ör. bir hizmet çökerse) ileti döngüsü de biter.
         var ui = new Control();
         _ = ui.Handle;
         host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() =>
@@ -130,7 +130,6 @@ internal static class Program
         s.AddSingleton<ISpeedTestBackend, CloudflareBackend>();
         s.AddSingleton<ISpeedTestBackend, LibreSpeedBackend>();
         s.AddSingleton<SpeedTestRunner>();
-        // ILatencySource isteğe bağlı: ConnectivityMonitorService ILatencySource olarak kaydedilene dek null verilir.
         s.AddSingleton<SpeedTestSchedulerService>();
         s.AddHostedService(sp => sp.GetRequiredService<SpeedTestSchedulerService>());
         s.AddSingleton<UpdateChecker>();
