@@ -73,12 +73,7 @@ internal static class Program
         var db = host.Services.GetRequiredService<DatabaseService>();
         db.InitializeAsync().GetAwaiter().GetResult();
 
-        // Genel lisansı kabul etmiş ve CLI'yi sabitlemiş eski kullanıcının Ookla onayı taşınır.
-        if (OoklaConsentMigration.ShouldMigrate(settings.CurrentValue))
-        {
-            store.Update(m => { m.OoklaLicenseAccepted = true; m.OoklaLicenseAcceptedAtUtc = m.LicenseAcceptedAtUtc ?? DateTime.UtcNow; });
-            Log.Information("Ookla onayı önceki kabulden taşındı");
-        }
+        MigrateOoklaConsent(host);
 
         host.Start();
         Log.Information("Uygulama başladı | Veri klasörü: {Folder} | Şema: {Schema}", UserSettingsStore.FolderPath, DatabaseService.SchemaVersion);
@@ -107,6 +102,20 @@ internal static class Program
 
         host.StopAsync().GetAwaiter().GetResult();
         Log.Information("Uygulama kapandı");
+    }
+
+    /// <summary>
+    /// Genel lisansı kabul etmiş ve CLI'yi sabitlemiş eski kullanıcının Ookla onayı taşınır; yalnızca Ookla onayı
+    /// olmayan bir sürümün yazdığı dosyada (değer yok: UserSettingsStore.Update onu hep yazar). True: taşındı.
+    /// </summary>
+    internal static bool MigrateOoklaConsent(IHost host)
+    {
+        if (host.Services.GetRequiredService<IConfiguration>()["MonitorSettings:OoklaLicenseAccepted"] is not null
+            || !OoklaConsentMigration.ShouldMigrate(host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>().CurrentValue)) return false;
+        host.Services.GetRequiredService<UserSettingsStore>()
+            .Update(m => { m.OoklaLicenseAccepted = true; m.OoklaLicenseAcceptedAtUtc = m.LicenseAcceptedAtUtc ?? DateTime.UtcNow; });
+        Log.Information("Ookla onayı önceki kabulden taşındı");
+        return true;
     }
 
     /// <summary>Barındırıcı ve kayıtları: ayarlar usersettings.json'un "MonitorSettings" bölümünden okunur.</summary>

@@ -46,4 +46,33 @@ public class StartupTests
         Assert.False(File.Exists(UserSettingsStore.FilePath));
         Assert.Equal(content, File.ReadAllText(Directory.GetFiles(UserSettingsStore.FolderPath, "usersettings.json.bad-*").Single()));
     }
+
+    /// <summary>
+    /// The start carries the Ookla consent over only from a file written before that value existed: a user who
+    /// continued without Ookla and later pinned a CLI in Settings (written by Update) keeps no Ookla consent.
+    /// </summary>
+    [Fact]
+    public void OoklaConsent_IsMigratedOnlyFromAFileWithoutTheValue()
+    {
+        Directory.CreateDirectory(UserSettingsStore.FolderPath);
+        File.WriteAllText(UserSettingsStore.FilePath, "{}");
+        using (var host = Program.BuildHost())
+        {
+            host.Services.GetRequiredService<UserSettingsStore>().Update(s =>
+            {
+                s.LicenseAccepted = true; s.SpeedTestBackend = "Auto"; s.TrustedCliSha256 = "AB12"; s.SpeedTestCliPath = "/opt/ookla/speedtest.exe";
+            });
+            Assert.False(Program.MigrateOoklaConsent(host));
+            Assert.False(host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>().CurrentValue.OoklaLicenseAccepted);
+        }
+
+        File.WriteAllText(UserSettingsStore.FilePath,
+            "{ \"MonitorSettings\": { \"LicenseAccepted\": true, \"SpeedTestBackend\": \"Ookla\", \"TrustedCliSha256\": \"AB12\" } }");
+        using (var host = Program.BuildHost())
+        {
+            Assert.True(Program.MigrateOoklaConsent(host));
+            Assert.True(host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>().CurrentValue.OoklaLicenseAccepted);
+            Assert.False(Program.MigrateOoklaConsent(host));
+        }
+    }
 }
