@@ -246,14 +246,17 @@ public sealed class SpeedTestSchedulerService : BackgroundService
                 // Diagnosis before save; bufferbloat grade only for successful tests.
                 if (result.ErrorKind != SpeedTestErrorKind.Cancelled)  // cancelled (e.g. sleep): no diagnosis
                     ApplyInsight(result, wifiAtTest, gwLat, inetLat, bgMbps);
-                // TestFinished fires once per run, cancelled runs included.
-                // Subscribers MARSHAL to UI thread.
-                try { TestFinished?.Invoke(result); }   // Cancelled dahil
-                catch (Exception ex) { _logger.LogDebug(ex, "TestFinished abonesi hata verdi"); }
+                // TestFinished fires once per run, cancelled runs included; after the save, so the
+                // open history window reads the new row. Subscribers MARSHAL to UI thread.
+                void Finished()
+                {
+                    try { TestFinished?.Invoke(result); }   // Cancelled dahil
+                    catch (Exception ex) { _logger.LogDebug(ex, "TestFinished abonesi hata verdi"); }
+                }
                 lock (_sync) _lastResult = result;
                 // Cancelled runs stop here, so they are not counted, saved or backed off; the
                 // finally block still releases the lock and recomputes state and ETA.
-                if (result.ErrorKind == SpeedTestErrorKind.Cancelled) return;
+                if (result.ErrorKind == SpeedTestErrorKind.Cancelled) { Finished(); return; }
 
                 int count;
                 if (result.IsSuccess)
@@ -277,6 +280,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
                 // Saving happens after the in-memory counters are updated, so a database failure
                 // cannot change the schedule.
                 await TrySaveAsync(result);
+                Finished();
                 if (result.IsSuccess)
                 {
                     _logger.LogInformation("Test tamamlandı ({Count}/{Max}) | ↓{DL:F1} | ↑{UL:F1} Mbps",

@@ -36,7 +36,8 @@ public class SpeedTestJobTests
         using var _ = host;
         Assert.Contains(scheduler, host.Services.GetServices<IHostedService>());
         SpeedTestResult? finished = null;
-        scheduler.TestFinished += r => finished = r;
+        int rowsWhenFinished = 0;   // the open history window refreshes on TestFinished
+        scheduler.TestFinished += r => { finished = r; rowsWhenFinished = db.GetAllAsync(1).GetAwaiter().GetResult().Count; };
 
         await scheduler.RunManualAsync();
 
@@ -45,6 +46,7 @@ public class SpeedTestJobTests
         Assert.Equal((true, "Ookla", "loopback", "A+", DiagnosisCode.None), (row.IsManual, row.Backend, row.ServerName, row.BufferbloatGrade, row.Diagnosis));
         Assert.True(row.DownloadMbps > 0 && row.UploadMbps > 0 && row.PingMs > 0 && row.JitterMs >= 0);
         Assert.Equal(row.DownloadMbps, finished?.DownloadMbps);
+        Assert.Equal(1, rowsWhenFinished);
     }
 
     [Fact]
