@@ -192,6 +192,13 @@ public sealed class LiveTestForm : Form
         _timer.Start();
     }
 
+    // Mono'da DpiChanged yok: WM_DPICHANGED.
+    protected override void WndProc(ref Message m)
+    {
+        base.WndProc(ref m);
+        if (m.Msg == 0x02E0) ApplyScaledBounds(reposition: false);
+    }
+
     protected override void OnResize(EventArgs e) { base.OnResize(e); UpdateRegion(); }
 
     private void ApplyScaledBounds(bool reposition)
