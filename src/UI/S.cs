@@ -1403,11 +1403,11 @@ public static class S
             ? T($"Aylık veri kotasının %{percent}'i kullanıldı", $"{percent}% of the monthly data quota used")
             : T("Aylık veri kotası doldu", "Monthly data quota reached");
     /// <summary>
-    /// Used data is shown to one decimal and the quota to none, so 81.27 and 100 give "81.3 GB of
-    /// 100 GB".
+    /// Used data is shown to one decimal and the quota as set (one decimal at most), so 81.27 and 100
+    /// give "81.3 GB of 100 GB", 3.7 and 3.5 "3.7 GB of 3.5 GB".
     /// </summary>
     public static string V2QuotaToastBody(double usedGB, double quotaGB) =>
-        T($"Bu ay {usedGB:F1} GB / {quotaGB:F0} GB kullanıldı.", $"{usedGB:F1} GB of {quotaGB:F0} GB used this month.");
+        T($"Bu ay {usedGB:F1} GB / {quotaGB:0.#} GB kullanıldı.", $"{usedGB:F1} GB of {quotaGB:0.#} GB used this month.");
     public static string V2TabUsage => T("Veri kullanımı", "Data usage");
     public static string V2ColDate => T("Tarih", "Date");
     public static string V2ColNetwork => T("Ağ", "Network");
@@ -1425,7 +1425,7 @@ public static class S
     /// </summary>
     public static string V2MonthSummary(double usedGB, double quotaGB) =>
         quotaGB > 0
-            ? T($"Bu ay: {usedGB:F2} GB / {quotaGB:F0} GB (%{usedGB / quotaGB * 100:F0})",
-                $"This month: {usedGB:F2} GB / {quotaGB:F0} GB ({usedGB / quotaGB * 100:F0}%)")
+            ? T($"Bu ay: {usedGB:F2} GB / {quotaGB:0.#} GB (%{usedGB / quotaGB * 100:F0})",
+                $"This month: {usedGB:F2} GB / {quotaGB:0.#} GB ({usedGB / quotaGB * 100:F0}%)")
             : T($"Bu ay: {usedGB:F2} GB (kota tanımlı değil)", $"This month: {usedGB:F2} GB (no quota set)");
 }

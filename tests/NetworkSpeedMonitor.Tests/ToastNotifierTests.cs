@@ -16,7 +16,7 @@ public class ToastNotifierTests
         var toast = new ToastNotifier(db, NullLogger<ToastNotifier>.Instance);
 
         toast.ShowError("plain failure");
-        toast.ShowDataQuotaAlert(81.27, 100, 80);
+        toast.ShowDataQuotaAlert(3.7, 3.5, 80);
         toast.ShowSpeedAlert(20, 50, 40, 10, new string('h', 2000));
 
         List<AlertLogEntry> rows = [];
@@ -27,7 +27,7 @@ public class ToastNotifierTests
         Assert.Equal(2, rows.Count);
         var quota = rows.Single(r => r.Kind == AlertKind.Quota);
         Assert.Equal("80% of the monthly data quota used", quota.Title);
-        Assert.Equal("81.3 GB of 100 GB used this month.", quota.Body);
+        Assert.Equal("3.7 GB of 3.5 GB used this month.", quota.Body);
         var speed = rows.Single(r => r.Kind == AlertKind.LowSpeed);
         Assert.Equal(S.ToastLowSpeedTitle, speed.Title);
         Assert.StartsWith(S.ToastDownBelow(40) + "\n" + S.ToastLatestAvg(20, 50), speed.Body);
