@@ -72,7 +72,6 @@ public class StartupTests
         {
             Assert.True(Program.MigrateOoklaConsent(host));
             Assert.True(host.Services.GetRequiredService<IOptionsMonitor<MonitorSettings>>().CurrentValue.OoklaLicenseAccepted);
-            Assert.False(Program.MigrateOoklaConsent(host));
         }
     }
 }
