@@ -45,11 +45,11 @@ public static class DiagnosisEngine
         // 2. Wi-Fi linki düşük + indirme onun çok altında → yerel radyo/sinyal.
         if (wifiAtTest is { } w)
         {
-            // The link counts as low when download is under 60% of the link rate, or the link is
-            // under 1.5× the threshold (threshold 50 gives 75 Mbps). An unknown or zero link rate
+            // The link counts as low when it is under 1.5× the threshold (threshold 50 gives 75
+            // Mbps) and download is under 60% of the link rate. An unknown or zero link rate
             // never counts as low.
             var linkLow = w.RxLinkMbps is double rx && rx > 0
-                          && (result.DownloadMbps < 0.6 * rx || rx < threshold * 1.5);
+                          && result.DownloadMbps < 0.6 * rx && rx < threshold * 1.5;
             var signalLow = w.SignalQualityPercent < 40;
             if (linkLow || signalLow)
             {

@@ -1862,7 +1862,7 @@ public sealed class HistoryForm : Form
     {
         // A report needs a contracted download speed. Without one, the user is offered the
         // settings instead.
-        if (_settings.ContractedDownloadMbps <= 0)
+        if ((_store?.GetCopy() ?? _settings).ContractedDownloadMbps <= 0) // anlik kopya
         {
             if (MessageBox.Show(this, S.Dash3NoContract, S.Dash3Report, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 SettingsRequested?.Invoke(this, EventArgs.Empty);

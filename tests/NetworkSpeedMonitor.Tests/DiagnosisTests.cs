@@ -15,6 +15,8 @@ public class DiagnosisTests
         var wifi = new WifiStatus("Home", 90, -50, 20, 20, 6, "2.4 GHz", "n", "wlan0");
         Assert.Equal(DiagnosisCode.ConcurrentTraffic, DiagnosisEngine.Decide(Slow, Settings, null, null, null, 30).code);
         Assert.Equal(DiagnosisCode.WifiLink, DiagnosisEngine.Decide(Slow, Settings, wifi, null, null, 0).code);
+        var fastLink = wifi with { RxLinkMbps = 500 };   // a fast link is no cause, however far download falls below it
+        Assert.Equal(DiagnosisCode.Isp, DiagnosisEngine.Decide(Slow, Settings, fastLink, 2, 30, 0).code);
         Assert.Equal(DiagnosisCode.LocalNetwork, DiagnosisEngine.Decide(Slow, Settings, null, 40, 50, 0).code);
         var (code, detail) = DiagnosisEngine.Decide(Slow, Settings, null, 2, 30, 0);
         Assert.Equal(DiagnosisCode.Isp, code);

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -143,12 +144,12 @@ public class HistoryServiceTests
     }
 }
 
-/// <summary>The window itself, opened like the tray opens it: Delete Selected and Clear All reach the database.</summary>
+/// <summary>The window itself, opened like the tray opens it: Delete Selected and Clear All reach the database, the report the saved settings.</summary>
 [Collection("data folder")]
 public class HistoryFormTests
 {
     [Fact]
-    public async Task DeleteSelected_AndClearAll_RemoveTheRowsFromTheDatabase()
+    public async Task DeleteSelected_AndClearAll_RemoveTheRowsFromTheDatabase_AndTheReportReadsTheSavedContract()
     {
         using var host = Program.BuildHost();
         var db = host.Services.GetRequiredService<DatabaseService>();
@@ -183,6 +184,14 @@ public class HistoryFormTests
                     Btn(S.DashDeleteAll).PerformClick();
                     for (var i = 0; i < 100 && (await db.GetAllAsync()).Count > 0; i++) await Task.Delay(100);
                     Assert.Empty(await db.GetAllAsync());
+
+                    // A contract saved after the window opened is read when a report is asked for: the save
+                    // dialog comes (answered by the timer), not the offer to open the settings.
+                    var settingsOffered = false;
+                    form.SettingsRequested += (_, _) => settingsOffered = true;
+                    store.Update(s => s.ContractedDownloadMbps = 100);
+                    await (Task)typeof(HistoryForm).GetMethod("CreateReportAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [2026, 3]);
+                    Assert.False(settingsOffered);
                     done.SetResult(true);
                 }
                 catch (Exception ex) { done.TrySetException(ex); }
