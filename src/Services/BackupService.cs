@@ -530,8 +530,8 @@ public static class BackupService
             foreach (var (dest, backup) in done)
             {
                 // Each restore is best effort and independent; one failure does not stop the
-                // others. The .bak files are left in place.
-                try { if (backup != null && File.Exists(backup)) File.Copy(backup, dest, overwrite: true); } catch { }
+                // others. A file that had no prior copy is removed. The .bak files are left in place.
+                try { if (backup == null) File.Delete(dest); else if (File.Exists(backup)) File.Copy(backup, dest, overwrite: true); } catch { }
             }
             throw;
         }

@@ -297,7 +297,6 @@ public sealed class SpeedTestSchedulerService : BackgroundService
         }
         finally
         {
-            _testLock.Release();
             lock (_sync)
             {
                 _waitingSinceUtc = null; // running phase timer off
@@ -320,6 +319,8 @@ public sealed class SpeedTestSchedulerService : BackgroundService
                     _nextTestEtaUtc = eta is { } due2 && due2 > NowUtc ? due2 : (DateTime?)null;
                 }
             }
+            // Released after the final state, so a run that starts next is not overwritten by it.
+            _testLock.Release();
         }
     }
 

@@ -35,8 +35,7 @@ public static class WeeklySummaryBuilder
     /// böylece özet haftada tek sefer görünür.</summary>
     public static bool IsDue(DateTime nowLocal, string? lastShownKey)
     {
-        if (nowLocal.DayOfWeek != DayOfWeek.Monday) return false;
-        if (nowLocal.Hour < 9) return false;
+        if (nowLocal.DayOfWeek == DayOfWeek.Monday && nowLocal.Hour < 9) return false;
         // Trim ignores a trailing newline in the state file. A null or missing key never matches,
         // so the summary is due.
         return !string.Equals(lastShownKey?.Trim(), WeekKey(DateOnly.FromDateTime(nowLocal)), StringComparison.Ordinal);

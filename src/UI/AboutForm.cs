@@ -19,6 +19,7 @@ public sealed class AboutForm : Form
     private ThemedButton? _checkBtn;
     private Label? _status;
     private Label? _updValue;
+    private readonly ToolTip _tip = new(); // one for every Build, disposed with the form
 
     public AboutForm(UpdateChecker checker)
     {
@@ -58,7 +59,7 @@ public sealed class AboutForm : Form
     {
         // Unhooking stops the handlers from calling into a disposed form and lets the form be
         // collected.
-        if (disposing) { Theme.Changed -= OnRefresh; S.Changed -= OnRefresh; }
+        if (disposing) { Theme.Changed -= OnRefresh; S.Changed -= OnRefresh; _tip.Dispose(); }
         base.Dispose(disposing);
     }
 
@@ -225,7 +226,7 @@ public sealed class AboutForm : Form
         folderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         folderRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         var pathLabel = Val(ShortenPath(UserSettingsStore.FolderPath, 24));
-        new ToolTip().SetToolTip(pathLabel, UserSettingsStore.FolderPath);
+        _tip.SetToolTip(pathLabel, UserSettingsStore.FolderPath);
         var open = new LinkLabel
         {
             Text = S.V25COpen,

@@ -37,8 +37,9 @@ public sealed class LiveGaugeController : IDisposable
     private void OnTestStarted(bool manual)
     {
         var cur = _options.CurrentValue;
-        // Settings are read per test, so changes apply from the next start.
-        if (!(manual ? cur.ShowLiveGaugeOnManual : cur.ShowLiveGaugeOnScheduled)) return;
+        // Settings are read per test, so changes apply from the next start. Without a gauge for
+        // this test, an earlier gauge still open is detached so it keeps its own result.
+        if (!(manual ? cur.ShowLiveGaugeOnManual : cur.ShowLiveGaugeOnScheduled)) { Post(() => _form = null); return; }
         Post(() =>
         {
             CloseForm();

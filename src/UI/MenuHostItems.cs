@@ -164,8 +164,8 @@ public sealed class MenuCaptionItem : ToolStripItem
 
     public override Size GetPreferredSize(Size constrainingSize)
     {
-        var sz = TextRenderer.MeasureText(Text?.ToUpperInvariant() ?? "", Theme.Caption, Size.Empty,
-            TextFormatFlags.NoPadding);
+        var sz = TextRenderer.MeasureText(Text?.ToUpper(System.Globalization.CultureInfo.CurrentUICulture) ?? "", Theme.Caption, Size.Empty,
+            TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         // Margins scale and truncate. At 1.25 the result is 30 wide and 10 high.
         return new Size(sz.Width + (int)(24 * S), sz.Height + (int)(8 * S));
     }

@@ -148,7 +148,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _taskbarHost.FellBack += (_, _) =>
             ShowBalloon(S.TbFallbackTitle, S.TbFallbackBody, ToolTipIcon.Warning);
         _taskbarHost.ModeChanged += (_, _) => UpdateTaskbarMenu();
-        _taskbarHost.RunTestRequested += (s, e) => RunItem_Click(s, e);
+        _taskbarHost.RunTestRequested += (s, e) => { if (_runItem is { Enabled: true }) RunItem_Click(s, e); };
         _taskbarHost.SettingsRequested += (_, _) => ShowSettings();
         PushFlyoutStatus(); // ilk durumu panele ver
         try

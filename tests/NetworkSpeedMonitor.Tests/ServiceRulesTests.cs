@@ -84,7 +84,7 @@ public class ServiceRulesTests
         Assert.False(WeeklySummaryBuilder.IsDue(monday9.AddMinutes(-1), null));
         Assert.True(WeeklySummaryBuilder.IsDue(monday9, "2026-W01"));
         Assert.False(WeeklySummaryBuilder.IsDue(monday9.AddHours(5), "2026-W02\n"));
-        Assert.False(WeeklySummaryBuilder.IsDue(monday9.AddDays(1), null));
+        Assert.True(WeeklySummaryBuilder.IsDue(monday9.AddDays(1), null));   // first run later in the week
         Assert.Equal((new DateOnly(2025, 12, 29), new DateOnly(2026, 1, 4)), WeeklySummaryBuilder.PreviousWeek(new DateOnly(2026, 1, 7)));
     }
 }

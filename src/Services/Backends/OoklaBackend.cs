@@ -147,10 +147,10 @@ public sealed partial class OoklaBackend : ISpeedTestBackend
             var args = BuildArguments();
             var stdout = await ExecuteCliAsync(cli.Path, args, progress, ct);
 
-            // This path returns without calling Fail, so IsSuccess stays false and ErrorKind keeps
-            // whatever value it held before parsing.
+            // Output that cannot be parsed is reported as a parse error, as in the catch below.
             if (!SpeedTestJsonParser.Apply(stdout, result))
             {
+                Fail(result, SpeedTestErrorKind.ParseError, S.RunParseError);
                 _logger.LogWarning("CLI çıktısı ayrıştırılamadı");
                 return result;
             }

@@ -203,6 +203,7 @@ internal sealed class EmbeddedTaskbarBand : NativeWindow, ITaskbarSurface, IDisp
     public void RefreshStyle()
     {
         _lightTaskbar = TaskbarProbe.TaskbarUsesLightTheme();
+        if (!_layered) _opaqueBack = SampleTaskbarColor(_screenRect);
         _layout = SpeedRenderer.Measure(Dpi, _units, _screenRect.Height, _withPing);
         Render();
     }

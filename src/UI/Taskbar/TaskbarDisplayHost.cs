@@ -122,7 +122,7 @@ public sealed class TaskbarDisplayHost : IDisposable
     {
         if (_disposed) return;
         var o = _options.CurrentValue;
-        bool modChanged = !string.Equals(o.TaskbarDisplayMode, _configuredMode, StringComparison.OrdinalIgnoreCase);
+        bool modChanged = !string.Equals(o.TaskbarDisplayMode ?? "Embedded", _configuredMode, StringComparison.OrdinalIgnoreCase);
         bool unitChanged = !string.Equals(o.SpeedUnit, _configuredUnit, StringComparison.Ordinal);
         _configuredMode = o.TaskbarDisplayMode ?? "Embedded";
         _configuredUnit = o.SpeedUnit;
