@@ -7,7 +7,7 @@ namespace NetworkSpeedMonitor.Services.Backends;
 public sealed record LibreSpeedServer(string Name, Uri PingUrl, Uri DownloadUrl, Uri UploadUrl, Uri? GetIpUrl)
 {
     /// <summary>JSON metninden sunucuları ayrıştırır; izin dışı host/şema reddedilir, en çok <paramref name="max"/> alır
-    /// (<c>NM-0203</c>: sınırsız sunucu/uzunluk girdisi ⇒ kaynak tüketimi/DoS engeli). Geçersiz JSON ⇒ boş liste.</summary>
+    /// (sınırsız sunucu/uzunluk girdisi ⇒ kaynak tüketimi/DoS engeli). Geçersiz JSON ⇒ boş liste.</summary>
     public static List<LibreSpeedServer> ParseList(string json, int max = 300)
     {
         var list = new List<LibreSpeedServer>();
@@ -26,7 +26,7 @@ public sealed record LibreSpeedServer(string Name, Uri PingUrl, Uri DownloadUrl,
                 if (name is null || server is null || dl is null || ul is null || ping is null) continue;
                 if (server.StartsWith("//")) server = "https:" + server;
                 if (!Uri.TryCreate(server, UriKind.Absolute, out var baseUri) || !HostGuard.IsAllowedServerUri(baseUri)) continue;
-                name = StripControl(name);                              // NM-0215: sunucu adı → log/Logs/tray (log enjeksiyonu)
+                name = StripControl(name);                              // sunucu adı → log/Logs/tray (log enjeksiyonu)
                 // A name made only of control characters or whitespace is dropped.
                 if (name.Length == 0) continue;
                 var baseCanon = new Uri(baseUri.AbsoluteUri.EndsWith('/') ? baseUri.AbsoluteUri : baseUri.AbsoluteUri + "/");
@@ -42,7 +42,7 @@ public sealed record LibreSpeedServer(string Name, Uri PingUrl, Uri DownloadUrl,
         return list;
     }
 
-    /// <summary>NM-0215: addan tüm <c>Char.IsControl</c> karakterleri (CR/LF/TAB/ESC dahil) silinir ve baş/son boşluk
+    /// <summary>Addan tüm <c>Char.IsControl</c> karakterleri (CR/LF/TAB/ESC dahil) silinir ve baş/son boşluk
     /// kırpılır ⇒ log/Logs/tray'e yazıldığında CR/LF/ESC üretilemez.</summary>
     public static string StripControl(string s) => new string(s.Where(c => !char.IsControl(c)).ToArray()).Trim();
 
@@ -62,9 +62,9 @@ public sealed record LibreSpeedServer(string Name, Uri PingUrl, Uri DownloadUrl,
         return u;
     }
 
-    /// <summary>Ön eleme (NM-0204): adı <paramref name="countryHints"/> ipuçlarından biriyle (en az 2 karakter,
+    /// <summary>Ön eleme: adı <paramref name="countryHints"/> ipuçlarından biriyle (en az 2 karakter,
     /// büyük/küçük harf duyarsız) eşleşen sunucular karıştırılıp öne alınır; geri kalanlar da karıştırılıp arkaya eklenir.
-    /// Sonuç en çok <paramref name="max"/> sunucudur (NM-0203 sınırı).</summary>
+    /// Sonuç en çok <paramref name="max"/> sunucudur.</summary>
     public static List<LibreSpeedServer> Prefilter(IReadOnlyList<LibreSpeedServer> all, IReadOnlyCollection<string> countryHints, int max, Random rng)
     {
         // One-character and empty hints are ignored. The near and other sets are disjoint, so no
