@@ -202,10 +202,10 @@ public sealed class HttpTransfer
         ct.ThrowIfCancellationRequested();
         if (samples[^1].Bytes == 0 && firstError is not null) throw firstError;
         if (samples[^1].Bytes == 0) throw new InvalidDataException("Hiç veri aktarılmadı.");
-        double final_ = TransferCalculator.FinalMbps(samples, _opt.WarmupSeconds);
+        double finalMbps = TransferCalculator.FinalMbps(samples, _opt.WarmupSeconds);
         double? latencySummary;
         lock (loaded) latencySummary = loaded.Count > 0 ? LatencyStats.Median(loaded) : null;
         // Seconds is the time of the last sample, not of the moment the workers stopped.
-        return new(final_, latencySummary, samples[^1].Bytes, samples[^1].T);
+        return new(finalMbps, latencySummary, samples[^1].Bytes, samples[^1].T);
     }
 }
