@@ -37,19 +37,19 @@ public static class TransferCalculator
         if (samples.Count < 2) return 0;
         var last = samples[^1];
         // Holds the first sample at or after the warmup, because the loop stops there.
-        TransferSample? lastWarmup = null;
+        TransferSample? firstAfterWarmup = null;
         foreach (var s in samples)
         {
             if (s.T >= warmupSeconds)
             {
-                lastWarmup = s;
+                firstAfterWarmup = s;
                 break;
             }
         }
         // Example: warmup 2, a sample at 2.0 s with 10 MB and one at 10.0 s with 110 MB give 100
         // MB over 8 s, which is 100 Mbps.
-        if (lastWarmup is { } ls && last.T - ls.T >= MinMeasureSeconds)
-            return ToMbps(last.Bytes - ls.Bytes, last.T - ls.T);
+        if (firstAfterWarmup is { } start && last.T - start.T >= MinMeasureSeconds)
+            return ToMbps(last.Bytes - start.Bytes, last.T - start.T);
         var first = samples[0];
         return ToMbps(last.Bytes - first.Bytes, last.T - first.T);
     }
