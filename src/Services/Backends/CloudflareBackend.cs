@@ -96,7 +96,7 @@ public sealed class CloudflareBackend : ISpeedTestBackend
     public Task<SpeedTestResult> RunAsync(CancellationToken ct, bool isManual, IProgress<SpeedTestProgress>? progress)
     => BackendRunner.RunGuardedAsync(BackendName, isManual, ct, _logger, async (result, token) =>
     {
-        var dl = new HttpTransfer(_http, _opt);
+        var transfer = new HttpTransfer(_http, _opt);
 
         string server = BackendName; string? isp = null;
         // A throwing progress subscriber is only logged. It must not abort the measurement.
@@ -115,12 +115,12 @@ public sealed class CloudflareBackend : ISpeedTestBackend
         Report(SpeedTestPhase.Connecting, null, null, 0);
 
         var pingUrl = new Uri($"{Host}/__down?bytes=0");
-        var samples = await dl.MeasureLatencyAsync(pingUrl,
+        var samples = await transfer.MeasureLatencyAsync(pingUrl,
             (i, n, ms) => Report(SpeedTestPhase.Ping, null, ms, (double)i / n), token);
         result.PingMs = LatencyStats.Median(samples); result.JitterMs = LatencyStats.Jitter(samples);
         Report(SpeedTestPhase.Ping, null, result.PingMs, 1);
 
-        var down = await dl.RunDownloadAsync(
+        var down = await transfer.RunDownloadAsync(
             () => new Uri($"{Host}/__down?bytes={DownloadChunk}&r={Random.Shared.Next()}"),
             DownloadChunk,
             c => BackendHttp.ProbeAsync(_http, pingUrl, TimeSpan.FromSeconds(_opt.ProbeTimeoutSeconds), c),
@@ -129,7 +129,7 @@ public sealed class CloudflareBackend : ISpeedTestBackend
 
         // One noise buffer is built once and reused for every upload chunk.
         var noise = HttpTransfer.MakeNoise(_opt.UploadChunkBytes);
-        var up = await dl.RunUploadAsync(
+        var up = await transfer.RunUploadAsync(
             () => new Uri("https://speed.cloudflare.com/__up"),
             noise,
             c => BackendHttp.ProbeAsync(_http, pingUrl, TimeSpan.FromSeconds(_opt.ProbeTimeoutSeconds), c),
