@@ -42,7 +42,7 @@ public sealed class LibreSpeedBackend : ISpeedTestBackend
     public Task<SpeedTestResult> RunAsync(CancellationToken ct, bool isManual, IProgress<SpeedTestProgress>? progress)
     => BackendRunner.RunGuardedAsync(BackendName, isManual, ct, _logger, async (result, token) =>
     {
-        var t = new HttpTransfer(_http, _opt);
+        var transfer = new HttpTransfer(_http, _opt);
         string server = BackendName; string? isp = null;
         void Report(SpeedTestPhase ph, double? mbps, double? ping, double frac, double? loaded = null)
         { try { progress?.Report(new SpeedTestProgress(ph, mbps, ping, frac, server, isp, loaded)); } catch (Exception ex) { _logger.LogDebug(ex, "Progress abonesi hata verdi"); } }
@@ -59,17 +59,17 @@ public sealed class LibreSpeedBackend : ISpeedTestBackend
         server = best.Name; result.ServerName = best.Name; result.Isp = isp;
         Report(SpeedTestPhase.Connecting, null, null, 0);
 
-        var samples = await t.MeasureLatencyAsync(best.PingUrl, (i, n, ms) => Report(SpeedTestPhase.Ping, null, ms, (double)i / n), token);
+        var samples = await transfer.MeasureLatencyAsync(best.PingUrl, (i, n, ms) => Report(SpeedTestPhase.Ping, null, ms, (double)i / n), token);
         result.PingMs = LatencyStats.Median(samples); result.JitterMs = LatencyStats.Jitter(samples);
         Report(SpeedTestPhase.Ping, null, result.PingMs, 1);
 
         Task<double> Loaded(CancellationToken c) => BackendHttp.ProbeAsync(_http, best.PingUrl, TimeSpan.FromSeconds(_opt.ProbeTimeoutSeconds), c);
-        var down = await t.RunDownloadAsync(
+        var down = await transfer.RunDownloadAsync(
             () => new Uri(best.DownloadUrl, $"?ckSize={DownloadMiB}&r={Random.Shared.Next()}"), DownloadMiB * 1_048_576L,
             Loaded, (m, f, lat) => Report(SpeedTestPhase.Download, m, null, f, lat), token);
         result.DownloadMbps = down.Mbps; result.DownloadLatencyMs = down.LoadedLatencyMs;
 
-        var up = await t.RunUploadAsync(
+        var up = await transfer.RunUploadAsync(
             () => new Uri(best.UploadUrl, $"?r={Random.Shared.Next()}"), HttpTransfer.MakeNoise(_opt.UploadChunkBytes),
             Loaded, (m, f, lat) => Report(SpeedTestPhase.Upload, m, null, f, lat), token);
         result.UploadMbps = up.Mbps; result.UploadLatencyMs = up.LoadedLatencyMs;
