@@ -786,9 +786,9 @@ public sealed class DatabaseService
     /// </summary>
     private SqliteConnection Open()
     {
-        if (_maintenance) throw maintence();
+        if (_maintenance) throw MaintenanceError();
         return new SqliteConnection(_connectionString);
-        static InvalidOperationException maintence() => new("Veritabanı bakımda (geri yükleme).");
+        static InvalidOperationException MaintenanceError() => new("Veritabanı bakımda (geri yükleme).");
     }
 
     /// <summary>Geri yükleme öncesi yeni bağlantıları engeller, süren işlemlerin bitmesini
