@@ -26,8 +26,8 @@ public sealed class DatabaseService
     private readonly ILogger<DatabaseService> _logger;
     private readonly MonitorSettings _settings;
     /// <summary>
-    /// volatile makes the flag written by EnterMaintenanceAsync or the scope visible to Open on
-    /// other threads.
+    /// volatile makes the flag written by EnterMaintenanceAsync or the scope visible to
+    /// CreateConnection on other threads.
     /// </summary>
     private volatile bool _maintenance;
 
@@ -131,7 +131,7 @@ public sealed class DatabaseService
 
     private async Task InitializeCoreAsync()
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
 
         using (var cmd = conn.CreateCommand())
@@ -313,7 +313,7 @@ public sealed class DatabaseService
 
     public async Task SaveResultAsync(SpeedTestResult result)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
 
         using var cmd = conn.CreateCommand();
@@ -373,7 +373,7 @@ public sealed class DatabaseService
 
     public async Task<List<SpeedTestResult>> GetRecentSuccessfulAsync(int count)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
 
         var cmd = conn.CreateCommand();
@@ -393,7 +393,7 @@ public sealed class DatabaseService
 
     public async Task<List<SpeedTestResult>> GetAllAsync(int limit = 200)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
 
         var cmd = conn.CreateCommand();
@@ -415,7 +415,7 @@ public sealed class DatabaseService
     public async Task<List<SpeedTestResult>> GetResultsSinceUtcAsync(DateTime? sinceUtc, int max = 5000)
     {
         max = Math.Clamp(max, 1, 50000);
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = sinceUtc is null
@@ -445,7 +445,7 @@ public sealed class DatabaseService
         var list = new List<string>();
         try
         {
-            using var conn = Open();
+            using var conn = CreateConnection();
             await conn.OpenAsync();
             var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT DISTINCT NetworkName FROM SpeedTestResults WHERE NetworkName IS NOT NULL AND NetworkName <> '' ORDER BY NetworkName COLLATE NOCASE";
@@ -495,7 +495,7 @@ public sealed class DatabaseService
         if (days <= 0) return; // 0 = kalıcı saklama
         try
         {
-            using var conn = Open();
+            using var conn = CreateConnection();
             await conn.OpenAsync();
             var cmd = conn.CreateCommand();
             // This compares text. It matches time order because stored values are UTC round-trip
@@ -525,7 +525,7 @@ public sealed class DatabaseService
 
     public async Task DeleteByIdAsync(int id)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "DELETE FROM SpeedTestResults WHERE Id = @id";
@@ -540,7 +540,7 @@ public sealed class DatabaseService
     /// </summary>
     public async Task DeleteAllAsync()
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "DELETE FROM SpeedTestResults";
@@ -550,7 +550,7 @@ public sealed class DatabaseService
 
     public async Task DeleteAllDataAsync()
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
 
         long n = 0;
@@ -579,7 +579,7 @@ public sealed class DatabaseService
     /// </summary>
     public async Task<int> InsertOutageAsync(OutageEvent ev)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "INSERT INTO Outages (StartUtc, EndUtc, Kind, NetworkName, Details)\n" +
@@ -597,7 +597,7 @@ public sealed class DatabaseService
 
     public async Task CloseOutageAsync(int id, DateTime endUtc, OutageKind? kind = null)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         // A null kind leaves the stored Kind unchanged, so the end time can be set alone.
@@ -613,7 +613,7 @@ public sealed class DatabaseService
     /// </summary>
     public async Task CloseDanglingOutagesAsync(DateTime endUtc)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "UPDATE Outages SET EndUtc = @e, Details = @d WHERE EndUtc IS NULL";
@@ -632,7 +632,7 @@ public sealed class DatabaseService
     {
         max = Math.Clamp(max, 1, 50000);
         var list = new List<OutageEvent>();
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT Id, StartUtc, EndUtc, Kind, NetworkName, Details FROM Outages ORDER BY Id DESC";
@@ -666,7 +666,7 @@ public sealed class DatabaseService
     /// <summary>Uyarı kaydı ekler. MaxAlertRows aşılınca en eski kayıtlar kırpılır.</summary>
     public async Task InsertAlertAsync(AlertLogEntry a)
     {
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -687,7 +687,7 @@ public sealed class DatabaseService
     {
         max = Math.Clamp(max, 1, 50000);
         var list = new List<AlertLogEntry>();
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT Id, Utc, Kind, Title, Body FROM AlertLog ORDER BY Id DESC";
@@ -719,7 +719,7 @@ public sealed class DatabaseService
     public async Task AddUsageAsync(IReadOnlyList<UsageDelta> deltas)
     {
         if (deltas.Count == 0) return;
-        using var conn = Open();
+        using var conn = CreateConnection();
         await conn.OpenAsync();
         using var tx = conn.BeginTransaction();
         using var cmd = conn.CreateCommand();
@@ -757,7 +757,7 @@ public sealed class DatabaseService
         var list = new List<UsageDailyRow>();
         try
         {
-            using var conn = Open();
+            using var conn = CreateConnection();
             await conn.OpenAsync();
             var cmd = conn.CreateCommand();
             cmd.CommandText = """
@@ -784,7 +784,7 @@ public sealed class DatabaseService
     /// Every operation gets its connection here, so the maintenance flag blocks all new work at
     /// this single point. The connection is returned unopened.
     /// </summary>
-    private SqliteConnection Open()
+    private SqliteConnection CreateConnection()
     {
         if (_maintenance) throw MaintenanceError();
         return new SqliteConnection(_connectionString);
