@@ -83,10 +83,10 @@ public sealed class ConnectivityMonitorService(
         var abortAt = Interlocked.Exchange(ref _abortAtTicks, 0L);
         if (abortAt != 0L)
         {
-            var fake = _detector.Abort(new DateTime(abortAt, DateTimeKind.Utc));
+            var aborted = _detector.Abort(new DateTime(abortAt, DateTimeKind.Utc));
             // Abort returns null when no outage is open.
-            if (fake is not null)
-                await HandleEndedAsync(fake.Event, notify: false);   // uyku süresi bildirimle sunulmaz
+            if (aborted is not null)
+                await HandleEndedAsync(aborted.Event, notify: false);   // uyku süresi bildirimle sunulmaz
         }
 
         if (!cfg.EnableOutageMonitoring || _suspended)
