@@ -108,8 +108,8 @@ public sealed class ConnectivityProbe
         // one and not the other, so checking both before giving up avoids a false "offline".
         foreach (var host in hosts.Skip(1))
         {
-            var (pingedGoogle, _) = await PingAsync(IPAddress.Parse(host.Trim()), ct);
-            if (pingedGoogle)
+            var (answered, _) = await PingAsync(IPAddress.Parse(host.Trim()), ct);
+            if (answered)
             {
                 return (true, null);
             }
