@@ -676,8 +676,8 @@ public sealed class DatabaseService
         // An unset Utc (default) is stored as the current time.
         cmd.Parameters.AddWithValue("@u", ToUtc(a.Utc == default ? DateTime.UtcNow : a.Utc).ToString("o", CultureInfo.InvariantCulture));
         cmd.Parameters.AddWithValue("@k", (int)a.Kind);
-        cmd.Parameters.AddWithValue("@t", AlertKinds.Clip(a.Title, 200));
-        cmd.Parameters.AddWithValue("@b", AlertKinds.Clip(a.Body, 1000));
+        cmd.Parameters.AddWithValue("@t", AlertKinds.Clip(a.Title, AlertKinds.MaxTitle));
+        cmd.Parameters.AddWithValue("@b", AlertKinds.Clip(a.Body, AlertKinds.MaxBody));
         cmd.Parameters.AddWithValue("@max", MaxAlertRows);
         await cmd.ExecuteNonQueryAsync();
     }
