@@ -4,8 +4,8 @@ using QuestPDF.Fluent;
 namespace NetworkSpeedMonitor.Services;
 
 /// <summary>
-/// Orchestración del I5 (PDF mensual): consulta por ventana ±1 día (UTC→local correcto),
-/// construye el informe y escribe el PDF de forma atómica (F5).
+/// Orchestración del PDF mensual: consulta por ventana ±1 día (UTC→local correcto),
+/// construye el informe y escribe el PDF de forma atómica.
 /// </summary>
 public static class IspReportService
 {

@@ -6,7 +6,7 @@ namespace NetworkSpeedMonitor.Services;
 
 public sealed record NetworkInfoSnapshot(string? NetworkName, string? ConnectionType, string? AdapterName);
 
-/// <summary>I1: nombre de red, tipo y adaptador. Nunca lanza.</summary>
+/// <summary>Nombre de red, tipo y adaptador. Nunca lanza.</summary>
 public static class NetworkContext
 {
     /// <summary>

@@ -8,7 +8,7 @@ public abstract record OutageTransition;
 public sealed record OutageStarted(OutageKind Kind, DateTime StartUtc) : OutageTransition;
 public sealed record OutageEnded(OutageEvent Event) : OutageTransition;
 
-/// <summary>Máquina de estados histéresis de los cortes (F2, I4).</summary>
+/// <summary>Máquina de estados histéresis de los cortes.</summary>
 public sealed class OutageDetector
 {
     /// <summary>Apertura rápida: 2 fallos de sondeo.</summary>
