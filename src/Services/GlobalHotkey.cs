@@ -24,7 +24,7 @@ public sealed class GlobalHotkey : NativeWindow, IDisposable
         if (Handle == IntPtr.Zero) return false;
         // MOD_NOREPEAT stops auto-repeat from firing Triggered again while the keys are held.
         // RegisterHotKey returns false when another program already owns the combination.
-        if (!RegisterHotKey(Handle, HotkeyId, mods | 0x4000u /* MOD_NOREPEAT */, vk)) return false; // conflict
+        if (!RegisterHotKey(Handle, HotkeyId, mods | HotkeyParser.ModNoRepeat, vk)) return false; // conflict
         _registered = true;
         Current = HotkeyParser.Normalize(combo);
         return true;
