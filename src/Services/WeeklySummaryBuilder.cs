@@ -118,8 +118,8 @@ public static class WeeklySummaryBuilder
         // ── Kullanım ──────────────────────────────────────────────────────
         var inWeekUsage = usage.Where(r => r.Date >= from && r.Date <= to).ToList();
         // Decimal GB: 2,500,000,000 bytes gives 2.5.
-        double downGb = inWeekUsage.Sum(r => r.BytesIn) / 1e9;
-        double upGb = inWeekUsage.Sum(r => r.BytesOut) / 1e9;
+        double downGb = inWeekUsage.Sum(r => r.BytesIn) / QuotaTracker.BytesPerGB;
+        double upGb = inWeekUsage.Sum(r => r.BytesOut) / QuotaTracker.BytesPerGB;
 
         return new WeeklySummary(
             From: from, To: to,
