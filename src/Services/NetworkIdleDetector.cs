@@ -23,7 +23,7 @@ namespace NetworkSpeedMonitor.Services
             if (!GetLastInputInfo(ref lii)) return TimeSpan.Zero;
             // Subtracting as int and reading the result as uint survives the 32-bit tick wrap:
             // TickCount 200 with dwTime 4294967000 gives 496 ms.
-            return TimeSpan.FromMilliseconds((long)(uint)(Environment.TickCount - (int)lii.dwTime));
+            return TimeSpan.FromMilliseconds((uint)(Environment.TickCount - (int)lii.dwTime));
         }
 
         private static bool IsEligible(NetworkInterface ni)
