@@ -316,7 +316,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
                     // A null ETA, or one already past, means a test is due now, so the state
                     // becomes TestDueOrWindowed and no ETA is shown.
                     _state = eta is { } due && due > NowUtc ? SchedulerState.WaitingForInterval : SchedulerState.TestDueOrWindowed;
-                    _nextTestEtaUtc = eta is { } due2 && due2 > NowUtc ? due2 : null;
+                    _nextTestEtaUtc = eta is { } nextDue && nextDue > NowUtc ? nextDue : null;
                 }
             }
             // Released after the final state, so a run that starts next is not overwritten by it.
