@@ -471,10 +471,10 @@ public sealed class SpeedTestSchedulerService : BackgroundService
             if (now - _lastAlertUtc < AlertCooldown) return;
             _lastAlertUtc = now;
         }
-        var r2 = LastResult; // last result diagnosis nudge (presentation-only)
+        var lastResult = LastResult; // last result diagnosis nudge (presentation-only)
         // The hint is only added when the last result succeeded and has a known diagnosis.
-        string? hint = r2 is { IsSuccess: true, Diagnosis: not DiagnosisCode.Unknown }
-            ? S.V21DiagSentence(r2.Diagnosis, r2.DiagnosisDetail) : null;
+        string? hint = lastResult is { IsSuccess: true, Diagnosis: not DiagnosisCode.Unknown }
+            ? S.V21DiagSentence(lastResult.Diagnosis, lastResult.DiagnosisDetail) : null;
         _toast.ShowSpeedAlert(avgDL, avgUL, thDL, thUL, hint);
     }
 
