@@ -53,8 +53,8 @@ namespace NetworkSpeedMonitor.Services
         /// <summary>Assembly özniteliklerinden okunan mevcut sürüm.</summary>
         public static Version CurrentVersion()
         {
-            var  ass = typeof(UpdateLogic).Assembly;
-            var info = ass.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
+            var assembly = typeof(UpdateLogic).Assembly;
+            var info = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                            ?.InformationalVersion;
             // The informational version is tried first, then the assembly version, then 0.0.0, so
             // the result is never null.
@@ -62,7 +62,7 @@ namespace NetworkSpeedMonitor.Services
             if (parsed != null) {
                 return parsed;
             }
-            var fileVer = Normalize(ass.GetName().Version);
+            var fileVer = Normalize(assembly.GetName().Version);
             if (fileVer != null) {
                 return fileVer;
             }
