@@ -62,9 +62,9 @@ namespace NetworkSpeedMonitor.Services
             if (parsed != null) {
                 return parsed;
             }
-            var fileVer = Normalize(assembly.GetName().Version);
-            if (fileVer != null) {
-                return fileVer;
+            var assemblyVersion = Normalize(assembly.GetName().Version);
+            if (assemblyVersion != null) {
+                return assemblyVersion;
             }
             return new Version(0, 0, 0);
         }
