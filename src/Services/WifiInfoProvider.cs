@@ -275,9 +275,9 @@ public sealed class WifiInfoProvider : IWifiInfoProvider
             try
             {
                 // The item count follows a 4-byte total-size field; entries start at offset 8.
-                var total = Marshal.ReadInt32(list, 4);
+                var count = Marshal.ReadInt32(list, 4);
                 // At most 256 entries are scanned, whatever the count field says.
-                for (var i = 0; i < total && i < 256; i++)
+                for (var i = 0; i < count && i < 256; i++)
                 {
                     // Entry i is at 8 + i * 360, so entry 2 is at 728.
                     var it = IntPtr.Add(list, 8 + (i * BssEntrySize));
