@@ -1,6 +1,6 @@
 namespace NetworkSpeedMonitor.UI;
 
-/// <summary>Boş hallerin kuralları (v2.5.1).</summary>
+/// <summary>Boş hallerin kuralları.</summary>
 public static class EmptyStates
 {
     /// <summary>Hiç başarılı test yoksa grafik yerine "ilk testi başlat" kartı gösterilir.</summary>
