@@ -173,7 +173,6 @@ public sealed class HistoryForm : Form
     private List<AlertLogEntry> _alertsAll = new();
     private List<AlertRow> _alertRows = new();
 
-    // v2.5.1
     private int _dbSuccessCount = 1;
     private AppUsageService _appUsage = new();
     private List<AppUsageRow> _appsRows = new();
@@ -215,7 +214,7 @@ public sealed class HistoryForm : Form
         // queries run.
         Shown += async (_, _) => await RefreshAsync();
         Theme.Changed += OnThemeChanged;
-        // Canli dil degisimi (v2.3.0).
+        // Canli dil degisimi.
         S.Changed += OnLanguageChanged;
         // ApplyTexts writes to controls created in BuildUI and must run after it.
         ApplyTexts();
@@ -512,7 +511,7 @@ public sealed class HistoryForm : Form
             // A range change runs a new database query; a network change only refilters the loaded
             // lists in memory.
             _rangeIdx = _rangeSeg.SelectedIndex;
-            await RefreshAsync(); // üstbilgi sayaçları da yeni aralığı yansıtsın (v1.9.10)
+            await RefreshAsync(); // üstbilgi sayaçları da yeni aralığı yansıtsın
         };
 
         _countInfo = Theme.MutedLabel(string.Empty);
@@ -710,7 +709,7 @@ public sealed class HistoryForm : Form
         // View indices follow _viewSegItems: 0 tests, 1 outages, 2 usage, 3 alerts.
         var showOut = _viewIdx == 1;
         var showUse = _viewIdx == 2;
-        var showAlert = _viewIdx == 3; // v2.5.1
+        var showAlert = _viewIdx == 3;
         _gridBar.Visible = _viewIdx == 0;
         _grid.Visible = _viewIdx == 0;
         _outGrid.Visible = showOut;
@@ -1031,7 +1030,7 @@ public sealed class HistoryForm : Form
         var skipped = _data.Count - ok.Count;
         _countInfo.Text = S.DashCount(_data.Count, ok.Count, skipped);
 
-        // D-20/J-L1: eşikler ayardan okunur.
+        // Eşikler ayardan okunur.
         var dlT = _settings.SpeedAlertThresholdMbps;
         var ulT = _settings.UploadAlertThresholdMbps;
         // The count below each threshold appears beside the range. The thresholds come from the
@@ -1248,7 +1247,7 @@ public sealed class HistoryForm : Form
         var failedPoints = chronological.Where(r => !r.IsSuccess).ToList();
         double top = 0;
 
-        // Başarısız testler seriye alınmaz; ayrı işaretlenir (D-16).
+        // Başarısız testler seriye alınmaz; ayrı işaretlenir.
         void AddSeries(IEnumerable<SpeedTestResult> src, Func<SpeedTestResult, double?> sel, WinFormsColor color, string name)
         {
             var rr = src.Select(r => (x: PlotX(r), y: sel(r)))
@@ -1287,7 +1286,7 @@ public sealed class HistoryForm : Form
             AddSeries(okPoints, r => r.JitterMs, Theme.Jitter, "Jitter");
         }
 
-        // D-18: kesinti bantları + başarısız teste işaret.
+        // Kesinti bantları + başarısız teste işaret.
         var outageYazili = false;
         var now = DateTime.UtcNow;
         foreach (var o in _outData) // zaten filtreli
@@ -1352,7 +1351,7 @@ public sealed class HistoryForm : Form
         _plot.Refresh();
     }
 
-    // ---- Kullanım sekmesi (v1.9.28) ----
+    // ---- Kullanım sekmesi ----
 
     private void ApplyUsageTexts()
     {
