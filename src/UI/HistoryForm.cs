@@ -273,7 +273,7 @@ public sealed class HistoryForm : Form
         _viewSegItems[1] = S.Dash3TabOutages;
         _viewSegItems[2] = S.V2TabUsage;
         _viewSegItems[3] = S.V251TabAlerts;
-        ApplyV251Texts();
+        ApplyEmptyAndAlertTexts();
         ApplyUsageTexts();
         ApplyAppsTexts();
         _viewSeg.AccessibleName = S.Dash3ViewAcc;
@@ -1420,7 +1420,7 @@ public sealed class HistoryForm : Form
         AutoSize = false
     };
 
-    // Fill host + içinde ortalanmış kart (Anchor yok). Metinler ApplyV251Texts'te.
+    // Fill host + içinde ortalanmış kart (Anchor yok). Metinler ApplyEmptyAndAlertTexts'te.
     private Panel BuildFirstTestCard()
     {
         // The card starts hidden; Replot shows it only when no successful test exists.
@@ -1463,7 +1463,7 @@ public sealed class HistoryForm : Form
         return host;
     }
 
-    private void ApplyV251Texts()
+    private void ApplyEmptyAndAlertTexts()
     {
         if (_firstTitle is null) return;
         _firstTitle.Text = S.V251EmptyTitle;
