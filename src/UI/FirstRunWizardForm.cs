@@ -128,7 +128,7 @@ public sealed class FirstRunWizardForm : Form
         ResumeLayout(true);
     }
 
-    private Label Text2(FlowLayoutPanel page, string text, string? acc = null)
+    private Label Paragraph(FlowLayoutPanel page, string text, string? acc = null)
     {
         var l = new Label { Text = text, AutoSize = true, MaximumSize = new Size(D(540), 0), Margin = new Padding(0, 0, 0, D(10)), AccessibleName = acc };
         page.Controls.Add(l);
@@ -145,11 +145,11 @@ public sealed class FirstRunWizardForm : Form
 
     private void CliStep(FlowLayoutPanel page)
     {
-        Text2(page, S.WizIntro);
+        Paragraph(page, S.WizIntro);
         var status = _useCf ? S.WizCloudflareChosen
             : _check is null ? ""
             : _check.Message + (_check is { Found: true, Trusted: false } && !_s.RequireSignedCli ? " " + S.WizSigOff : "");
-        var st = Text2(page, status, S.WizStatusAcc);
+        var st = Paragraph(page, status, S.WizStatusAcc);
         st.Font = Theme.BodyBold;
         if (!_useCf)
         {
@@ -185,7 +185,7 @@ public sealed class FirstRunWizardForm : Form
 
     private void LicenseStep(FlowLayoutPanel page)
     {
-        Text2(page, _useCf ? S.WizInfo2Cf : S.WizInfo2);
+        Paragraph(page, _useCf ? S.WizInfo2Cf : S.WizInfo2);
         if (!_useCf)
             foreach (var (text, acc, url) in new[] { (S.WizEula, S.WizEulaAcc, EulaUrl), (S.WizPrivacy, S.WizPrivacyAcc, PrivacyUrl) })
             {
@@ -198,7 +198,7 @@ public sealed class FirstRunWizardForm : Form
 
     private void ThresholdStep(FlowLayoutPanel page)
     {
-        Text2(page, S.WizInfo3);
+        Paragraph(page, S.WizInfo3);
         var t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true };
         foreach (var (label, acc, dl) in new[] { (S.WizDlLabel, S.WizDlAcc, true), (S.WizUlLabel, S.WizUlAcc, false) })
         {
