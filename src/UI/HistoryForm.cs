@@ -771,8 +771,8 @@ public sealed class HistoryForm : Form
         g.CellFormatting += (_, e) =>
         {
             if (e.RowIndex < 0 || e.RowIndex >= g.Rows.Count || e.CellStyle is null) return;
-            if (g.Rows[e.RowIndex].DataBoundItem is not OutageRow or_) return;
-            if (!or_.Src.EndUtc.HasValue && g.Columns[e.ColumnIndex].Name == "Bitis") e.CellStyle.ForeColor = Theme.Danger;
+            if (g.Rows[e.RowIndex].DataBoundItem is not OutageRow row) return;
+            if (!row.Src.EndUtc.HasValue && g.Columns[e.ColumnIndex].Name == "Bitis") e.CellStyle.ForeColor = Theme.Danger;
         };
         return g;
     }
