@@ -1250,15 +1250,15 @@ public sealed class HistoryForm : Form
         // Başarısız testler seriye alınmaz; ayrı işaretlenir.
         void AddSeries(IEnumerable<SpeedTestResult> src, Func<SpeedTestResult, double?> sel, WinFormsColor color, string name)
         {
-            var rr = src.Select(r => (x: PlotX(r), y: sel(r)))
+            var points = src.Select(r => (x: PlotX(r), y: sel(r)))
                         .Where(t => t.y.HasValue).ToList();
-            if (rr.Count == 0) return;
-            var s = plot.Add.Scatter(rr.Select(t => t.x).ToArray(), rr.Select(t => t.y!.Value).ToArray());
+            if (points.Count == 0) return;
+            var s = plot.Add.Scatter(points.Select(t => t.x).ToArray(), points.Select(t => t.y!.Value).ToArray());
             s.Color = Sp(color);
             s.LineWidth = 2;
             s.MarkerSize = 6;
             s.LegendText = name;
-            top = Math.Max(top, rr.Max(t => t.y!.Value));
+            top = Math.Max(top, points.Max(t => t.y!.Value));
         }
 
         if (showSpeed)
