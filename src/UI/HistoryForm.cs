@@ -1038,7 +1038,7 @@ public sealed class HistoryForm : Form
         SetKpi(0, ok.Select(r => r.DownloadMbps).ToList(), "F1", S.DashBelowThreshold(ok.Count(r => r.DownloadMbps < dlT)));
         SetKpi(1, ok.Select(r => r.UploadMbps).ToList(), "F1", S.DashBelowThreshold(ok.Count(r => r.UploadMbps < ulT)));
         SetKpi(2, ok.Select(r => r.PingMs).ToList(), "F0");
-        var grade = V21UiLogic.MostFrequentGrade(ok.Select(r => r.BufferbloatGrade));
+        var grade = HealthLevels.MostFrequentGrade(ok.Select(r => r.BufferbloatGrade));
         SetKpi(3, ok.Where(r => r.JitterMs.HasValue).Select(r => r.JitterMs!.Value).ToList(), "F1", grade is null ? null : S.V21UKpiBloat(grade));
 
         var unit = _kpi[4].Unit;
@@ -1173,7 +1173,7 @@ public sealed class HistoryForm : Form
         }
         else if (name == "Bloat" && r.IsSuccess && !string.IsNullOrWhiteSpace(r.BufferbloatGrade))
         {
-            e.CellStyle!.ForeColor = V21UiLogic.LevelColor(V21UiLogic.GradeLevel(r.BufferbloatGrade));
+            e.CellStyle!.ForeColor = HealthLevels.LevelColor(HealthLevels.GradeLevel(r.BufferbloatGrade));
             e.CellStyle.Font = Theme.BodyBold;
             _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ToolTipText = S.V21UBloatTip(r.BufferbloatGrade!, r.DownloadLatencyMs, r.UploadLatencyMs);
         }

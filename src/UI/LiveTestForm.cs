@@ -645,7 +645,7 @@ public sealed class LiveTestForm : Form
         if (_error != null) return;
         if (_done && _grade != null)
         {
-            Color c = V21UiLogic.LevelColor(V21UiLogic.GradeLevel(_grade));
+            Color c = HealthLevels.LevelColor(HealthLevels.GradeLevel(_grade));
             using (var pill = AppIcon.RoundedRect(BadgeRect, 11))
             using (var tint = new SolidBrush(Color.FromArgb(Theme.IsDark ? 52 : 34, c)))
             using (var edge = new Pen(Color.FromArgb(150, c), 1))

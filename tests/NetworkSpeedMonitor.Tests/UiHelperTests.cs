@@ -23,14 +23,14 @@ public class UiHelperTests
     [InlineData("F", HealthLevel.Bad)]
     [InlineData(null, HealthLevel.None)]
     [InlineData("Z", HealthLevel.None)]
-    public void GradeLevel_GroupsTheGrades(string? grade, HealthLevel level) => Assert.Equal(level, V21UiLogic.GradeLevel(grade));
+    public void GradeLevel_GroupsTheGrades(string? grade, HealthLevel level) => Assert.Equal(level, HealthLevels.GradeLevel(grade));
 
     [Fact]
     public void MostFrequentGrade_SkipsUnknowns_AndATieGoesToTheWorse()
     {
-        Assert.Equal("B", V21UiLogic.MostFrequentGrade(["A", "B", " b", null, "", "x"]));
-        Assert.Equal("C", V21UiLogic.MostFrequentGrade(["A", "C"]));
-        Assert.Null(V21UiLogic.MostFrequentGrade([null, " "]));
+        Assert.Equal("B", HealthLevels.MostFrequentGrade(["A", "B", " b", null, "", "x"]));
+        Assert.Equal("C", HealthLevels.MostFrequentGrade(["A", "C"]));
+        Assert.Null(HealthLevels.MostFrequentGrade([null, " "]));
     }
 
     [Fact]

@@ -115,7 +115,7 @@ internal sealed class QuickFlyout : TaskbarPopup
         }
         string unit = _unit();
         var units = SpeedFormatter.UnitsFor(unit);
-        PingValue? ping = _latency is null ? null : V21UiLogic.ToPingValue(_latency.LatestInternetLatencyMs);
+        PingValue? ping = _latency is null ? null : HealthLevels.ToPingValue(_latency.LatestInternetLatencyMs);
         var layout = SpeedRenderer.Measure(_dpi, units, r.Height, ping.HasValue);
         SpeedRenderer.Render(bmp, new Rectangle(0, 0, r.Width, r.Height), layout,
             SpeedFormatter.Format(latest?.DownBytesPerSec ?? 0, unit), SpeedFormatter.Format(latest?.UpBytesPerSec ?? 0, unit), pal, _dpi, ping);

@@ -2,8 +2,8 @@ using NetworkSpeedMonitor.UI.Taskbar;
 
 namespace NetworkSpeedMonitor.UI;
 
-/// <summary>v2.1 arayüz kuralları: bufferbloat notunun seviyesi ve rengi, en sık not, ping göstergesi.</summary>
-public static class V21UiLogic
+/// <summary>Arayüz kuralları: bufferbloat notunun seviyesi ve rengi, en sık not, ping göstergesi.</summary>
+public static class HealthLevels
 {
     /// <summary>A+ ve A iyi, B ve C orta, D ve F kötü; boş ya da bilinmeyen not None (büyük/küçük harf ve boşluk önemsiz).</summary>
     public static HealthLevel GradeLevel(string? grade) => grade?.Trim().ToUpperInvariant() switch
