@@ -666,7 +666,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         if (_header is null) return;
         var now = _throughput.Latest;
         var recent = now is not null && DateTime.UtcNow - now.Value.Utc < TimeSpan.FromSeconds(10);
-        _header.Live = V24UiLogic.LiveLine(recent ? now!.Value.DownBytesPerSec : null, recent ? now!.Value.UpBytesPerSec : null, _settings.SpeedUnit, _latency.LatestInternetLatencyMs);
+        _header.Live = SnapAndHeaderLines.LiveLine(recent ? now!.Value.DownBytesPerSec : null, recent ? now!.Value.UpBytesPerSec : null, _settings.SpeedUnit, _latency.LatestInternetLatencyMs);
         _header.DotColor = StatusColor();
         _header.Invalidate();
     }
@@ -930,7 +930,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
 
         // Başlık kartı: son test özeti, durum satırı ve durum noktası (v2.4.2).
-        _header.Summary = V24UiLogic.SummaryLine(
+        _header.Summary = SnapAndHeaderLines.SummaryLine(
             last is { IsSuccess: true } ? last.Timestamp.ToLocalTime() : null,
             last is { IsSuccess: true } ? last.DownloadMbps : null,
             last is { IsSuccess: true } ? last.UploadMbps : null,

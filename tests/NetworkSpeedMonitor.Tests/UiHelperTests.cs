@@ -36,9 +36,9 @@ public class UiHelperTests
     [Fact]
     public void LiveLine_FormatsInTheTaskbarUnit_AndShowsWhatIsMissing()
     {
-        Assert.Equal("↓ 10.0 Mbps · ↑ 800 Kbps · 15 ms", V24UiLogic.LiveLine(1_250_000, 100_000, "AutoBits", 14.6));
-        Assert.Equal("↓ – · ↑ 1.0 MB/s", V24UiLogic.LiveLine(null, 1_000_000, "AutoBytes", null));
-        Assert.Equal(S.TbWaiting, V24UiLogic.LiveLine(null, null, "AutoBits", 20));
+        Assert.Equal("↓ 10.0 Mbps · ↑ 800 Kbps · 15 ms", SnapAndHeaderLines.LiveLine(1_250_000, 100_000, "AutoBits", 14.6));
+        Assert.Equal("↓ – · ↑ 1.0 MB/s", SnapAndHeaderLines.LiveLine(null, 1_000_000, "AutoBytes", null));
+        Assert.Equal(S.TbWaiting, SnapAndHeaderLines.LiveLine(null, null, "AutoBits", 20));
     }
 
     [Fact]
@@ -46,10 +46,10 @@ public class UiHelperTests
     {
         var today = DateTime.Today.AddHours(14).AddMinutes(5);
         Assert.Equal("Last test 14:05 · ↓ 95.2 ↑ 20.1 Mbps · Today 2/4",
-            V24UiLogic.SummaryLine(today, 95.24, 20.06, 2, 4, S.V24UMenuLastTest, S.V24UMenuToday));
+            SnapAndHeaderLines.SummaryLine(today, 95.24, 20.06, 2, 4, S.V24UMenuLastTest, S.V24UMenuToday));
         Assert.Equal("Last test 09.03 08:00 · ↓ 5.0 ↑ 1.0 Mbps · Today 0/4",
-            V24UiLogic.SummaryLine(new DateTime(2024, 3, 9, 8, 0, 0), 5, 1, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
-        Assert.Equal("Today 0/4", V24UiLogic.SummaryLine(null, null, null, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
+            SnapAndHeaderLines.SummaryLine(new DateTime(2024, 3, 9, 8, 0, 0), 5, 1, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
+        Assert.Equal("Today 0/4", SnapAndHeaderLines.SummaryLine(null, null, null, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
     }
 
     [Fact]

@@ -134,15 +134,15 @@ public static class SpeedRenderer
             float total = l.LineH * 2;
             // Snap the origin to the pixel grid so odd-sized panels don't smear
             // crisp 1-px strokes across two pixel columns.
-            float y0 = V24UiLogic.Snap(bounds.Top + (bounds.Height - total) / 2f);
-            float x0 = V24UiLogic.Snap(bounds.Left + (bounds.Width - l.Width) / 2f);
+            float y0 = SnapAndHeaderLines.Snap(bounds.Top + (bounds.Height - total) / 2f);
+            float x0 = SnapAndHeaderLines.Snap(bounds.Left + (bounds.Width - l.Width) / 2f);
 
             // The sparkline is drawn first so the arrows and text sit on top of it.
             if (spark != null)
                 DrawSparkline(g, spark, pal, bounds, l, x0, y0, total, scale);
 
             DrawLine(g, t, l, x0, y0, down, pal.Down, pal, scale, true);
-            DrawLine(g, t, l, x0, V24UiLogic.Snap(y0 + l.LineH), up, pal.Up, pal, scale, false);
+            DrawLine(g, t, l, x0, SnapAndHeaderLines.Snap(y0 + l.LineH), up, pal.Up, pal, scale, false);
             if (l.HasPing && ping.HasValue)
             {
                 DrawPing(g, t, l, x0, y0, total, ping.GetValueOrDefault(), pal, scale);
@@ -158,10 +158,10 @@ public static class SpeedRenderer
     {
         // Pick graph alphas by theme: dark text implies a light background.
         bool dark = pal.Text.GetBrightness() < 0.5f;
-        int x1 = (int)V24UiLogic.Snap(x0 + l.Pad * 0.5f);
-        int x2 = (int)V24UiLogic.Snap(x0 + l.Pad + l.Arrow + l.Gap1 + l.ValueCol + l.Gap2 + l.UnitCol
+        int x1 = (int)SnapAndHeaderLines.Snap(x0 + l.Pad * 0.5f);
+        int x2 = (int)SnapAndHeaderLines.Snap(x0 + l.Pad + l.Arrow + l.Gap1 + l.ValueCol + l.Gap2 + l.UnitCol
                                      + l.Pad * 0.5f);
-        int y1 = (int)V24UiLogic.Snap(top), y2 = (int)V24UiLogic.Snap(top + total);
+        int y1 = (int)SnapAndHeaderLines.Snap(top), y2 = (int)SnapAndHeaderLines.Snap(top + total);
         x1 = Math.Max(x1, bounds.Left); x2 = Math.Min(x2, bounds.Right);
         y1 = Math.Max(y1, bounds.Top); int y2c = Math.Min(y2, bounds.Bottom);
         int w = x2 - x1, h = y2c - y1;
@@ -255,12 +255,12 @@ public static class SpeedRenderer
         float pagX = x0 + l.Pad + l.Arrow + l.Gap1 + l.ValueCol + l.Gap2 + l.UnitCol + l.PingGap;
         float cy = top + total / 2f;
         // Hairline separator between the speed block and the ping block.
-        float sepX = V24UiLogic.Snap(pagX - l.PingGap / 2f) + 0.5f;
+        float sepX = SnapAndHeaderLines.Snap(pagX - l.PingGap / 2f) + 0.5f;
         using (var sep = new Pen(Color.FromArgb(70, pal.Muted), Math.Max(1f, MathF.Round(s))))
             g.DrawLine(sep, sepX, MathF.Round(cy - total * 0.32f), sepX, MathF.Round(cy + total * 0.32f));
         float d = MathF.Round(6 * s);
-        float dx = V24UiLogic.Snap(pagX);
-        float dy = V24UiLogic.Snap(cy - d / 2f);
+        float dx = SnapAndHeaderLines.Snap(pagX);
+        float dy = SnapAndHeaderLines.Snap(cy - d / 2f);
         using (var br = new SolidBrush(pal.DotColor(p.Level)))
             g.FillEllipse(br, dx, dy, d, d);
         // An unknown ping is drawn muted so it reads as missing, not as a value.
@@ -296,9 +296,9 @@ public static class SpeedRenderer
         public void Text(string s, float x, float y, Color c)
         {
             if (_gdi)              // queued: drawn in bulk through one pixel lock in Flush
-                { Runs.Add((s, (int)V24UiLogic.Snap(x), (int)V24UiLogic.Snap(y), c)); return; }
+                { Runs.Add((s, (int)SnapAndHeaderLines.Snap(x), (int)SnapAndHeaderLines.Snap(y), c)); return; }
             using var br = new SolidBrush(c);
-            g.DrawString(s, _f!, br, V24UiLogic.Snap(x), V24UiLogic.Snap(y), SpeedRenderer.Typo);
+            g.DrawString(s, _f!, br, SnapAndHeaderLines.Snap(x), SnapAndHeaderLines.Snap(y), SpeedRenderer.Typo);
         }
 
         public void Flush(Bitmap target)
@@ -322,8 +322,8 @@ public static class SpeedRenderer
     private static void DrawLine(Graphics g, TextSink t, Layout l, float x0, float y,
         FormattedSpeed v, Color arrowColor, SpeedPalette pal, float s, bool isDown)
     {
-        float arrowY = V24UiLogic.Snap(y + l.LineH * 0.55f);
-        float arrowX = V24UiLogic.Snap(x0 + l.Pad);
+        float arrowY = SnapAndHeaderLines.Snap(y + l.LineH * 0.55f);
+        float arrowX = SnapAndHeaderLines.Snap(x0 + l.Pad);
         float w = MathF.Round(l.Arrow);
         float ah = MathF.Round(4.6f * s);
         // Down arrows put the apex below the base; up arrows put it above.

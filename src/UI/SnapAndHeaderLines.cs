@@ -3,8 +3,8 @@ using NetworkSpeedMonitor.UI.Taskbar;
 
 namespace NetworkSpeedMonitor.UI;
 
-/// <summary>v2.4 arayüz kuralları: piksel hizalama ve tepsi menüsü başlık kartının satırları.</summary>
-public static class V24UiLogic
+/// <summary>Arayüz kuralları: piksel hizalama ve tepsi menüsü başlık kartının satırları.</summary>
+public static class SnapAndHeaderLines
 {
     /// <summary>En yakın tam piksele yuvarlar (yarımlar yukarı), çizgiler bulanıklaşmasın.</summary>
     public static float Snap(float v) => (float)Math.Floor(v + 0.5f);
