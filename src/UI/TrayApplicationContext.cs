@@ -37,12 +37,12 @@ public sealed class TrayApplicationContext : ApplicationContext
     private ToolStripMenuItem? _runItem;
     private MenuHeaderItem? _header;
     private ContextMenuStrip? _menu;
-    private ToolStripMenuItem? _pauseItem; // V2.1
+    private ToolStripMenuItem? _pauseItem;
     private readonly IThroughputSource _throughput;
-    private readonly ILatencySource _latency; // V2.3.6
-    private readonly TaskbarDisplayHost _taskbarHost; // V2.1
-    private ToolStripMenuItem? _tbMenuItem, _tbEmbeddedItem, _tbFloatingItem, _tbOffItem, _tbFallbackInfo; // V2.1
-    private ToolStripMenuItem? _tbPingItem, _tbSparkItem, _tbUnitMenu, _tbAdapterMenu; // V2.3 / 2.3.1.1
+    private readonly ILatencySource _latency;
+    private readonly TaskbarDisplayHost _taskbarHost;
+    private ToolStripMenuItem? _tbMenuItem, _tbEmbeddedItem, _tbFloatingItem, _tbOffItem, _tbFallbackInfo;
+    private ToolStripMenuItem? _tbPingItem, _tbSparkItem, _tbUnitMenu, _tbAdapterMenu;
     private readonly UpdateChecker _updates;
     private readonly IDisposable? _optionsSub;
     private bool _updateCheckRunning;
@@ -285,7 +285,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    /// <summary>Görev çubuğu gösterge alt menüsü (Gömülü / Kayan / Kapalı). V2.1.</summary>
+    /// <summary>Görev çubuğu gösterge alt menüsü (Gömülü / Kayan / Kapalı).</summary>
     private ToolStripMenuItem BuildTaskbarMenu()
     {
         _tbEmbeddedItem = new ToolStripMenuItem(S.TbModeEmbedded);
@@ -324,7 +324,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         return _tbMenuItem;
     }
 
-    // Hız birimi + izlenen ağ kartı alt menüleri (v2.3.1.1).
+    // Hız birimi + izlenen ağ kartı alt menüleri.
     private void BuildUnitAndAdapterMenus()
     {
         _tbUnitMenu = new ToolStripMenuItem(S.V23MenuUnit);
@@ -452,7 +452,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         UpdateTaskbarMenu();
     }
 
-    // Görev çubuğu göstergesinde ping gösterimini aç/kapat (v2.3).
+    // Görev çubuğu göstergesinde ping gösterimini aç/kapat.
     private void ToggleTaskbarPing()
     {
         var on = !_settings.ShowPingInTaskbar;
@@ -467,7 +467,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         UpdateTaskbarMenu();
     }
 
-    // Görev çubuğu göstergesinde hız sparkline'ını aç/kapat (v2.5.1).
+    // Görev çubuğu göstergesinde hız sparkline'ını aç/kapat.
     private void ToggleTaskbarSparkline()
     {
         var on = !_settings.ShowBandSparkline;
@@ -526,7 +526,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         var historyItem = new ToolStripMenuItem(S.TrayShowHistory);
         historyItem.Click += (_, _) => ShowHistoryWindow();
 
-        // v2.4.2: speedtest sitesini varsayılan tarayıcıda açar.
+        // Speedtest sitesini varsayılan tarayıcıda açar.
         var browserItem = new ToolStripMenuItem(S.TrayOpenSpeedtest);
         browserItem.Click += (_, _) =>
         {
@@ -598,7 +598,7 @@ public sealed class TrayApplicationContext : ApplicationContext
 
         historyItem.Font = Theme.BodyBold;
 
-        // v2.4.2: Segoe MDL2 ikonları (renk + boyut RefreshMenuIcons'ta temaya göre yeniden çizilir).
+        // Segoe MDL2 ikonları (renk + boyut RefreshMenuIcons'ta temaya göre yeniden çizilir).
         _iconSpecs.Clear();
         AddIcon(_runItem, () => "\uE768" /* Play */, () => Theme.Accent);
         AddIcon(_pauseItem, () => _settings.MonitoringPaused ? "\uE768" /* Play */ : "\uE769" /* Pause */, () => Theme.Text);
@@ -671,7 +671,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _header.Invalidate();
     }
 
-    /// <summary>Menüye ve alt menülere tema renklerini, yazı tipini ve çiziciyi uygular. v2.4.2</summary>
+    /// <summary>Menüye ve alt menülere tema renklerini, yazı tipini ve çiziciyi uygular.</summary>
     private void ApplyMenuTheme()
     {
         if (_menu is null) return;
@@ -929,7 +929,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             detailText = skipReason;
         }
 
-        // Başlık kartı: son test özeti, durum satırı ve durum noktası (v2.4.2).
+        // Başlık kartı: son test özeti, durum satırı ve durum noktası.
         _header.Summary = SnapAndHeaderLines.SummaryLine(
             last is { IsSuccess: true } ? last.Timestamp.ToLocalTime() : null,
             last is { IsSuccess: true } ? last.DownloadMbps : null,
@@ -988,7 +988,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
         else if (isRunning)
         {
-            // v2.4.1: 4 kareli test animasyonu — _animTimer 220 ms'de bir ilerletir
+            // 4 kareli test animasyonu — _animTimer 220 ms'de bir ilerletir
             icon = _animFrame switch
             {
                 0 => TrayIconState.Testing,
@@ -1027,7 +1027,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    /// <summary>Görev çubuğu göstergesine son test durumunu iletir (v2.1).</summary>
+    /// <summary>Görev çubuğu göstergesine son test durumunu iletir.</summary>
     private void PushFlyoutStatus()
     {
         try
