@@ -8,7 +8,7 @@ using Serilog;
 
 namespace NetworkSpeedMonitor.UI;
 
-/// <summary>v2.5.1 — Hakkında: başlık bloğu, uygulama kartı, bağlantı butonları, güncelleme şeridi.</summary>
+/// <summary>Hakkında: başlık bloğu, uygulama kartı, bağlantı butonları, güncelleme şeridi.</summary>
 public sealed class AboutForm : Form
 {
     private readonly UpdateChecker _checker;
@@ -39,7 +39,7 @@ public sealed class AboutForm : Form
 
         Build();
 
-        // §12 — Esc pencereyi kapatır.
+        // Esc pencereyi kapatır.
         KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; Close(); }
@@ -167,7 +167,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §3 — Uygulama kartı
+    // Uygulama kartı
     // ------------------------------------------------------------------
 
     private Control BuildCard()
@@ -253,7 +253,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §3 — Bağlantı butonları
+    // Bağlantı butonları
     // ------------------------------------------------------------------
 
     private Control BuildLinkRow()
@@ -293,7 +293,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §4 — Güncelleme şeridi (buton + satır içi durum)
+    // Güncelleme şeridi (buton + satır içi durum)
     // ------------------------------------------------------------------
 
     private Control BuildUpdateRow()
@@ -346,7 +346,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §2 — Başlık
+    // Başlık
     // ------------------------------------------------------------------
 
     /// <summary>Uygulama kartında gösterilen sürüm. AssemblyInformationalVersion'da
@@ -415,7 +415,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §4 — Güncelleme şeridi
+    // Güncelleme şeridi
     // ------------------------------------------------------------------
 
     private void RefreshUpdateTexts()
@@ -461,7 +461,7 @@ public sealed class AboutForm : Form
     }
 
     // ------------------------------------------------------------------
-    // §4 — Eylemler
+    // Eylemler
     // ------------------------------------------------------------------
 
 
@@ -563,7 +563,7 @@ public sealed class AboutForm : Form
                     _newVersion = info.VersionText;
                     _lastOkUtc = _checker.LastCheckUtc ?? DateTime.UtcNow;
                     RefreshUpdateTexts();
-                    // Denetim kullanıcı eylemiyle: bulunan sürüm için §6 penceresi açılır.
+                    // Denetim kullanıcı eylemiyle: bulunan sürüm için güncelleme penceresi açılır.
                     UpdateDialog.ShowAndApply(this, _checker, info);
                     break;
                 default:
