@@ -392,12 +392,11 @@ public sealed class AboutForm : Form
             const string ellipsis = "…";
             // Hiçbir bileşen sığmıyorsa yolun sonunu kırpıp "…" ile bağla;
             // "…"in kendisi de max toplamı içinde sayılır.
-            string rest = path;
             // This runs only when not even the last component fits. The result is "…" plus the
             // last max-1 characters, so max 24 keeps the final 23. Max(1, …) keeps at least one
             // character, and path is longer than max here, so the range stays in bounds.
             int keep = Math.Max(1, max - ellipsis.Length);
-            return ellipsis + rest[^keep..];
+            return ellipsis + path[^keep..];
         }
         return root + "…\\" + string.Join('\\', tail);
     }
