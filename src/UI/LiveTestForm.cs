@@ -12,14 +12,14 @@ namespace NetworkSpeedMonitor.UI;
 /// <summary>
 /// Tela flutuante do speed test (gauge estilo Ookla) — aberta na hora do clique,
 /// atualizada em tempo real pelo callback de progresso do SpeedTestService.
-/// Não é a taskbar e não tem os system caps v21 (CPU/GPU/RAM ao vivo): este é um
+/// Não é a taskbar e não tem os system caps (CPU/GPU/RAM ao vivo): este é um
 /// painel efêmero de "momento do teste", não um monitor permanente. Tokens visuais
 /// continuam vindo do Theme — nada é recomputado aqui.
 /// </summary>
 public sealed class LiveTestForm : Form
 {
     // ═══ geometria em pixels LÓGICOS (sempre ×DPI na escrita), paridade exata com o
-    //     HTML design/v21-u-live.html ════════════════════════════════════════════
+    //     HTML ════════════════════════════════════════════════════════════════
     private const int LW = 380, LH = 462;
     /// <summary>
     /// The gauge rectangle in DrawGauge is (Cx-R, Cy-R, 2R, 2R). Pt and DrawNeedle use the same
@@ -47,7 +47,7 @@ public sealed class LiveTestForm : Form
     private double? _pingMs, _dlMbps, _ulMbps;
     private string? _server, _isp, _error;
     private string? _backend;      // header "latência por outro backend" (ADR-023); null se indisponível
-    private double? _loadedLatMs, _dlLatMs, _ulLatMs; // header latência loaded (F4); medida do engine atual
+    private double? _loadedLatMs, _dlLatMs, _ulLatMs; // header latência loaded; medida do engine atual
     private string? _grade;        // badge do LibreTest bufferbloat A–F; null se indisponível (NDT7)
     private string? _diagDetail;   // campo diagnostics do endpoint, normalizado; só p/ tooltip
     private DiagnosisCode _diag;   // sentença qualitativa do LibreTest; código, nunca texto MCU
@@ -123,7 +123,7 @@ public sealed class LiveTestForm : Form
         if (p.ServerName != null) _server = p.ServerName;
         if (p.Isp != null) _isp = p.Isp;
         // Loaded latency is sticky: a null value in a later update keeps the last one shown.
-        if (p.LoadedLatencyMs is { } loadedMs) _loadedLatMs = loadedMs;  // F4: sticky — só sobrescreve com valor novo não-null
+        if (p.LoadedLatencyMs is { } loadedMs) _loadedLatMs = loadedMs;  // sticky — só sobrescreve com valor novo não-null
         switch (p.Phase)
         {
             case SpeedTestPhase.Ping:
@@ -158,7 +158,7 @@ public sealed class LiveTestForm : Form
             if (!string.IsNullOrEmpty(r.Isp)) _isp = r.Isp;
             // A blank backend is treated as absent, so no prefix is added in the footer.
             _backend = string.IsNullOrWhiteSpace(r.Backend) ? null : r.Backend;
-            _dlLatMs = r.DownloadLatencyMs; _ulLatMs = r.UploadLatencyMs; // F4
+            _dlLatMs = r.DownloadLatencyMs; _ulLatMs = r.UploadLatencyMs;
             _grade = string.IsNullOrWhiteSpace(r.BufferbloatGrade) ? null : r.BufferbloatGrade!.Trim();
             _diag = r.Diagnosis;
             _diagDetail = r.DiagnosisDetail;
@@ -272,7 +272,7 @@ public sealed class LiveTestForm : Form
 
     private void Tick()
     {
-        // Exponencial frame-rate-independent (paridade v21-u-live.html): shown += (target - shown) * (1 - exp(-k*dt)).
+        // Exponencial frame-rate-independent (paridade HTML): shown += (target - shown) * (1 - exp(-k*dt)).
         double now = _clock.Elapsed.TotalSeconds;
         // dt is clamped to 1–100 ms, so a stalled timer (during a drag or a modal loop) cannot
         // make the needle jump, and a zero interval still moves it.
@@ -334,7 +334,7 @@ public sealed class LiveTestForm : Form
         SendMessage(Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0);
     }
 
-    // ═══ geometria do gauge — funções internas pares ao Taskbar (fora de V21Logic) ═
+    // ═══ geometria do gauge — funções internas pares ao Taskbar ══════════════
     /// <summary>Valor interpolado na escala → fração [0..1] do arco, clamping fora da faixa.</summary>
     internal static double ValueToFraction(double v)
     {
@@ -366,7 +366,7 @@ public sealed class LiveTestForm : Form
     }
 
     // Arco ativo segue a cor da fase de velocidade.
-    // Ping & Done usam Download (paridade v21): gauge mostra a corrida de velocidade, não a de latência.
+    // Ping & Done usam Download: gauge mostra a corrida de velocidade, não a de latência.
     private Color GaugeColor() => _phase == SpeedTestPhase.Upload ? Theme.Upload : Theme.Download;
 
     protected override void OnPaint(PaintEventArgs e)
