@@ -46,7 +46,7 @@ public sealed class LiveTestForm : Form
     private double _phaseFraction;     // barra de progresso
     private double? _pingMs, _dlMbps, _ulMbps;
     private string? _server, _isp, _error;
-    private string? _backend;      // header "latência por outro backend" (ADR-023); null se indisponível
+    private string? _backend;      // header "latência por outro backend"; null se indisponível
     private double? _loadedLatMs, _dlLatMs, _ulLatMs; // header latência loaded; medida do engine atual
     private string? _grade;        // badge do LibreTest bufferbloat A–F; null se indisponível (NDT7)
     private string? _diagDetail;   // campo diagnostics do endpoint, normalizado; só p/ tooltip
@@ -221,7 +221,7 @@ public sealed class LiveTestForm : Form
     {
         if (!IsHandleCreated) return;
         // On build 22000 and later no region is set, and the system rounds the corners instead.
-        if (Environment.OSVersion.Version.Build >= 22000) { Region = null; return; } // Win11 arredonda (ADR-014)
+        if (Environment.OSVersion.Version.Build >= 22000) { Region = null; return; } // Win11 arredonda
         // The region is in physical pixels, so the radius is scaled by K here, unlike the logical
         // radius of 12 used in OnPaint.
         using var path = Theme.RoundedRect(new Rectangle(0, 0, Width, Height), (int)(12 * K));
@@ -375,7 +375,7 @@ public sealed class LiveTestForm : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        g.Clear(Theme.Surface); // não é Glass: superfície opaca (ADR-003)
+        g.Clear(Theme.Surface); // não é Glass: superfície opaca
 
         // From here on, every coordinate is in the logical 380×462 space. DPI is applied only by
         // this transform.
@@ -618,7 +618,7 @@ public sealed class LiveTestForm : Form
             // the localized sentence.
             string s = S.V21UDiagSentence(_diag, _diagDetail);
             // O campo diagnostics é rede e vem inteiro aqui; normalizado só pelo controle de
-            // caracteres (ADR-026). A sentença acima é tradução local pronta.
+            // caracteres. A sentença acima é tradução local pronta.
             return string.IsNullOrWhiteSpace(_diagDetail) ? s : s + "\n(" + _diagDetail + ")";
         }
     }
