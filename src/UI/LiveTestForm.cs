@@ -678,7 +678,7 @@ public sealed class LiveTestForm : Form
     /// When the server name already starts with the backend name, it is shown alone. Otherwise the
     /// two are joined as "backend · server". A blank server shows just the backend.
     /// </summary>
-    private string? _serverWithBackend() =>
+    private string? ServerWithBackend() =>
         _backend is { } backend
             ? string.IsNullOrWhiteSpace(_server) ? backend
               : _server.StartsWith(backend, StringComparison.OrdinalIgnoreCase) ? _server
@@ -692,7 +692,7 @@ public sealed class LiveTestForm : Form
         // An error replaces the footer. Otherwise blank parts are dropped, and if both are blank
         // the connecting text is shown.
         string info = _error != null ? _error
-            : string.Join("  ·  ", new[] { _serverWithBackend(), _isp }.Where(s => !string.IsNullOrWhiteSpace(s)));
+            : string.Join("  ·  ", new[] { ServerWithBackend(), _isp }.Where(s => !string.IsNullOrWhiteSpace(s)));
         if (info.Length == 0) info = S.LiveConnecting;
         DrawText(g, info, _fSmall, _error == null ? Theme.TextMuted : Theme.Danger,
                  new RectangleF(24, 432, 332, 20), StringAlignment.Center);
