@@ -295,11 +295,11 @@ public sealed class LiveTestForm : Form
 
         if (_done)
         {
-            long now2 = Environment.TickCount64;
+            long nowMs = Environment.TickCount64;
             // While the cursor is over the form, the deadline keeps moving 8 s ahead. The form
             // closes only 8 s after the cursor leaves.
-            if (IsHovered()) _closeAtMs = now2 + 8000;
-            else if (now2 >= _closeAtMs) Close();
+            if (IsHovered()) _closeAtMs = nowMs + 8000;
+            else if (nowMs >= _closeAtMs) Close();
         }
     }
 
