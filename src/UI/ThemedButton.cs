@@ -76,11 +76,11 @@ public sealed class ThemedButton : Button
         // Glif + metin birlikte ortalanır.
         var gl = GlyphToDraw;
         int textW = Text.Length > 0 ? TextRenderer.MeasureText(g, Text, Font, Size.Empty, Flags).Width : 0;
-        int glyphW = gl is { } x ? TextRenderer.MeasureText(g, x.Text, x.Font, Size.Empty, Flags).Width : 0;
+        int glyphW = gl is { } measured ? TextRenderer.MeasureText(g, measured.Text, measured.Font, Size.Empty, Flags).Width : 0;
         int gap = glyphW > 0 && textW > 0 ? 8 : 0;
         int left = (Width - textW - glyphW - gap) / 2;
-        if (gl is { } y)
-            TextRenderer.DrawText(g, y.Text, y.Font, new Rectangle(left, 0, glyphW, Height), fore, Flags | TextFormatFlags.VerticalCenter);
+        if (gl is { } drawn)
+            TextRenderer.DrawText(g, drawn.Text, drawn.Font, new Rectangle(left, 0, glyphW, Height), fore, Flags | TextFormatFlags.VerticalCenter);
         if (textW > 0)
             TextRenderer.DrawText(g, Text, Font, new Rectangle(left + glyphW + gap, 0, textW + 1, Height), fore, Flags | TextFormatFlags.VerticalCenter);
         if (Focused && ShowFocusCues)
