@@ -40,8 +40,8 @@ public sealed class MenuHeaderItem : ToolStripItem
     /// Scale factor relative to 96 DPI, never below 1. When the owner isn't a Control it falls back
     /// to 96. For example, 144 DPI gives 1.5, so Px(24) is 36.
     /// </summary>
-    private float S => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
-    private int Px(float v) => (int)Math.Round(v * S);
+    private float Scale => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
+    private int Px(float v) => (int)Math.Round(v * Scale);
 
     private Font? _fLive;
     /// <summary>
@@ -160,19 +160,19 @@ public sealed class MenuCaptionItem : ToolStripItem
 
     public override bool CanSelect => false;
 
-    private float S => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
+    private float Scale => Math.Max(96, Owner is { } o ? Theme.DpiOf(o) : 96) / 96f;
 
     public override Size GetPreferredSize(Size constrainingSize)
     {
         var sz = TextRenderer.MeasureText(Text?.ToUpper(System.Globalization.CultureInfo.CurrentUICulture) ?? "", Theme.Caption, Size.Empty,
             TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         // Margins scale and truncate. At 1.25 the result is 30 wide and 10 high.
-        return new Size(sz.Width + (int)(24 * S), sz.Height + (int)(8 * S));
+        return new Size(sz.Width + (int)(24 * Scale), sz.Height + (int)(8 * Scale));
     }
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var r = new Rectangle((int)(14 * S), (int)(4 * S), Width - (int)(20 * S), Height - (int)(4 * S));
+        var r = new Rectangle((int)(14 * Scale), (int)(4 * Scale), Width - (int)(20 * Scale), Height - (int)(4 * Scale));
         TextRenderer.DrawText(e.Graphics, Text?.ToUpper(System.Globalization.CultureInfo.CurrentUICulture) ?? "", Theme.Caption, r,
             Theme.Blend(Theme.TextMuted, Theme.Surface, 0.15f),
             TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
