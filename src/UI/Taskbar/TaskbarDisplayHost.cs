@@ -16,7 +16,7 @@ public sealed class TaskbarDisplayHost : IDisposable
 
     private readonly IThroughputSource _source;
     private readonly IWifiInfoProvider _wifi;
-    private readonly ILatencySource? _latency;            // 1.4: opsiyon — yoksa/kapalıysa ping yok
+    private readonly ILatencySource? _latency;            // opsiyon — yoksa/kapalıysa ping yok
     private readonly IOptionsMonitor<MonitorSettings> _options;
     private readonly ILogger _logger;
 
@@ -93,7 +93,7 @@ public sealed class TaskbarDisplayHost : IDisposable
         _retryTimer.Tick += (_, _) => { _retryTimer.Stop(); Guard(ApplyMode); };
 
         _source.SampleAvailable += OnSample;
-        if (_latency is not null) _latency.LatencyUpdated += OnLatency;   // 1.4 ping güncelleme
+        if (_latency is not null) _latency.LatencyUpdated += OnLatency;   // ping güncelleme
         Theme.Changed += OnStyleChanged;
         S.Changed += OnStyleChanged;
 
