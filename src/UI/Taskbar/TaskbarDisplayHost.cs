@@ -217,10 +217,10 @@ public sealed class TaskbarDisplayHost : IDisposable
                 return;
             }
 
-            // GetAncestor with 1 (GA_PARENT) checks that the existing band is still a child of the
+            // GetAncestor with GA_PARENT checks that the existing band is still a child of the
             // current taskbar. If so, it is moved in place instead of recreated.
             if (_band?.Handle is { } h && h != IntPtr.Zero && TbNative.IsWindow(h)
-                && TbNative.GetAncestor(h, 1u) == snap.Handle)
+                && TbNative.GetAncestor(h, TbNative.GA_PARENT) == snap.Handle)
             {
                 _band.WithPing = ShowPing;
                 _band.MoveTo(pl.Rect!.Value, snap.Dpi, snap.LightTheme);
@@ -292,7 +292,7 @@ public sealed class TaskbarDisplayHost : IDisposable
         var verdict = TaskbarHealth.Evaluate(new HealthInput(
             alive,
             snap is not null,
-            alive && snap is not null && TbNative.GetAncestor(h, 1u) == snap.Handle,
+            alive && snap is not null && TbNative.GetAncestor(h, TbNative.GA_PARENT) == snap.Handle,
             snap?.Visible ?? false,
             alive && TbNative.IsWindowVisible(h),
             alive ? TbNative.RectOf(h) : Rectangle.Empty,
