@@ -38,7 +38,7 @@ internal sealed class FloatingTaskbarBar : Form, ITaskbarSurface
     protected override CreateParams CreateParams
     {
         // WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE: not in Alt+Tab, a click does not take the focus.
-        get { var cp = base.CreateParams; cp.ExStyle |= 0x80 | 0x08000000; return cp; }
+        get { var cp = base.CreateParams; cp.ExStyle |= TbNative.WS_EX_TOOLWINDOW | TbNative.WS_EX_NOACTIVATE; return cp; }
     }
 
     public Rectangle ScreenBounds => Bounds;

@@ -23,7 +23,7 @@ internal abstract class TaskbarPopup : Form
 
     protected override CreateParams CreateParams
     {
-        get { var cp = base.CreateParams; cp.ExStyle |= 0x80; /* WS_EX_TOOLWINDOW */ return cp; }
+        get { var cp = base.CreateParams; cp.ExStyle |= TbNative.WS_EX_TOOLWINDOW; return cp; }
     }
 
     protected void SetAnchor(Rectangle anchor, int dpi)
