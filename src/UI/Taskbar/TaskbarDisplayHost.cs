@@ -463,7 +463,7 @@ public sealed class TaskbarDisplayHost : IDisposable
         FormattedSpeed a = SpeedFormatter.Format(down, _configuredUnit, null), b = SpeedFormatter.Format(up, _configuredUnit, null);
         string[] units = Units;
         // ShowPing is only true when _latency is non-null.
-        PingValue? p = ShowPing ? HealthLevels.ToPingValue(_latency!.LatestInternetLatencyMs) : (PingValue?)null;
+        PingValue? p = ShowPing ? HealthLevels.ToPingValue(_latency!.LatestInternetLatencyMs) : null;
         surf.SetSpeeds(a, b, units, p, _configuredSpark ? BuildSparkline() : null);
 
         var ph = _popup;
