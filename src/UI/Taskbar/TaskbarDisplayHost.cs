@@ -460,11 +460,11 @@ public sealed class TaskbarDisplayHost : IDisposable
         double down = s?.DownBytesPerSec ?? 0, up = s?.UpBytesPerSec ?? 0;
 
         var surf = _surface;
-        FormattedSpeed a = SpeedFormatter.Format(down, _configuredUnit, null), b = SpeedFormatter.Format(up, _configuredUnit, null);
+        FormattedSpeed downSpeed = SpeedFormatter.Format(down, _configuredUnit, null), upSpeed = SpeedFormatter.Format(up, _configuredUnit, null);
         string[] units = Units;
         // ShowPing is only true when _latency is non-null.
         PingValue? p = ShowPing ? HealthLevels.ToPingValue(_latency!.LatestInternetLatencyMs) : null;
-        surf.SetSpeeds(a, b, units, p, _configuredSpark ? BuildSparkline() : null);
+        surf.SetSpeeds(downSpeed, upSpeed, units, p, _configuredSpark ? BuildSparkline() : null);
 
         var ph = _popup;
         if (ph is not null && ph.Visible) ph.RefreshData();
