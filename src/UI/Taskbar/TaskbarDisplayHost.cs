@@ -459,12 +459,10 @@ public sealed class TaskbarDisplayHost : IDisposable
         var s = _source.Latest;
         double down = s?.DownBytesPerSec ?? 0, up = s?.UpBytesPerSec ?? 0;
 
-        var surf = _surface;
         FormattedSpeed downSpeed = SpeedFormatter.Format(down, _configuredUnit, null), upSpeed = SpeedFormatter.Format(up, _configuredUnit, null);
-        string[] units = Units;
         // ShowPing is only true when _latency is non-null.
         PingValue? p = ShowPing ? HealthLevels.ToPingValue(_latency!.LatestInternetLatencyMs) : null;
-        surf.SetSpeeds(downSpeed, upSpeed, units, p, _configuredSpark ? BuildSparkline() : null);
+        _surface.SetSpeeds(downSpeed, upSpeed, Units, p, _configuredSpark ? BuildSparkline() : null);
 
         var ph = _popup;
         if (ph is not null && ph.Visible) ph.RefreshData();
