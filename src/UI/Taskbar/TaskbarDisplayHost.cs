@@ -464,10 +464,10 @@ public sealed class TaskbarDisplayHost : IDisposable
         PingValue? p = ShowPing ? HealthLevels.ToPingValue(_latency!.LatestInternetLatencyMs) : null;
         _surface.SetSpeeds(downSpeed, upSpeed, Units, p, _configuredSpark ? BuildSparkline() : null);
 
-        var ph = _popup;
-        if (ph is not null && ph.Visible) ph.RefreshData();
-        var fr = _flyout;
-        if (fr is not null && !fr.IsDisposed && fr.Visible) fr.RefreshData();
+        var popup = _popup;
+        if (popup is not null && popup.Visible) popup.RefreshData();
+        var fly = _flyout;
+        if (fly is not null && !fly.IsDisposed && fly.Visible) fly.RefreshData();
     }
 
     private void Wire(ITaskbarSurface s)
@@ -555,11 +555,11 @@ public sealed class TaskbarDisplayHost : IDisposable
 
     private void HidePopupIfMouseAway()
     {
-        if (_popup is not { Visible: true } tp) return;
+        if (_popup is not { Visible: true } popup) return;
         var m = Cursor.Position;
-        if (tp.Bounds.Contains(m)) return;
+        if (popup.Bounds.Contains(m)) return;
         if (_surface?.ScreenBounds.Contains(m) == true) return;
-        tp.Hide();
+        popup.Hide();
     }
 
     private void HidePopup()
@@ -573,10 +573,10 @@ public sealed class TaskbarDisplayHost : IDisposable
         Post(() =>
         {
             _surface?.RefreshStyle();
-            HoverPopup? hp = _popup;
-            if (hp is not null && hp.Visible) hp.Invalidate();
-            QuickFlyout? hf = _flyout;
-            if (hf is not null && !hf.IsDisposed && hf.Visible) hf.Invalidate();
+            HoverPopup? popup = _popup;
+            if (popup is not null && popup.Visible) popup.Invalidate();
+            QuickFlyout? fly = _flyout;
+            if (fly is not null && !fly.IsDisposed && fly.Visible) fly.Invalidate();
         });
     }
 
