@@ -252,14 +252,14 @@ public static class SpeedRenderer
     private static void DrawPing(Graphics g, TextSink t, Layout l, float x0, float top, float total,
         PingValue p, SpeedPalette pal, float s)
     {
-        float pagX = x0 + l.Pad + l.Arrow + l.Gap1 + l.ValueCol + l.Gap2 + l.UnitCol + l.PingGap;
+        float pingX = x0 + l.Pad + l.Arrow + l.Gap1 + l.ValueCol + l.Gap2 + l.UnitCol + l.PingGap;
         float cy = top + total / 2f;
         // Hairline separator between the speed block and the ping block.
-        float sepX = SnapAndHeaderLines.Snap(pagX - l.PingGap / 2f) + 0.5f;
+        float sepX = SnapAndHeaderLines.Snap(pingX - l.PingGap / 2f) + 0.5f;
         using (var sep = new Pen(Color.FromArgb(70, pal.Muted), Math.Max(1f, MathF.Round(s))))
             g.DrawLine(sep, sepX, MathF.Round(cy - total * 0.32f), sepX, MathF.Round(cy + total * 0.32f));
         float d = MathF.Round(6 * s);
-        float dx = SnapAndHeaderLines.Snap(pagX);
+        float dx = SnapAndHeaderLines.Snap(pingX);
         float dy = SnapAndHeaderLines.Snap(cy - d / 2f);
         using (var br = new SolidBrush(pal.DotColor(p.Level)))
             g.FillEllipse(br, dx, dy, d, d);
