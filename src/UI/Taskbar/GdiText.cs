@@ -35,7 +35,7 @@ public static class GdiText
         return "Segoe UI"; // GDI substitutes missing faces
     }
 
-    private static class N
+    private static class Native
     {
         public const byte ANTIALIASED_QUALITY = 4, CLEARTYPE_NATURAL_QUALITY = 6;
 
@@ -82,23 +82,23 @@ public static class GdiText
     /// Only ClearTypeDual gets ClearType quality; every other mode is rasterized as greyscale
     /// antialiasing.
     /// </summary>
-    private static byte Quality(TextAntialias m) => m == TextAntialias.ClearTypeDual ? N.CLEARTYPE_NATURAL_QUALITY : N.ANTIALIASED_QUALITY;
+    private static byte Quality(TextAntialias m) => m == TextAntialias.ClearTypeDual ? Native.CLEARTYPE_NATURAL_QUALITY : Native.ANTIALIASED_QUALITY;
 
     private static nint FontFor(TextRenderOptions o, int px)
     {
         var key = (o.Family, px, o.Weight, Quality(o.Mode));
         // A negative height requests a character height of px pixels rather than a cell height.
         // Charset 1 is DEFAULT_CHARSET.
-        if (!Fonts.TryGetValue(key, out var h)) Fonts[key] = h = N.CreateFontW(-px, 0, 0, 0, o.Weight, 0, 0, 0, 1, 0, 0, key.Item4, 0, o.Family);
+        if (!Fonts.TryGetValue(key, out var h)) Fonts[key] = h = Native.CreateFontW(-px, 0, 0, 0, o.Weight, 0, 0, 0, 1, 0, 0, key.Item4, 0, o.Family);
         return h;
     }
 
     private static void EnsureDc()
     {
         if (_dc != 0) return;
-        _dc = N.CreateCompatibleDC(0);
-        N.SetBkMode(_dc, 1);      // TRANSPARENT: glyphs draw coverage-only
-        N.SetTextAlign(_dc, 0);   // TA_LEFT | TA_TOP
+        _dc = Native.CreateCompatibleDC(0);
+        Native.SetBkMode(_dc, 1);      // TRANSPARENT: glyphs draw coverage-only
+        Native.SetTextAlign(_dc, 0);   // TA_LEFT | TA_TOP
         EnsureDib(64, 32);
     }
 
@@ -110,13 +110,13 @@ public static class GdiText
         w = Math.Max(w, _dibW); h = Math.Max(h, _dibH);
         // A negative height makes the section top-down. At 32 bpp, rows have no padding, so row y
         // starts at bits + y × width × 4.
-        var bmi = new N.BITMAPINFOHEADER { biSize = Marshal.SizeOf<N.BITMAPINFOHEADER>(), biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32 };
-        var dib = N.CreateDIBSection(_dc, ref bmi, 0, out var bits, 0, 0);
+        var bmi = new Native.BITMAPINFOHEADER { biSize = Marshal.SizeOf<Native.BITMAPINFOHEADER>(), biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32 };
+        var dib = Native.CreateDIBSection(_dc, ref bmi, 0, out var bits, 0, 0);
         if (dib == 0) throw new InvalidOperationException("CreateDIBSection failed");
         // The new bitmap is selected before the old one is deleted, because GDI will not delete a
         // bitmap still selected into a DC.
-        N.SelectObject(_dc, dib);
-        if (_dib != 0) N.DeleteObject(_dib);
+        Native.SelectObject(_dc, dib);
+        if (_dib != 0) Native.DeleteObject(_dib);
         _dib = dib; _bits = bits; _dibW = w; _dibH = h;
     }
 
@@ -128,16 +128,16 @@ public static class GdiText
             EnsureDc();
             // The previous font is restored in finally so no cached font stays selected between
             // calls.
-            var old = N.SelectObject(_dc, FontFor(o, px));
+            var old = Native.SelectObject(_dc, FontFor(o, px));
             try
             {
-                N.GetTextMetricsW(_dc, out var tm);
-                var sz = default(N.SIZE);
+                Native.GetTextMetricsW(_dc, out var tm);
+                var sz = default(Native.SIZE);
                 // An empty string measures as zero width but still reports the full line height.
-                if (s.Length > 0) N.GetTextExtentPoint32W(_dc, s, s.Length, out sz);
+                if (s.Length > 0) Native.GetTextExtentPoint32W(_dc, s, s.Length, out sz);
                 return new Size(sz.Cx, tm.tmHeight);
             }
-            finally { N.SelectObject(_dc, old); }
+            finally { Native.SelectObject(_dc, old); }
         }
     }
 
@@ -151,11 +151,11 @@ public static class GdiText
         lock (Gate)
         {
             EnsureDc();
-            var old = N.SelectObject(_dc, FontFor(o, px));
+            var old = Native.SelectObject(_dc, FontFor(o, px));
             try
             {
-                N.GetTextMetricsW(_dc, out var tm);
-                N.GetTextExtentPoint32W(_dc, s, s.Length, out var sz);
+                Native.GetTextMetricsW(_dc, out var tm);
+                Native.GetTextExtentPoint32W(_dc, s, s.Length, out var sz);
                 // The box adds Pad on both sides, e.g. a 30 px extent gives a 34 px wide box.
                 int w = sz.Cx + Pad * 2, h = tm.tmHeight;
                 int n = w * h;
@@ -201,7 +201,7 @@ public static class GdiText
                     Marshal.Copy(_dst, 0, p, clipW);
                 }
             }
-            finally { N.SelectObject(_dc, old); }
+            finally { Native.SelectObject(_dc, old); }
         }
     }
 
@@ -215,17 +215,17 @@ public static class GdiText
     {
         // GDI batches drawing calls, so pending work is flushed before the section's memory is
         // written directly.
-        N.GdiFlush();
+        Native.GdiFlush();
         // Sized to the full section width so it covers any w up to that width.
         if (_fill.Length < w) _fill = new int[_dibW];
         Array.Fill(_fill, bg, 0, w);
         // Section rows are _dibW pixels apart, which can be wider than the text box.
         for (int y = 0; y < h; y++) Marshal.Copy(_fill, 0, _bits + y * _dibW * 4, w);
         // COLORREF byte order is 0x00BBGGRR.
-        N.SetTextColor(_dc, ink.R | ink.G << 8 | ink.B << 16);
-        N.TextOutW(_dc, Pad, 0, s, s.Length);
+        Native.SetTextColor(_dc, ink.R | ink.G << 8 | ink.B << 16);
+        Native.TextOutW(_dc, Pad, 0, s, s.Length);
         // Flushed again so TextOutW has finished before the bits are read back.
-        N.GdiFlush();
+        Native.GdiFlush();
         // Rows are packed at width w, which is the indexing Draw expects.
         for (int y = 0; y < h; y++) Marshal.Copy(_bits + y * _dibW * 4, into, y * w, w);
     }
