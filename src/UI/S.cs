@@ -756,7 +756,7 @@ public static class S
     public static string TbLinkRate => T("Bağlantı", "Link");
     public static string TbChannel(int ch) => T($"Kanal {ch}", $"Channel {ch}");
 
-    // ---- V2.1 — Sessiz saatler -----------------------------------------------------
+    // ---- Sessiz saatler ------------------------------------------------------------
     public static string V21TestWindow => T("Sessiz saatler (yalnızca izinli aralıkta test)",
                                             "Quiet hours (test only inside allowed window)");
     public static string V21TestWindowDesc => T("Zamanlanmış testler yalnızca seçilen saat aralığında yapılır; manuel test etkilenmez.",
@@ -773,10 +773,10 @@ public static class S
     public static string V21WindowSame => T("İzinli aralığın başlangıcı ile bitişi aynı olamaz.",
                                             "Window start and end cannot be the same.");
 
-    // ---- V2.1 — Zamanlayıcı nedenleri ----------------------------------------------
+    // ---- Zamanlayıcı nedenleri -----------------------------------------------------
     public static string V21SkipOutsideWindow => T("İzinli saatlerin dışında – test ertelendi", "Outside allowed hours – test postponed");
 
-    // ---- V2.1 — Uyarıların 'muhtemel neden' satırı ---------------------------------
+    // ---- Uyarıların 'muhtemel neden' satırı ----------------------------------------
     public static string V21DiagWifi(int signalPct) =>
         T($"Muhtemel neden: Wi-Fi bağlantısı zayıf (sinyal %{signalPct})", $"Likely cause: weak Wi-Fi link (signal {signalPct}%)");
     public static string V21DiagLocal => T("Muhtemel neden: modem/yönlendirici veya yerel ağ",
@@ -807,7 +807,7 @@ public static class S
         _ => "",
     };
 
-    // ---- V2.1 — Bufferbloat notu ----------------------------------------------------
+    // ---- Bufferbloat notu -----------------------------------------------------------
     public static string V21Bufferbloat(string grade) => T("Bufferbloat: " + grade, "Bufferbloat: " + grade);
 
     public static string V21UMenuShowPing => T("Görev çubuğunda ping göster", "Show ping in taskbar");
@@ -898,7 +898,7 @@ public static class S
         return m.Success ? m.Groups[1].Value : null;
     }
 
-    // ---- V2.2.1 — Çevrimdışı / test altyapısı --------------------------------------
+    // ---- Çevrimdışı / test altyapısı -----------------------------------------------
     public static string V22Offline => T("İnternet bağlantısına ulaşılamadı.", "Could not reach the internet.");
 
     public static string V22SecBackend => T("Test altyapısı", "Test backend");
@@ -921,7 +921,7 @@ public static class S
 
     public static string V22CsvBackend => T("Altyapı", "Backend");
 
-    // ---- V2.3 — Hız birimi + ağ kartı seçimi ---------------------------------------
+    // ---- Hız birimi + ağ kartı seçimi ----------------------------------------------
     public static string V23UnitAutoBits => T("Otomatik (Kbps/Mbps/Gbps)", "Auto (Kbps/Mbps/Gbps)");
     public static string V23UnitAutoBytes => T("Otomatik (KB/s/MB/s/GB/s)", "Auto (KB/s/MB/s/GB/s)");
     public static string V23SpeedUnitDesc => T("Görev çubuğundaki ve açılır kartlardaki hız birimi.",
@@ -957,7 +957,7 @@ public static class S
         _ => V23UnitAutoBits,
     };
 
-    // ---- V2.4 — En çok kullanan uygulamalar ----------------------------------------
+    // ---- En çok kullanan uygulamalar -----------------------------------------------
     public static string V24TopApps => T("En çok kullanan uygulamalar", "Top apps");
     public static string V24TopAppsNote => T("Windows tarafından ölçülür; tüm ağlar.",
                                              "Measured by Windows; all networks.");
@@ -992,7 +992,7 @@ public static class S
         };
     }
 
-    // ---- V2.4 — Haftalık özet bildirimi --------------------------------------------
+    // ---- Haftalık özet bildirimi ---------------------------------------------------
     public static string V24WeeklyTitle(DateOnly from, DateOnly to) =>
         T("📊 Haftalık özet", "📊 Weekly summary") + " · " + from.ToString("d MMM", CultureInfo.CurrentCulture) + " – " + to.ToString("d MMM", CultureInfo.CurrentCulture);
 
@@ -1033,7 +1033,7 @@ public static class S
                  $"Best day {best.ToString("ddd", ci)} ({bestMbps:0.#}), worst {worst.ToString("ddd", ci)} ({worstMbps:0.#}) Mbps");
     }
 
-    // ---- V2.4 — Kesintiler / veri / gizlilik / silme -------------------------------
+    // ---- Kesintiler / veri / gizlilik / silme --------------------------------------
     public static string V24USecConditions => T("Koşullar ve kesintiler", "Conditions and outages");
 
     public static string V24USecData => T("Veri", "Data");
@@ -1062,7 +1062,7 @@ public static class S
     public static string V24UDeleteFail => T("Veriler silinemedi: ", "Could not delete data: ");
     public static string V24UDeleteUnavailable => T("Veri silme şu anda kullanılamıyor.", "Deleting data is not available right now.");
 
-    // ---- V2.4 — Tepsi bağlam menüsü gruplar ----------------------------------------
+    // ---- Tepsi bağlam menüsü gruplar -----------------------------------------------
     public static string V24UMenuGroupTest => T("Test", "Test");
     public static string V24UMenuGroupDisplay => T("Görünüm", "Display");
     public static string V24UMenuGroupApp => T("Uygulama", "App");
@@ -1071,7 +1071,7 @@ public static class S
 
     public static string V24UMenuToday => T("Bugün", "Today");
 
-    // ---- V2.5.1 — Rakamların arkasında silik grafik --------------------------------
+    // ---- Rakamların arkasında silik grafik -----------------------------------------
     public static string V251SettingsSparkline => T("Rakamların arkasında silik grafik", "Faint graph behind the digits");
 
     public static string V251SettingsSparklineDesc => T("Son 30 saniyeyi rakamların arkasında silik bir grafikle gösterir.",
@@ -1079,7 +1079,7 @@ public static class S
 
     public static string V251MenuSparkline => T("30 sn'lik silik grafik", "Faint 30 s graph");
 
-    // ---- V2.5.1 — Boş haller -------------------------------------------------------
+    // ---- Boş haller ----------------------------------------------------------------
     public static string V251EmptyTitle => T("Henüz test yok", "No tests yet");
 
     /// <summary>
@@ -1098,7 +1098,7 @@ public static class S
     /// <summary>İndirme/yükleme için hiç veri noktası yok.</summary>
     public static string V251NoData => T("Veri yok", "No data");
 
-    // ---- V2.5.1 — Uyarılar ---------------------------------------------------------
+    // ---- Uyarılar ------------------------------------------------------------------
     public static string V251ColTime => T("Zaman", "Time");
 
     public static string V251ColType => T("Tür", "Type");
@@ -1144,7 +1144,7 @@ public static class S
 
     public static string V251AlertUntrustedTitle => T("speedtest.exe doğrulanamadı", "speedtest.exe could not be verified");
 
-    // ---- V2.5.1 — Düzeltme bildirimleri --------------------------------------------
+    // ---- Düzeltme bildirimleri -----------------------------------------------------
     public static string V251FixTitle => T("Network Speed Monitor", "Network Speed Monitor");
 
     public static string V251FixSettingsReset => T("Ayar dosyanız okunamadı veya geçersiz değerler içeriyordu. Ayarlar varsayılanlara döndürüldü; eski dosya yedek olarak saklandı (usersettings.json.bad-…).",
@@ -1185,7 +1185,7 @@ public static class S
 
     public static string V251FixServerUnavailable(int http) => T($"Sunucu kullanılamıyor (HTTP {http}).", $"Server unavailable (HTTP {http}).");
 
-    // ---- V2.5 — Menü / güncelleme bildirimi / kısayol ------------------------------
+    // ---- Menü / güncelleme bildirimi / kısayol -------------------------------------
     public static string V25AMenuAbout => T("Hakkında…", "About…");
     public static string V25AMenuUpdate(string v) => T("Güncelleme var: v" + v, "Update available: v" + v);
     public static string V25AToastTitle => T("Yeni sürüm var", "New version available");
@@ -1194,7 +1194,7 @@ public static class S
     public static string V25AHotkeyTitle => T("Genel kısayol", "Global hotkey");
     public static string V25AHotkeyBusy => T("Kısayol başka bir uygulama tarafından kullanılıyor", "The hotkey is already used by another application");
 
-    // ---- V2.5 — Güncelleme penceresi -----------------------------------------------
+    // ---- Güncelleme penceresi ------------------------------------------------------
     public static string V25AUpdWindow => T("Güncelleme", "Update");
     public static string V25AUpdTitle(string latest, string current) => T($"Yeni sürüm: {latest} (sizdeki: {current})",
                                                                            $"New version: {latest} (yours: {current})");
@@ -1207,7 +1207,7 @@ public static class S
     public static string V25AUpdOpensBlog => T("“İndir” blog sayfasını tarayıcıda açar; hiçbir şey otomatik indirilmez veya çalıştırılmaz.",
                                                "“Download” opens the blog page in your browser; nothing is downloaded or run automatically.");
 
-    // ---- V2.5 — Hakkında penceresi -------------------------------------------------
+    // ---- Hakkında penceresi --------------------------------------------------------
     public static string V25AAboutWindow => T("Hakkında", "About");
     public static string V25AAboutName => "Network Speed Monitor";
     public static string V25AAboutNameTr => T("Ağ Hızı İzleyici", "Network Speed Monitor (Turkish: Ağ Hızı İzleyici)");
@@ -1229,7 +1229,7 @@ public static class S
     public static string V25ACheckFailed => T("Denetlenemedi. İnternet bağlantınızı kontrol edip tekrar deneyin.",
                                               "Could not check. Check your internet connection and try again.");
 
-    // ---- V2.5 — Üçüncü parti lisanslar ---------------------------------------------
+    // ---- Üçüncü parti lisanslar ----------------------------------------------------
     public static string V25ALicWindow => T("Üçüncü parti lisanslar", "Third-party licenses");
     public static string V25ALicSummary => T(
         "Network Speed Monitor aşağıdaki açık kaynak bileşenleri kullanır:\r\n\r\n"
@@ -1249,7 +1249,7 @@ public static class S
         + "• Microsoft.Toolkit.Uwp.Notifications — MIT\r\n\r\n"
         + "The Ookla Speedtest CLI is not bundled with this app; it is installed separately by the user and is subject to its own license and privacy terms.");
 
-    // ---- V2.5 — Hızlı bakış paneli -------------------------------------------------
+    // ---- Hızlı bakış paneli --------------------------------------------------------
     public static string V25BFlyLastTest => T("Son test", "Last test");
     public static string V25BFlyNoTest => T("Henüz test yapılmadı", "No test yet");
     public static string V25BFlyRunNow => T("Şimdi test et", "Test now");
@@ -1261,7 +1261,7 @@ public static class S
     public static string V25BFlyNextNone => T("Sonraki test: –", "Next test: –");
     public static string V25BFlyAcc => T("Hızlı bakış paneli", "Quick look panel");
 
-    // ---- V2.5 — Isı haritası -------------------------------------------------------
+    // ---- Isı haritası --------------------------------------------------------------
     public static string V25BHeatMode => T("Isı haritası", "Heatmap");
     public static string V25BHeatTitle => T("Haftalık hız ısı haritası (ort. indirme, Mbps)", "Weekly speed heatmap (avg. download, Mbps)");
     public static string V25BHeatAcc => T("Gün ve saate göre ortalama indirme hızı ısı haritası", "Average download speed heatmap by weekday and hour");
@@ -1285,7 +1285,7 @@ public static class S
     public static string V25BHeatTipEmpty(string day, int hour) => T($"{day} {hour:00}:00–{(hour + 1) % 24:00}:00 · veri yok",
                                                                       $"{day} {hour:00}:00–{(hour + 1) % 24:00}:00 · no data");
 
-    // ---- V2.5 — Yedekleme / geri yükleme -------------------------------------------
+    // ---- Yedekleme / geri yükleme --------------------------------------------------
     public static string V25BBackup => T("Yedekle…", "Back up…");
     public static string V25BRestore => T("Geri yükle…", "Restore…");
     public static string V25BBackupRow => T("Yedek", "Backup");
@@ -1313,7 +1313,7 @@ public static class S
     public static string V25BErrBusy => T("Veritabanı şu anda meşgul; biraz sonra yeniden deneyin.", "The database is busy; try again shortly.");
     public static string V25BErrDb => T("Yedekteki veritabanı bozuk.", "The database in the backup is damaged.");
 
-    // ---- V2.5 — Ayarlar: güncelleme ve kısayol -------------------------------------
+    // ---- Ayarlar: güncelleme ve kısayol --------------------------------------------
     public static string V25BSecUpdates => T("Güncelleme ve kısayol", "Updates and hotkeys");
 
     public static string V25BUpdateCheck => T("Güncellemeleri denetle", "Check for updates");
@@ -1345,7 +1345,7 @@ public static class S
 
     public static string V25BBandDashboard => T("Pano", "Dashboard");
 
-    // ---- V2.5 — Hakkında penceresi (kısa etiketler) --------------------------------
+    // ---- Hakkında penceresi (kısa etiketler) ---------------------------------------
     public static string V25CAboutSubtitle => T("Ağ Hızı İzleyici", "Internet speed, always in view");
 
     public static string V25CBlogShort => T("Blog", "Blog");
@@ -1368,7 +1368,7 @@ public static class S
 
     public static string V25CBitness(bool is64) => is64 ? T("64-bit", "64-bit") : T("32-bit", "32-bit");
 
-    // ---- V2 — Görev çubuğu, hız birimi, veri kotası, veri kullanımı ----------------
+    // ---- Görev çubuğu, hız birimi, veri kotası, veri kullanımı ---------------------
     public static string V2SecTaskbar => T("Görev çubuğu", "Taskbar");
     public static string V2TbMode => T("Canlı hız gösterimi", "Live speed display");
     public static string V2TbModeDesc => T("Anlık indirme/yükleme hızının görev çubuğunda nasıl gösterileceği.",
