@@ -32,7 +32,7 @@ internal static class Program
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            MessageBox.Show(S.V251FixFolderNotWritable(UserSettingsStore.FolderPath), S.V251FixTitle,
+            MessageBox.Show(S.AppFolderNotWritable(UserSettingsStore.FolderPath), S.AppTitle,
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
@@ -43,7 +43,7 @@ internal static class Program
         try { instanceLock.Lock(0, 1); }
         catch (IOException)
         {
-            MessageBox.Show(S.AppAlreadyRunning, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(S.AppAlreadyRunning, S.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
 
@@ -79,9 +79,9 @@ internal static class Program
         Log.Information("Uygulama başladı | Veri klasörü: {Folder} | Şema: {Schema}", UserSettingsStore.FolderPath, DatabaseService.SchemaVersion);
 
         if (settingsReset)
-            MessageBox.Show(S.V251FixSettingsReset, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(S.AppSettingsReset, S.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         if (db.RecoveredFromCorruption)
-            MessageBox.Show(S.V251FixDbReset, S.V251FixTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(S.AppDbReset, S.AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
         // Barındırıcı durursa (ör. bir hizmet çökerse) ileti döngüsü de biter.
         var ui = new Control();

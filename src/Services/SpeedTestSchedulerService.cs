@@ -174,7 +174,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
             {
                 SkipReason.Battery => S.SchedSkipBattery,
                 SkipReason.Metered => S.SchedSkipMetered,
-                SkipReason.OutsideWindow => S.V21SkipOutsideWindow,
+                SkipReason.OutsideWindow => S.SchedSkipOutsideWindow,
                 _ => null
             };
     }
@@ -341,7 +341,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
             }
             if (notify && _settings.LicenseAccepted)
             {
-                try { _toast.ShowError(S.V251FixSaveFailed); }
+                try { _toast.ShowError(S.SchedSaveFailed); }
                 catch (Exception tex) { _logger.LogDebug(tex, "Kayıt hatası bildirimi gösterilemedi"); }
             }
         }
@@ -474,7 +474,7 @@ public sealed class SpeedTestSchedulerService : BackgroundService
         var lastResult = LastResult; // last result diagnosis nudge (presentation-only)
         // The hint is only added when the last result succeeded and has a known diagnosis.
         string? hint = lastResult is { IsSuccess: true, Diagnosis: not DiagnosisCode.Unknown }
-            ? S.V21DiagSentence(lastResult.Diagnosis, lastResult.DiagnosisDetail) : null;
+            ? S.DiagCauseSentence(lastResult.Diagnosis, lastResult.DiagnosisDetail) : null;
         _toast.ShowSpeedAlert(avgDL, avgUL, thDL, thUL, hint);
     }
 

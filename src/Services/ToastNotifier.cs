@@ -50,7 +50,7 @@ public sealed class ToastNotifier
             + (r.JitterMs is { } j ? $" · {S.DashColJitter}: {j:F1} ms" : "")
             + (r.PacketLossPct is { } l ? $" · {S.ToastLoss}: {l:F1}%" : "");
         var lines = new List<string> { S.ToastResultLine(r.DownloadMbps, r.UploadMbps), details };
-        if (!string.IsNullOrWhiteSpace(r.BufferbloatGrade)) lines.Add(S.V21Bufferbloat(r.BufferbloatGrade!));
+        if (!string.IsNullOrWhiteSpace(r.BufferbloatGrade)) lines.Add(S.ToastBufferbloat(r.BufferbloatGrade!));
         var where = string.Join(" · ", new[] { r.Isp, r.ServerName }.Where(s => !string.IsNullOrWhiteSpace(s)));
         if (where.Length > 0) lines.Add(where);
         Show(S.ToastTestDone, string.Join("\n", lines), string.IsNullOrWhiteSpace(r.ResultUrl) ? null : (S.ToastViewReport, r.ResultUrl!));
@@ -60,7 +60,7 @@ public sealed class ToastNotifier
 
     public void ShowCliMissing() => Show(S.ToastCliMissingTitle, S.ToastCliMissingBody, (S.ToastOpenDownloadPage, CliDownloadUrl));
 
-    public void ShowCliUntrusted() => Alert("cliUntrusted", S.V251AlertUntrustedTitle, S.SchedCliUntrustedToast);
+    public void ShowCliUntrusted() => Alert("cliUntrusted", S.ToastCliUntrustedTitle, S.SchedCliUntrustedToast);
 
     /// <summary>Eşiğin altına düşen yön(ler) başlıkta, son ortalamalar ve varsa muhtemel neden altında.</summary>
     public void ShowSpeedAlert(double avgDown, double avgUp, double thDown, double thUp, string? hint)
@@ -78,16 +78,16 @@ public sealed class ToastNotifier
     {
         var lines = new List<string>
         {
-            w.TestCount > 0 ? S.V24WeeklySpeed(w.AvgDown, w.MinDown, w.AvgUp, w.MinUp, w.TestCount) : S.V24WeeklyNoTests,
-            S.V24WeeklyOutages(w.OutageCount, w.OutageMinutes, w.IspMinutes, w.LocalMinutes),
-            S.V24WeeklyData(w.DownGB, w.UpGB),
+            w.TestCount > 0 ? S.ToastWeeklySpeed(w.AvgDown, w.MinDown, w.AvgUp, w.MinUp, w.TestCount) : S.ToastWeeklyNoTests,
+            S.ToastWeeklyOutages(w.OutageCount, w.OutageMinutes, w.IspMinutes, w.LocalMinutes),
+            S.ToastWeeklyData(w.DownGB, w.UpGB),
         };
-        if (w.BestDay is { } best && w.WorstDay is { } worst) lines.Add(S.V24WeeklyBestWorst(best, w.BestMbps, worst, w.WorstMbps));
-        Show(S.V24WeeklyTitle(w.From, w.To), string.Join("\n", lines));
+        if (w.BestDay is { } best && w.WorstDay is { } worst) lines.Add(S.ToastWeeklyBestWorst(best, w.BestMbps, worst, w.WorstMbps));
+        Show(S.ToastWeeklyTitle(w.From, w.To), string.Join("\n", lines));
     }
 
     public void ShowDataQuotaAlert(double usedGB, double quotaGB, int pct) =>
-        Alert("quota", S.V2QuotaToastTitle(pct), S.V2QuotaToastBody(usedGB, quotaGB));
+        Alert("quota", S.ToastQuotaTitle(pct), S.ToastQuotaBody(usedGB, quotaGB));
 
     /// <summary>Uyarıyı AlertLog'a (arka planda, hata yutulur) yazar ve gösterir.</summary>
     private void Alert(string tag, string title, string body, (string Text, string Url)? action = null)

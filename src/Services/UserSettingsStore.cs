@@ -31,7 +31,7 @@ public sealed class UserSettingsStore
     /// <summary>
     /// Runs before the configuration reads the file. A file that can't be parsed or holds invalid values
     /// is renamed to usersettings.json.bad-&lt;yyyyMMddHHmmss&gt;, so the app starts with defaults. True
-    /// when that happened (the start shows S.V251FixSettingsReset).
+    /// when that happened (the start shows S.AppSettingsReset).
     /// </summary>
     public static bool SetAsideIfInvalid()
     {

@@ -96,7 +96,7 @@ public sealed class AboutForm : Form
 
     private void Build()
     {
-        Text = S.V25AAboutWindow;
+        Text = S.AboutWindow;
         Theme.Apply(this);
 
         // --- Alt çubuk: sabit 56 (= LogicalToDeviceUnits(56)) — Dock=Bottom ---
@@ -107,7 +107,7 @@ public sealed class AboutForm : Form
             Padding = new Padding(Dp(20), 0, Dp(20), 0),
             BackColor = Color.Transparent,
         };
-        var close = Theme.SecondaryButton(S.V25AAboutClose, null);
+        var close = Theme.SecondaryButton(S.AboutClose, null);
         close.Size = new Size(Dp(96), Dp(34));
         close.Anchor = AnchorStyles.Right | AnchorStyles.Top;
         // footer.Width is still the panel's default here, before docking sizes it. The Resize
@@ -116,7 +116,7 @@ public sealed class AboutForm : Form
         close.Click += (_, __) => Close();
         var copy = new Label
         {
-            Text = S.V25AAboutCopyright,
+            Text = S.AboutCopyright,
             AutoSize = true,
             Tag = "muted",
             Font = Theme.Caption,
@@ -206,13 +206,13 @@ public sealed class AboutForm : Form
         for (int r = 0; r < 5; r++)
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, 20f));
 
-        grid.Controls.Add(Key(S.V25AAboutVersion), 0, 0);
+        grid.Controls.Add(Key(S.AboutVersion), 0, 0);
         grid.Controls.Add(Val(VersionText()), 1, 0);
-        grid.Controls.Add(Key(S.V25AAboutArch), 0, 1);
-        grid.Controls.Add(Val(S.V25CBitness(Environment.Is64BitProcess) + " (" + ArchName() + ")"), 1, 1);
-        grid.Controls.Add(Key(S.V25AAboutRuntime), 0, 2);
+        grid.Controls.Add(Key(S.AboutArch), 0, 1);
+        grid.Controls.Add(Val(S.AboutBitness(Environment.Is64BitProcess) + " (" + ArchName() + ")"), 1, 1);
+        grid.Controls.Add(Key(S.AboutRuntime), 0, 2);
         grid.Controls.Add(Val(Environment.Version.ToString()), 1, 2);
-        grid.Controls.Add(Key(S.V25CDataFolderKey), 0, 3);
+        grid.Controls.Add(Key(S.AboutDataFolderKey), 0, 3);
 
         // Veri klasörü: kısaltılmış yol + "Aç" bağlantısı.
         var folderRow = new TableLayoutPanel
@@ -229,7 +229,7 @@ public sealed class AboutForm : Form
         _tip.SetToolTip(pathLabel, UserSettingsStore.FolderPath);
         var open = new LinkLabel
         {
-            Text = S.V25COpen,
+            Text = S.AboutOpen,
             AutoSize = true,
             Anchor = AnchorStyles.Right, // Mono: Dock=Fill, AutoSize bir LinkLabel'ın metnini üstten kırpar
             TextAlign = ContentAlignment.MiddleRight,
@@ -237,14 +237,14 @@ public sealed class AboutForm : Form
             ActiveLinkColor = Theme.Accent,
             LinkBehavior = LinkBehavior.HoverUnderline,
             Margin = new Padding(Dp(8), 0, 0, 0),
-            AccessibleName = S.V25AAboutDataFolder,
+            AccessibleName = S.AboutDataFolder,
         };
         open.LinkClicked += (_, __) => OpenDataFolder();
         folderRow.Controls.Add(pathLabel, 0, 0);
         folderRow.Controls.Add(open, 1, 0);
         grid.Controls.Add(folderRow, 1, 3);
 
-        grid.Controls.Add(Key(S.V25CUpdateStatus), 0, 4);
+        grid.Controls.Add(Key(S.AboutUpdateStatus), 0, 4);
         _updValue = Val("");
         grid.Controls.Add(_updValue, 1, 4);
 
@@ -282,13 +282,13 @@ public sealed class AboutForm : Form
             row.Controls.Add(b, col, 0);
         }
 
-        AddLink(0, S.V25CBlogShort, "\uE774", S.V25AAboutBlog,
+        AddLink(0, S.AboutBlogShort, "\uE774", S.AboutBlog,
             () => ExternalLink.Open(S.IsTurkish
                 ? "http://blog.example/ag-hizi-izleyici/"
                 : "http://blog.example/network-speed-monitor/"));
-        AddLink(1, S.V25CPortfolioShort, "\uE77B", S.V25AAboutPortfolio,
+        AddLink(1, S.AboutPortfolioShort, "\uE77B", S.AboutPortfolio,
             () => ExternalLink.Open("https://portfolio.example"));
-        AddLink(2, S.V25CLicensesShort, "\uE8A5", S.V25AAboutLicenses, ShowLicenses);
+        AddLink(2, S.AboutLicensesShort, "\uE8A5", S.AboutLicenses, ShowLicenses);
         return row;
     }
 
@@ -310,7 +310,7 @@ public sealed class AboutForm : Form
         strip.RowStyles.Add(new RowStyle(SizeType.Absolute, Dp(38)));
         strip.RowStyles.Add(new RowStyle(SizeType.Absolute, Dp(24)));
 
-        _checkBtn = Theme.PrimaryButton(S.V25AAboutCheck, "\uE72C");
+        _checkBtn = Theme.PrimaryButton(S.AboutCheck, "\uE72C");
         _checkBtn.Dock = DockStyle.Fill;
         _checkBtn.Margin = new Padding(0);
         _checkBtn.MinimumSize = new Size(0, Dp(38));
@@ -425,17 +425,17 @@ public sealed class AboutForm : Form
             // then never checked.
             if (_newVersion != null)
             {
-                _updValue.Text = S.V25CNewVersionShort(_newVersion);
+                _updValue.Text = S.AboutNewVersionShort(_newVersion);
                 _updValue.ForeColor = Theme.Accent;
             }
             else if (_lastOkUtc is { } dt)
             {
-                _updValue.Text = S.V25CUpToDateAt(FormatLastCheck(dt, DateTime.Now));
+                _updValue.Text = S.AboutUpToDateAt(FormatLastCheck(dt, DateTime.Now));
                 _updValue.ForeColor = Theme.Success;
             }
             else
             {
-                _updValue.Text = S.V25CNeverChecked;
+                _updValue.Text = S.AboutNeverChecked;
                 _updValue.ForeColor = Theme.TextMuted;
             }
             _updValue.Tag = "keep-color";
@@ -447,10 +447,10 @@ public sealed class AboutForm : Form
             switch (_inline)
             {
                 case Busy.Checking:
-                    SetStatus(S.V25AChecking, Theme.TextMuted);
+                    SetStatus(S.AboutChecking, Theme.TextMuted);
                     break;
                 case Busy.Failed:
-                    SetStatus(S.V25ACheckFailed, Theme.Danger);
+                    SetStatus(S.AboutCheckFailed, Theme.Danger);
                     break;
                 default:
                     SetStatus("", Theme.TextMuted);
@@ -487,7 +487,7 @@ public sealed class AboutForm : Form
 
     private void ShowLicenses()
     {
-        string txt = S.V25ALicSummary;
+        string txt = S.AboutLicSummary;
         try
         {
             foreach (var n in new[] { "LICENSE-THIRD-PARTY.txt", "LICENSE-THIRD-PARTY.md", "LICENSE-THIRD-PARTY" })
@@ -506,7 +506,7 @@ public sealed class AboutForm : Form
 
         // ShowDialog does not dispose the window; the using disposes it and its text box once the
         // dialog closes.
-        using var w = new Form { Text = S.V25ALicWindow };
+        using var w = new Form { Text = S.AboutLicWindow };
         w.StartPosition = FormStartPosition.CenterParent;
         w.ShowInTaskbar = false;
         w.MaximizeBox = false;
@@ -523,7 +523,7 @@ public sealed class AboutForm : Form
             Dock = DockStyle.Fill,
             Text = txt.Replace("\r\n", "\n").Replace("\n", "\r\n"),
             BorderStyle = BorderStyle.FixedSingle,
-            AccessibleName = S.V25ALicWindow,
+            AccessibleName = S.AboutLicWindow,
         };
         w.Controls.Add(box);
         Theme.Apply(w);

@@ -35,13 +35,13 @@ public sealed class AboutHeader : Control
 
         const TextFormatFlags flags = TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis;
         int x = pad + logo + (int)(16 * k), w = Width - x - pad, y = top;
-        TextRenderer.DrawText(g, S.V25AAboutName, Theme.Title, new Rectangle(x, y, w, Theme.Title.Height), Theme.Text, flags);
+        TextRenderer.DrawText(g, S.AboutName, Theme.Title, new Rectangle(x, y, w, Theme.Title.Height), Theme.Text, flags);
         y += Theme.Title.Height;
-        TextRenderer.DrawText(g, S.V25CAboutSubtitle, Theme.Body, new Rectangle(x, y, w, Theme.Body.Height), Theme.TextMuted, flags);
+        TextRenderer.DrawText(g, S.AboutSubtitle, Theme.Body, new Rectangle(x, y, w, Theme.Body.Height), Theme.TextMuted, flags);
         y += Theme.Body.Height + (int)(8 * k);
 
         // Sürüm rozeti
-        var text = S.V25AAboutVersion + " " + _version;
+        var text = S.AboutVersion + " " + _version;
         var size = TextRenderer.MeasureText(g, text, Theme.Caption, Size.Empty, flags);
         var pill = new Rectangle(x, y, size.Width + (int)(16 * k), size.Height + (int)(6 * k));
         using (var path = Theme.RoundedRect(pill, pill.Height / 2))

@@ -10,7 +10,7 @@ public static class AdapterLabels
 
     /// <summary>"Otomatik (önerilen) — şu an: Wi-Fi (Ev)"; varsayılan kart yoksa yalnız "Otomatik (önerilen)".</summary>
     public static string BuildAuto(AdapterInfo? current) =>
-        current is null ? S.V23AutoRecommended : $"{S.V23AutoRecommended} — {S.V23NowPrefix} {NameOf(current)}";
+        current is null ? S.AdapterAutoRecommended : $"{S.AdapterAutoRecommended} — {S.AdapterNowPrefix} {NameOf(current)}";
 
     /// <summary>
     /// "Wi-Fi (Ev) — Intel AX201 · ★ varsayılan": ad (varsa SSID), addan farklıysa açıklama, sonra
@@ -23,9 +23,9 @@ public static class AdapterLabels
         if (!string.IsNullOrWhiteSpace(a.Description) && !string.Equals(a.Description.Trim(), name, StringComparison.OrdinalIgnoreCase))
             text += " — " + a.Description.Trim();
         var marks = new List<string>();
-        if (a.IsDefaultRoute) marks.Add(S.V23DefaultMark);
-        if (a.IsVirtual) marks.Add(S.V23Virtual);
-        if (!a.IsUp) marks.Add(S.V23NotConnected);
+        if (a.IsDefaultRoute) marks.Add(S.AdapterDefaultMark);
+        if (a.IsVirtual) marks.Add(S.AdapterVirtual);
+        if (!a.IsUp) marks.Add(S.AdapterNotConnected);
         return marks.Count == 0 ? text : text + " · " + string.Join(" · ", marks);
     }
 

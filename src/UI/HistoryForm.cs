@@ -266,26 +266,26 @@ public sealed class HistoryForm : Form
         _btnRefresh.AccessibleName = S.DashRefreshAcc;
         _btnExport.Text = S.DashExport;
         _btnExport.AccessibleName = S.DashExportAcc;
-        _btnReport.Text = S.Dash3Report;
-        _btnReport.AccessibleName = S.Dash3ReportAcc;
+        _btnReport.Text = S.DashReport;
+        _btnReport.AccessibleName = S.DashReportAcc;
         _btnReport.Size = _btnReport.GetPreferredSize(System.Drawing.Size.Empty);
-        _viewSegItems[0] = S.Dash3TabTests;
-        _viewSegItems[1] = S.Dash3TabOutages;
-        _viewSegItems[2] = S.V2TabUsage;
-        _viewSegItems[3] = S.V251TabAlerts;
+        _viewSegItems[0] = S.DashTabTests;
+        _viewSegItems[1] = S.DashTabOutages;
+        _viewSegItems[2] = S.DashTabUsage;
+        _viewSegItems[3] = S.DashTabAlerts;
         ApplyEmptyAndAlertTexts();
         ApplyUsageTexts();
         ApplyAppsTexts();
-        _viewSeg.AccessibleName = S.Dash3ViewAcc;
+        _viewSeg.AccessibleName = S.DashViewAcc;
         _viewSeg.Size = _viewSeg.GetPreferredSize(System.Drawing.Size.Empty);
         _viewSeg.Invalidate();
-        _outGrid.AccessibleName = S.Dash3GridAcc;
-        string[] outCols = [S.Dash3ColStart, S.Dash3ColEnd, S.Dash3ColDuration, S.Dash3ColKind, S.Dash3ColNetwork];
+        _outGrid.AccessibleName = S.DashOutageGridAcc;
+        string[] outCols = [S.DashOutageColStart, S.DashOutageColEnd, S.DashOutageColDuration, S.DashOutageColKind, S.DashOutageColNetwork];
         for (var i = 0; i < outCols.Length && i < _outGrid.Columns.Count; i++) _outGrid.Columns[i].HeaderText = outCols[i];
-        _btnSettings.Text = S.Dash2Settings;
-        _btnSettings.AccessibleName = S.Dash2SettingsAcc;
+        _btnSettings.Text = S.DashSettings;
+        _btnSettings.AccessibleName = S.DashSettingsAcc;
         _btnSettings.Size = _btnSettings.GetPreferredSize(System.Drawing.Size.Empty);
-        _langSeg.AccessibleName = S.Dash2LangAcc;
+        _langSeg.AccessibleName = S.DashLangAcc;
         _syncingLang = true;
         // SegmentedControl secim olayi uretir; bayrak dil degisiminin geri donmesini engeller.
         _langSeg.SelectedIndex = S.IsTurkish ? 0 : 1;
@@ -299,7 +299,7 @@ public sealed class HistoryForm : Form
         _rangeSeg.Size = _rangeSeg.GetPreferredSize(System.Drawing.Size.Empty);
         _rangeSeg.Invalidate();
         _net.AccessibleName = S.DashNetworkAcc;
-        string[] kpiCaps = [S.DashKpiDownload, S.DashKpiUpload, S.DashKpiPing, S.DashKpiJitter, S.DashKpiTests, S.Dash3KpiOutages];
+        string[] kpiCaps = [S.DashKpiDownload, S.DashKpiUpload, S.DashKpiPing, S.DashKpiJitter, S.DashKpiTests, S.DashKpiOutages];
         for (var i = 0; i < 6; i++)
         {
             _kpiCaps[i].Text = kpiCaps[i];
@@ -310,9 +310,9 @@ public sealed class HistoryForm : Form
         _modeSeg.AccessibleName = S.DashChartModeAcc;
         _modeSegItems[0] = S.DashChartModeSpeed;
         _modeSegItems[1] = S.DashChartModeLatency;
-        _modeSegItems[2] = S.V25BHeatMode;
+        _modeSegItems[2] = S.HeatMode;
         _heat.EmptyText = S.DashNoRangeData;
-        _heat.AccessibleName = S.V25BHeatAcc;
+        _heat.AccessibleName = S.HeatAcc;
         _modeSeg.Size = _modeSeg.GetPreferredSize(System.Drawing.Size.Empty);
         _modeSeg.Invalidate();
         _plot.AccessibleName = S.DashChartAcc;
@@ -333,7 +333,7 @@ public sealed class HistoryForm : Form
         [
             S.DashColDate, S.DashColNetwork, S.DashColDownload, S.DashColUpload, S.DashColPing, S.DashColJitter,
             S.DashColLoss, S.DashColIsp, S.DashColServer, S.DashColLocation, S.DashColType, S.DashColStatus,
-            S.V21UColBloat, S.V21UColDiag, S.V22ColBackend
+            S.DashColBloat, S.DashColDiag, S.DashColBackend
         ];
         for (var i = 0; i < cols.Length && i < _grid.Columns.Count; i++) _grid.Columns[i].HeaderText = cols[i];
         // Dil degisince baslik metni dar/genis olabilir; kesilmesin diye yeniden olc.
@@ -369,7 +369,7 @@ public sealed class HistoryForm : Form
     private void UpdateThemeButton()
     {
         if (_btnTheme is null) return;
-        var hedef = Theme.IsDark ? S.Dash2ToLight : S.Dash2ToDark;
+        var hedef = Theme.IsDark ? S.DashToLight : S.DashToDark;
         // Segoe MDL2 glifleri
         _btnTheme.SetGlyph(Theme.IsDark ? "\uE706" : "\uE708");
         _btnTheme.AccessibleName = hedef;
@@ -438,9 +438,9 @@ public sealed class HistoryForm : Form
         _btnRefresh.Click += async (_, _) => await RefreshAsync();
         _btnExport = Theme.SecondaryButton(S.DashExport, "\uEDE1");
         _btnExport.Click += async (_, _) => await ExportCsvAsync();
-        _btnSettings = Theme.SecondaryButton(S.Dash2Settings, "\uE713");
+        _btnSettings = Theme.SecondaryButton(S.DashSettings, "\uE713");
         _btnSettings.Click += (_, _) => SettingsRequested?.Invoke(this, EventArgs.Empty);
-        _btnReport = Theme.SecondaryButton(S.Dash3Report, "\uE8A5");
+        _btnReport = Theme.SecondaryButton(S.DashReport, "\uE8A5");
         _btnReport.Click += (_, _) => ShowReportMenu();
         _btnTheme = Theme.SecondaryButton("", "\uE706");     // metin UpdateThemeButton'da
         _langSeg = new SegmentedControl(["TR", "EN"], S.IsTurkish ? 0 : 1) { Anchor = AnchorStyles.None };
@@ -535,7 +535,7 @@ public sealed class HistoryForm : Form
         for (var i = 0; i < 6; i++)
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.666666F));
 
-        string[] caps = [S.DashKpiDownload, S.DashKpiUpload, S.DashKpiPing, S.DashKpiJitter, S.DashKpiTests, S.Dash3KpiOutages];
+        string[] caps = [S.DashKpiDownload, S.DashKpiUpload, S.DashKpiPing, S.DashKpiJitter, S.DashKpiTests, S.DashKpiOutages];
         string[] units = ["Mbps", "Mbps", "ms", "ms", S.DashUnitTest, ""];
         for (var i = 0; i < 6; i++)
         {
@@ -588,7 +588,7 @@ public sealed class HistoryForm : Form
 
         _chartTitle = Theme.SectionTitle(S.DashChartSpeedTitle);
         _chartTitle.Anchor = AnchorStyles.Left;
-        _modeSegItems = [S.DashChartModeSpeed, S.DashChartModeLatency, S.V25BHeatMode]; // grafik başlığı da buna göre güncellenir
+        _modeSegItems = [S.DashChartModeSpeed, S.DashChartModeLatency, S.HeatMode]; // grafik başlığı da buna göre güncellenir
         _modeSeg = new SegmentedControl(_modeSegItems, _chartMode) { Anchor = AnchorStyles.Right, AccessibleName = S.DashChartModeAcc };
         _modeSeg.SelectedIndexChanged += (_, _) => { _chartMode = _modeSeg.SelectedIndex; Replot(); };
 
@@ -609,7 +609,7 @@ public sealed class HistoryForm : Form
         cell.Controls.Add(_plot);
 
         // Isı haritası ve ilk-test kartı grafikle aynı hücreyi paylaşır.
-        _heat = new SpeedHeatmapControl { Dock = DockStyle.Fill, Visible = false, AccessibleName = S.V25BHeatAcc, EmptyText = S.DashNoRangeData };
+        _heat = new SpeedHeatmapControl { Dock = DockStyle.Fill, Visible = false, AccessibleName = S.HeatAcc, EmptyText = S.DashNoRangeData };
         // The plot, the heatmap and the first-test card share one cell. Replot decides which one
         // is visible.
         cell.Controls.Add(_heat);
@@ -631,11 +631,11 @@ public sealed class HistoryForm : Form
         outer.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         outer.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
-        _viewSegItems = [S.Dash3TabTests, S.Dash3TabOutages, S.V2TabUsage, S.V251TabAlerts];
+        _viewSegItems = [S.DashTabTests, S.DashTabOutages, S.DashTabUsage, S.DashTabAlerts];
         _viewSeg = new SegmentedControl(_viewSegItems, _viewIdx)
         {
             Anchor = AnchorStyles.Left,
-            AccessibleName = S.Dash3ViewAcc,
+            AccessibleName = S.DashViewAcc,
             Margin = new Padding(0, 0, 0, Dp(4))
         };
         _viewSeg.SelectedIndexChanged += (_, _) => { _viewIdx = _viewSeg.SelectedIndex; UpdateViewVisibility(); };
@@ -741,16 +741,16 @@ public sealed class HistoryForm : Form
             MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            AccessibleName = S.Dash3GridAcc
+            AccessibleName = S.DashOutageGridAcc
         };
         Theme.StyleGrid(g);
         (string Header, string Prop, float Weight, string? Fmt)[] cols =
         [
-            (S.Dash3ColStart, "Baslangic", 1.5f, "g"),
-            (S.Dash3ColEnd, "Bitis", 1.5f, null),
-            (S.Dash3ColDuration, "Sure", 1f, null),
-            (S.Dash3ColKind, "Tur", 1.4f, null),
-            (S.Dash3ColNetwork, "Ag", 1.4f, null),
+            (S.DashOutageColStart, "Baslangic", 1.5f, "g"),
+            (S.DashOutageColEnd, "Bitis", 1.5f, null),
+            (S.DashOutageColDuration, "Sure", 1f, null),
+            (S.DashOutageColKind, "Tur", 1.4f, null),
+            (S.DashOutageColNetwork, "Ag", 1.4f, null),
         ];
         foreach (var (header, prop, weight, fmt) in cols)
         {
@@ -781,9 +781,9 @@ public sealed class HistoryForm : Form
     {
         Src = o,
         Baslangic = ToLocal(o.StartUtc),
-        Bitis = o.EndUtc.HasValue ? ToLocal(o.EndUtc.Value).ToString("g", CultureInfo.CurrentCulture) : S.Dash3Ongoing,
-        Sure = S.Dash3Dur(o.Duration(DateTime.UtcNow)),
-        Tur = o.Kind switch { OutageKind.Gateway => S.Dash3KindGateway, OutageKind.Dns => S.Dash3KindDns, _ => S.Dash3KindInternet },
+        Bitis = o.EndUtc.HasValue ? ToLocal(o.EndUtc.Value).ToString("g", CultureInfo.CurrentCulture) : S.DashOutageOngoing,
+        Sure = S.DashDuration(o.Duration(DateTime.UtcNow)),
+        Tur = o.Kind switch { OutageKind.Gateway => S.DashOutageKindGateway, OutageKind.Dns => S.DashOutageKindDns, _ => S.DashOutageKindInternet },
         Ag = o.NetworkName ?? "",
     };
 
@@ -824,7 +824,7 @@ public sealed class HistoryForm : Form
             AccessibleName = S.DashGridAcc
         };
         Theme.StyleGrid(g);
-        string[] cols = [S.DashColDate, S.DashColNetwork, S.DashColDownload, S.DashColUpload, S.DashColPing, S.DashColJitter, S.DashColLoss, S.DashColIsp, S.DashColServer, S.DashColLocation, S.DashColType, S.DashColStatus, S.V21UColBloat , S.V21UColDiag , S.V22ColBackend ];
+        string[] cols = [S.DashColDate, S.DashColNetwork, S.DashColDownload, S.DashColUpload, S.DashColPing, S.DashColJitter, S.DashColLoss, S.DashColIsp, S.DashColServer, S.DashColLocation, S.DashColType, S.DashColStatus, S.DashColBloat , S.DashColDiag , S.DashColBackend ];
         (string Prop, float Weight, string? Fmt, bool Right)[] spec =
         [
             ("Tarih", 1.5f, "g", false), ("Ag", 1.4f, null, false),
@@ -1010,7 +1010,7 @@ public sealed class HistoryForm : Form
         Tur = r.IsManual ? S.DashManual : S.DashAuto,
         Durum = r.IsSuccess ? S.DashRowOk : S.DashRowError,
         Bloat = r.IsSuccess && !string.IsNullOrWhiteSpace(r.BufferbloatGrade) ? r.BufferbloatGrade : "–",
-        Teshis = r.IsSuccess && r.Diagnosis != DiagnosisCode.None ? S.V21UDiagShort(r.Diagnosis) : "–",
+        Teshis = r.IsSuccess && r.Diagnosis != DiagnosisCode.None ? S.DiagShort(r.Diagnosis) : "–",
         Altyapi = string.IsNullOrWhiteSpace(r.Backend) ? "–" : r.Backend!,
     };
 
@@ -1039,7 +1039,7 @@ public sealed class HistoryForm : Form
         SetKpi(1, ok.Select(r => r.UploadMbps).ToList(), "F1", S.DashBelowThreshold(ok.Count(r => r.UploadMbps < ulT)));
         SetKpi(2, ok.Select(r => r.PingMs).ToList(), "F0");
         var grade = HealthLevels.MostFrequentGrade(ok.Select(r => r.BufferbloatGrade));
-        SetKpi(3, ok.Where(r => r.JitterMs.HasValue).Select(r => r.JitterMs!.Value).ToList(), "F1", grade is null ? null : S.V21UKpiBloat(grade));
+        SetKpi(3, ok.Where(r => r.JitterMs.HasValue).Select(r => r.JitterMs!.Value).ToList(), "F1", grade is null ? null : S.DashKpiBloat(grade));
 
         var unit = _kpi[4].Unit;
         var mark = _kpi[4].Minmax;
@@ -1056,7 +1056,7 @@ public sealed class HistoryForm : Form
         {
             outVal.Text = "–";
             outUnit.Text = "";
-            outMark.Text = S.Dash3NoOutageYet;
+            outMark.Text = S.DashNoOutageYet;
         }
         else
         {
@@ -1070,8 +1070,8 @@ public sealed class HistoryForm : Form
             var local = Toplam(_outData.Where(o => o.Kind == OutageKind.Gateway), now);
             // Kesinti sayısı da aynı kaynaktan.
             outVal.Text = _outData.Count.ToString(CultureInfo.CurrentCulture);
-            outUnit.Text = _outData.Count == 0 ? "" : "· " + S.Dash3DurShort(internet + local);
-            outMark.Text = S.Dash3Split(S.Dash3DurShort(internet), S.Dash3DurShort(local));
+            outUnit.Text = _outData.Count == 0 ? "" : "· " + S.DashDurationShort(internet + local);
+            outMark.Text = S.DashOutageSplit(S.DashDurationShort(internet), S.DashDurationShort(local));
         }
     }
 
@@ -1175,11 +1175,11 @@ public sealed class HistoryForm : Form
         {
             e.CellStyle!.ForeColor = HealthLevels.LevelColor(HealthLevels.GradeLevel(r.BufferbloatGrade));
             e.CellStyle.Font = Theme.BodyBold;
-            _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ToolTipText = S.V21UBloatTip(r.BufferbloatGrade!, r.DownloadLatencyMs, r.UploadLatencyMs);
+            _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ToolTipText = S.BloatTip(r.BufferbloatGrade!, r.DownloadLatencyMs, r.UploadLatencyMs);
         }
         else if (name == "Teshis" && r.IsSuccess && r.Diagnosis != DiagnosisCode.None)
         {
-            var tip = S.V21UDiagSentence(r.Diagnosis, r.DiagnosisDetail);
+            var tip = S.DiagSentence(r.Diagnosis, r.DiagnosisDetail);
             if (!string.IsNullOrWhiteSpace(r.DiagnosisDetail)) tip += "\n(" + r.DiagnosisDetail + ")";
             _grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ToolTipText = tip;
         }
@@ -1219,7 +1219,7 @@ public sealed class HistoryForm : Form
             _chartTitle.Text = S.DashChartSpeedTitle;
             // The card's button was disabled and relabeled by its own click; it is restored on
             // every redraw that shows the card.
-            _btnFirst.Enabled = true; _btnFirst.Text = S.V251EmptyButton;
+            _btnFirst.Enabled = true; _btnFirst.Text = S.DashEmptyButton;
             return;
         }
 
@@ -1228,7 +1228,7 @@ public sealed class HistoryForm : Form
         _plot.Visible = !heatMode;
         if (heatMode)
         {
-            _chartTitle.Text = S.V25BHeatTitle;
+            _chartTitle.Text = S.HeatTitle;
             // The heatmap gets the local-time converter and the culture's first weekday, so its
             // rows follow local days.
             _heat.SetData(HeatmapAggregator.Build(_data, ToLocal, CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek));
@@ -1301,7 +1301,7 @@ public sealed class HistoryForm : Form
             band.FillStyle.Color = Sp(Theme.Danger).WithAlpha(0.22);
             band.LineStyle.Width = 0;
             // Only the first band gets legend text, so the legend shows one outage entry.
-            if (!outageYazili) { band.LegendText = S.Dash3Legend; outageYazili = true; }
+            if (!outageYazili) { band.LegendText = S.DashOutageLegend; outageYazili = true; }
         }
         if (failedPoints.Count > 0)
         {
@@ -1356,8 +1356,8 @@ public sealed class HistoryForm : Form
     private void ApplyUsageTexts()
     {
         if (_usageGrid is null) return;
-        _usageGrid.AccessibleName = S.V2GridAcc;
-        string[] cols = [S.V2ColDate, S.V2ColNetwork, S.V2ColDown, S.V2ColUp, S.V2ColTotal];
+        _usageGrid.AccessibleName = S.DashUsageGridAcc;
+        string[] cols = [S.DashUsageColDate, S.DashUsageColNetwork, S.DashUsageColDown, S.DashUsageColUp, S.DashUsageColTotal];
         for (var i = 0; i < cols.Length && i < _usageGrid.Columns.Count; i++)
         {
             _usageGrid.Columns[i].HeaderText = cols[i];
@@ -1378,16 +1378,16 @@ public sealed class HistoryForm : Form
             MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            AccessibleName = S.V2GridAcc
+            AccessibleName = S.DashUsageGridAcc
         };
         Theme.StyleGrid(g);
         (string Header, string Prop, float Weight, string? Fmt, bool Right)[] cols =
         [
-            (S.V2ColDate, "Tarih", 1.2f, "d", false),
-            (S.V2ColNetwork, "Ag", 1.6f, null, false),
-            (S.V2ColDown, "Indirme", 1f, "F2", true),
-            (S.V2ColUp, "Yukleme", 1f, "F2", true),
-            (S.V2ColTotal, "Toplam", 1f, "F2", true),
+            (S.DashUsageColDate, "Tarih", 1.2f, "d", false),
+            (S.DashUsageColNetwork, "Ag", 1.6f, null, false),
+            (S.DashUsageColDown, "Indirme", 1f, "F2", true),
+            (S.DashUsageColUp, "Yukleme", 1f, "F2", true),
+            (S.DashUsageColTotal, "Toplam", 1f, "F2", true),
         ];
         foreach (var (header, prop, weight, fmt, right) in cols)
         {
@@ -1446,7 +1446,7 @@ public sealed class HistoryForm : Form
         };
         _firstTitle = new Label { Font = Theme.Subtitle, AutoSize = true, Anchor = AnchorStyles.None, Margin = new Padding(0, 0, 0, Dp(4)) };
         _firstBody = new Label { Font = Theme.Body, ForeColor = Theme.TextMuted, Tag = "muted", AutoSize = false, Size = new Size(Dp(330), Dp(44)), TextAlign = ContentAlignment.TopCenter, Anchor = AnchorStyles.None, Margin = new Padding(0, 0, 0, Dp(10)) };
-        _btnFirst = Theme.PrimaryButton(S.V251EmptyButton, "\uE768");
+        _btnFirst = Theme.PrimaryButton(S.DashEmptyButton, "\uE768");
         _btnFirst.Anchor = AnchorStyles.None;
         _btnFirst.Margin = new Padding(0);
         // The button stays disabled and relabeled until the next Replot or text refresh restores
@@ -1457,7 +1457,7 @@ public sealed class HistoryForm : Form
         col.Controls.Add(_firstBody, 0, 2);
         col.Controls.Add(_btnFirst, 0, 3);
         card.Controls.Add(col);
-        card.AccessibleName = S.V251EmptyTitle;
+        card.AccessibleName = S.DashEmptyTitle;
         wrap.Controls.Add(card, 0, 0);
         host.Controls.Add(wrap);
         return host;
@@ -1466,16 +1466,16 @@ public sealed class HistoryForm : Form
     private void ApplyEmptyAndAlertTexts()
     {
         if (_firstTitle is null) return;
-        _firstTitle.Text = S.V251EmptyTitle;
+        _firstTitle.Text = S.DashEmptyTitle;
         // The daily test limit is shown as at least 1.
-        _firstBody.Text = S.V251EmptyBody(Math.Max(1, (_store?.GetCopy() ?? _settings).MaxTestsPerDay));
-        _btnFirst.Text = S.V251EmptyButton;
+        _firstBody.Text = S.DashEmptyBody(Math.Max(1, (_store?.GetCopy() ?? _settings).MaxTestsPerDay));
+        _btnFirst.Text = S.DashEmptyButton;
         _btnFirst.Enabled = true;
-        _outEmpty.Text = S.V251NoOutages;
-        _alertEmpty.Text = S.V251NoAlerts;
-        _appsEmpty.Text = S.V251NoData;
-        _alertGrid.AccessibleName = S.V251AlertsGridAcc;
-        string[] cols = [S.V251ColTime, S.V251ColType, S.V251ColTitle, S.V251ColDetail];
+        _outEmpty.Text = S.DashNoOutages;
+        _alertEmpty.Text = S.DashNoAlerts;
+        _appsEmpty.Text = S.DashAppsNoData;
+        _alertGrid.AccessibleName = S.DashAlertGridAcc;
+        string[] cols = [S.DashAlertColTime, S.DashAlertColType, S.DashAlertColTitle, S.DashAlertColDetail];
         for (var i = 0; i < cols.Length && i < _alertGrid.Columns.Count; i++) _alertGrid.Columns[i].HeaderText = cols[i];
         _alertRows = _alertsAll.Select(ToAlertRow).ToList();
         // The alert grid is rebuilt only if it was already bound; otherwise the first time the tab
@@ -1498,7 +1498,7 @@ public sealed class HistoryForm : Form
     {
         Src = a,
         Zaman = ToLocal(a.Utc),
-        Tur = S.V251KindIcon(a.Kind) + "  " + S.V251KindLabel(a.Kind), // sütunda ikon + etiket
+        Tur = S.DashAlertKindIcon(a.Kind) + "  " + S.DashAlertKindLabel(a.Kind), // sütunda ikon + etiket
         Baslik = a.Title,
         Ayrinti = a.Body.Replace('\r', ' ').Replace('\n', ' ') // grid hücreleri satır kırmaz; tam gövde ToolTip'te
     };
@@ -1516,16 +1516,16 @@ public sealed class HistoryForm : Form
             MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            AccessibleName = S.V251AlertsGridAcc,
+            AccessibleName = S.DashAlertGridAcc,
             ShowCellToolTips = true
         };
         Theme.StyleGrid(g);
         (string Header, string Prop, float Weight, string? Fmt)[] cols =
         [
-            (S.V251ColTime, "Zaman", 1.3f, "g"),
-            (S.V251ColType, "Tur", 1.2f, null),
-            (S.V251ColTitle, "Baslik", 2f, null),
-            (S.V251ColDetail, "Ayrinti", 3.5f, null)
+            (S.DashAlertColTime, "Zaman", 1.3f, "g"),
+            (S.DashAlertColType, "Tur", 1.2f, null),
+            (S.DashAlertColTitle, "Baslik", 2f, null),
+            (S.DashAlertColDetail, "Ayrinti", 3.5f, null)
         ];
         foreach (var (header, prop, weight, fmt) in cols)
         {
@@ -1640,17 +1640,17 @@ public sealed class HistoryForm : Form
     private void ApplyAppsTexts()
     {
         if (_appsPanel is null && _appsTitle is null) return;
-        _appsTitle.Text = S.V24TopApps;
-        _appsNote.Text = S.V24TopAppsNote;
-        _appsGrid.AccessibleName = S.V24TopAppsAcc;
-        string[] cols = [S.V24ColApp, S.V24ColDown, S.V24ColUp, S.V24ColTotal, S.V24ColShare];
+        _appsTitle.Text = S.DashTopApps;
+        _appsNote.Text = S.DashTopAppsNote;
+        _appsGrid.AccessibleName = S.DashTopAppsAcc;
+        string[] cols = [S.DashAppsColApp, S.DashAppsColDown, S.DashAppsColUp, S.DashAppsColTotal, S.DashAppsColShare];
         for (var i = 0; i < cols.Length; i++) _appsGrid.Columns[i].HeaderText = cols[i];
         var idx = Math.Max(0, _appsRange.SelectedIndex);
         // Refilling the items fires SelectedIndexChanged. _appsReady stays false meanwhile so that
         // does not start a reload.
         _appsReady = false;
         _appsRange.Items.Clear();
-        _appsRange.Items.AddRange([S.V24RangeToday, S.V24Range7, S.V24Range30]);
+        _appsRange.Items.AddRange([S.DashAppsRangeToday, S.DashAppsRange7, S.DashAppsRange30]);
         _appsRange.SelectedIndex = idx;
         _appsReady = true;
 
@@ -1666,14 +1666,14 @@ public sealed class HistoryForm : Form
         // enum's order.
         var seq = ++_appsSeq; var range = (AppUsageRange)Math.Max(0, _appsRange.SelectedIndex);
         _appsGrid.Rows.Clear();
-        _appsNote.Text = S.V24AppsLoading;
+        _appsNote.Text = S.DashAppsLoading;
         List<AppUsageRow> rows;
         try { rows = (await _appUsage.GetAsync(range)).ToList(); } catch { rows = new(); }
         // A newer call may have bumped _appsSeq during the await, or the form may have closed.
         // Dropping the result here keeps a slow earlier range from overwriting a later one.
         if (seq != _appsSeq || IsDisposed) return;
         _appsRows = rows;
-        _appsNote.Text = rows.Count == 0 ? S.V24AppsNone : S.V24TopAppsNote;
+        _appsNote.Text = rows.Count == 0 ? S.DashAppsNone : S.DashTopAppsNote;
         _appsEmpty.Visible = EmptyStates.ShowEmptyMessage(rows.Count);
         _appsGrid.Visible = !_appsEmpty.Visible;
         _appsGrid.Rows.Clear();
@@ -1682,8 +1682,8 @@ public sealed class HistoryForm : Form
         // 0.1.
         var total = rows.Sum(r => r.Total);
         foreach (var r in rows.Take(10))
-            _appsGrid.Rows.Add(r.Name.Length == 0 ? S.V24SystemOther : r.Name,
-                S.V24Size(r.BytesIn), S.V24Size(r.BytesOut), S.V24Size(r.Total),
+            _appsGrid.Rows.Add(r.Name.Length == 0 ? S.DashAppsSystemOther : r.Name,
+                S.DashByteSize(r.BytesIn), S.DashByteSize(r.BytesOut), S.DashByteSize(r.Total),
                 total > 0 ? (double)r.Total / total : 0d);
         _appsNote.Left = _appsRange.Right + Dp(12);
     }
@@ -1728,7 +1728,7 @@ public sealed class HistoryForm : Form
         // The quota is read from a fresh copy, so a change made in settings shows on the next
         // bind.
         var contracted = (_store?.GetCopy() ?? _settings).MonthlyDataQuotaGB; // anlik kopya
-        _usageSummary.Text = S.V2MonthSummary(_monthUsedGB, contracted);
+        _usageSummary.Text = S.DashMonthSummary(_monthUsedGB, contracted);
         // Kolon minimumlari baslik + icerik genisligine gore.
         var pad = Dp(34); var cap = Dp(280);
         var lim = Math.Min(_usageGrid.Rows.Count, 200);
@@ -1747,7 +1747,7 @@ public sealed class HistoryForm : Form
     // Günlük indirme/yükleme tüketimi yan yana çubuklar olarak çizilir.
     private void ReplotUsage(ScottPlot.Plot plot)
     {
-        _chartTitle.Text = S.V2ChartTitle;
+        _chartTitle.Text = S.DashUsageChartTitle;
         plot.YLabel("GB");
         var daily = _usageData
             .GroupBy(u => u.Date)
@@ -1756,7 +1756,7 @@ public sealed class HistoryForm : Form
             .ToList();
         if (daily.Count == 0)
         {
-            var ann = plot.Add.Annotation(S.V2NoUsage, ScottPlot.Alignment.MiddleCenter);
+            var ann = plot.Add.Annotation(S.DashNoUsage, ScottPlot.Alignment.MiddleCenter);
             ann.LabelFontColor = Sp(Theme.TextMuted);
             ann.LabelBackgroundColor = ScottPlot.Colors.Transparent;
             ann.LabelBorderColor = ScottPlot.Colors.Transparent;
@@ -1847,7 +1847,7 @@ public sealed class HistoryForm : Form
         for (var i = 0; i < 6; i++)
         {
             var m = new DateTime(now.Year, now.Month, 1).AddMonths(-i);
-            var item = new ToolStripMenuItem(S.Dash3Month(m)) { Checked = m == pick };
+            var item = new ToolStripMenuItem(S.DashReportMonth(m)) { Checked = m == pick };
             item.Click += async (_, _) => await CreateReportAsync(m.Year, m.Month);
             menu.Items.Add(item);
         }
@@ -1863,7 +1863,7 @@ public sealed class HistoryForm : Form
         // settings instead.
         if ((_store?.GetCopy() ?? _settings).ContractedDownloadMbps <= 0) // anlik kopya
         {
-            if (MessageBox.Show(this, S.Dash3NoContract, S.Dash3Report, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+            if (MessageBox.Show(this, S.DashReportNoContract, S.DashReport, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 SettingsRequested?.Invoke(this, EventArgs.Empty);
             return;
         }
@@ -1871,10 +1871,10 @@ public sealed class HistoryForm : Form
         {
             using var dlg = new SaveFileDialog
             {
-                Title = S.Dash3SaveTitle,
-                Filter = S.Dash3SaveFilter,
+                Title = S.DashReportSaveTitle,
+                Filter = S.DashReportSaveFilter,
                 DefaultExt = "pdf",
-                FileName = S.Dash3FileName(year, month),
+                FileName = S.DashReportFileName(year, month),
                 OverwritePrompt = true
             };
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
@@ -1890,21 +1890,21 @@ public sealed class HistoryForm : Form
             // Rapor PDF olarak yazılamadıysa bilgi verilir.
             if (!string.Equals(Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase))
             {
-                MessageBox.Show(this, S.SecReportNotPdf, S.Dash3Report, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(this, S.SecReportNotPdf, S.DashReport, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (MessageBox.Show(this, S.Dash3OpenQ, S.Dash3Report, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            if (MessageBox.Show(this, S.DashReportOpenQ, S.DashReport, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (InvalidOperationException inv)
         {
             // An InvalidOperationException carries a message meant for the user and is shown as
             // information. Any other exception is reported as a failure.
-            MessageBox.Show(this, inv.Message, S.Dash3Report, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, inv.Message, S.DashReport, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, S.Dash3Failed(ex.Message), S.DashErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, S.DashReportFailed(ex.Message), S.DashErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -1923,10 +1923,10 @@ public sealed class HistoryForm : Form
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             // The export reads _view, so the CSV follows the grid's current search, status filter
             // and sort.
-            var csv = CsvExporter.BuildCsv(S.DashCsvHeader + ";" + S.V21UCsvExtraHeader + ";" + S.V22CsvBackend, _view.Select(r =>
+            var csv = CsvExporter.BuildCsv(S.DashCsvHeader + ";" + S.DashCsvExtraHeader + ";" + S.DashCsvBackend, _view.Select(r =>
             {
                 return new CsvRow(r.Tarih, r.Src.NetworkName, r.Src.ConnectionType, r.Src.AdapterName, r.Indirme, r.Yukleme, r.Ping, r.Jitter, r.Kayip, r.Iss, r.Sunucu, r.Konum, r.Tur, r.Durum,
-                    r.Src.IsSuccess ? "" : ErrText(r.Src), r.Src.IsSuccess ? (r.Src.BufferbloatGrade ?? "") : "", r.Src.IsSuccess ? S.V21UDiagShort(r.Src.Diagnosis) : "", r.Src.Backend ?? "");
+                    r.Src.IsSuccess ? "" : ErrText(r.Src), r.Src.IsSuccess ? (r.Src.BufferbloatGrade ?? "") : "", r.Src.IsSuccess ? S.DiagShort(r.Src.Diagnosis) : "", r.Src.Backend ?? "");
             }), (_store?.GetCopy() ?? _settings).ExcludeNetworkNamesFromExports); // disari aktarimda anlik kopya
             // The encoding writes a UTF-8 byte order mark at the start of the file.
             await File.WriteAllTextAsync(dlg.FileName, csv, new UTF8Encoding(true));

@@ -607,7 +607,7 @@ public sealed class LiveTestForm : Form
 
     // Badge de bufferbloat + latência em carga + sentença de diagnóstico do LibreTest.
     // Badge: null quando não há nota de bufferbloat (resultado NDT7-only).
-    private string? BadgeTip => _grade != null ? S.V21UBloatTip(_grade, _dlLatMs, _ulLatMs) : null;
+    private string? BadgeTip => _grade != null ? S.BloatTip(_grade, _dlLatMs, _ulLatMs) : null;
 
     private string? DiagTip
     {
@@ -616,7 +616,7 @@ public sealed class LiveTestForm : Form
             if (_diag == DiagnosisCode.None) return null;
             // When detail text is present, it is appended on its own line in parentheses, after
             // the localized sentence.
-            string s = S.V21UDiagSentence(_diag, _diagDetail);
+            string s = S.DiagSentence(_diag, _diagDetail);
             // O campo diagnostics é rede e vem inteiro aqui; normalizado só pelo controle de
             // caracteres. A sentença acima é tradução local pronta.
             return string.IsNullOrWhiteSpace(_diagDetail) ? s : s + "\n(" + _diagDetail + ")";
@@ -651,26 +651,26 @@ public sealed class LiveTestForm : Form
             using (var edge = new Pen(Color.FromArgb(150, c), 1))
             { g.FillPath(tint, pill); g.DrawPath(edge, pill); }
             DrawText(g, _grade, _fPhase, c, BadgeRect, StringAlignment.Center);
-            DrawText(g, S.V21UBloatLabel, _fLabel, Theme.Text, new RectangleF(BadgeRect.Right + 8, BadgeRect.Y, 100, BadgeRect.Height), StringAlignment.Near);
+            DrawText(g, S.LiveBloatLabel, _fLabel, Theme.Text, new RectangleF(BadgeRect.Right + 8, BadgeRect.Y, 100, BadgeRect.Height), StringAlignment.Near);
             // Shows the worse of download and upload loaded latency, or whichever one exists. For
             // example, 45 and 120 give 120.
             double? worstLoaded = _dlLatMs is { } dlLat
                 ? (_ulLatMs is { } ulLat ? Math.Max(dlLat, ulLat) : dlLat)
                 : _ulLatMs;
             if (worstLoaded is { } loaded)
-                DrawText(g, S.V21ULoadedLat(loaded), _fLabel, Theme.TextMuted, new RectangleF(206, BadgeRect.Y, 150, BadgeRect.Height), StringAlignment.Far);
+                DrawText(g, S.LiveLoadedLat(loaded), _fLabel, Theme.TextMuted, new RectangleF(206, BadgeRect.Y, 150, BadgeRect.Height), StringAlignment.Far);
         }
         else if (!_done && _loadedLatMs is { } live && (_phase == SpeedTestPhase.Download || _phase == SpeedTestPhase.Upload))
         {
             using (var dot = new SolidBrush(Theme.Ping))
                 g.FillEllipse(dot, 26, BadgeRect.Y + 7, 7, 7);
-            DrawText(g, S.V21ULoadedLat(live), _fLabel, Theme.TextMuted, new RectangleF(38, BadgeRect.Y, 318, BadgeRect.Height), StringAlignment.Near);
+            DrawText(g, S.LiveLoadedLat(live), _fLabel, Theme.TextMuted, new RectangleF(38, BadgeRect.Y, 318, BadgeRect.Height), StringAlignment.Near);
         }
         if (_done && _diag != DiagnosisCode.None)
         {
             using (var dot = new SolidBrush(Theme.Warning))
                 g.FillEllipse(dot, 26, DiagRect.Y + 6, 7, 7);
-            DrawText(g, S.V21UDiagSentence(_diag, _diagDetail), _fSmall, Theme.TextMuted, new RectangleF(38, DiagRect.Y, DiagRect.Width - 14, DiagRect.Height), StringAlignment.Near);
+            DrawText(g, S.DiagSentence(_diag, _diagDetail), _fSmall, Theme.TextMuted, new RectangleF(38, DiagRect.Y, DiagRect.Width - 14, DiagRect.Height), StringAlignment.Near);
         }
     }
 

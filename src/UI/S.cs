@@ -67,38 +67,38 @@ public static class S
     public static string T(string tr, string en) => IsTurkish ? tr : en;
 
     // ---- Dashboard header ----------------------------------------------------------
-    public static string Dash2Settings => T("Ayarlar", "Settings");
-    public static string Dash2SettingsAcc => T("Ayarlar penceresini aç", "Open settings");
-    public static string Dash2ToLight => T("Açık temaya geç", "Switch to light theme");
-    public static string Dash2ToDark => T("Koyu temaya geç", "Switch to dark theme");
+    public static string DashSettings => T("Ayarlar", "Settings");
+    public static string DashSettingsAcc => T("Ayarlar penceresini aç", "Open settings");
+    public static string DashToLight => T("Açık temaya geç", "Switch to light theme");
+    public static string DashToDark => T("Koyu temaya geç", "Switch to dark theme");
 
-    public static string Dash2LangAcc => T("Dil seçimi", "Language");
+    public static string DashLangAcc => T("Dil seçimi", "Language");
 
     // ---- Outage timeline: KPI card + row -------------------------------------------
-    public static string Dash3KpiOutages => T("Kesintiler", "Outages");
-    public static string Dash3NoOutageYet => T("henüz kayıt yok", "no records yet");
+    public static string DashKpiOutages => T("Kesintiler", "Outages");
+    public static string DashNoOutageYet => T("henüz kayıt yok", "no records yet");
     /// <summary>
     /// iss and local are inserted as given; only the labels around them are translated.
     /// </summary>
-    public static string Dash3Split(string iss, string local) =>
+    public static string DashOutageSplit(string iss, string local) =>
         T($"ISS {iss} · Yerel {local}", $"ISP {iss} · Local {local}");
-    public static string Dash3Legend => T("Kesinti", "Outage");
-    public static string Dash3TabTests => T("Testler", "Tests");
-    public static string Dash3TabOutages => T("Kesintiler", "Outages");
-    public static string Dash3ViewAcc => T("Tablo görünümü", "Table view");
-    public static string Dash3GridAcc => T("Kesinti tablosu", "Outage table");
-    public static string Dash3ColStart => T("Başlangıç", "Start");
-    public static string Dash3ColEnd => T("Bitiş", "End");
-    public static string Dash3ColDuration => T("Süre", "Duration");
-    public static string Dash3ColKind => T("Tür", "Type");
-    public static string Dash3ColNetwork => T("Ağ", "Network");
-    public static string Dash3Ongoing => T("sürüyor", "ongoing");
-    public static string Dash3KindGateway => T("Yerel ağ / modem", "Local network / modem");
-    public static string Dash3KindInternet => T("İnternet (ISS)", "Internet (ISP)");
+    public static string DashOutageLegend => T("Kesinti", "Outage");
+    public static string DashTabTests => T("Testler", "Tests");
+    public static string DashTabOutages => T("Kesintiler", "Outages");
+    public static string DashViewAcc => T("Tablo görünümü", "Table view");
+    public static string DashOutageGridAcc => T("Kesinti tablosu", "Outage table");
+    public static string DashOutageColStart => T("Başlangıç", "Start");
+    public static string DashOutageColEnd => T("Bitiş", "End");
+    public static string DashOutageColDuration => T("Süre", "Duration");
+    public static string DashOutageColKind => T("Tür", "Type");
+    public static string DashOutageColNetwork => T("Ağ", "Network");
+    public static string DashOutageOngoing => T("sürüyor", "ongoing");
+    public static string DashOutageKindGateway => T("Yerel ağ / modem", "Local network / modem");
+    public static string DashOutageKindInternet => T("İnternet (ISS)", "Internet (ISP)");
     /// <summary>
     /// The same in both languages, so T is not called; it is still a getter like the rest.
     /// </summary>
-    public static string Dash3KindDns => "DNS";
+    public static string DashOutageKindDns => "DNS";
 
     /// <summary>
     /// Rounds to whole seconds with Math.Round's default halves-to-even rule, so 2.5 s becomes "2
@@ -106,7 +106,7 @@ public static class S
     /// zero second unit is left out: 3725 s gives "1 h 2 m" with the 5 s dropped, 7200 s gives "2
     /// h", 90 s gives "1 m 30 s", 0.4 s gives "0 s".
     /// </summary>
-    public static string Dash3Dur(TimeSpan d)
+    public static string DashDuration(TimeSpan d)
     {
         long t = (long)Math.Round(Math.Max(0, d.TotalSeconds));
         long h = t / 3600, m = (t % 3600) / 60, s = t % 60;
@@ -117,53 +117,53 @@ public static class S
     }
 
     /// <summary>
-    /// Below one minute this defers to Dash3Dur, so 43 s shows "43 s" and 59.6 s rounds up to "1
+    /// Below one minute this defers to DashDuration, so 43 s shows "43 s" and 59.6 s rounds up to "1
     /// m". Negative spans also take that branch and print "0 s". From one minute on, seconds are
     /// dropped by rounding to whole minutes, with halves going to even: 125 s gives "2 m", 150 s
     /// (2.5 min) also gives "2 m", and 3725 s (62.08 min) gives "1 h 2 m".
     /// </summary>
-    public static string Dash3DurShort(TimeSpan d)
+    public static string DashDurationShort(TimeSpan d)
     {
-        if (d.TotalSeconds < 60) return Dash3Dur(d); // <1 dk: "43 sn"
+        if (d.TotalSeconds < 60) return DashDuration(d); // <1 dk: "43 sn"
         long total = (long)Math.Round(d.TotalMinutes);
         long h = total / 60;
         // Reached only when the rounded minutes are under 60. 3569 s (59.48 min) prints "59 m",
         // while 3570 s is exactly 59.5 min, rounds to even 60 and goes to the hour form as "1 h".
         if (h <= 0) return $"{total} {T("dk", "m")}";
-        return Dash3Dur(TimeSpan.FromMinutes(h * 60 + total % 60));
+        return DashDuration(TimeSpan.FromMinutes(h * 60 + total % 60));
     }
 
     // ---- ISS report ----------------------------------------------------------------
-    public static string Dash3Report => T("Rapor", "Report");
-    public static string Dash3ReportAcc => T("Aylık ISS raporu oluştur", "Create monthly ISP report");
+    public static string DashReport => T("Rapor", "Report");
+    public static string DashReportAcc => T("Aylık ISS raporu oluştur", "Create monthly ISP report");
     /// <summary>
     /// Formatted with CurrentCulture, not the language chosen through SetLanguage, so the month
     /// name follows regional settings. It is not passed through Cap, so a culture with lowercase
     /// month names shows it lowercase here.
     /// </summary>
-    public static string Dash3Month(DateTime m) => m.ToString("MMMM yyyy", CultureInfo.CurrentCulture);
-    public static string Dash3SaveTitle => T("Raporu kaydet", "Save report");
+    public static string DashReportMonth(DateTime m) => m.ToString("MMMM yyyy", CultureInfo.CurrentCulture);
+    public static string DashReportSaveTitle => T("Raporu kaydet", "Save report");
     /// <summary>
     /// Windows Forms filter syntax is pairs of "description|pattern". Only the description half is
     /// translated. The pattern must stay "*.pdf" in both languages, and no description may contain
     /// '|'.
     /// </summary>
-    public static string Dash3SaveFilter => T("PDF dosyası (*.pdf)|*.pdf", "PDF file (*.pdf)|*.pdf");
+    public static string DashReportSaveFilter => T("PDF dosyası (*.pdf)|*.pdf", "PDF file (*.pdf)|*.pdf");
     /// <summary>
     /// {m:00} pads the month to two digits, so 3 becomes "03" and saved reports sort by month
     /// within a year. The name differs by language, but the extension stays .pdf to match
-    /// Dash3SaveFilter.
+    /// DashReportSaveFilter.
     /// </summary>
-    public static string Dash3FileName(int y, int m) =>
+    public static string DashReportFileName(int y, int m) =>
         T($"ISS_Raporu_{y}-{m:00}.pdf", $"ISP_Report_{y}-{m:00}.pdf");
-    public static string Dash3OpenQ => T("Rapor oluşturuldu. Raporu açmak ister misiniz?",
+    public static string DashReportOpenQ => T("Rapor oluşturuldu. Raporu açmak ister misiniz?",
                                          "Report created. Open it now?");
-    public static string Dash3NoContract => T("Rapor için sözleşme hızı (indirme/yükleme) tanımlı değil. Ayarlar açılsın mı?",
+    public static string DashReportNoContract => T("Rapor için sözleşme hızı (indirme/yükleme) tanımlı değil. Ayarlar açılsın mı?",
                                               "The contracted speed (download/upload) is not set. Open Settings?");
     /// <summary>
     /// msg is placed inside both branches, so it is added unchanged whichever language is active.
     /// </summary>
-    public static string Dash3Failed(string msg) =>
+    public static string DashReportFailed(string msg) =>
         T("Rapor oluşturulamadı: " + msg, "Could not create the report: " + msg);
 
     // ---- Hız testi çalıştırma / zamanlayıcı ------------------------------------------
@@ -321,9 +321,9 @@ public static class S
     };
 
     /// <summary>
-    /// Unlike Dash3Dur, the second unit is always printed, even when it is zero, and minutes read
+    /// Unlike DashDuration, the second unit is always printed, even when it is zero, and minutes read
     /// "min". So 3600 s gives "1 h 0 min", 61 s gives "1 min 1 s" and 3725 s gives "1 h 2 min".
-    /// Negative spans are clamped to "0 s", and rounding goes halves-to-even as in Dash3Dur.
+    /// Negative spans are clamped to "0 s", and rounding goes halves-to-even as in DashDuration.
     /// </summary>
     public static string OutDuration(TimeSpan d)
     {
@@ -345,21 +345,21 @@ public static class S
     public static string OutDanglingDetails => "uygulama kapanırken açık kaldı";
 
     // ---- Ayarlar — Kesinti izleme bölümü -------------------------------------------
-    public static string Set5Outage => T("Kesinti izleme", "Outage monitoring");
-    public static string Set5OutageDesc => T("Testler arasında bağlantıyı hafifçe denetler ve kesintileri kaydeder.",
+    public static string SetOutage => T("Kesinti izleme", "Outage monitoring");
+    public static string SetOutageDesc => T("Testler arasında bağlantıyı hafifçe denetler ve kesintileri kaydeder.",
                                              "Lightly checks connectivity between tests and logs outages.");
-    public static string Set5CheckEvery => T("Kontrol aralığı", "Check interval");
+    public static string SetCheckEvery => T("Kontrol aralığı", "Check interval");
     /// <summary>
     /// The 15–300 range is fixed text and does not read any limit.
     /// </summary>
-    public static string Set5CheckEveryDesc => T("Bağlantı kontrolleri arasındaki süre (15–300 sn).",
+    public static string SetCheckEveryDesc => T("Bağlantı kontrolleri arasındaki süre (15–300 sn).",
                                                  "Time between connectivity checks (15–300 s).");
-    public static string Set5UnitSec => T("sn", "sec");
-    public static string Set5ContractDl => T("Taahhüt edilen indirme", "Contracted download");
-    public static string Set5ContractDlDesc => T("0 = tanımsız.", "0 = not set.");
-    public static string Set5ContractUl => T("Taahhüt edilen yükleme", "Contracted upload");
-    public static string Set5ContractUlDesc => T("0 = tanımsız.", "0 = not set.");
-    public static string Set5ContractHint => T("ISS taahhüt raporu için", "For the ISP commitment report");
+    public static string SetUnitSec => T("sn", "sec");
+    public static string SetContractDl => T("Taahhüt edilen indirme", "Contracted download");
+    public static string SetContractDlDesc => T("0 = tanımsız.", "0 = not set.");
+    public static string SetContractUl => T("Taahhüt edilen yükleme", "Contracted upload");
+    public static string SetContractUlDesc => T("0 = tanımsız.", "0 = not set.");
+    public static string SetContractHint => T("ISS taahhüt raporu için", "For the ISP commitment report");
 
     // ---- Canlı hız testi penceresi -------------------------------------------------
     public static string LiveConnecting => T("Bağlanıyor…", "Connecting…");
@@ -757,35 +757,35 @@ public static class S
     public static string TbChannel(int ch) => T($"Kanal {ch}", $"Channel {ch}");
 
     // ---- Sessiz saatler ------------------------------------------------------------
-    public static string V21TestWindow => T("Sessiz saatler (yalnızca izinli aralıkta test)",
+    public static string SetTestWindow => T("Sessiz saatler (yalnızca izinli aralıkta test)",
                                             "Quiet hours (test only inside allowed window)");
-    public static string V21TestWindowDesc => T("Zamanlanmış testler yalnızca seçilen saat aralığında yapılır; manuel test etkilenmez.",
+    public static string SetTestWindowDesc => T("Zamanlanmış testler yalnızca seçilen saat aralığında yapılır; manuel test etkilenmez.",
                                                 "Scheduled tests run only inside the chosen time window; manual tests are not affected.");
-    public static string V21WindowStart => T("İzinli aralık başlangıcı", "Allowed window start");
-    public static string V21WindowStartDesc => T("Gece yarısını aşan aralıklar desteklenir (ör. 22:00–07:00).",
+    public static string SetWindowStart => T("İzinli aralık başlangıcı", "Allowed window start");
+    public static string SetWindowStartDesc => T("Gece yarısını aşan aralıklar desteklenir (ör. 22:00–07:00).",
                                                  "Windows that cross midnight are supported (e.g. 22:00–07:00).");
-    public static string V21WindowEnd => T("İzinli aralık bitişi", "Allowed window end");
-    public static string V21WindowEndDesc => T("Bu saatten itibaren zamanlanmış test yapılmaz.",
+    public static string SetWindowEnd => T("İzinli aralık bitişi", "Allowed window end");
+    public static string SetWindowEndDesc => T("Bu saatten itibaren zamanlanmış test yapılmaz.",
                                                "Scheduled tests stop at this time.");
-    public static string V21ShowPing => T("Görev çubuğunda ping göster", "Show ping in taskbar");
-    public static string V21ShowPingDesc => T("Canlı ↓/↑ göstergesinin yanında anlık gecikmeyi (ms) gösterir.",
+    public static string SetShowPing => T("Görev çubuğunda ping göster", "Show ping in taskbar");
+    public static string SetShowPingDesc => T("Canlı ↓/↑ göstergesinin yanında anlık gecikmeyi (ms) gösterir.",
                                               "Shows the current latency (ms) next to the live ↓/↑ display.");
-    public static string V21WindowSame => T("İzinli aralığın başlangıcı ile bitişi aynı olamaz.",
+    public static string SetWindowSame => T("İzinli aralığın başlangıcı ile bitişi aynı olamaz.",
                                             "Window start and end cannot be the same.");
 
     // ---- Zamanlayıcı nedenleri -----------------------------------------------------
-    public static string V21SkipOutsideWindow => T("İzinli saatlerin dışında – test ertelendi", "Outside allowed hours – test postponed");
+    public static string SchedSkipOutsideWindow => T("İzinli saatlerin dışında – test ertelendi", "Outside allowed hours – test postponed");
 
     // ---- Uyarıların 'muhtemel neden' satırı ----------------------------------------
-    public static string V21DiagWifi(int signalPct) =>
+    public static string DiagCauseWifi(int signalPct) =>
         T($"Muhtemel neden: Wi-Fi bağlantısı zayıf (sinyal %{signalPct})", $"Likely cause: weak Wi-Fi link (signal {signalPct}%)");
-    public static string V21DiagLocal => T("Muhtemel neden: modem/yönlendirici veya yerel ağ",
+    public static string DiagCauseLocal => T("Muhtemel neden: modem/yönlendirici veya yerel ağ",
                                            "Likely cause: router or local network");
-    public static string V21DiagConcurrent => T("Muhtemel neden: test sırasında başka bir uygulama ağı kullanıyordu",
+    public static string DiagCauseConcurrent => T("Muhtemel neden: test sırasında başka bir uygulama ağı kullanıyordu",
                                                 "Likely cause: other traffic was using the connection");
-    public static string V21DiagIsp => T("Muhtemel neden: internet servis sağlayıcısı (yerel ağ sağlıklı görünüyor)",
+    public static string DiagCauseIsp => T("Muhtemel neden: internet servis sağlayıcısı (yerel ağ sağlıklı görünüyor)",
                                          "Likely cause: your ISP (local network looks healthy)");
-    public static string V21DiagUnknown => T("Neden belirlenemedi", "Cause could not be determined");
+    public static string DiagCauseUnknown => T("Neden belirlenemedi", "Cause could not be determined");
 
     /// <summary>
     /// For WifiLink the detail is scanned for the first "signal=&lt;digits&gt;%". For example,
@@ -793,38 +793,38 @@ public static class S
     /// a number too large for int falls back to the sentence without a figure. Codes not listed
     /// give empty text rather than an exception.
     /// </summary>
-    public static string V21DiagSentence(DiagnosisCode code, string detail) => code switch
+    public static string DiagCauseSentence(DiagnosisCode code, string detail) => code switch
     {
         DiagnosisCode.WifiLink => detail is not null
                                   && Regex.Match(detail, @"signal=(\d+)%") is { Success: true } m
                                   && int.TryParse(m.Groups[1].Value, out int pct)
-            ? V21DiagWifi(pct)
+            ? DiagCauseWifi(pct)
             : T("Muhtemel neden: Wi-Fi bağlantısı zayıf", "Likely cause: weak Wi-Fi link"),
-        DiagnosisCode.LocalNetwork => V21DiagLocal,
-        DiagnosisCode.ConcurrentTraffic => V21DiagConcurrent,
-        DiagnosisCode.Isp => V21DiagIsp,
-        DiagnosisCode.Unknown => V21DiagUnknown,
+        DiagnosisCode.LocalNetwork => DiagCauseLocal,
+        DiagnosisCode.ConcurrentTraffic => DiagCauseConcurrent,
+        DiagnosisCode.Isp => DiagCauseIsp,
+        DiagnosisCode.Unknown => DiagCauseUnknown,
         _ => "",
     };
 
     // ---- Bufferbloat notu -----------------------------------------------------------
-    public static string V21Bufferbloat(string grade) => T("Bufferbloat: " + grade, "Bufferbloat: " + grade);
+    public static string ToastBufferbloat(string grade) => T("Bufferbloat: " + grade, "Bufferbloat: " + grade);
 
-    public static string V21UMenuShowPing => T("Görev çubuğunda ping göster", "Show ping in taskbar");
+    public static string TbMenuShowPing => T("Görev çubuğunda ping göster", "Show ping in taskbar");
 
-    public static string V21UPopupPing(string ping, string gateway) =>
+    public static string TbPopupPing(string ping, string gateway) =>
         T("Ping: " + ping + " · Modem: " + gateway, "Ping: " + ping + " · Modem: " + gateway);
 
-    public static string V21UBloatLabel => T("Bufferbloat", "Bufferbloat");
+    public static string LiveBloatLabel => T("Bufferbloat", "Bufferbloat");
 
-    public static string V21ULoadedLat(double ms) => T($"Yükte: {ms:F0} ms", $"Under load: {ms:F0} ms");
+    public static string LiveLoadedLat(double ms) => T($"Yükte: {ms:F0} ms", $"Under load: {ms:F0} ms");
 
     /// <summary>
     /// The second line appears only when at least one of dl and ul has a value, and a missing one
     /// prints "–". With dl = 120.4 and ul = null the tail reads "While downloading: 120 ms  ·
     /// While uploading: –". Values are rounded to whole milliseconds.
     /// </summary>
-    public static string V21UBloatTip(string grade, double? dl, double? ul)
+    public static string BloatTip(string grade, double? dl, double? ul)
     {
         string extra = dl is null && ul is null
             ? ""
@@ -834,21 +834,21 @@ public static class S
                  "Bufferbloat grade: " + grade + "\nLatency under load: how much does ping rise while the line is busy? A+ is best, F is worst; a low grade means calls and games may lag during downloads/uploads." + extra);
     }
 
-    public static string V21UKpiBloat(string grade) => T("Bufferbloat " + grade, "Bufferbloat " + grade);
+    public static string DashKpiBloat(string grade) => T("Bufferbloat " + grade, "Bufferbloat " + grade);
 
-    public static string V21UColBloat => T("Bufferbloat", "Bufferbloat");
+    public static string DashColBloat => T("Bufferbloat", "Bufferbloat");
 
-    public static string V21UColDiag => T("Teşhis", "Diagnosis");
+    public static string DashColDiag => T("Teşhis", "Diagnosis");
 
     /// <summary>
     /// Two more ';'-separated column names; the same rule about ';' inside a translation applies.
     /// </summary>
-    public static string V21UCsvExtraHeader => string.Join(';', V21UColBloat, V21UColDiag);
+    public static string DashCsvExtraHeader => string.Join(';', DashColBloat, DashColDiag);
 
     /// <summary>
     /// Codes not listed give empty text instead of throwing.
     /// </summary>
-    public static string V21UDiagShort(DiagnosisCode c) => c switch
+    public static string DiagShort(DiagnosisCode c) => c switch
     {
         DiagnosisCode.WifiLink => T("Wi-Fi bağlantısı", "Wi-Fi link"),
         DiagnosisCode.LocalNetwork => T("Yerel ağ / modem", "Local network"),
@@ -865,7 +865,7 @@ public static class S
     /// languages. Without a match the sentence is shown without a figure. Isp and Unknown never
     /// read the detail, and codes not listed give empty text.
     /// </summary>
-    public static string V21UDiagSentence(DiagnosisCode c, string detail) => c switch
+    public static string DiagSentence(DiagnosisCode c, string detail) => c switch
     {
         DiagnosisCode.WifiLink => DetailNumber(detail, "link", "Mbps") is string ld
             ? T("Wi-Fi bağlantı hızı düşük (" + ld + " Mbps)", "Low Wi-Fi link rate (" + ld + " Mbps)")
@@ -899,84 +899,84 @@ public static class S
     }
 
     // ---- Çevrimdışı / test altyapısı -----------------------------------------------
-    public static string V22Offline => T("İnternet bağlantısına ulaşılamadı.", "Could not reach the internet.");
+    public static string RunOffline => T("İnternet bağlantısına ulaşılamadı.", "Could not reach the internet.");
 
-    public static string V22SecBackend => T("Test altyapısı", "Test backend");
+    public static string SetSecBackend => T("Test altyapısı", "Test backend");
 
-    public static string V22BackendLabel => T("Hız testi altyapısı", "Speed test backend");
-    public static string V22BackendDesc => T("Testin hangi servisle yapılacağını seçer.", "Chooses which service performs the test.");
-    public static string V22BackendAuto => T("Otomatik (önerilen)", "Auto (recommended)");
-    public static string V22BackendOokla => "Ookla";
-    public static string V22BackendCf => "Cloudflare";
-    public static string V22BackendLs => "LibreSpeed";
-    public static string V22BackendNote => T(
+    public static string SetBackendLabel => T("Hız testi altyapısı", "Speed test backend");
+    public static string SetBackendDesc => T("Testin hangi servisle yapılacağını seçer.", "Chooses which service performs the test.");
+    public static string SetBackendAuto => T("Otomatik (önerilen)", "Auto (recommended)");
+    public static string SetBackendOokla => "Ookla";
+    public static string SetBackendCf => "Cloudflare";
+    public static string SetBackendLs => "LibreSpeed";
+    public static string SetBackendNote => T(
         "Gizlilik: Ookla seçilirse trafik Ookla/Speedtest sunucularına, Cloudflare seçilirse speed.cloudflare.com'a, LibreSpeed seçilirse herkese açık bir LibreSpeed sunucusuna gider (IP adresiniz o servis tarafından görülür). Otomatik: Ookla hazırsa Ookla, değilse Cloudflare. Cloudflare ve LibreSpeed ek kurulum veya lisans onayı gerektirmez.",
         "Privacy: Ookla sends traffic to Ookla/Speedtest servers, Cloudflare to speed.cloudflare.com, LibreSpeed to a public LibreSpeed server (that service sees your IP address). Auto: Ookla when it is ready, otherwise Cloudflare. Cloudflare and LibreSpeed need no extra install or license consent.");
 
     // Seçilen altyapı Cloudflare/LibreSpeed iken Ookla CLI ayarlarının üzerindeki tek satırlık ipucu.
-    public static string V22OoklaSettingsNote => T("Aşağıdaki Ookla CLI ayarları yalnızca Otomatik veya Ookla seçiliyken kullanılır.",
+    public static string SetOoklaSettingsNote => T("Aşağıdaki Ookla CLI ayarları yalnızca Otomatik veya Ookla seçiliyken kullanılır.",
                                                    "The Ookla CLI settings below apply only when Auto or Ookla is selected.");
 
-    public static string V22ColBackend => T("Altyapı", "Backend");
+    public static string DashColBackend => T("Altyapı", "Backend");
 
-    public static string V22CsvBackend => T("Altyapı", "Backend");
+    public static string DashCsvBackend => T("Altyapı", "Backend");
 
     // ---- Hız birimi + ağ kartı seçimi ----------------------------------------------
-    public static string V23UnitAutoBits => T("Otomatik (Kbps/Mbps/Gbps)", "Auto (Kbps/Mbps/Gbps)");
-    public static string V23UnitAutoBytes => T("Otomatik (KB/s/MB/s/GB/s)", "Auto (KB/s/MB/s/GB/s)");
-    public static string V23SpeedUnitDesc => T("Görev çubuğundaki ve açılır kartlardaki hız birimi.",
+    public static string SetUnitAutoBits => T("Otomatik (Kbps/Mbps/Gbps)", "Auto (Kbps/Mbps/Gbps)");
+    public static string SetUnitAutoBytes => T("Otomatik (KB/s/MB/s/GB/s)", "Auto (KB/s/MB/s/GB/s)");
+    public static string SetSpeedUnitDesc => T("Görev çubuğundaki ve açılır kartlardaki hız birimi.",
                                                "Unit for the taskbar and hover card speeds.");
-    public static string V23Adapter => T("İzlenen ağ kartı", "Monitored network adapter");
-    public static string V23AdapterDesc => T("Canlı hızı hangi kartın gösterdiği. Otomatik: internet trafiğinin geçtiği kart.",
+    public static string SetAdapter => T("İzlenen ağ kartı", "Monitored network adapter");
+    public static string SetAdapterDesc => T("Canlı hızı hangi kartın gösterdiği. Otomatik: internet trafiğinin geçtiği kart.",
                                              "Which adapter the live speed shows. Auto: the adapter carrying internet traffic.");
-    public static string V23AdapterNote => T("Veri kullanımı sayacı da izlenen kartın trafiğini sayar.",
+    public static string SetAdapterNote => T("Veri kullanımı sayacı da izlenen kartın trafiğini sayar.",
                                              "The data usage counter also counts the monitored adapter's traffic.");
-    public static string V23AutoRecommended => T("Otomatik (önerilen)", "Automatic (recommended)");
-    public static string V23NowPrefix => T("şu an:", "now:");
-    public static string V23DefaultMark => T("★ varsayılan", "★ default");
-    public static string V23Virtual => T("sanal", "virtual");
-    public static string V23NotConnected => T("bağlı değil", "not connected");
-    public static string V23Refresh => T("Listeyi yenile", "Refresh list");
-    public static string V23MenuUnit => T("Birim", "Unit");
-    public static string V23MenuAdapter => T("Ağ kartı", "Network adapter");
+    public static string AdapterAutoRecommended => T("Otomatik (önerilen)", "Automatic (recommended)");
+    public static string AdapterNowPrefix => T("şu an:", "now:");
+    public static string AdapterDefaultMark => T("★ varsayılan", "★ default");
+    public static string AdapterVirtual => T("sanal", "virtual");
+    public static string AdapterNotConnected => T("bağlı değil", "not connected");
+    public static string SetAdapterRefresh => T("Listeyi yenile", "Refresh list");
+    public static string TbMenuUnit => T("Birim", "Unit");
+    public static string TbMenuAdapter => T("Ağ kartı", "Network adapter");
 
-    public static string V23FallbackNote => T("Seçili kart bağlı değil, otomatik kullanılıyor",
+    public static string SetAdapterFallbackNote => T("Seçili kart bağlı değil, otomatik kullanılıyor",
                                               "Selected adapter is not connected, using automatic");
     /// <summary>
     /// Mode names are matched exactly and case-sensitively. "AutoBits" and any unknown or
     /// misspelled name fall to the auto-bits label. The fixed units are returned untranslated,
     /// being the same in both languages.
     /// </summary>
-    public static string V23UnitLabel(string mode) => mode switch
+    public static string TbUnitLabel(string mode) => mode switch
     {
-        "AutoBytes" => V23UnitAutoBytes,
+        "AutoBytes" => SetUnitAutoBytes,
         "Kbps" => "Kbps",
         "Mbps" => "Mbps",
         "KBps" => "KB/s",
         "MBps" => "MB/s",
-        _ => V23UnitAutoBits,
+        _ => SetUnitAutoBits,
     };
 
     // ---- En çok kullanan uygulamalar -----------------------------------------------
-    public static string V24TopApps => T("En çok kullanan uygulamalar", "Top apps");
-    public static string V24TopAppsNote => T("Windows tarafından ölçülür; tüm ağlar.",
+    public static string DashTopApps => T("En çok kullanan uygulamalar", "Top apps");
+    public static string DashTopAppsNote => T("Windows tarafından ölçülür; tüm ağlar.",
                                              "Measured by Windows; all networks.");
-    public static string V24TopAppsAcc => T("En çok veri kullanan uygulamalar", "Apps using the most data");
-    public static string V24RangeToday => T("Bugün", "Today");
-    public static string V24Range7 => T("Son 7 gün", "Last 7 days");
-    public static string V24Range30 => T("Son 30 gün", "Last 30 days");
-    public static string V24ColApp => T("Uygulama", "App");
-    public static string V24ColDown => T("↓ İndirme", "↓ Download");
-    public static string V24ColUp => T("↑ Yükleme", "↑ Upload");
-    public static string V24ColTotal => T("Toplam", "Total");
-    public static string V24ColShare => T("Pay", "Share");
-    public static string V24AppsLoading => T("Yükleniyor…", "Loading…");
-    public static string V24AppsNone => T("Uygulama verisi alınamadı veya kayıt yok.",
+    public static string DashTopAppsAcc => T("En çok veri kullanan uygulamalar", "Apps using the most data");
+    public static string DashAppsRangeToday => T("Bugün", "Today");
+    public static string DashAppsRange7 => T("Son 7 gün", "Last 7 days");
+    public static string DashAppsRange30 => T("Son 30 gün", "Last 30 days");
+    public static string DashAppsColApp => T("Uygulama", "App");
+    public static string DashAppsColDown => T("↓ İndirme", "↓ Download");
+    public static string DashAppsColUp => T("↑ Yükleme", "↑ Upload");
+    public static string DashAppsColTotal => T("Toplam", "Total");
+    public static string DashAppsColShare => T("Pay", "Share");
+    public static string DashAppsLoading => T("Yükleniyor…", "Loading…");
+    public static string DashAppsNone => T("Uygulama verisi alınamadı veya kayıt yok.",
                                           "No per-app data available.");
-    public static string V24SystemOther => T("Sistem / diğer", "System / other");
+    public static string DashAppsSystemOther => T("Sistem / diğer", "System / other");
 
     /// <summary>Bayt → okunaklı "12.3 MB" gösterimi.</summary>
-    public static string V24Size(long bytes)
+    public static string DashByteSize(long bytes)
     {
         // Uses decimal units (1000, not 1024) and clamps negative input to 0. Examples: 999 gives
         // "999 B", 1_999 gives "2 KB" (rounded to whole KB), 1_500_000 gives "1.5 MB",
@@ -993,24 +993,24 @@ public static class S
     }
 
     // ---- Haftalık özet bildirimi ---------------------------------------------------
-    public static string V24WeeklyTitle(DateOnly from, DateOnly to) =>
+    public static string ToastWeeklyTitle(DateOnly from, DateOnly to) =>
         T("📊 Haftalık özet", "📊 Weekly summary") + " · " + from.ToString("d MMM", CultureInfo.CurrentCulture) + " – " + to.ToString("d MMM", CultureInfo.CurrentCulture);
 
     /// <summary>
     /// "0.#" keeps at most one decimal and drops a trailing zero: 12.34 gives "12.3", 12.0 gives
     /// "12".
     /// </summary>
-    public static string V24WeeklySpeed(double avgDown, double minDown, double avgUp, double minUp, int tests) =>
+    public static string ToastWeeklySpeed(double avgDown, double minDown, double avgUp, double minUp, int tests) =>
         T($"↓ ort {avgDown:0.#} (min {minDown:0.#}) · ↑ ort {avgUp:0.#} (min {minUp:0.#}) Mbps · {tests} test",
           $"↓ avg {avgDown:0.#} (min {minDown:0.#}) · ↑ avg {avgUp:0.#} (min {minUp:0.#}) Mbps · {tests} tests");
 
-    public static string V24WeeklyNoTests => T("Bu hafta başarılı test yok.", "No successful tests last week.");
+    public static string ToastWeeklyNoTests => T("Bu hafta başarılı test yok.", "No successful tests last week.");
 
     /// <summary>
     /// A count of zero returns "No outages" without looking at the minute values. Minutes are
     /// rounded to whole numbers, so 0.4 min shows "0 min".
     /// </summary>
-    public static string V24WeeklyOutages(int count, double totalMin, double ispMin, double localMin) =>
+    public static string ToastWeeklyOutages(int count, double totalMin, double ispMin, double localMin) =>
         count == 0 ? T("Kesinti yok", "No outages")
                    : T($"{count} kesinti, {totalMin:0} dk (ISS {ispMin:0} dk, yerel {localMin:0} dk)",
                        $"{count} outages, {totalMin:0} min (ISP {ispMin:0} min, local {localMin:0} min)");
@@ -1019,14 +1019,14 @@ public static class S
     /// "0.##" keeps up to two decimals: 1.005 GB may show "1" or "1.01" depending on binary
     /// rounding, and 3.5 shows "3.5".
     /// </summary>
-    public static string V24WeeklyData(double downGB, double upGB) =>
+    public static string ToastWeeklyData(double downGB, double upGB) =>
         T($"Veri: ↓ {downGB:0.##} GB · ↑ {upGB:0.##} GB", $"Data: ↓ {downGB:0.##} GB · ↑ {upGB:0.##} GB");
 
     /// <summary>
     /// "ddd" gives the abbreviated weekday name of CurrentCulture, so it follows regional settings
     /// rather than the chosen language. Speeds keep at most one decimal.
     /// </summary>
-    public static string V24WeeklyBestWorst(DateOnly best, double bestMbps, DateOnly worst, double worstMbps)
+    public static string ToastWeeklyBestWorst(DateOnly best, double bestMbps, DateOnly worst, double worstMbps)
     {
         var ci = CultureInfo.CurrentCulture;
         return T($"En iyi gün {best.ToString("ddd", ci)} ({bestMbps:0.#}), en kötü {worst.ToString("ddd", ci)} ({worstMbps:0.#}) Mbps",
@@ -1034,87 +1034,87 @@ public static class S
     }
 
     // ---- Kesintiler / veri / gizlilik / silme --------------------------------------
-    public static string V24USecConditions => T("Koşullar ve kesintiler", "Conditions and outages");
+    public static string SetSecConditions => T("Koşullar ve kesintiler", "Conditions and outages");
 
-    public static string V24USecData => T("Veri", "Data");
-    public static string V24USecPrivacy => T("Gizlilik", "Privacy");
-    public static string V24UWindowRange => T("İzinli aralık", "Allowed window");
-    public static string V24UWindowRangeDesc => T("Başlangıç – bitiş (gece yarısını geçebilir, ör. 22:00 – 07:00).",
+    public static string SetSecDataShort => T("Veri", "Data");
+    public static string SetSecPrivacy => T("Gizlilik", "Privacy");
+    public static string SetWindowRange => T("İzinli aralık", "Allowed window");
+    public static string SetWindowRangeDesc => T("Başlangıç – bitiş (gece yarısını geçebilir, ör. 22:00 – 07:00).",
                                                   "Start – end (may cross midnight, e.g. 22:00 – 07:00).");
-    public static string V24UExcludeSsid => T("Dışa aktarımlarda ağ adını (SSID) gizle", "Hide network name (SSID) in exports");
-    public static string V24UExcludeSsidDesc => T("CSV ve PDF dosyalarında Wi-Fi ağ adları yazılmaz; paylaşmadan önce gizliliğinizi korur.",
+    public static string SetExcludeSsid => T("Dışa aktarımlarda ağ adını (SSID) gizle", "Hide network name (SSID) in exports");
+    public static string SetExcludeSsidDesc => T("CSV ve PDF dosyalarında Wi-Fi ağ adları yazılmaz; paylaşmadan önce gizliliğinizi korur.",
                                                   "Wi-Fi network names are left out of CSV and PDF files, protecting your privacy when you share them.");
-    public static string V24UWeekly => T("Haftalık özet bildirimi", "Weekly summary notification");
-    public static string V24UWeeklyDesc => T("Haftada bir kez ortalama hız, kesinti süresi ve kullanılan veriyi özetler.",
+    public static string SetWeeklySummary => T("Haftalık özet bildirimi", "Weekly summary notification");
+    public static string SetWeeklySummaryDesc => T("Haftada bir kez ortalama hız, kesinti süresi ve kullanılan veriyi özetler.",
                                              "Once a week, summarizes average speed, outage time and data used.");
-    public static string V24UDeleteAll => T("Tüm verileri sil…", "Delete all data…");
-    public static string V24UDeleteAllTitle => T("Tüm verileri sil", "Delete all data");
-    public static string V24UDeleteAllDesc => T("Test geçmişi, kesinti kayıtları ve veri kullanımı kalıcı olarak silinir. Ayarlarınız korunur.",
+    public static string SetDeleteAll => T("Tüm verileri sil…", "Delete all data…");
+    public static string SetDeleteAllTitle => T("Tüm verileri sil", "Delete all data");
+    public static string SetDeleteAllDesc => T("Test geçmişi, kesinti kayıtları ve veri kullanımı kalıcı olarak silinir. Ayarlarınız korunur.",
                                                 "Test history, outage records and data usage are permanently deleted. Your settings are kept.");
-    public static string V24UConfirm1 => T("Tüm hız testi geçmişi, kesinti kayıtları ve veri kullanımı istatistikleri bu bilgisayardan kalıcı olarak silinecek.\n\nAyarlarınız ve lisans onayınız korunur.\n\nDevam etmek istiyor musunuz?",
+    public static string SetDeleteAllConfirm1 => T("Tüm hız testi geçmişi, kesinti kayıtları ve veri kullanımı istatistikleri bu bilgisayardan kalıcı olarak silinecek.\n\nAyarlarınız ve lisans onayınız korunur.\n\nDevam etmek istiyor musunuz?",
                                            "All speed test history, outage records and data usage statistics will be permanently deleted from this computer.\n\nYour settings and license acceptance are kept.\n\nDo you want to continue?");
-    public static string V24UConfirm2 => T("Son onay: bu işlem geri alınamaz.\n\nTüm veriler şimdi silinsin mi?", "Final confirmation: this cannot be undone.\n\nDelete all data now?");
-    public static string V24UDeleting => T("Siliniyor…", "Deleting…");
-    public static string V24UDeleted => T("Tüm veriler silindi.", "All data has been deleted.");
+    public static string SetDeleteAllConfirm2 => T("Son onay: bu işlem geri alınamaz.\n\nTüm veriler şimdi silinsin mi?", "Final confirmation: this cannot be undone.\n\nDelete all data now?");
+    public static string SetDeleting => T("Siliniyor…", "Deleting…");
+    public static string SetDeleted => T("Tüm veriler silindi.", "All data has been deleted.");
     /// <summary>
     /// Ends with ": " so the error text can be appended directly.
     /// </summary>
-    public static string V24UDeleteFail => T("Veriler silinemedi: ", "Could not delete data: ");
-    public static string V24UDeleteUnavailable => T("Veri silme şu anda kullanılamıyor.", "Deleting data is not available right now.");
+    public static string SetDeleteFail => T("Veriler silinemedi: ", "Could not delete data: ");
+    public static string SetDeleteUnavailable => T("Veri silme şu anda kullanılamıyor.", "Deleting data is not available right now.");
 
     // ---- Tepsi bağlam menüsü gruplar -----------------------------------------------
-    public static string V24UMenuGroupTest => T("Test", "Test");
-    public static string V24UMenuGroupDisplay => T("Görünüm", "Display");
-    public static string V24UMenuGroupApp => T("Uygulama", "App");
+    public static string TrayGroupTest => T("Test", "Test");
+    public static string TrayGroupDisplay => T("Görünüm", "Display");
+    public static string TrayGroupApp => T("Uygulama", "App");
 
-    public static string V24UMenuLastTest => T("Son test", "Last test");
+    public static string TraySummaryLastTest => T("Son test", "Last test");
 
-    public static string V24UMenuToday => T("Bugün", "Today");
+    public static string TraySummaryToday => T("Bugün", "Today");
 
     // ---- Rakamların arkasında silik grafik -----------------------------------------
-    public static string V251SettingsSparkline => T("Rakamların arkasında silik grafik", "Faint graph behind the digits");
+    public static string SetSparkline => T("Rakamların arkasında silik grafik", "Faint graph behind the digits");
 
-    public static string V251SettingsSparklineDesc => T("Son 30 saniyeyi rakamların arkasında silik bir grafikle gösterir.",
+    public static string SetSparklineDesc => T("Son 30 saniyeyi rakamların arkasında silik bir grafikle gösterir.",
                                                         "Shows the last 30 s as a faint graph behind the digits.");
 
-    public static string V251MenuSparkline => T("30 sn'lik silik grafik", "Faint 30 s graph");
+    public static string TbMenuSparkline => T("30 sn'lik silik grafik", "Faint 30 s graph");
 
     // ---- Boş haller ----------------------------------------------------------------
-    public static string V251EmptyTitle => T("Henüz test yok", "No tests yet");
+    public static string DashEmptyTitle => T("Henüz test yok", "No tests yet");
 
     /// <summary>
     /// perDay is printed as given, so zero reads "at most 0 tests a day".
     /// </summary>
-    public static string V251EmptyBody(int perDay) => T(
+    public static string DashEmptyBody(int perDay) => T(
         $"Uygulama siz boştayken günde en fazla {perDay} test yapar. İsterseniz şimdi başlatın.",
         $"While you are idle, the app runs at most {perDay} tests a day. You can start one now if you like.");
 
-    public static string V251EmptyButton => T("İlk testi başlat", "Run your first test");
+    public static string DashEmptyButton => T("İlk testi başlat", "Run your first test");
 
     /// <summary>Seçili aralıkta hiç kesinti kaydı yok.</summary>
-    public static string V251NoOutages => T("Kesinti kaydı yok — bağlantınız sağlıklı görünüyor",
+    public static string DashNoOutages => T("Kesinti kaydı yok — bağlantınız sağlıklı görünüyor",
                                             "No outages recorded — your connection looks healthy");
 
     /// <summary>İndirme/yükleme için hiç veri noktası yok.</summary>
-    public static string V251NoData => T("Veri yok", "No data");
+    public static string DashAppsNoData => T("Veri yok", "No data");
 
     // ---- Uyarılar ------------------------------------------------------------------
-    public static string V251ColTime => T("Zaman", "Time");
+    public static string DashAlertColTime => T("Zaman", "Time");
 
-    public static string V251ColType => T("Tür", "Type");
+    public static string DashAlertColType => T("Tür", "Type");
 
-    public static string V251ColTitle => T("Başlık", "Title");
+    public static string DashAlertColTitle => T("Başlık", "Title");
 
-    public static string V251ColDetail => T("Ayrıntı", "Details");
+    public static string DashAlertColDetail => T("Ayrıntı", "Details");
 
-    public static string V251NoAlerts => T("Uyarı kaydı yok — şimdilik sessiz", "No alerts recorded — all quiet so far");
+    public static string DashNoAlerts => T("Uyarı kaydı yok — şimdilik sessiz", "No alerts recorded — all quiet so far");
 
-    public static string V251TabAlerts => T("Uyarılar", "Alerts");
+    public static string DashTabAlerts => T("Uyarılar", "Alerts");
 
-    public static string V251AlertsGridAcc => T("Uyarı geçmişi tablosu", "Alert history table");
+    public static string DashAlertGridAcc => T("Uyarı geçmişi tablosu", "Alert history table");
 
     /// <summary>AlertKind → kullanıcıya görünen Türkçe/İngilizce etiket.</summary>
-    public static string V251KindLabel(AlertKind k) => k switch
+    public static string DashAlertKindLabel(AlertKind k) => k switch
     {
         AlertKind.LowSpeed => T("Düşük hız", "Low speed"),
         AlertKind.Outage => T("Kesinti", "Outage"),
@@ -1125,9 +1125,9 @@ public static class S
     };
 
     /// <summary>
-    /// Values without an entry fall back to the bell, matching the "Other" label in V251KindLabel.
+    /// Values without an entry fall back to the bell, matching the "Other" label in DashAlertKindLabel.
     /// </summary>
-    public static string V251KindIcon(AlertKind k) => k switch
+    public static string DashAlertKindIcon(AlertKind k) => k switch
     {
         AlertKind.LowSpeed => "⚠️",
         AlertKind.Outage => "📡",
@@ -1138,100 +1138,100 @@ public static class S
     };
 
     /// <summary>Uyarı sayısı özeti ("49 uyarı" şeklinde).</summary>
-    public static string V251AlertCount(int n) => T($"{n} uyarı", $"{n} alert(s)");
+    public static string DashAlertCount(int n) => T($"{n} uyarı", $"{n} alert(s)");
 
-    public static string V251UpdateAlertTitle => T("Yeni sürüm hazır", "New version available");
+    public static string UpdAlertTitle => T("Yeni sürüm hazır", "New version available");
 
-    public static string V251AlertUntrustedTitle => T("speedtest.exe doğrulanamadı", "speedtest.exe could not be verified");
+    public static string ToastCliUntrustedTitle => T("speedtest.exe doğrulanamadı", "speedtest.exe could not be verified");
 
     // ---- Düzeltme bildirimleri -----------------------------------------------------
-    public static string V251FixTitle => T("Network Speed Monitor", "Network Speed Monitor");
+    public static string AppTitle => T("Network Speed Monitor", "Network Speed Monitor");
 
-    public static string V251FixSettingsReset => T("Ayar dosyanız okunamadı veya geçersiz değerler içeriyordu. Ayarlar varsayılanlara döndürüldü; eski dosya yedek olarak saklandı (usersettings.json.bad-…).",
+    public static string AppSettingsReset => T("Ayar dosyanız okunamadı veya geçersiz değerler içeriyordu. Ayarlar varsayılanlara döndürüldü; eski dosya yedek olarak saklandı (usersettings.json.bad-…).",
                                                    "Your settings file could not be read or contained invalid values. Settings were reset to defaults; the old file was kept as a backup (usersettings.json.bad-…).");
 
-    public static string V251FixDbReset => T("Veritabanı dosyası bozuktu. Bozuk dosya yedek olarak saklandı (speedtest.db.corrupt-…) ve yeni bir veritabanı oluşturuldu. Eski test geçmişi bu yedekte kalır.",
+    public static string AppDbReset => T("Veritabanı dosyası bozuktu. Bozuk dosya yedek olarak saklandı (speedtest.db.corrupt-…) ve yeni bir veritabanı oluşturuldu. Eski test geçmişi bu yedekte kalır.",
                                               "The database file was damaged. It was kept as a backup (speedtest.db.corrupt-…) and a new database was created. Your previous history stays in that backup.");
 
-    public static string V251FixFolderNotWritable(string path) => T($"Uygulama verileri klasörüne yazılamıyor:\n{path}\n\nKlasörün izinlerini ve disk durumunu denetleyin, sonra yeniden başlatın.",
+    public static string AppFolderNotWritable(string path) => T($"Uygulama verileri klasörüne yazılamıyor:\n{path}\n\nKlasörün izinlerini ve disk durumunu denetleyin, sonra yeniden başlatın.",
         $"The app cannot write to its data folder:\n{path}\n\nCheck the folder permissions and the disk, then restart.");
 
-    public static string V251FixSaveFailed => T("Sonuç kaydedilemedi (disk dolu veya dosya kilitli olabilir).",
+    public static string SchedSaveFailed => T("Sonuç kaydedilemedi (disk dolu veya dosya kilitli olabilir).",
                                                 "The result could not be saved (the disk may be full or the file locked).");
 
     /// <summary>
     /// Begins with "\n\n" so it forms its own paragraph when joined onto a confirmation text; keep
     /// the prefix in both languages.
     /// </summary>
-    public static string V251FixRestoreSecurityNote => T("\n\nGüvenlik ayarları (hız testi aracının yolu, imza/güven ayarları, lisans onayları) bu bilgisayarınkiler korunarak geri yüklenecek.",
+    public static string BackupRestoreSecurityNote => T("\n\nGüvenlik ayarları (hız testi aracının yolu, imza/güven ayarları, lisans onayları) bu bilgisayarınkiler korunarak geri yüklenecek.",
                                                          "\n\nSecurity settings (speed test tool path, signature/trust settings, license consents) will be kept as they are on this computer.");
 
     /// <summary>
     /// Same "\n\n" prefix as the other restore notes, so it can be joined onto the confirmation
     /// text.
     /// </summary>
-    public static string V251FixRestoreSettingsSkipped => T("\n\nYedekteki ayar dosyası geçersiz olduğu için atlanacak; yalnızca veriler geri yüklenecek.",
+    public static string BackupRestoreSettingsSkipped => T("\n\nYedekteki ayar dosyası geçersiz olduğu için atlanacak; yalnızca veriler geri yüklenecek.",
                                                             "\n\nThe settings file in the backup is invalid, so it will be skipped; only the data will be restored.");
 
     /// <summary>
     /// Same "\n\n" prefix, so the note sits as a separate paragraph after the text it is joined to.
     /// </summary>
-    public static string V251FixBackupPrivacy => T("\n\nNot: Yedek dosyası ağ adlarınızı (Wi-Fi) ve test geçmişinizi içerir. Güvenli bir yerde saklayın.",
+    public static string BackupPrivacy => T("\n\nNot: Yedek dosyası ağ adlarınızı (Wi-Fi) ve test geçmişinizi içerir. Güvenli bir yerde saklayın.",
                                                    "\n\nNote: The backup file contains your network names (Wi-Fi) and test history. Keep it somewhere safe.");
 
-    public static string V251FixErrDisk => T("Geri yükleme için diskte yeterli boş alan yok.", "There is not enough free disk space to restore.");
+    public static string BackupErrDisk => T("Geri yükleme için diskte yeterli boş alan yok.", "There is not enough free disk space to restore.");
 
-    public static string V251FixErrDbContent => T("Yedekteki veritabanı beklenmeyen nesneler içeriyor.", "The database in the backup contains unexpected objects.");
+    public static string BackupErrDbContent => T("Yedekteki veritabanı beklenmeyen nesneler içeriyor.", "The database in the backup contains unexpected objects.");
 
-    public static string V251FixServerUnavailable(int http) => T($"Sunucu kullanılamıyor (HTTP {http}).", $"Server unavailable (HTTP {http}).");
+    public static string RunServerUnavailable(int http) => T($"Sunucu kullanılamıyor (HTTP {http}).", $"Server unavailable (HTTP {http}).");
 
     // ---- Menü / güncelleme bildirimi / kısayol -------------------------------------
-    public static string V25AMenuAbout => T("Hakkında…", "About…");
-    public static string V25AMenuUpdate(string v) => T("Güncelleme var: v" + v, "Update available: v" + v);
-    public static string V25AToastTitle => T("Yeni sürüm var", "New version available");
-    public static string V25AToastBody(string v) => T("Network Speed Monitor v" + v + " yayınlandı. Ayrıntılar için tıklayın.",
+    public static string TrayAbout => T("Hakkında…", "About…");
+    public static string TrayUpdate(string v) => T("Güncelleme var: v" + v, "Update available: v" + v);
+    public static string UpdToastTitle => T("Yeni sürüm var", "New version available");
+    public static string UpdToastBody(string v) => T("Network Speed Monitor v" + v + " yayınlandı. Ayrıntılar için tıklayın.",
                                                       "Network Speed Monitor v" + v + " is out. Click for details.");
-    public static string V25AHotkeyTitle => T("Genel kısayol", "Global hotkey");
-    public static string V25AHotkeyBusy => T("Kısayol başka bir uygulama tarafından kullanılıyor", "The hotkey is already used by another application");
+    public static string TrayHotkeyTitle => T("Genel kısayol", "Global hotkey");
+    public static string TrayHotkeyBusy => T("Kısayol başka bir uygulama tarafından kullanılıyor", "The hotkey is already used by another application");
 
     // ---- Güncelleme penceresi ------------------------------------------------------
-    public static string V25AUpdWindow => T("Güncelleme", "Update");
-    public static string V25AUpdTitle(string latest, string current) => T($"Yeni sürüm: {latest} (sizdeki: {current})",
+    public static string UpdWindow => T("Güncelleme", "Update");
+    public static string UpdTitle(string latest, string current) => T($"Yeni sürüm: {latest} (sizdeki: {current})",
                                                                            $"New version: {latest} (yours: {current})");
-    public static string V25AUpdNoNotes => T("Bu sürüm için not yok.", "No release notes for this version.");
-    public static string V25AUpdMandatory => T("Bu sürüm artık desteklenmiyor; kullanmaya devam etmek için güncelleyin.",
+    public static string UpdNoNotes => T("Bu sürüm için not yok.", "No release notes for this version.");
+    public static string UpdMandatory => T("Bu sürüm artık desteklenmiyor; kullanmaya devam etmek için güncelleyin.",
                                                "This version is no longer supported; please update to keep using the app.");
-    public static string V25AUpdDownload => T("İndir", "Download");
-    public static string V25AUpdLater => T("Şimdi değil", "Not now");
-    public static string V25AUpdSkip => T("Bu sürümü atla", "Skip this version");
-    public static string V25AUpdOpensBlog => T("“İndir” blog sayfasını tarayıcıda açar; hiçbir şey otomatik indirilmez veya çalıştırılmaz.",
+    public static string UpdDownload => T("İndir", "Download");
+    public static string UpdLater => T("Şimdi değil", "Not now");
+    public static string UpdSkip => T("Bu sürümü atla", "Skip this version");
+    public static string UpdOpensBlog => T("“İndir” blog sayfasını tarayıcıda açar; hiçbir şey otomatik indirilmez veya çalıştırılmaz.",
                                                "“Download” opens the blog page in your browser; nothing is downloaded or run automatically.");
 
     // ---- Hakkında penceresi --------------------------------------------------------
-    public static string V25AAboutWindow => T("Hakkında", "About");
-    public static string V25AAboutName => "Network Speed Monitor";
-    public static string V25AAboutNameTr => T("Ağ Hızı İzleyici", "Network Speed Monitor (Turkish: Ağ Hızı İzleyici)");
-    public static string V25AAboutVersion => T("Sürüm", "Version");
-    public static string V25AAboutArch => T("Mimari", "Architecture");
-    public static string V25AAboutRuntime => T(".NET sürümü", ".NET version");
-    public static string V25AAboutDesc => T("Görev çubuğunda canlı hız gösterir, siz yokken gerçek internet hızını ölçer, düştüğünde uyarır ve servis sağlayıcınıza gösterebileceğiniz kanıt biriktirir.",
+    public static string AboutWindow => T("Hakkında", "About");
+    public static string AboutName => "Network Speed Monitor";
+    public static string AboutNameTr => T("Ağ Hızı İzleyici", "Network Speed Monitor (Turkish: Ağ Hızı İzleyici)");
+    public static string AboutVersion => T("Sürüm", "Version");
+    public static string AboutArch => T("Mimari", "Architecture");
+    public static string AboutRuntime => T(".NET sürümü", ".NET version");
+    public static string AboutDesc => T("Görev çubuğunda canlı hız gösterir, siz yokken gerçek internet hızını ölçer, düştüğünde uyarır ve servis sağlayıcınıza gösterebileceğiniz kanıt biriktirir.",
                                             "Shows live speed on the taskbar, measures your real internet speed while you are away, warns you when it drops and builds evidence you can show your ISP.");
-    public static string V25AAboutBlog => T("Blog sayfası", "Blog page");
-    public static string V25AAboutPortfolio => T("Portfolyo (portfolio.example)", "Portfolio (portfolio.example)");
-    public static string V25AAboutLicenses => T("Üçüncü parti lisanslar", "Third-party licenses");
-    public static string V25AAboutDataFolder => T("Veri klasörünü aç", "Open data folder");
-    public static string V25AAboutCheck => T("Güncellemeleri denetle", "Check for updates");
-    public static string V25AAboutCopyright => "© 2026 Network Speed Monitor";
-    public static string V25AAboutClose => T("Kapat", "Close");
-    public static string V25AChecking => T("Denetleniyor…", "Checking…");
-    public static string V25AUpToDate => T("Güncelsiniz.", "You are up to date.");
-    public static string V25ANewVersion(string v) => T("Yeni sürüm var: v" + v, "New version available: v" + v);
-    public static string V25ACheckFailed => T("Denetlenemedi. İnternet bağlantınızı kontrol edip tekrar deneyin.",
+    public static string AboutBlog => T("Blog sayfası", "Blog page");
+    public static string AboutPortfolio => T("Portfolyo (portfolio.example)", "Portfolio (portfolio.example)");
+    public static string AboutLicenses => T("Üçüncü parti lisanslar", "Third-party licenses");
+    public static string AboutDataFolder => T("Veri klasörünü aç", "Open data folder");
+    public static string AboutCheck => T("Güncellemeleri denetle", "Check for updates");
+    public static string AboutCopyright => "© 2026 Network Speed Monitor";
+    public static string AboutClose => T("Kapat", "Close");
+    public static string AboutChecking => T("Denetleniyor…", "Checking…");
+    public static string AboutUpToDate => T("Güncelsiniz.", "You are up to date.");
+    public static string AboutNewVersion(string v) => T("Yeni sürüm var: v" + v, "New version available: v" + v);
+    public static string AboutCheckFailed => T("Denetlenemedi. İnternet bağlantınızı kontrol edip tekrar deneyin.",
                                               "Could not check. Check your internet connection and try again.");
 
     // ---- Üçüncü parti lisanslar ----------------------------------------------------
-    public static string V25ALicWindow => T("Üçüncü parti lisanslar", "Third-party licenses");
-    public static string V25ALicSummary => T(
+    public static string AboutLicWindow => T("Üçüncü parti lisanslar", "Third-party licenses");
+    public static string AboutLicSummary => T(
         "Network Speed Monitor aşağıdaki açık kaynak bileşenleri kullanır:\r\n\r\n"
         + "• Microsoft.Extensions.* (Hosting, Options, Logging) — MIT\r\n"
         + "• Microsoft.Data.Sqlite ve SQLitePCLRaw — MIT / Apache-2.0\r\n"
@@ -1250,28 +1250,28 @@ public static class S
         + "The Ookla Speedtest CLI is not bundled with this app; it is installed separately by the user and is subject to its own license and privacy terms.");
 
     // ---- Hızlı bakış paneli --------------------------------------------------------
-    public static string V25BFlyLastTest => T("Son test", "Last test");
-    public static string V25BFlyNoTest => T("Henüz test yapılmadı", "No test yet");
-    public static string V25BFlyRunNow => T("Şimdi test et", "Test now");
-    public static string V25BFlyDash => T("Pano", "Dashboard");
-    public static string V25BFlySettings => T("Ayarlar", "Settings");
-    public static string V25BFlyLive => T("Canlı", "Live");
-    public static string V25BFlyToday(int n, int max) => T($"Bugün: {n}/{max}", $"Today: {n}/{max}");
-    public static string V25BFlyNext(string hhmm) => T("Sonraki test " + hhmm, "Next test " + hhmm);
-    public static string V25BFlyNextNone => T("Sonraki test: –", "Next test: –");
-    public static string V25BFlyAcc => T("Hızlı bakış paneli", "Quick look panel");
+    public static string FlyLastTest => T("Son test", "Last test");
+    public static string FlyNoTest => T("Henüz test yapılmadı", "No test yet");
+    public static string FlyRunNow => T("Şimdi test et", "Test now");
+    public static string FlyDash => T("Pano", "Dashboard");
+    public static string FlySettings => T("Ayarlar", "Settings");
+    public static string FlyLive => T("Canlı", "Live");
+    public static string FlyToday(int n, int max) => T($"Bugün: {n}/{max}", $"Today: {n}/{max}");
+    public static string FlyNext(string hhmm) => T("Sonraki test " + hhmm, "Next test " + hhmm);
+    public static string FlyNextNone => T("Sonraki test: –", "Next test: –");
+    public static string FlyAcc => T("Hızlı bakış paneli", "Quick look panel");
 
     // ---- Isı haritası --------------------------------------------------------------
-    public static string V25BHeatMode => T("Isı haritası", "Heatmap");
-    public static string V25BHeatTitle => T("Haftalık hız ısı haritası (ort. indirme, Mbps)", "Weekly speed heatmap (avg. download, Mbps)");
-    public static string V25BHeatAcc => T("Gün ve saate göre ortalama indirme hızı ısı haritası", "Average download speed heatmap by weekday and hour");
+    public static string HeatMode => T("Isı haritası", "Heatmap");
+    public static string HeatTitle => T("Haftalık hız ısı haritası (ort. indirme, Mbps)", "Weekly speed heatmap (avg. download, Mbps)");
+    public static string HeatAcc => T("Gün ve saate göre ortalama indirme hızı ısı haritası", "Average download speed heatmap by weekday and hour");
 
     /// <summary>
     /// Speeds of 100 Mbps or more are shown without decimals and lower ones with at most one. For
     /// example, 143.6 gives "144", 87.25 gives "87.3" and 50 gives "50". The end hour wraps with %
     /// 24, so hour 23 shows "23:00–00:00". n is printed as given after "n=".
     /// </summary>
-    public static string V25BHeatTip(string day, int hour, double mbps, int n)
+    public static string HeatTip(string day, int hour, double mbps, int n)
     {
         string m = mbps >= 100 ? mbps.ToString("0", System.Globalization.CultureInfo.CurrentCulture)
                                 : mbps.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture);
@@ -1280,125 +1280,125 @@ public static class S
     }
 
     /// <summary>
-    /// Same hour wrap as V25BHeatTip: hour 23 ends at "00:00".
+    /// Same hour wrap as HeatTip: hour 23 ends at "00:00".
     /// </summary>
-    public static string V25BHeatTipEmpty(string day, int hour) => T($"{day} {hour:00}:00–{(hour + 1) % 24:00}:00 · veri yok",
+    public static string HeatTipEmpty(string day, int hour) => T($"{day} {hour:00}:00–{(hour + 1) % 24:00}:00 · veri yok",
                                                                       $"{day} {hour:00}:00–{(hour + 1) % 24:00}:00 · no data");
 
     // ---- Yedekleme / geri yükleme --------------------------------------------------
-    public static string V25BBackup => T("Yedekle…", "Back up…");
-    public static string V25BRestore => T("Geri yükle…", "Restore…");
-    public static string V25BBackupRow => T("Yedek", "Backup");
-    public static string V25BBackupRowDesc => T("Test geçmişini ve ayarlarınızı tek bir ZIP dosyasına yedekleyin veya önceki bir yedekten geri yükleyin.",
+    public static string BackupButton => T("Yedekle…", "Back up…");
+    public static string BackupRestoreButton => T("Geri yükle…", "Restore…");
+    public static string BackupRow => T("Yedek", "Backup");
+    public static string BackupRowDesc => T("Test geçmişini ve ayarlarınızı tek bir ZIP dosyasına yedekleyin veya önceki bir yedekten geri yükleyin.",
                                                  "Back up your test history and settings into one ZIP file, or restore them from an earlier backup.");
-    public static string V25BBackupTitle => T("Yedekle", "Back up");
-    public static string V25BRestoreTitle => T("Geri yükle", "Restore");
+    public static string BackupTitle => T("Yedekle", "Back up");
+    public static string BackupRestoreTitle => T("Geri yükle", "Restore");
     /// <summary>
     /// Same "description|pattern" layout as the other file dialog filters; the pattern stays
     /// "*.zip".
     /// </summary>
-    public static string V25BZipFilter => T("Yedek dosyası (*.zip)|*.zip", "Backup file (*.zip)|*.zip");
-    public static string V25BBackupDone(string path) => T("Yedek oluşturuldu:\n" + path, "Backup created:\n" + path);
-    public static string V25BBackupFail => T("Yedek oluşturulamadı: ", "Could not create the backup: ");
-    public static string V25BRestoreFail => T("Geri yükleme yapılamadı: ", "Could not restore: ");
-    public static string V25BRestoreConfirm(string created, int schema) => T(
+    public static string BackupZipFilter => T("Yedek dosyası (*.zip)|*.zip", "Backup file (*.zip)|*.zip");
+    public static string BackupDone(string path) => T("Yedek oluşturuldu:\n" + path, "Backup created:\n" + path);
+    public static string BackupFail => T("Yedek oluşturulamadı: ", "Could not create the backup: ");
+    public static string BackupRestoreFail => T("Geri yükleme yapılamadı: ", "Could not restore: ");
+    public static string BackupRestoreConfirm(string created, int schema) => T(
         $"Bu yedek ({created}) geçerli verilerinizin ve ayarlarınızın YERİNE geçecek.\n\nMevcut veriler önce .bak olarak saklanır. İşlem sonunda uygulama yeniden başlatılır.\n\nDevam etmek istiyor musunuz?",
         $"This backup ({created}) will REPLACE your current data and settings.\n\nCurrent data is kept first as .bak. The app restarts when finished.\n\nDo you want to continue?");
-    public static string V25BRestoreDone => T("Geri yükleme tamamlandı. Uygulama yeniden başlatılıyor.", "Restore complete. The app is restarting.");
-    public static string V25BErrNotBackup => T("Bu dosya geçerli bir Network Speed Monitor yedeği değil.", "This file is not a valid Network Speed Monitor backup.");
-    public static string V25BErrNewer(int schema) => T($"Bu yedek daha yeni bir sürümle (şema v{schema}) oluşturulmuş; önce uygulamayı güncelleyin.",
+    public static string BackupRestoreDone => T("Geri yükleme tamamlandı. Uygulama yeniden başlatılıyor.", "Restore complete. The app is restarting.");
+    public static string BackupErrNotBackup => T("Bu dosya geçerli bir Network Speed Monitor yedeği değil.", "This file is not a valid Network Speed Monitor backup.");
+    public static string BackupErrNewer(int schema) => T($"Bu yedek daha yeni bir sürümle (şema v{schema}) oluşturulmuş; önce uygulamayı güncelleyin.",
                                                        $"This backup was made by a newer version (schema v{schema}); update the app first.");
-    public static string V25BErrTooBig => T("Yedek dosyası beklenenden büyük.", "The backup file is larger than expected.");
-    public static string V25BErrUnsafe => T("Yedek dosyasında güvenli olmayan bir yol var.", "The backup contains an unsafe path.");
-    public static string V25BErrBusy => T("Veritabanı şu anda meşgul; biraz sonra yeniden deneyin.", "The database is busy; try again shortly.");
-    public static string V25BErrDb => T("Yedekteki veritabanı bozuk.", "The database in the backup is damaged.");
+    public static string BackupErrTooBig => T("Yedek dosyası beklenenden büyük.", "The backup file is larger than expected.");
+    public static string BackupErrUnsafe => T("Yedek dosyasında güvenli olmayan bir yol var.", "The backup contains an unsafe path.");
+    public static string BackupErrBusy => T("Veritabanı şu anda meşgul; biraz sonra yeniden deneyin.", "The database is busy; try again shortly.");
+    public static string BackupErrDb => T("Yedekteki veritabanı bozuk.", "The database in the backup is damaged.");
 
     // ---- Ayarlar: güncelleme ve kısayol --------------------------------------------
-    public static string V25BSecUpdates => T("Güncelleme ve kısayol", "Updates and hotkeys");
+    public static string SetSecUpdates => T("Güncelleme ve kısayol", "Updates and hotkeys");
 
-    public static string V25BUpdateCheck => T("Güncellemeleri denetle", "Check for updates");
+    public static string SetUpdateCheck => T("Güncellemeleri denetle", "Check for updates");
 
-    public static string V25BUpdateCheckDesc => T("Yeni sürüm olup olmadığına arka planda bakılır; hiçbir şey otomatik indirilmez veya çalıştırılmaz.",
+    public static string SetUpdateCheckDesc => T("Yeni sürüm olup olmadığına arka planda bakılır; hiçbir şey otomatik indirilmez veya çalıştırılmaz.",
                                                    "Looks for a new version in the background; nothing is downloaded or run automatically.");
 
-    public static string V25BHotkeyOn => T("Genel kısayol ile test başlat", "Start a test with a global hotkey");
+    public static string SetHotkeyOn => T("Genel kısayol ile test başlat", "Start a test with a global hotkey");
 
-    public static string V25BHotkeyOnDesc => T("Kısayola basınca hız testi hemen başlar (varsayılan kapalı).",
+    public static string SetHotkeyOnDesc => T("Kısayola basınca hız testi hemen başlar (varsayılan kapalı).",
                                                 "Pressing the shortcut starts a speed test right away (off by default).");
 
-    public static string V25BHotkeyKey => T("Kısayol tuşları", "Shortcut keys");
+    public static string SetHotkeyKey => T("Kısayol tuşları", "Shortcut keys");
 
-    public static string V25BHotkeyKeyDesc => T("Kutuya tıklayıp tuşlara basın; en az bir değiştirici (Ctrl/Alt/Shift/Win) gerekir.",
+    public static string SetHotkeyKeyDesc => T("Kutuya tıklayıp tuşlara basın; en az bir değiştirici (Ctrl/Alt/Shift/Win) gerekir.",
                                                 "Click the box and press the keys; at least one modifier (Ctrl/Alt/Shift/Win) is required.");
 
-    public static string V25BHotkeyPrompt => T("Tuşlara basın…", "Press keys…");
+    public static string SetHotkeyPrompt => T("Tuşlara basın…", "Press keys…");
 
-    public static string V25BHotkeyNeedMod => T("Kısayol en az bir değiştirici tuş (Ctrl, Alt, Shift veya Win) içermelidir.",
+    public static string SetHotkeyNeedMod => T("Kısayol en az bir değiştirici tuş (Ctrl, Alt, Shift veya Win) içermelidir.",
                                                 "The shortcut must include at least one modifier key (Ctrl, Alt, Shift or Win).");
 
-    public static string V25BBandClick => T("Göstergeye tıklayınca", "When clicking the indicator");
+    public static string SetBandClick => T("Göstergeye tıklayınca", "When clicking the indicator");
 
-    public static string V25BBandClickDesc => T("Görev çubuğundaki göstergeye sol tıklamanın ne açacağı.",
+    public static string SetBandClickDesc => T("Görev çubuğundaki göstergeye sol tıklamanın ne açacağı.",
                                                  "What a left click on the taskbar indicator opens.");
 
-    public static string V25BBandFlyout => T("Hızlı bakış paneli", "Quick look panel");
+    public static string SetBandFlyout => T("Hızlı bakış paneli", "Quick look panel");
 
-    public static string V25BBandDashboard => T("Pano", "Dashboard");
+    public static string SetBandDashboard => T("Pano", "Dashboard");
 
     // ---- Hakkında penceresi (kısa etiketler) ---------------------------------------
-    public static string V25CAboutSubtitle => T("Ağ Hızı İzleyici", "Internet speed, always in view");
+    public static string AboutSubtitle => T("Ağ Hızı İzleyici", "Internet speed, always in view");
 
-    public static string V25CBlogShort => T("Blog", "Blog");
+    public static string AboutBlogShort => T("Blog", "Blog");
 
-    public static string V25CPortfolioShort => T("Portfolyo", "Portfolio");
+    public static string AboutPortfolioShort => T("Portfolyo", "Portfolio");
 
-    public static string V25CLicensesShort => T("Lisanslar", "Licenses");
+    public static string AboutLicensesShort => T("Lisanslar", "Licenses");
 
-    public static string V25CDataFolderKey => T("Veri klasörü", "Data folder");
+    public static string AboutDataFolderKey => T("Veri klasörü", "Data folder");
 
-    public static string V25COpen => T("Aç", "Open");
+    public static string AboutOpen => T("Aç", "Open");
 
-    public static string V25CUpdateStatus => T("Güncelleme", "Updates");
+    public static string AboutUpdateStatus => T("Güncelleme", "Updates");
 
-    public static string V25CNeverChecked => T("Henüz denetlenmedi", "Not checked yet");
+    public static string AboutNeverChecked => T("Henüz denetlenmedi", "Not checked yet");
 
-    public static string V25CUpToDateAt(string when) => T("Güncel · son kontrol " + when, "Up to date · last checked " + when);
+    public static string AboutUpToDateAt(string when) => T("Güncel · son kontrol " + when, "Up to date · last checked " + when);
 
-    public static string V25CNewVersionShort(string v) => T("Yeni sürüm var: " + v, "New version: " + v);
+    public static string AboutNewVersionShort(string v) => T("Yeni sürüm var: " + v, "New version: " + v);
 
-    public static string V25CBitness(bool is64) => is64 ? T("64-bit", "64-bit") : T("32-bit", "32-bit");
+    public static string AboutBitness(bool is64) => is64 ? T("64-bit", "64-bit") : T("32-bit", "32-bit");
 
     // ---- Görev çubuğu, hız birimi, veri kotası, veri kullanımı ---------------------
-    public static string V2SecTaskbar => T("Görev çubuğu", "Taskbar");
-    public static string V2TbMode => T("Canlı hız gösterimi", "Live speed display");
-    public static string V2TbModeDesc => T("Anlık indirme/yükleme hızının görev çubuğunda nasıl gösterileceği.",
+    public static string SetSecTaskbar => T("Görev çubuğu", "Taskbar");
+    public static string SetTbMode => T("Canlı hız gösterimi", "Live speed display");
+    public static string SetTbModeDesc => T("Anlık indirme/yükleme hızının görev çubuğunda nasıl gösterileceği.",
                                            "How live download/upload speed is shown on the taskbar.");
-    public static string V2TbEmbedded => T("Gömülü (deneysel)", "Embedded (experimental)");
-    public static string V2TbFloating => T("Yüzen çubuk", "Floating bar");
-    public static string V2TbOff => T("Kapalı", "Off");
-    public static string V2SpeedUnit => T("Hız birimi", "Speed unit");
-    public static string V2SpeedUnitDesc => T("Canlı hızın gösterileceği birim.", "Unit used for the live speed.");
-    public static string V2UnitMbps => T("Mbps (bit)", "Mbps (bits)");
-    public static string V2UnitMBps => T("MB/s (bayt)", "MB/s (bytes)");
-    public static string V2Quota => T("Aylık veri kotası", "Monthly data quota");
-    public static string V2QuotaDesc => T("0 = kota yok. Aylık toplam bu değere yaklaşınca uyarılır.",
+    public static string SetTbEmbedded => T("Gömülü (deneysel)", "Embedded (experimental)");
+    public static string SetTbFloating => T("Yüzen çubuk", "Floating bar");
+    public static string SetTbOff => T("Kapalı", "Off");
+    public static string SetSpeedUnit => T("Hız birimi", "Speed unit");
+    public static string SetLiveSpeedUnitDesc => T("Canlı hızın gösterileceği birim.", "Unit used for the live speed.");
+    public static string SetUnitMbps => T("Mbps (bit)", "Mbps (bits)");
+    public static string SetUnitMBps => T("MB/s (bayt)", "MB/s (bytes)");
+    public static string SetQuota => T("Aylık veri kotası", "Monthly data quota");
+    public static string SetQuotaDesc => T("0 = kota yok. Aylık toplam bu değere yaklaşınca uyarılır.",
                                           "0 = no quota. You are warned as the monthly total approaches this value.");
-    public static string V2QuotaAlert => T("Kota uyarı eşiği", "Quota alert threshold");
+    public static string SetQuotaAlert => T("Kota uyarı eşiği", "Quota alert threshold");
     /// <summary>
     /// The 50–100 range is fixed text and does not read any limit.
     /// </summary>
-    public static string V2QuotaAlertDesc => T("Kotanın yüzde kaçında uyarılsın (50–100).",
+    public static string SetQuotaAlertDesc => T("Kotanın yüzde kaçında uyarılsın (50–100).",
                                                "Percentage of the quota at which to warn (50–100).");
-    public static string V2UnitGB => "GB";
-    public static string V2UnitPct => "%";
-    public static string V2WifiLocationHint => T("Kanal, bant ve RSSI için Windows ayarlarında 'Masaüstü uygulamalarının konumunuza erişmesine izin ver' seçeneğini açın.",
+    public static string SetUnitGB => "GB";
+    public static string SetUnitPct => "%";
+    public static string TbWifiLocationHint => T("Kanal, bant ve RSSI için Windows ayarlarında 'Masaüstü uygulamalarının konumunuza erişmesine izin ver' seçeneğini açın.",
                                                  "Enable 'Let desktop apps access your location' in Windows settings to see channel, band and RSSI.");
     /// <summary>
     /// Below 100 the percentage is shown, e.g. 80 gives "80% of the monthly data quota used". 100
     /// or more, including overshoot such as 112, gives the fixed "quota reached" title. The Turkish
     /// form puts the percent sign before the number.
     /// </summary>
-    public static string V2QuotaToastTitle(int percent) =>
+    public static string ToastQuotaTitle(int percent) =>
         percent < 100
             ? T($"Aylık veri kotasının %{percent}'i kullanıldı", $"{percent}% of the monthly data quota used")
             : T("Aylık veri kotası doldu", "Monthly data quota reached");
@@ -1406,24 +1406,24 @@ public static class S
     /// Used data is shown to one decimal and the quota as set (one decimal at most), so 81.27 and 100
     /// give "81.3 GB of 100 GB", 3.7 and 3.5 "3.7 GB of 3.5 GB".
     /// </summary>
-    public static string V2QuotaToastBody(double usedGB, double quotaGB) =>
+    public static string ToastQuotaBody(double usedGB, double quotaGB) =>
         T($"Bu ay {usedGB:F1} GB / {quotaGB:0.#} GB kullanıldı.", $"{usedGB:F1} GB of {quotaGB:0.#} GB used this month.");
-    public static string V2TabUsage => T("Veri kullanımı", "Data usage");
-    public static string V2ColDate => T("Tarih", "Date");
-    public static string V2ColNetwork => T("Ağ", "Network");
-    public static string V2ColDown => T("İndirme (GB)", "Download (GB)");
-    public static string V2ColUp => T("Yükleme (GB)", "Upload (GB)");
-    public static string V2ColTotal => T("Toplam (GB)", "Total (GB)");
-    public static string V2GridAcc => T("Günlük veri kullanımı tablosu", "Daily data usage table");
-    public static string V2ChartTitle => T("Günlük veri kullanımı (GB)", "Daily data usage (GB)");
-    public static string V2NoUsage => T("Bu aralıkta veri kullanımı kaydı yok.", "No data usage recorded in this range.");
+    public static string DashTabUsage => T("Veri kullanımı", "Data usage");
+    public static string DashUsageColDate => T("Tarih", "Date");
+    public static string DashUsageColNetwork => T("Ağ", "Network");
+    public static string DashUsageColDown => T("İndirme (GB)", "Download (GB)");
+    public static string DashUsageColUp => T("Yükleme (GB)", "Upload (GB)");
+    public static string DashUsageColTotal => T("Toplam (GB)", "Total (GB)");
+    public static string DashUsageGridAcc => T("Günlük veri kullanımı tablosu", "Daily data usage table");
+    public static string DashUsageChartTitle => T("Günlük veri kullanımı (GB)", "Daily data usage (GB)");
+    public static string DashNoUsage => T("Bu aralıkta veri kullanımı kaydı yok.", "No data usage recorded in this range.");
     /// <summary>
     /// The percentage is computed only when quotaGB is positive, which keeps the division away from
     /// zero. For example, 45.3 of 100 GB gives "(45%)". Past the quota it simply exceeds 100, so
     /// 120 of 100 gives "(120%)". A zero or negative quota shows the "no quota set" form with used
     /// GB to two decimals.
     /// </summary>
-    public static string V2MonthSummary(double usedGB, double quotaGB) =>
+    public static string DashMonthSummary(double usedGB, double quotaGB) =>
         quotaGB > 0
             ? T($"Bu ay: {usedGB:F2} GB / {quotaGB:0.#} GB (%{usedGB / quotaGB * 100:F0})",
                 $"This month: {usedGB:F2} GB / {quotaGB:0.#} GB ({usedGB / quotaGB * 100:F0}%)")

@@ -141,9 +141,9 @@ public sealed class SettingsForm : Form
         Number(t, S.SetInterval, S.SetIntervalDesc, _s.TestIntervalHours, S.SetUnitHours, (m, v) => m.TestIntervalHours = (int)v);
         Toggle(t, S.SetMetered, S.SetMeteredDesc, _s.SkipOnMeteredConnection, (m, v) => m.SkipOnMeteredConnection = v);
         Toggle(t, S.SetBattery, S.SetBatteryDesc, _s.SkipOnBattery, (m, v) => m.SkipOnBattery = v);
-        Toggle(t, S.V21TestWindow, S.V21TestWindowDesc, _s.TestWindowEnabled, (m, v) => m.TestWindowEnabled = v);
-        TextRow(t, S.V21WindowStart, S.V21WindowStartDesc, _s.TestWindowStart, D(70), (m, v) => m.TestWindowStart = v);
-        TextRow(t, S.V21WindowEnd, S.V21WindowEndDesc, _s.TestWindowEnd, D(70), (m, v) => m.TestWindowEnd = v);
+        Toggle(t, S.SetTestWindow, S.SetTestWindowDesc, _s.TestWindowEnabled, (m, v) => m.TestWindowEnabled = v);
+        TextRow(t, S.SetWindowStart, S.SetWindowStartDesc, _s.TestWindowStart, D(70), (m, v) => m.TestWindowStart = v);
+        TextRow(t, S.SetWindowEnd, S.SetWindowEndDesc, _s.TestWindowEnd, D(70), (m, v) => m.TestWindowEnd = v);
     }
 
     private void BuildAlerts()
@@ -152,29 +152,29 @@ public sealed class SettingsForm : Form
         Number(t, S.SetDlThr, S.SetDlThrDesc, _s.SpeedAlertThresholdMbps, "Mbps", (m, v) => m.SpeedAlertThresholdMbps = v, 1);
         Number(t, S.SetUlThr, S.SetUlThrDesc, _s.UploadAlertThresholdMbps, "Mbps", (m, v) => m.UploadAlertThresholdMbps = v, 1);
         Number(t, S.SetAvg, S.SetAvgDesc, _s.AverageSampleCount, S.SetUnitTests, (m, v) => m.AverageSampleCount = (int)v);
-        Number(t, S.V2Quota, S.V2QuotaDesc, _s.MonthlyDataQuotaGB, S.V2UnitGB, (m, v) => m.MonthlyDataQuotaGB = v, 1);
-        Number(t, S.V2QuotaAlert, S.V2QuotaAlertDesc, _s.DataQuotaAlertPercent, S.V2UnitPct, (m, v) => m.DataQuotaAlertPercent = (int)v);
-        Toggle(t, S.V24UWeekly, S.V24UWeeklyDesc, _s.WeeklySummaryEnabled, (m, v) => m.WeeklySummaryEnabled = v);
+        Number(t, S.SetQuota, S.SetQuotaDesc, _s.MonthlyDataQuotaGB, S.SetUnitGB, (m, v) => m.MonthlyDataQuotaGB = v, 1);
+        Number(t, S.SetQuotaAlert, S.SetQuotaAlertDesc, _s.DataQuotaAlertPercent, S.SetUnitPct, (m, v) => m.DataQuotaAlertPercent = (int)v);
+        Toggle(t, S.SetWeeklySummary, S.SetWeeklySummaryDesc, _s.WeeklySummaryEnabled, (m, v) => m.WeeklySummaryEnabled = v);
     }
 
     private void BuildOutage()
     {
-        var t = Section(S.Set5Outage);
-        Toggle(t, S.Set5Outage, S.Set5OutageDesc, _s.EnableOutageMonitoring, (m, v) => m.EnableOutageMonitoring = v);
-        Number(t, S.Set5CheckEvery, S.Set5CheckEveryDesc, _s.ConnectivityCheckSeconds, S.Set5UnitSec, (m, v) => m.ConnectivityCheckSeconds = (int)v);
-        Number(t, S.Set5ContractDl, S.Set5ContractDlDesc, _s.ContractedDownloadMbps, "Mbps", (m, v) => m.ContractedDownloadMbps = v, 1);
-        Number(t, S.Set5ContractUl, S.Set5ContractUlDesc, _s.ContractedUploadMbps, "Mbps", (m, v) => m.ContractedUploadMbps = v, 1);
-        Note(t, S.Set5ContractHint);
+        var t = Section(S.SetOutage);
+        Toggle(t, S.SetOutage, S.SetOutageDesc, _s.EnableOutageMonitoring, (m, v) => m.EnableOutageMonitoring = v);
+        Number(t, S.SetCheckEvery, S.SetCheckEveryDesc, _s.ConnectivityCheckSeconds, S.SetUnitSec, (m, v) => m.ConnectivityCheckSeconds = (int)v);
+        Number(t, S.SetContractDl, S.SetContractDlDesc, _s.ContractedDownloadMbps, "Mbps", (m, v) => m.ContractedDownloadMbps = v, 1);
+        Number(t, S.SetContractUl, S.SetContractUlDesc, _s.ContractedUploadMbps, "Mbps", (m, v) => m.ContractedUploadMbps = v, 1);
+        Note(t, S.SetContractHint);
     }
 
     private void BuildBackend()
     {
-        var t = Section(S.V22SecBackend);
+        var t = Section(S.SetSecBackend);
         string[] codes = ["Auto", "Ookla", "Cloudflare", "LibreSpeed"];
-        var backend = Choice(t, S.V22BackendLabel, S.V22BackendDesc, _s.SpeedTestBackend, codes,
-            [S.V22BackendAuto, S.V22BackendOokla, S.V22BackendCf, S.V22BackendLs], (m, v) => m.SpeedTestBackend = v);
-        Note(t, S.V22BackendNote);
-        var ooklaNote = Note(t, S.V22OoklaSettingsNote);
+        var backend = Choice(t, S.SetBackendLabel, S.SetBackendDesc, _s.SpeedTestBackend, codes,
+            [S.SetBackendAuto, S.SetBackendOokla, S.SetBackendCf, S.SetBackendLs], (m, v) => m.SpeedTestBackend = v);
+        Note(t, S.SetBackendNote);
+        var ooklaNote = Note(t, S.SetOoklaSettingsNote);
         int last = backend.SelectedIndex;
         void Chosen()
         {
@@ -228,18 +228,18 @@ public sealed class SettingsForm : Form
 
     private void BuildTaskbar()
     {
-        var t = Section(S.V2SecTaskbar);
-        Choice(t, S.V2TbMode, S.V2TbModeDesc, _s.TaskbarDisplayMode, ["Embedded", "Floating", "Off"],
-            [S.V2TbEmbedded, S.V2TbFloating, S.V2TbOff], (m, v) => m.TaskbarDisplayMode = v);
-        Toggle(t, S.V21ShowPing, S.V21ShowPingDesc, _s.ShowPingInTaskbar, (m, v) => m.ShowPingInTaskbar = v);
-        Choice(t, S.V2SpeedUnit, S.V23SpeedUnitDesc, _s.SpeedUnit, ["AutoBits", "AutoBytes", "Mbps", "MBps"],
-            [S.V23UnitAutoBits, S.V23UnitAutoBytes, S.V2UnitMbps, S.V2UnitMBps], (m, v) => m.SpeedUnit = v);
+        var t = Section(S.SetSecTaskbar);
+        Choice(t, S.SetTbMode, S.SetTbModeDesc, _s.TaskbarDisplayMode, ["Embedded", "Floating", "Off"],
+            [S.SetTbEmbedded, S.SetTbFloating, S.SetTbOff], (m, v) => m.TaskbarDisplayMode = v);
+        Toggle(t, S.SetShowPing, S.SetShowPingDesc, _s.ShowPingInTaskbar, (m, v) => m.ShowPingInTaskbar = v);
+        Choice(t, S.SetSpeedUnit, S.SetSpeedUnitDesc, _s.SpeedUnit, ["AutoBits", "AutoBytes", "Mbps", "MBps"],
+            [S.SetUnitAutoBits, S.SetUnitAutoBytes, S.SetUnitMbps, S.SetUnitMBps], (m, v) => m.SpeedUnit = v);
 
-        var adapter = new ThemedComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = D(250), AccessibleName = S.V23Adapter };
-        var refresh = Theme.SecondaryButton(S.V23Refresh, null);
-        Row(t, S.V23Adapter, S.V23AdapterDesc, Flow(adapter, refresh));
-        var fallback = Note(t, S.V23FallbackNote);
-        Note(t, S.V23AdapterNote);
+        var adapter = new ThemedComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = D(250), AccessibleName = S.SetAdapter };
+        var refresh = Theme.SecondaryButton(S.SetAdapterRefresh, null);
+        Row(t, S.SetAdapter, S.SetAdapterDesc, Flow(adapter, refresh));
+        var fallback = Note(t, S.SetAdapterFallbackNote);
+        Note(t, S.SetAdapterNote);
         var ids = new List<string>();
         void Fill()
         {
@@ -258,21 +258,21 @@ public sealed class SettingsForm : Form
         refresh.Click += (_, _) => Fill();
         _apply.Add(m => m.MonitoredAdapterId = ids.ElementAtOrDefault(adapter.SelectedIndex) ?? "");
 
-        Choice(t, S.V25BBandClick, S.V25BBandClickDesc, _s.BandClickAction, ["Flyout", "Dashboard"],
-            [S.V25BBandFlyout, S.V25BBandDashboard], (m, v) => m.BandClickAction = v);
+        Choice(t, S.SetBandClick, S.SetBandClickDesc, _s.BandClickAction, ["Flyout", "Dashboard"],
+            [S.SetBandFlyout, S.SetBandDashboard], (m, v) => m.BandClickAction = v);
     }
 
     private void BuildUpdates()
     {
-        var t = Section(S.V25BSecUpdates);
-        Toggle(t, S.V25BUpdateCheck, S.V25BUpdateCheckDesc, _s.UpdateCheckEnabled, (m, v) => m.UpdateCheckEnabled = v);
-        Toggle(t, S.V25BHotkeyOn, S.V25BHotkeyOnDesc, _s.GlobalHotkeyEnabled, (m, v) => m.GlobalHotkeyEnabled = v);
-        var key = TextRow(t, S.V25BHotkeyKey, S.V25BHotkeyKeyDesc, _s.GlobalHotkey, D(160), (m, v) => m.GlobalHotkey = v);
+        var t = Section(S.SetSecUpdates);
+        Toggle(t, S.SetUpdateCheck, S.SetUpdateCheckDesc, _s.UpdateCheckEnabled, (m, v) => m.UpdateCheckEnabled = v);
+        Toggle(t, S.SetHotkeyOn, S.SetHotkeyOnDesc, _s.GlobalHotkeyEnabled, (m, v) => m.GlobalHotkeyEnabled = v);
+        var key = TextRow(t, S.SetHotkeyKey, S.SetHotkeyKeyDesc, _s.GlobalHotkey, D(160), (m, v) => m.GlobalHotkey = v);
         key.ReadOnly = true;
         // Kutuya basılan tuşlar kısayol metnine çevrilir; yalnız değiştirici tuşa basılırken metin değişmez.
         string before = key.Text;
-        key.Enter += (_, _) => { before = key.Text; key.Text = S.V25BHotkeyPrompt; };
-        key.Leave += (_, _) => { if (key.Text == S.V25BHotkeyPrompt) key.Text = before; };
+        key.Enter += (_, _) => { before = key.Text; key.Text = S.SetHotkeyPrompt; };
+        key.Leave += (_, _) => { if (key.Text == S.SetHotkeyPrompt) key.Text = before; };
         key.KeyDown += (_, e) =>
         {
             e.SuppressKeyPress = true;
@@ -293,15 +293,15 @@ public sealed class SettingsForm : Form
         var open = Theme.SecondaryButton(S.SetOpenData, null);
         open.Click += (_, _) => OpenDataFolder();
         Row(t, S.SetDataFolder, UserSettingsStore.FolderPath, open);
-        Toggle(t, S.V24UExcludeSsid, S.V24UExcludeSsidDesc, _s.ExcludeNetworkNamesFromExports, (m, v) => m.ExcludeNetworkNamesFromExports = v);
-        var backup = Theme.SecondaryButton(S.V25BBackup, null);
-        var restore = Theme.SecondaryButton(S.V25BRestore, null);
+        Toggle(t, S.SetExcludeSsid, S.SetExcludeSsidDesc, _s.ExcludeNetworkNamesFromExports, (m, v) => m.ExcludeNetworkNamesFromExports = v);
+        var backup = Theme.SecondaryButton(S.BackupButton, null);
+        var restore = Theme.SecondaryButton(S.BackupRestoreButton, null);
         backup.Click += (_, _) => Backup();
         restore.Click += (_, _) => Restore();
-        Row(t, S.V25BBackupRow, S.V25BBackupRowDesc, Flow(backup, restore));
-        var delete = Theme.SecondaryButton(S.V24UDeleteAll, null);
+        Row(t, S.BackupRow, S.BackupRowDesc, Flow(backup, restore));
+        var delete = Theme.SecondaryButton(S.SetDeleteAll, null);
         delete.Click += (_, _) => DeleteAll(delete);
-        Row(t, S.V24UDeleteAllTitle, S.V24UDeleteAllDesc, delete);
+        Row(t, S.SetDeleteAllTitle, S.SetDeleteAllDesc, delete);
     }
 
     private void BuildAppearance()
@@ -432,8 +432,8 @@ public sealed class SettingsForm : Form
 
     /// <summary>Kaydedilecek ayarların sorunu (kullanıcıya gösterilecek metin) ya da null.</summary>
     internal static string? Problem(MonitorSettings s) =>
-        s.TestWindowStart == s.TestWindowEnd ? S.V21WindowSame
-        : !HotkeyParser.TryParse(s.GlobalHotkey, out _, out _) ? S.V25BHotkeyNeedMod
+        s.TestWindowStart == s.TestWindowEnd ? S.SetWindowSame
+        : !HotkeyParser.TryParse(s.GlobalHotkey, out _, out _) ? S.SetHotkeyNeedMod
         : !SettingsGuard.IsValid(s) ? S.SetInvalid
         : null;
 
@@ -542,48 +542,48 @@ public sealed class SettingsForm : Form
 
     private async void DeleteAll(ThemedButton button)
     {
-        if (!Confirm(S.V24UConfirm1, S.V24UDeleteAllTitle) || !Confirm(S.V24UConfirm2, S.V24UDeleteAllTitle)) return;
+        if (!Confirm(S.SetDeleteAllConfirm1, S.SetDeleteAllTitle) || !Confirm(S.SetDeleteAllConfirm2, S.SetDeleteAllTitle)) return;
         var text = button.Text;
-        button.Text = S.V24UDeleting;
+        button.Text = S.SetDeleting;
         button.Enabled = false;
         string? problem = null;
         try { await _db.DeleteAllDataAsync(); }
         // Geri yükleme sürerken veritabanı bakımdadır.
-        catch (InvalidOperationException) { problem = S.V24UDeleteUnavailable; }
-        catch (Exception ex) { problem = S.V24UDeleteFail + ex.Message; }
+        catch (InvalidOperationException) { problem = S.SetDeleteUnavailable; }
+        catch (Exception ex) { problem = S.SetDeleteFail + ex.Message; }
         if (IsDisposed) return;
         button.Text = text;
         button.Enabled = true;
-        if (problem is null) Info(S.V24UDeleted); else Error(problem);
+        if (problem is null) Info(S.SetDeleted); else Error(problem);
     }
 
     private async void Backup()
     {
-        using var d = new SaveFileDialog { Title = S.V25BBackupTitle, Filter = S.V25BZipFilter, FileName = $"NetworkSpeedMonitor-{DateTime.Now:yyyyMMdd-HHmm}.zip" };
+        using var d = new SaveFileDialog { Title = S.BackupTitle, Filter = S.BackupZipFilter, FileName = $"NetworkSpeedMonitor-{DateTime.Now:yyyyMMdd-HHmm}.zip" };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         try
         {
             await BackupService.ExportAsync(_db, d.FileName);
-            Info(S.V25BBackupDone(d.FileName) + S.V251FixBackupPrivacy);
+            Info(S.BackupDone(d.FileName) + S.BackupPrivacy);
         }
-        catch (Exception ex) { Error(S.V25BBackupFail + ProblemText(ex)); }
+        catch (Exception ex) { Error(S.BackupFail + ProblemText(ex)); }
     }
 
     private async void Restore()
     {
-        using var d = new OpenFileDialog { Title = S.V25BRestoreTitle, Filter = S.V25BZipFilter, CheckFileExists = true };
+        using var d = new OpenFileDialog { Title = S.BackupRestoreTitle, Filter = S.BackupZipFilter, CheckFileExists = true };
         if (d.ShowDialog(this) != DialogResult.OK) return;
         try
         {
             bool done = await BackupService.RestoreAsync(_db, d.FileName, (m, notes) => Confirm(
-                S.V25BRestoreConfirm(m.CreatedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), m.SchemaVersion)
-                + (notes.SecurityDiffers ? S.V251FixRestoreSecurityNote : "")
-                + (notes.SettingsSkipped ? S.V251FixRestoreSettingsSkipped : ""), S.V25BRestoreTitle), _store.GetCopy());
+                S.BackupRestoreConfirm(m.CreatedUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"), m.SchemaVersion)
+                + (notes.SecurityDiffers ? S.BackupRestoreSecurityNote : "")
+                + (notes.SettingsSkipped ? S.BackupRestoreSettingsSkipped : ""), S.BackupRestoreTitle), _store.GetCopy());
             if (!done) return;
-            Info(S.V25BRestoreDone);
+            Info(S.BackupRestoreDone);
             BackupService.RestartApp();
         }
-        catch (Exception ex) { Error(S.V25BRestoreFail + ProblemText(ex)); }
+        catch (Exception ex) { Error(S.BackupRestoreFail + ProblemText(ex)); }
     }
 
     /// <summary>Yedekleme/geri yükleme hatasının kullanıcı metni; ZIP olarak okunamayan dosya yedek sayılmaz.</summary>
@@ -591,17 +591,17 @@ public sealed class SettingsForm : Form
     {
         BackupException b => b.Problem switch
         {
-            BackupProblem.NotBackup => S.V25BErrNotBackup,
-            BackupProblem.NewerSchema => S.V25BErrNewer(b.Schema),
-            BackupProblem.TooBig => S.V25BErrTooBig,
-            BackupProblem.UnsafePath => S.V25BErrUnsafe,
-            BackupProblem.Busy => S.V25BErrBusy,
-            BackupProblem.DbDamaged => S.V25BErrDb,
-            BackupProblem.DiskFull => S.V251FixErrDisk,
-            BackupProblem.DbUnexpected => S.V251FixErrDbContent,
+            BackupProblem.NotBackup => S.BackupErrNotBackup,
+            BackupProblem.NewerSchema => S.BackupErrNewer(b.Schema),
+            BackupProblem.TooBig => S.BackupErrTooBig,
+            BackupProblem.UnsafePath => S.BackupErrUnsafe,
+            BackupProblem.Busy => S.BackupErrBusy,
+            BackupProblem.DbDamaged => S.BackupErrDb,
+            BackupProblem.DiskFull => S.BackupErrDisk,
+            BackupProblem.DbUnexpected => S.BackupErrDbContent,
             _ => b.Message,
         },
-        InvalidDataException => S.V25BErrNotBackup,
+        InvalidDataException => S.BackupErrNotBackup,
         _ => ex.Message,
     };
 }

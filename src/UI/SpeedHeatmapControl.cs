@@ -4,7 +4,7 @@ namespace NetworkSpeedMonitor.UI;
 
 /// <summary>
 /// Gün x saat ısı haritası: hücre rengi ortalama indirme hızının en yüksek hücreye oranıyla
-/// koyulaşır, sığarsa değer hücreye yazılır; üzerine gelince S.V25BHeatTip. Veri yoksa EmptyText.
+/// koyulaşır, sığarsa değer hücreye yazılır; üzerine gelince S.HeatTip. Veri yoksa EmptyText.
 /// </summary>
 public sealed class SpeedHeatmapControl : Control
 {
@@ -96,7 +96,7 @@ public sealed class SpeedHeatmapControl : Control
         if (hit.Item1 < 0) { _tip.Hide(this); return; }
         var (d, h) = hit;
         var day = CultureInfo.CurrentCulture.DateTimeFormat.DayNames[(int)_data.Days[d]];
-        _tip.Show(_data.Count[d, h] == 0 ? S.V25BHeatTipEmpty(day, h) : S.V25BHeatTip(day, h, _data.Avg[d, h], _data.Count[d, h]),
+        _tip.Show(_data.Count[d, h] == 0 ? S.HeatTipEmpty(day, h) : S.HeatTip(day, h, _data.Avg[d, h], _data.Count[d, h]),
             this, e.X + 12, e.Y + 18);
     }
 

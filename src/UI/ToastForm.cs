@@ -43,7 +43,7 @@ internal sealed class ToastForm : Form
         head.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         head.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         head.Controls.Add(new PictureBox { Image = _logo, Size = _logo.Size, Margin = new Padding(0, 0, Px(8), 0), Tag = "keep-color" }, 0, 0);
-        var app = Theme.MutedLabel(S.V251FixTitle);
+        var app = Theme.MutedLabel(S.AppTitle);
         app.Margin = Padding.Empty;
         head.Controls.Add(app, 1, 0);
         head.Controls.Add(close, 2, 0);

@@ -200,8 +200,8 @@ public sealed class TrayApplicationContext : ApplicationContext
             if (_toastedVersion != found.VersionText)
             {
                 _toastedVersion = found.VersionText;
-                LogAlert(AlertKind.Update, S.V25AToastTitle, S.V25AToastBody(found.VersionText));
-                ShowBalloon(S.V25AToastTitle, S.V25AToastBody(found.VersionText), ToolTipIcon.Info, opensUpdate: true);
+                LogAlert(AlertKind.Update, S.UpdToastTitle, S.UpdToastBody(found.VersionText));
+                ShowBalloon(S.UpdToastTitle, S.UpdToastBody(found.VersionText), ToolTipIcon.Info, opensUpdate: true);
             }
             if (found.IsMandatory && !_mandatoryShown) { _mandatoryShown = true; ShowUpdateDialog(); }
         }
@@ -221,7 +221,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         if (_updateItem is not null)
         {
             _updateItem.Visible = pending is not null;
-            if (pending is not null) _updateItem.Text = S.V25AMenuUpdate(pending.VersionText);
+            if (pending is not null) _updateItem.Text = S.TrayUpdate(pending.VersionText);
         }
         UpdateIcon();
     }
@@ -281,7 +281,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         if (!_hotkey.Register(want))
         {
             _logger.LogWarning("Genel kısayol kaydedilemedi (başka uygulama kullanıyor olabilir): {Combo}", want);
-            ShowBalloon(S.V25AHotkeyTitle, S.V25AHotkeyBusy, ToolTipIcon.Warning);
+            ShowBalloon(S.TrayHotkeyTitle, S.TrayHotkeyBusy, ToolTipIcon.Warning);
         }
     }
 
@@ -295,8 +295,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         _tbEmbeddedItem.Click += (_, _) => SetTaskbarMode("Embedded");
         _tbFloatingItem.Click += (_, _) => SetTaskbarMode("Floating");
         _tbOffItem.Click += (_, _) => SetTaskbarMode("Off");
-        _tbPingItem = new ToolStripMenuItem(S.V21UMenuShowPing) { CheckOnClick = false };
-        _tbSparkItem = new ToolStripMenuItem(S.V251MenuSparkline) { CheckOnClick = false };
+        _tbPingItem = new ToolStripMenuItem(S.TbMenuShowPing) { CheckOnClick = false };
+        _tbSparkItem = new ToolStripMenuItem(S.TbMenuSparkline) { CheckOnClick = false };
         _tbPingItem.Click += (_, _) => ToggleTaskbarPing();
         _tbSparkItem.Click += (_, _) => ToggleTaskbarSparkline();
         _tbMenuItem = new ToolStripMenuItem(S.TbMenu);
@@ -309,8 +309,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         _staticTexts.Add((_tbFloatingItem, () => S.TbModeFloating));
         _staticTexts.Add((_tbOffItem, () => S.TbModeOff));
         _staticTexts.Add((_tbFallbackInfo, () => S.TbFallbackActive));
-        _staticTexts.Add((_tbPingItem, () => S.V21UMenuShowPing));
-        _staticTexts.Add((_tbSparkItem, () => S.V251MenuSparkline));
+        _staticTexts.Add((_tbPingItem, () => S.TbMenuShowPing));
+        _staticTexts.Add((_tbSparkItem, () => S.TbMenuSparkline));
 
         // Segoe MDL2 Assets kod noktaları (çizim anında temaya göre renklendirilir).
         AddIcon(_tbEmbeddedItem, () => "\uE7F4", () => Theme.Text);
@@ -327,26 +327,26 @@ public sealed class TrayApplicationContext : ApplicationContext
     // Hız birimi + izlenen ağ kartı alt menüleri.
     private void BuildUnitAndAdapterMenus()
     {
-        _tbUnitMenu = new ToolStripMenuItem(S.V23MenuUnit);
+        _tbUnitMenu = new ToolStripMenuItem(S.TbMenuUnit);
         foreach (var mode in SpeedFormatter.Modes)
         {
-            var item = new ToolStripMenuItem(S.V23UnitLabel(mode)) { Tag = mode };
+            var item = new ToolStripMenuItem(S.TbUnitLabel(mode)) { Tag = mode };
             item.Click += (_, _) => SetSpeedUnit(mode);
             _tbUnitMenu.DropDownItems.Add(item);
         }
 
-        _tbAdapterMenu = new ToolStripMenuItem(S.V23MenuAdapter);
+        _tbAdapterMenu = new ToolStripMenuItem(S.TbMenuAdapter);
         _tbAdapterMenu.DropDownItems.Add(new ToolStripMenuItem("…") { Enabled = false });
         Theme.ApplyMenuChrome(_tbUnitMenu.DropDown);
         Theme.ApplyMenuChrome(_tbAdapterMenu.DropDown);
         _tbAdapterMenu.DropDownOpening += (_, _) => RebuildAdapterMenu();
 
-        _staticTexts.Add((_tbUnitMenu, () => S.V23MenuUnit));
-        _staticTexts.Add((_tbAdapterMenu, () => S.V23MenuAdapter));
+        _staticTexts.Add((_tbUnitMenu, () => S.TbMenuUnit));
+        _staticTexts.Add((_tbAdapterMenu, () => S.TbMenuAdapter));
         foreach (var item in _tbUnitMenu.DropDownItems.OfType<ToolStripMenuItem>())
         {
             var mode = (string)item.Tag!;
-            _staticTexts.Add((item, () => S.V23UnitLabel(mode)));
+            _staticTexts.Add((item, () => S.TbUnitLabel(mode)));
         }
     }
 
@@ -576,10 +576,10 @@ public sealed class TrayApplicationContext : ApplicationContext
         var wizardItem = new ToolStripMenuItem(S.TraySetupWizard);
         wizardItem.Click += (_, _) => ShowWizard();
 
-        var aboutItem = new ToolStripMenuItem(S.V25AMenuAbout);
+        var aboutItem = new ToolStripMenuItem(S.TrayAbout);
         aboutItem.Click += (_, _) => ShowAbout();
 
-        _updateItem = new ToolStripMenuItem(S.V25AMenuUpdate("")) { Visible = false, Font = Theme.BodyBold };
+        _updateItem = new ToolStripMenuItem(S.TrayUpdate("")) { Visible = false, Font = Theme.BodyBold };
         _updateItem.Click += (_, _) => ShowUpdateDialog();
 
         var exitItem = new ToolStripMenuItem(S.TrayExit);
@@ -593,8 +593,8 @@ public sealed class TrayApplicationContext : ApplicationContext
         _staticTexts.Add((logsItem, () => S.TrayOpenLogs));
         _staticTexts.Add((wizardItem, () => S.TraySetupWizard));
         _staticTexts.Add((exitItem, () => S.TrayExit));
-        _staticTexts.Add((aboutItem, () => S.V25AMenuAbout));
-        _staticTexts.Add((_updateItem, () => _updates.Pending is { } pv ? S.V25AMenuUpdate(pv.VersionText) : S.V25AMenuUpdate("")));
+        _staticTexts.Add((aboutItem, () => S.TrayAbout));
+        _staticTexts.Add((_updateItem, () => _updates.Pending is { } pv ? S.TrayUpdate(pv.VersionText) : S.TrayUpdate("")));
 
         historyItem.Font = Theme.BodyBold;
 
@@ -615,12 +615,12 @@ public sealed class TrayApplicationContext : ApplicationContext
         AddIcon(exitItem, () => "\uE8BB" /* ChromeClose */, () => Theme.Danger);
 
         // Üç mantıksal grup başlığı: Test / Gösterge / Uygulama.
-        var groupTest = new MenuCaptionItem(S.V24UMenuGroupTest);
-        var groupDisplay = new MenuCaptionItem(S.V24UMenuGroupDisplay);
-        var groupApp = new MenuCaptionItem(S.V24UMenuGroupApp);
-        _staticTexts.Add((groupTest, () => S.V24UMenuGroupTest));
-        _staticTexts.Add((groupDisplay, () => S.V24UMenuGroupDisplay));
-        _staticTexts.Add((groupApp, () => S.V24UMenuGroupApp));
+        var groupTest = new MenuCaptionItem(S.TrayGroupTest);
+        var groupDisplay = new MenuCaptionItem(S.TrayGroupDisplay);
+        var groupApp = new MenuCaptionItem(S.TrayGroupApp);
+        _staticTexts.Add((groupTest, () => S.TrayGroupTest));
+        _staticTexts.Add((groupDisplay, () => S.TrayGroupDisplay));
+        _staticTexts.Add((groupApp, () => S.TrayGroupApp));
 
         menu.Items.AddRange(new ToolStripItem[]
         {
@@ -934,7 +934,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             last is { IsSuccess: true } ? last.Timestamp.ToLocalTime() : null,
             last is { IsSuccess: true } ? last.DownloadMbps : null,
             last is { IsSuccess: true } ? last.UploadMbps : null,
-            todayCount, maxPerDay, S.V24UMenuLastTest, S.V24UMenuToday);
+            todayCount, maxPerDay, S.TraySummaryLastTest, S.TraySummaryToday);
         _header.Detail = detailText;
         _header.DotColor = StatusColor();
         _header.Invalidate();

@@ -14,7 +14,7 @@ public sealed class UpdateDialog : Form
         float k = Theme.DpiOf(null) / 96f;
         int Px(int v) => (int)Math.Round(v * k);
         int inner = Px(440);
-        Text = S.V25AUpdWindow;
+        Text = S.UpdWindow;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         ShowInTaskbar = false;
@@ -25,10 +25,10 @@ public sealed class UpdateDialog : Form
         var col = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill };
         Label Line(string text, Font font, string? tag = null) =>
             new() { Text = text, Font = font, Tag = tag, AutoSize = true, MaximumSize = new Size(inner, 0), Margin = new Padding(0, 0, 0, Px(10)) };
-        col.Controls.Add(Line(S.V25AUpdTitle(info.VersionText, UpdateLogic.CurrentVersionText()), Theme.Subtitle));
+        col.Controls.Add(Line(S.UpdTitle(info.VersionText, UpdateLogic.CurrentVersionText()), Theme.Subtitle));
         if (info.IsMandatory)
         {
-            var warn = Line(S.V25AUpdMandatory, Theme.BodyBold, "keep-color");
+            var warn = Line(S.UpdMandatory, Theme.BodyBold, "keep-color");
             warn.ForeColor = Theme.Danger;
             col.Controls.Add(warn);
         }
@@ -36,10 +36,10 @@ public sealed class UpdateDialog : Form
         col.Controls.Add(new TextBox
         {
             Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.FixedSingle,
-            Text = (string.IsNullOrWhiteSpace(notes) ? S.V25AUpdNoNotes : notes).Replace("\r\n", "\n").Replace("\n", "\r\n"),
-            Size = new Size(inner, Px(140)), Margin = new Padding(0, 0, 0, Px(10)), AccessibleName = S.V25AUpdWindow,
+            Text = (string.IsNullOrWhiteSpace(notes) ? S.UpdNoNotes : notes).Replace("\r\n", "\n").Replace("\n", "\r\n"),
+            Size = new Size(inner, Px(140)), Margin = new Padding(0, 0, 0, Px(10)), AccessibleName = S.UpdWindow,
         });
-        col.Controls.Add(Line(S.V25AUpdOpensBlog, Theme.Caption, "muted"));
+        col.Controls.Add(Line(S.UpdOpensBlog, Theme.Caption, "muted"));
 
         var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Anchor = AnchorStyles.Right, Margin = Padding.Empty };
         void Add(ThemedButton b, Action act)
@@ -48,12 +48,12 @@ public sealed class UpdateDialog : Form
             b.Click += (_, _) => { act(); Close(); };
             buttons.Controls.Add(b);
         }
-        var download = Theme.PrimaryButton(S.V25AUpdDownload, "\uE896");
+        var download = Theme.PrimaryButton(S.UpdDownload, "\uE896");
         Add(download, () => ExternalLink.Open(info.Url(S.IsTurkish)));
         if (!info.IsMandatory)
         {
-            Add(Theme.SecondaryButton(S.V25AUpdLater, null), () => checker.Snooze(info));
-            Add(Theme.SecondaryButton(S.V25AUpdSkip, null), () => checker.Skip(info));
+            Add(Theme.SecondaryButton(S.UpdLater, null), () => checker.Snooze(info));
+            Add(Theme.SecondaryButton(S.UpdSkip, null), () => checker.Skip(info));
         }
         col.Controls.Add(buttons);
         Controls.Add(col);

@@ -35,7 +35,7 @@ public class BackendRunnerTests
     public async Task HttpStatus(int status, bool serverUnavailable)
     {
         var r = await Run((_, _) => { BackendHttp.EnsureOk(new HttpResponseMessage((HttpStatusCode)status)); return Task.CompletedTask; });
-        Assert.Equal((SpeedTestErrorKind.Unknown, serverUnavailable ? S.V251FixServerUnavailable(status) : S.RunUnknown), (r.ErrorKind, r.ErrorMessage));
+        Assert.Equal((SpeedTestErrorKind.Unknown, serverUnavailable ? S.RunServerUnavailable(status) : S.RunUnknown), (r.ErrorKind, r.ErrorMessage));
     }
 
     [Fact]
@@ -43,10 +43,10 @@ public class BackendRunnerTests
     {
         // Nothing listens on port 1; both clients (the shared one and the guarded one) report it the same way.
         var r = await Run(async (_, t) => { using var resp = await BackendHttp.Shared.GetAsync("https://speed.cloudflare.com:1/", t); });
-        Assert.Equal((SpeedTestErrorKind.Offline, S.V22Offline), (r.ErrorKind, r.ErrorMessage));
+        Assert.Equal((SpeedTestErrorKind.Offline, S.RunOffline), (r.ErrorKind, r.ErrorMessage));
         using var guarded = HostGuard.CreateGuardedClient();
         r = await Run(async (_, t) => { using var resp = await guarded.GetAsync("https://librespeed-test.example.net:1/", t); });
-        Assert.Equal((SpeedTestErrorKind.Offline, S.V22Offline), (r.ErrorKind, r.ErrorMessage));
+        Assert.Equal((SpeedTestErrorKind.Offline, S.RunOffline), (r.ErrorKind, r.ErrorMessage));
     }
 
     [Fact]

@@ -24,6 +24,6 @@ public class DiagnosisTests
         Assert.Equal(DiagnosisCode.None, DiagnosisEngine.Decide(new SpeedTestResult { IsSuccess = true, DownloadMbps = 90, UploadMbps = 9 },
             Settings, null, null, null, 0).code);
         S.SetLanguage("en");
-        Assert.Equal("Local network is healthy; likely an ISP issue", S.V21UDiagSentence(code, detail!));
+        Assert.Equal("Local network is healthy; likely an ISP issue", S.DiagSentence(code, detail!));
     }
 }

@@ -62,7 +62,7 @@ public class ServiceJobTests
         Assert.InRange((await db.GetUsageAsync(today, today)).Sum(r => r.BytesIn) - before, 20L * MiB, 24L * MiB);
         await Task.Delay(1000);
         var alert = Assert.Single(await db.GetAlertsSinceUtcAsync(null), a => a.Kind == AlertKind.Quota);
-        Assert.Equal(S.V2QuotaToastTitle(100), alert.Title);
+        Assert.Equal(S.ToastQuotaTitle(100), alert.Title);
         Assert.Equal(today.ToString("yyyy-MM") + ":90,100", File.ReadAllText(Path.Combine(UserSettingsStore.FolderPath, "quota-state.txt")));
     }
 
@@ -113,8 +113,8 @@ public class ServiceJobTests
         await service.CheckAsync();
         await service.CheckAsync();
         var toast = Assert.Single(log.All);
-        Assert.Contains(S.V24WeeklyTitle(new DateOnly(2029, 12, 31), new DateOnly(2030, 1, 6)), toast);
-        Assert.Contains(S.V24WeeklyData(2.5, 0.5), toast);
+        Assert.Contains(S.ToastWeeklyTitle(new DateOnly(2029, 12, 31), new DateOnly(2030, 1, 6)), toast);
+        Assert.Contains(S.ToastWeeklyData(2.5, 0.5), toast);
         Assert.Equal("2030-W02", File.ReadAllText(Path.Combine(UserSettingsStore.FolderPath, "weekly-summary-state.txt")));
     }
 

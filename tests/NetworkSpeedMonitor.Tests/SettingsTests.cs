@@ -56,17 +56,17 @@ public class SettingsTests
         if (kind == "damaged zip")
         {
             File.WriteAllBytes(zip, File.ReadAllBytes(zip).Take(200).ToArray());
-            expected = S.V25BErrNotBackup;
+            expected = S.BackupErrNotBackup;
         }
         else if (kind == "newer schema")
         {
             Replace(zip, BackupService.ManifestName, text => text.Replace($"\"SchemaVersion\": {DatabaseService.SchemaVersion}", "\"SchemaVersion\": 99"));
-            expected = S.V25BErrNewer(99);
+            expected = S.BackupErrNewer(99);
         }
         else
         {
             Replace(zip, BackupService.DbName, _ => new string('x', 4096));
-            expected = S.V25BErrDb;
+            expected = S.BackupErrDb;
         }
 
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => BackupService.RestoreAsync(db, zip, (_, _) => true));
@@ -109,7 +109,7 @@ public class SettingsTests
             _ => _ => { },
         };
         apply(s);
-        Assert.Equal(problem switch { "same" => S.V21WindowSame, "modifier" => S.V25BHotkeyNeedMod, "range" => S.SetInvalid, _ => null },
+        Assert.Equal(problem switch { "same" => S.SetWindowSame, "modifier" => S.SetHotkeyNeedMod, "range" => S.SetInvalid, _ => null },
             SettingsForm.Problem(s));
         Assert.Equal(problem is null or "same" or "modifier", SettingsGuard.IsValid(s));
     }

@@ -38,9 +38,9 @@ public class TrayTests
         var taskbar = Item(menu.Items, S.TbMenu);
         Item(taskbar.DropDownItems, S.TbModeOff).PerformClick();
         Assert.Equal("Off", settings.CurrentValue.TaskbarDisplayMode);
-        Item(taskbar.DropDownItems, S.V21UMenuShowPing).PerformClick();
+        Item(taskbar.DropDownItems, S.TbMenuShowPing).PerformClick();
         Assert.True(settings.CurrentValue.ShowPingInTaskbar);
-        Item(Item(taskbar.DropDownItems, S.V23MenuUnit).DropDownItems, S.V23UnitLabel("MBps")).PerformClick();
+        Item(Item(taskbar.DropDownItems, S.TbMenuUnit).DropDownItems, S.TbUnitLabel("MBps")).PerformClick();
         Assert.Equal("MBps", settings.CurrentValue.SpeedUnit);
     }
 }

@@ -46,10 +46,10 @@ public class UiHelperTests
     {
         var today = DateTime.Today.AddHours(14).AddMinutes(5);
         Assert.Equal("Last test 14:05 · ↓ 95.2 ↑ 20.1 Mbps · Today 2/4",
-            SnapAndHeaderLines.SummaryLine(today, 95.24, 20.06, 2, 4, S.V24UMenuLastTest, S.V24UMenuToday));
+            SnapAndHeaderLines.SummaryLine(today, 95.24, 20.06, 2, 4, S.TraySummaryLastTest, S.TraySummaryToday));
         Assert.Equal("Last test 09.03 08:00 · ↓ 5.0 ↑ 1.0 Mbps · Today 0/4",
-            SnapAndHeaderLines.SummaryLine(new DateTime(2024, 3, 9, 8, 0, 0), 5, 1, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
-        Assert.Equal("Today 0/4", SnapAndHeaderLines.SummaryLine(null, null, null, 0, 4, S.V24UMenuLastTest, S.V24UMenuToday));
+            SnapAndHeaderLines.SummaryLine(new DateTime(2024, 3, 9, 8, 0, 0), 5, 1, 0, 4, S.TraySummaryLastTest, S.TraySummaryToday));
+        Assert.Equal("Today 0/4", SnapAndHeaderLines.SummaryLine(null, null, null, 0, 4, S.TraySummaryLastTest, S.TraySummaryToday));
     }
 
     [Fact]

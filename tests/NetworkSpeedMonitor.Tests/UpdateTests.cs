@@ -133,7 +133,7 @@ public class UpdateCheckerTests
     {
         var checker = Publish("about", Manifest("2.6.0"));
         using var about = new AboutForm(checker);
-        OnUi(about.RunCheckForTestAsync, dialog => Press(dialog, S.V25AUpdLater));
+        OnUi(about.RunCheckForTestAsync, dialog => Press(dialog, S.UpdLater));
         using var failing = new AboutForm(At("missing"));
         OnUi(failing.RunCheckForTestAsync, _ => { });
         var seen = All(about).Concat(All(failing)).Select(c => c.Text).ToList();
@@ -142,8 +142,8 @@ public class UpdateCheckerTests
         var state = SavedState();
         Assert.Equal(("2.6.0", null), (state.SnoozedVersion, state.LastIgnoredVersion));
         Assert.InRange(state.SnoozeUntilUtc!.Value - DateTime.UtcNow, TimeSpan.FromHours(23.9), TimeSpan.FromHours(24));
-        Assert.Contains(S.V25CNewVersionShort("2.6.0"), seen);
-        Assert.Contains(S.V25ACheckFailed, seen);
+        Assert.Contains(S.AboutNewVersionShort("2.6.0"), seen);
+        Assert.Contains(S.AboutCheckFailed, seen);
     }
 
     [Fact]
@@ -151,7 +151,7 @@ public class UpdateCheckerTests
     {
         var checker = Publish("dialog", Manifest("2.6.0"));
         var (_, info) = await checker.CheckNowAsync();
-        OnUi(() => { UpdateDialog.ShowAndApply(null, checker, info!); return Task.CompletedTask; }, d => Press(d, S.V25AUpdSkip));
+        OnUi(() => { UpdateDialog.ShowAndApply(null, checker, info!); return Task.CompletedTask; }, d => Press(d, S.UpdSkip));
         Assert.Null(checker.Pending);
         Assert.Equal(("2.6.0", null), (SavedState().LastIgnoredVersion, SavedState().SnoozedVersion));
 
@@ -159,10 +159,10 @@ public class UpdateCheckerTests
         var shown = new List<string>();
         OnUi(() => { UpdateDialog.ShowAndApply(null, checker, mandatory!); return Task.CompletedTask; },
             d => { shown.AddRange(All(d).Where(c => c.Visible).Select(c => c.Text)); d.Close(); });
-        Assert.Contains(S.V25AUpdMandatory, shown);
-        Assert.Contains(S.V25AUpdDownload, shown);
-        Assert.DoesNotContain(S.V25AUpdLater, shown);
-        Assert.DoesNotContain(S.V25AUpdSkip, shown);
+        Assert.Contains(S.UpdMandatory, shown);
+        Assert.Contains(S.UpdDownload, shown);
+        Assert.DoesNotContain(S.UpdLater, shown);
+        Assert.DoesNotContain(S.UpdSkip, shown);
     }
 
     private static UpdateState SavedState() => JsonSerializer.Deserialize<UpdateState>(File.ReadAllText(StatePath))!;

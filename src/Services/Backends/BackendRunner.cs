@@ -75,11 +75,11 @@ public static class BackendRunner
             if (httpEx.Data["StatusCode"] is null
                 && (httpEx.InnerException is WebException { Status: WebExceptionStatus.NameResolutionFailure or WebExceptionStatus.ConnectFailure }
                     || httpEx.InnerException is System.Net.Sockets.SocketException))
-                return (SpeedTestErrorKind.Offline, S.V22Offline);
+                return (SpeedTestErrorKind.Offline, S.RunOffline);
             // Erişim reddi → 403; sunucu arızası → 5xx.
             if (httpEx.Data["StatusCode"] is HttpStatusCode sc
                 && (sc == HttpStatusCode.Forbidden || (int)sc >= 500))
-                return (SpeedTestErrorKind.Unknown, S.V251FixServerUnavailable((int)sc));
+                return (SpeedTestErrorKind.Unknown, S.RunServerUnavailable((int)sc));
         }
         return (SpeedTestErrorKind.Unknown, S.RunUnknown);
     }

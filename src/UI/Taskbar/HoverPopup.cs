@@ -50,7 +50,7 @@ internal sealed class HoverPopup : TaskbarPopup
             if (link.Count > 0) _notes.Add(string.Join(" · ", link));
         }
         if (_latency is not null)
-            _notes.Add(S.V21UPopupPing(HealthLevels.ToPingValue(_latency.LatestInternetLatencyMs).Text,
+            _notes.Add(S.TbPopupPing(HealthLevels.ToPingValue(_latency.LatestInternetLatencyMs).Text,
                                        HealthLevels.ToPingValue(_latency.LatestGatewayLatencyMs).Text));
         Place(LW, Pad * 2 + Row + GraphH + 6 + Row * 3 + _notes.Count * Row);
         Invalidate();

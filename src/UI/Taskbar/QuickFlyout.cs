@@ -34,9 +34,9 @@ internal sealed class QuickFlyout : TaskbarPopup
         _wifi = wifi;
         _unit = unit;
         _latency = latency;
-        Text = AccessibleName = S.V25BFlyAcc;
+        Text = AccessibleName = S.FlyAcc;
         KeyPreview = true;
-        _buttons = [Theme.PrimaryButton(S.V25BFlyRunNow, null), Theme.SecondaryButton(S.V25BFlyDash, null), Theme.SecondaryButton(S.V25BFlySettings, null)];
+        _buttons = [Theme.PrimaryButton(S.FlyRunNow, null), Theme.SecondaryButton(S.FlyDash, null), Theme.SecondaryButton(S.FlySettings, null)];
         _buttons[0].Click += (_, _) => Act(RunRequested);
         _buttons[1].Click += (_, _) => Act(DashboardRequested);
         _buttons[2].Click += (_, _) => Act(SettingsRequested);
@@ -81,22 +81,22 @@ internal sealed class QuickFlyout : TaskbarPopup
         float k = K, x = Pad * k, y = Pad * k, w = Width - 2 * Pad * k, row = Row * k;
         var latest = _source.Latest;
         string where = _wifi.GetCurrent() is { Ssid.Length: > 0 } wifi ? wifi.Ssid : latest?.AdapterName ?? "";
-        Line(g, S.V25BFlyLive, Theme.Caption, Theme.TextMuted, new RectangleF(x, y, w / 2, row));
+        Line(g, S.FlyLive, Theme.Caption, Theme.TextMuted, new RectangleF(x, y, w / 2, row));
         Line(g, where, Theme.Caption, Theme.TextMuted, new RectangleF(x + w / 2, y, w / 2, row), StringAlignment.Far);
         y += row;
         DrawRail(g, new Rectangle((int)x, (int)y, (int)w, (int)(RailH * k)), latest);
         y += (RailH + 10) * k;
 
-        Line(g, S.V25BFlyLastTest, Theme.Caption, Theme.TextMuted, new RectangleF(x, y, w, row));
+        Line(g, S.FlyLastTest, Theme.Caption, Theme.TextMuted, new RectangleF(x, y, w, row));
         string last = _status.LastResult switch
         {
-            null => S.V25BFlyNoTest,
+            null => S.FlyNoTest,
             { IsSuccess: false } r => $"{r.Timestamp.ToLocalTime():HH:mm} · {S.LiveFailed}",
             var r => $"{r.Timestamp.ToLocalTime():HH:mm} · ↓ {r.DownloadMbps:0.0} ↑ {r.UploadMbps:0.0} Mbps · {r.PingMs:0} ms",
         };
         Line(g, last, Theme.BodyBold, Theme.Text, new RectangleF(x, y + row, w, row));
-        string next = _status.NextEtaLocal is { } t ? S.V25BFlyNext(t.ToString("HH:mm")) : S.V25BFlyNextNone;
-        Line(g, S.V25BFlyToday(_status.TodayCount, _status.MaxPerDay) + " · " + next, Theme.Body, Theme.TextMuted,
+        string next = _status.NextEtaLocal is { } t ? S.FlyNext(t.ToString("HH:mm")) : S.FlyNextNone;
+        Line(g, S.FlyToday(_status.TodayCount, _status.MaxPerDay) + " · " + next, Theme.Body, Theme.TextMuted,
              new RectangleF(x, y + row * 2, w, row));
     }
 
