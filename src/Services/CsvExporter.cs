@@ -38,10 +38,10 @@ public static class CsvExporter
         return b.ToString();
     }
 
-    // Schutz gegen CSV-Injection: Beginnt ein Feld mit Tab/CR oder (nach führenden
-    // Leerzeichen) mit einem Formelzeichen, wird ein ' vorangestellt, damit
-    // Tabellenprogramme es nicht als Formel auswerten. Felder mit Trenner `;`,
-    // Anführungszeichen oder Zeilenumbruch werden in Anführungszeichen gesetzt.
+    // Guard against CSV injection: a field that starts with Tab/CR or (after leading
+    // spaces) with a formula sign gets a ' in front, so that spreadsheet programs do
+    // not evaluate it as a formula. Fields with the separator `;`, quotes or a line
+    // break are put in quotes.
     public static string Cell(string s)
     {
         if (s.Length == 0) return "";

@@ -4,8 +4,8 @@ using QuestPDF.Fluent;
 namespace NetworkSpeedMonitor.Services;
 
 /// <summary>
-/// Orchestración del PDF mensual: consulta por ventana ±1 día (UTC→local correcto),
-/// construye el informe y escribe el PDF de forma atómica.
+/// Runs the monthly PDF: queries a window with ±1 day of margin (UTC→local done right),
+/// builds the report and writes the PDF atomically.
 /// </summary>
 public static class IspReportService
 {
@@ -20,7 +20,7 @@ public static class IspReportService
             throw new InvalidOperationException(UI.S.RepNoContract);
 
         var zone = TimeZoneInfo.Local;
-        // ±1 día de margen: el rango UTC se calcula SOBRE la fecha local del mes.
+        // ±1 day of margin: the UTC range is worked out FROM the month's local dates.
         var (startUtc, _) = IspReportBuilder.MonthBoundsUtc(year, month, zone);
         // The month's UTC start is moved back a day so tests near the local month edge are fetched
         // whatever the zone offset. Each query returns at most 50,000 rows.
@@ -35,7 +35,7 @@ public static class IspReportService
 
         var doc = IspReportPdf.Create(report, DateTime.Now, settings.ExcludeNetworkNamesFromExports);
 
-        // Escritura atómica: temporal + rename.
+        // Atomic write: temporary file + rename.
         var dir = Path.GetDirectoryName(Path.GetFullPath(outputPath))!;
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         // The temporary file goes in the target directory so the move is a rename on the same

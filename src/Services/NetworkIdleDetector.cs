@@ -9,7 +9,7 @@ namespace NetworkSpeedMonitor.Services
 {
     public static class NetworkIdleDetector
     {
-        // 用 GetLastInputInfo 取用户已 idle 多久（判断"没人在用网"）
+        // GetLastInputInfo tells how long the user has been idle (to judge "nobody is using the network").
         [DllImport("user32.dll")]
         private static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
 
@@ -43,7 +43,7 @@ namespace NetworkSpeedMonitor.Services
                     .Where(IsEligible).ToList();
                 if (adapters.Count == 0) return null;
 
-                // 采一次字节计数
+                // Take one reading of the byte counters.
                 var before = new Dictionary<string, long>();
                 foreach (var a in adapters)
                 {
@@ -72,7 +72,7 @@ namespace NetworkSpeedMonitor.Services
                 }
                 // The one-second delay makes the delta roughly bytes per second, so 1,250,000
                 // bytes gives 10 Mbps.
-                return deltaTotal * 8.0 / 1_000_000.0; // 上下行同算 Mbps（IPv4 总吞吐）
+                return deltaTotal * 8.0 / 1_000_000.0; // up and down counted together, in Mbps (total IPv4 throughput)
             }
             catch { return null; }
         }

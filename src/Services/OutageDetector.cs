@@ -2,20 +2,20 @@ using NetworkSpeedMonitor.Models;
 
 namespace NetworkSpeedMonitor.Services;
 
-/// <summary>Evento emitido por el detector. Jerarquía cerrada de registros, que el llamador
-/// recorre con un `switch` por tipo.</summary>
+/// <summary>Event emitted by the detector. A closed hierarchy of records, which the caller
+/// walks with a `switch` on the type.</summary>
 public abstract record OutageTransition;
 public sealed record OutageStarted(OutageKind Kind, DateTime StartUtc) : OutageTransition;
 public sealed record OutageEnded(OutageEvent Event) : OutageTransition;
 
-/// <summary>Máquina de estados histéresis de los cortes.</summary>
+/// <summary>Hysteresis state machine of the outages.</summary>
 public sealed class OutageDetector
 {
-    /// <summary>Apertura rápida: 2 fallos de sondeo.</summary>
+    /// <summary>Quick to open: 2 failed probes.</summary>
     public const int FailThreshold = 2;
 
-    /// <summary>Cierre exigente: 2 éxitos seguidos tras abierto, para no cerrar con
-    /// una ráfaga parcial.</summary>
+    /// <summary>Strict to close: 2 successes in a row once open, so a partial burst does not
+    /// close it.</summary>
     public const int OkThreshold = 2;
 
     private int _failStreak, _okStreak;
@@ -28,8 +28,8 @@ public sealed class OutageDetector
     public bool InOutage => _active;
     public OutageKind? CurrentKind => _active ? _kind : null;
 
-    /// <summary>Alimenta un sondeo completo. <paramref name="hasActiveAdapter"/> false ⇒ reinicia
-    /// las rachas y no emite nada.</summary>
+    /// <summary>Feeds one complete probe. <paramref name="hasActiveAdapter"/> false ⇒ resets
+    /// the streaks and emits nothing.</summary>
     public OutageTransition? Feed(DateTime nowUtc, ProbeResult probe, bool hasActiveAdapter)
     {
         // Only the streaks reset. An open outage stays open with its kind; Abort closes it.
@@ -75,7 +75,7 @@ public sealed class OutageDetector
         return new OutageStarted(_kind, _startUtc);
     }
 
-    /// <summary>Cierra el corte en curso con el marcador <paramref name="endUtc"/> indicado.</summary>
+    /// <summary>Closes the ongoing outage at the given <paramref name="endUtc"/> mark.</summary>
     public OutageEnded? Abort(DateTime endUtc)
     {
         _failStreak = _okStreak = 0;
@@ -84,7 +84,7 @@ public sealed class OutageDetector
 
     private OutageEnded End(DateTime endUtc)
     {
-        // El marcador puede ser anterior al inicio detectado; se trata como un cierre inmediato.
+        // The mark may be earlier than the detected start; that counts as an immediate close.
         var ev = new OutageEvent { StartUtc = _startUtc, EndUtc = endUtc < _startUtc ? _startUtc : endUtc, Kind = _kind };
         _active = false;
         _okStreak = _failStreak = 0;
