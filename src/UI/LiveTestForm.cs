@@ -10,16 +10,16 @@ using NetworkSpeedMonitor.UI.Taskbar;
 namespace NetworkSpeedMonitor.UI;
 
 /// <summary>
-/// Tela flutuante do speed test (gauge estilo Ookla) — aberta na hora do clique,
-/// atualizada em tempo real pelo callback de progresso do SpeedTestService.
-/// Não é a taskbar e não tem os system caps (CPU/GPU/RAM ao vivo): este é um
-/// painel efêmero de "momento do teste", não um monitor permanente. Tokens visuais
-/// continuam vindo do Theme — nada é recomputado aqui.
+/// Floating speed-test window (Ookla-style gauge), opened when the test starts and
+/// updated live by the test's progress callback.
+/// It is not the taskbar display and shows no system figures (live CPU/GPU/RAM): it is a
+/// short-lived panel for the moment of the test, not a permanent monitor. Colours and
+/// fonts still come from Theme; nothing is recomputed here.
 /// </summary>
 public sealed class LiveTestForm : Form
 {
-    // ═══ geometria em pixels LÓGICOS (sempre ×DPI na escrita), paridade exata com o
-    //     HTML ════════════════════════════════════════════════════════════════
+    // ═══ geometry in LOGICAL pixels (always ×DPI when drawn) ═══════════════════
+    // ════════════════════════════════════════════════════════════════════════
     private const int LW = 380, LH = 462;
     /// <summary>
     /// The gauge rectangle in DrawGauge is (Cx-R, Cy-R, 2R, 2R). Pt and DrawNeedle use the same
@@ -32,31 +32,31 @@ public sealed class LiveTestForm : Form
     /// </summary>
     private const float StartAngle = 135f, SweepAngle = 270f;
 
-    // Escala do gauge igual ao Ookla (resposta em ms, velocidade em Mbps, mesma lista).
+    // Gauge scale as Ookla's (latency in ms, speed in Mbps, the same list).
     private static readonly double[] GaugeScale = { 0, 5, 10, 50, 100, 250, 500, 1000 };
 
     private static readonly RectangleF CloseRect = new(342, 12, 28, 28);
     private static readonly RectangleF BadgeRect = new(24, 374, 46, 22);
     private static readonly RectangleF DiagRect = new(24, 402, 332, 18);
 
-    // ═══ estado (escrito na thread da UI via OnProgress, lido no OnPaint) ═════
+    // ═══ state (written on the UI thread through OnProgress, read in OnPaint) ═
     private SpeedTestPhase _phase = SpeedTestPhase.Connecting;
-    private double _target;            // valor-alvo do gauge (Mbps)
-    private double _shown;             // valor exibido (isola transição do polling, como Taskbar)
-    private double _phaseFraction;     // barra de progresso
+    private double _target;            // the gauge's target value (Mbps)
+    private double _shown;             // value shown (eases towards the target between updates, as the taskbar does)
+    private double _phaseFraction;     // progress bar
     private double? _pingMs, _dlMbps, _ulMbps;
     private string? _server, _isp, _error;
-    private string? _backend;      // header "latência por outro backend"; null se indisponível
-    private double? _loadedLatMs, _dlLatMs, _ulLatMs; // header latência loaded; medida do engine atual
-    private string? _grade;        // badge do LibreTest bufferbloat A–F; null se indisponível (NDT7)
-    private string? _diagDetail;   // campo diagnostics do endpoint, normalizado; só p/ tooltip
-    private DiagnosisCode _diag;   // sentença qualitativa do LibreTest; código, nunca texto MCU
+    private string? _backend;      // the backend that ran the test, shown in the footer; null if unknown
+    private double? _loadedLatMs, _dlLatMs, _ulLatMs; // latency under load, as the current backend measured it
+    private string? _grade;        // bufferbloat grade A–F for the badge; null if not measured
+    private string? _diagDetail;   // the diagnosis detail text; only for the tooltip
+    private DiagnosisCode _diag;   // the diagnosis as a code, turned into a sentence through S
     private bool _done;
     private bool _hoverClose;
     private long _closeAtMs;
     private double _lastT;
 
-    // ═══ fontes cacheadas (não uma por frame) ════════════════════════════════
+    // ═══ cached fonts (not one per frame) ═══════════════════════════════════
     private readonly Font _fPhase, _fBig, _fUnit, _fTick, _fLabel, _fVal, _fValUnit, _fSmall;
 
     private readonly ToolTip _tip = new() { InitialDelay = 250, ReshowDelay = 100, AutoPopDelay = 12000 };
@@ -109,10 +109,10 @@ public sealed class LiveTestForm : Form
         get { var cp = base.CreateParams; cp.ExStyle |= 0x80; /* WS_EX_TOOLWINDOW */ return cp; }
     }
 
-    // Escala lógica efetiva a partir do DeviceDpi do form.
+    // Effective logical scale from the form's DPI.
     private float K => Theme.DpiOf(this) / 96f; // Mono'da DeviceDpi yok: DPI formun Graphics'inden
 
-    // ═══ API pública (chamada na thread da UI) ════════════════════════════════
+    // ═══ public API (called on the UI thread) ════════════════════════════════
     public void OnProgress(SpeedTestProgress p)
     {
         // After Complete, late progress callbacks are ignored, so they cannot overwrite the final
@@ -123,13 +123,13 @@ public sealed class LiveTestForm : Form
         if (p.ServerName != null) _server = p.ServerName;
         if (p.Isp != null) _isp = p.Isp;
         // Loaded latency is sticky: a null value in a later update keeps the last one shown.
-        if (p.LoadedLatencyMs is { } loadedMs) _loadedLatMs = loadedMs;  // sticky — só sobrescreve com valor novo não-null
+        if (p.LoadedLatencyMs is { } loadedMs) _loadedLatMs = loadedMs;  // sticky: only a new non-null value overwrites it
         switch (p.Phase)
         {
             case SpeedTestPhase.Ping:
                 if (p.PingMs is { } ping) _pingMs = ping;
                 // The gauge stays at 0 during ping. The big number shows _pingMs instead.
-                _target = 0; // gauge fica em 0 durante o ping (cronômetro de resposta)
+                _target = 0; // the gauge stays at 0 during ping (response timer)
                 break;
             case SpeedTestPhase.Download:
                 // A download update without Mbps keeps the previous target, so the needle does not
@@ -153,7 +153,7 @@ public sealed class LiveTestForm : Form
             _phase = SpeedTestPhase.Done;
             _pingMs = r.PingMs; _dlMbps = r.DownloadMbps; _ulMbps = r.UploadMbps;
             // On success the needle settles on the download speed.
-            _target = r.DownloadMbps; // gauge termina no download, como o Ookla ao concluir
+            _target = r.DownloadMbps; // the gauge ends on download, as Ookla's does when done
             if (!string.IsNullOrEmpty(r.ServerName)) _server = r.ServerName;
             if (!string.IsNullOrEmpty(r.Isp)) _isp = r.Isp;
             // A blank backend is treated as absent, so no prefix is added in the footer.
@@ -170,11 +170,11 @@ public sealed class LiveTestForm : Form
         }
         // TickCount64 is monotonic milliseconds, so the 8 s deadline is unaffected by clock
         // changes.
-        _closeAtMs = Environment.TickCount64 + 8000; // 8s de cortesia; hover adia
+        _closeAtMs = Environment.TickCount64 + 8000; // 8 s of grace; hovering postpones it
         Invalidate();
     }
 
-    // ═══ dimensionamento + SmartPositioning ═══════════════════════════════════
+    // ═══ sizing + positioning ═══════════════════════════════════════════════
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
@@ -207,7 +207,7 @@ public sealed class LiveTestForm : Form
         var cs = new Size((int)Math.Round(LW * K), (int)Math.Round(LH * K));
         // On a DPI change the form is only resized, so a popup the user has moved stays where it
         // is.
-        if (!reposition) { ClientSize = cs; return; } // DPI change: só redimensiona, não move o popup
+        if (!reposition) { ClientSize = cs; return; } // DPI change: resize only, do not move the popup
         var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
         int m = (int)Math.Round(12 * K);
         ClientSize = cs;
@@ -221,14 +221,14 @@ public sealed class LiveTestForm : Form
     {
         if (!IsHandleCreated) return;
         // On build 22000 and later no region is set, and the system rounds the corners instead.
-        if (Environment.OSVersion.Version.Build >= 22000) { Region = null; return; } // Win11 arredonda
+        if (Environment.OSVersion.Version.Build >= 22000) { Region = null; return; } // Windows 11 rounds the corners
         // The region is in physical pixels, so the radius is scaled by K here, unlike the logical
         // radius of 12 used in OnPaint.
         using var path = Theme.RoundedRect(new Rectangle(0, 0, Width, Height), (int)(12 * K));
         Region = new Region(path);
     }
 
-    // ═══ tema/idioma vivos ════════════════════════════════════════════════════
+    // ═══ live theme/language ═══════════════════════════════════════════════
     private void OnThemeChanged(object? s, EventArgs e)
     {
         if (IsDisposed) return;
@@ -263,7 +263,7 @@ public sealed class LiveTestForm : Form
         base.Dispose(disposing);
     }
 
-    // ═══ animação + auto-dismiss ══════════════════════════════════════════════
+    // ═══ animation + auto-dismiss ═════════════════════════════════════════════
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         if (keyData == Keys.Escape) { Close(); return true; }
@@ -272,7 +272,7 @@ public sealed class LiveTestForm : Form
 
     private void Tick()
     {
-        // Exponencial frame-rate-independent (paridade HTML): shown += (target - shown) * (1 - exp(-k*dt)).
+        // Frame-rate-independent exponential easing: shown += (target - shown) * (1 - exp(-k*dt)).
         double now = _clock.Elapsed.TotalSeconds;
         // dt is clamped to 1–100 ms, so a stalled timer (during a drag or a modal loop) cannot
         // make the needle jump, and a zero interval still moves it.
@@ -305,7 +305,7 @@ public sealed class LiveTestForm : Form
 
     private bool IsHovered() => IsHandleCreated && Bounds.Contains(Cursor.Position);
 
-    // ═══ hit-testing (coords lógicas, já desfeitas do DPI nos Pt) ═════════════
+    // ═══ hit-testing (logical coordinates, DPI already undone in Pt) ═════════
     private PointF ToLogical(Point p) => new(p.X / K, p.Y / K);
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -334,8 +334,8 @@ public sealed class LiveTestForm : Form
         SendMessage(Handle, 0xA1 /* WM_NCLBUTTONDOWN */, 2 /* HTCAPTION */, 0);
     }
 
-    // ═══ geometria do gauge — funções internas pares ao Taskbar ══════════════
-    /// <summary>Valor interpolado na escala → fração [0..1] do arco, clamping fora da faixa.</summary>
+    // ═══ gauge geometry ═════════════════════════════════════════════════════
+    /// <summary>Value interpolated on the scale → fraction [0..1] of the arc, clamped outside the range.</summary>
     internal static double ValueToFraction(double v)
     {
         // Maps a value onto 7 equal arc segments, one per gap in GaugeScale, interpolating
@@ -365,8 +365,8 @@ public sealed class LiveTestForm : Form
         return new PointF(Cx + (float)(Math.Cos(rad) * r), Cy + (float)(Math.Sin(rad) * r));
     }
 
-    // Arco ativo segue a cor da fase de velocidade.
-    // Ping & Done usam Download: gauge mostra a corrida de velocidade, não a de latência.
+    // The active arc takes the colour of the speed phase.
+    // Ping and Done use Download: the gauge shows the speed run, not the latency one.
     private Color GaugeColor() => _phase == SpeedTestPhase.Upload ? Theme.Upload : Theme.Download;
 
     protected override void OnPaint(PaintEventArgs e)
@@ -375,7 +375,7 @@ public sealed class LiveTestForm : Form
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        g.Clear(Theme.Surface); // não é Glass: superfície opaca
+        g.Clear(Theme.Surface); // not glass: an opaque surface
 
         // From here on, every coordinate is in the logical 380×462 space. DPI is applied only by
         // this transform.
@@ -416,7 +416,7 @@ public sealed class LiveTestForm : Form
         _ => Theme.TextMuted,
     };
 
-    // ═══ header: bolinha de fase + nome da fase + botão fechar ════════════════
+    // ═══ header: phase dot + phase name + close button ═══════════════════════
     private void DrawHeader(Graphics g)
     {
         using (var dot = new SolidBrush(PhaseColor)) g.FillEllipse(dot, 24, 24, 10, 10);
@@ -431,9 +431,9 @@ public sealed class LiveTestForm : Form
         g.DrawLine(pen, cx - 5, cy + 5, cx + 5, cy - 5);
     }
 
-    // ═══ gauge: escala 0–1000 (log na prática = escala Ookla), arco 270° ══════
-    // Padrão track + fill (Theme.Download/Upload) — não substitui o taskbar,
-    // é um artefato efêmero do teste.
+    // ═══ gauge: scale 0–1000 (in effect logarithmic, as Ookla's), 270° arc ══
+    // Track + fill (Theme.Download/Upload); it does not replace the taskbar display,
+    // it lasts only as long as the test.
     private void DrawGauge(Graphics g)
     {
         Color active = GaugeColor();
@@ -469,7 +469,7 @@ public sealed class LiveTestForm : Form
             }
         }
 
-        // Ticks + labels da escala (log observável, paridade HTML tickLog).
+        // Ticks + labels of the scale (visibly logarithmic).
         using (var tickPen = new Pen(Color.FromArgb(120, Theme.TextMuted), 1.4f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
         for (int i = 0; i < GaugeScale.Length; i++)
         {
@@ -484,7 +484,7 @@ public sealed class LiveTestForm : Form
             DrawText(g, label, _fTick, Theme.TextMuted, new RectangleF(lp.X - 20, lp.Y - 8, 40, 16), StringAlignment.Center);
         }
 
-        // Ponteiro estilo Ookla: haste alongada + sombra suave + hub com aro.
+        // Ookla-style needle: long shaft + soft shadow + ringed hub.
         double needleAng = StartAngle + SweepAngle * frac;
         // The shadow is drawn first so the needle body covers it.
         DrawNeedle(g, needleAng, shadow: true);
@@ -502,13 +502,13 @@ public sealed class LiveTestForm : Form
         const float tipLen = R - 52, tailLen = ArcW, halfBase = 4.5f;
         double rad = angDeg * Math.PI / 180.0;
         float ux = (float)Math.Cos(rad), uy = (float)Math.Sin(rad);
-        float px = -uy, py = ux; // perpendicular ao eixo do ponteiro
+        float px = -uy, py = ux; // perpendicular to the needle's axis
         PointF Make(float along, float side, float ox, float oy) =>
             new(Cx + ux * along + px * side + ox, Cy + uy * along + py * side + oy);
 
         if (shadow)
         {
-            // Triângulo preenchido + sombra suave (paridade HTML ponteiroPath com shadowing).
+            // Filled triangle + soft shadow.
             for (int i = 3; i >= 1; i--)
             {
                 // Three layers sit 4.5, 3 and 1.5 units lower, each slightly wider. Their stacked
@@ -517,10 +517,10 @@ public sealed class LiveTestForm : Form
                 using var shadowBrush = new SolidBrush(Color.FromArgb(Theme.IsDark ? 40 : 28, 0, 0, 0));
                 g.FillPolygon(shadowBrush, new[]
                 {
-                    Make(tipLen, 0, 0, off),         // ponta
-                    Make(0, halfBase + i * 0.6f, 0, off), // asa +side
-                    Make(-tailLen, 0, 0, off),       // cauda
-                    Make(0, -halfBase - i * 0.6f, 0, off)  // asa -side
+                    Make(tipLen, 0, 0, off),         // tip
+                    Make(0, halfBase + i * 0.6f, 0, off), // wing +side
+                    Make(-tailLen, 0, 0, off),       // tail
+                    Make(0, -halfBase - i * 0.6f, 0, off)  // wing -side
                 });
             }
             return;
@@ -536,7 +536,7 @@ public sealed class LiveTestForm : Form
         });
     }
 
-    // ═══ valor grande: latência em ping, velocidade em transferência ══════════
+    // ═══ big value: latency during ping, speed during transfer ═══════════════
     private void DrawValue(Graphics g)
     {
         bool isLatency = _phase == SpeedTestPhase.Ping && _error == null;
@@ -551,7 +551,7 @@ public sealed class LiveTestForm : Form
         DrawText(g, isLatency ? "ms" : "Mbps", _fUnit, Theme.TextMuted, new RectangleF(130, 244, 120, 18), StringAlignment.Center);
     }
 
-    // ═══ barra de progresso de fase ═══════════════════════════════════════════
+    // ═══ phase progress bar ═════════════════════════════════════════════════
     private void DrawProgressBar(Graphics g)
     {
         var bar = new RectangleF(24, 292, 332, 4);
@@ -569,7 +569,7 @@ public sealed class LiveTestForm : Form
         g.FillPath(fill, seg);
     }
 
-    // ═══ três colunas: ping · ↓ · ↑ (espelho do resultado in-place) ═══════════
+    // ═══ three columns: ping · ↓ · ↑ (the result in place) ═══════════════════
     private void DrawResults(Graphics g)
     {
         const float colW = 332f / 3f, colY = 312f;
@@ -587,8 +587,8 @@ public sealed class LiveTestForm : Form
         // Same rule as DrawValue. A null value shows a dash and no unit.
         string num = value is double d ? (d < 100 ? d.ToString("F1", CultureInfo.CurrentCulture) : d.ToString("F0", CultureInfo.CurrentCulture)) : "–";
         var numRect = new RectangleF(x, y + 18, w, 30);
-        // Mede a largura da string pra poder posicionar a unidade logo
-        // após o número (Graphics.MeasureString respeita a mesma escala de DPI do canvas).
+        // Measures the string's width so the unit can sit right after the number
+        // (Graphics.MeasureString follows the same DPI scale as the canvas).
         DrawText(g, num, _fVal, value == null ? Theme.TextMuted : Theme.Text, numRect, StringAlignment.Near);
         if (value != null)
         {
@@ -599,14 +599,14 @@ public sealed class LiveTestForm : Form
             DrawText(g, unit, _fValUnit, Theme.TextMuted, new RectangleF(x + nw + 3, y + 29, w - nw - 3, 16), StringAlignment.Near);
         }
 
-        // Coluna ativa ganha um risco sutil de cor embaixo (micro-interação do header do HTML).
+        // The active column gets a subtle coloured line underneath.
         if (active)
             using (var pen = new Pen(accent, 2) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 g.DrawLine(pen, x + 2, y + 52, x + w - 14, y + 52);
     }
 
-    // Badge de bufferbloat + latência em carga + sentença de diagnóstico do LibreTest.
-    // Badge: null quando não há nota de bufferbloat (resultado NDT7-only).
+    // Bufferbloat badge + latency under load + diagnosis sentence.
+    // Badge: null when there is no bufferbloat grade.
     private string? BadgeTip => _grade != null ? S.BloatTip(_grade, _dlLatMs, _ulLatMs) : null;
 
     private string? DiagTip
@@ -617,8 +617,8 @@ public sealed class LiveTestForm : Form
             // When detail text is present, it is appended on its own line in parentheses, after
             // the localized sentence.
             string s = S.DiagSentence(_diag, _diagDetail);
-            // O campo diagnostics é rede e vem inteiro aqui; normalizado só pelo controle de
-            // caracteres. A sentença acima é tradução local pronta.
+            // The detail comes as it was stored; the sentence above is already
+            // localized.
             return string.IsNullOrWhiteSpace(_diagDetail) ? s : s + "\n(" + _diagDetail + ")";
         }
     }
@@ -685,7 +685,7 @@ public sealed class LiveTestForm : Form
               : backend + " · " + _server
             : _server;
 
-    // ═══ rodapé: servidor + ISP ═══════════════════════════════════════════════
+    // ═══ footer: server + ISP ════════════════════════════════════════════════
     private void DrawFooter(Graphics g)
     {
         using (var pen = new Pen(Theme.BorderSubtle, 1)) g.DrawLine(pen, 24, 424, 356, 424);
