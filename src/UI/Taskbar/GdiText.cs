@@ -63,8 +63,8 @@ public static class GdiText
     }
 
     /// <summary>
-    /// One HFONT per family, pixel size, weight and quality. The shown code creates them once and
-    /// never deletes them.
+    /// One HFONT per family, pixel size, weight and quality. Each is created once and never
+    /// deleted.
     /// </summary>
     private static readonly Dictionary<(string Family, int Px, int Weight, byte Quality), nint> Fonts = new();
     private static nint _dc, _dib, _bits;

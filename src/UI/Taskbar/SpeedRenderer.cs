@@ -75,8 +75,8 @@ public static class SpeedRenderer
         TextRenderOptions o = options ?? TextRenderOptions.Default;
         float scale = Math.Max(96, dpi) / 96f;
         float sz = BaseFontPx(dpi, o.SizePt);
-        // Modes other than Gdi render at a whole pixel size, so the starting size is rounded and
-        // the loop below steps by 1px; Gdi steps by 0.5px.
+        // Modes other than GdiPlus render at a whole pixel size, so the starting size is rounded and
+        // the loop below steps by 1px; GdiPlus steps by 0.5px.
         if (o.Mode != TextAntialias.GdiPlus)
             sz = MathF.Round(sz);
         float min = 7f * Math.Max(96, dpi) / 72f;               // never below 7pt
