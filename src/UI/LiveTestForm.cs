@@ -19,7 +19,6 @@ namespace NetworkSpeedMonitor.UI;
 public sealed class LiveTestForm : Form
 {
     // ═══ geometry in LOGICAL pixels (always ×DPI when drawn) ═══════════════════
-    // ════════════════════════════════════════════════════════════════════════
     private const int LW = 380, LH = 462;
     /// <summary>
     /// The gauge rectangle in DrawGauge is (Cx-R, Cy-R, 2R, 2R). Pt and DrawNeedle use the same
